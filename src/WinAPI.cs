@@ -1,0 +1,26 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace CyroTec
+{
+    /// <summary>
+    /// Native entry points for raw memory copy and fill and for attaching a console window.
+    /// </summary>
+    public static class WinAPI
+    {
+        [DllImport("Kernel32.dll", EntryPoint = "RtlMoveMemory")]
+        public static extern void MoveMemory(IntPtr dest, IntPtr src, Int32 size);
+
+        /// <summary>
+        /// memsert와 같은 기능을 수행함.
+        /// </summary>
+        [DllImport("msvcrt.dll", EntryPoint = "memset")]
+        public static extern IntPtr MemSet(IntPtr dest, int c, long count);
+
+        [DllImport("kernel32.dll")]
+        public static extern bool AllocConsole();
+
+        [DllImport("kernel32.dll")]
+        public static extern bool FreeConsole();
+    }
+}
