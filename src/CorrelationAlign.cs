@@ -1,11 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
 
-using UTImage_CrtDll_CLR;
-using UTBlobCLR;
 using UTCommonDOTNET;
 using UTImgProc;
-using UTMatch;
 
 namespace CyroTec
 {

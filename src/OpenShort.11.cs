@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using UTCommonDOTNET;
-using UTImgProcMgrDOTNET;
-using UTDiffMatchDOTNET;
 using UTBlobCommonDOTNET;
 using UTMatchDOTNET;
 using System.Drawing;
 using UTBlob64;
-using UTImage_CrtDll_CLR;
 
 namespace CyroTec
 {

@@ -2,11 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 
-using UTCommon;
-using UTMatch;
-using UTBlob;
-using UTBlob.Filter;
-using UTImage_CrtDll_CLR;
 using UTImgProc;
 
 namespace CyroTec

@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using UTImage;
-using UTMatch;
-using UTCommon;
-using static UTCommon.CUT_CHECKER;
 
 namespace CyroTec
 {

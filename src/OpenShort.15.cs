@@ -1,9 +1,6 @@
 using UTCommonDOTNET;
 using System.Drawing;
 using UTMatchDOTNET;
-using UTImgProcDOTNET;
-using UTBlobDOTNET;
-using UTImageDOTNET;
 
 
 namespace CyroTec

@@ -1,7 +1,4 @@
 using UTCommonDOTNET;
-using UTImageProcessing;
-using UTBlobAlgor;
-using UTMatchAlgor;
 
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UTCommonDOTNET;
-using UTCommon;
 using System.Drawing;
 using System.Runtime.CompilerServices;
 

@@ -4,12 +4,8 @@ using System.Linq;
 using System.Drawing;
 using System.IO;
 
-using UTImageDOTNET;
 using UTMatchDOTNET;
 using UTCommonDOTNET;
-using UTCommon;
-using UTThreadDOTNET;
-using UTImageCV;
 using UTImgProc;
 
 namespace CyroTec
@@ -211,7 +207,7 @@ namespace CyroTec
                             lstPats[i].GetPatternImage(patternImage);
                             ca.Learn(patternImage);
 
-                            fCorScore = ca.Align(tmpInspInfo, out iCorShiftX, out iCorShiftY, pTmpImgMem, szTmpMemInByte);
+                            fCorScore = ca.Align(tmpInspInfo, ref iCorShiftX, ref iCorShiftY, pTmpImgMem, szTmpMemInByte);
                         }
 
                         if ((fScore < fMatchMinScore && fCorScore < fMatchMinScore) || (bMatchOnly == true && fScore < fMatchMinScore))
@@ -272,7 +268,7 @@ namespace CyroTec
 
                         tmpGoldenInfo.ROI = tmpInspInfo.ROI;
                         int iXMinLimit = 0, iXMaxLimit = tmpGoldenInfo.ROI.width - 1, iYMinLimit = 0, iYMaxLimit = tmpGoldenInfo.ROI.height - 1;
-                        FindLimitWithProject(tmpGoldenInfo, out iXMinLimit, out iXMaxLimit, out iYMinLimit, out iYMaxLimit);
+                        FindLimitWithProject(tmpGoldenInfo, ref iXMinLimit, ref iXMaxLimit, ref iYMinLimit, ref iYMaxLimit);
                         tmpGoldenInfo.ROI.orgx += iXMinLimit;
                         tmpGoldenInfo.ROI.orgy += iYMinLimit;
                         tmpGoldenInfo.ROI.width = iXMaxLimit - iXMinLimit + 1;
@@ -347,7 +343,7 @@ namespace CyroTec
                         {
                             ca.Learn(tmpInspInfo);
 
-                            fCorScore = ca.Align(tmpGoldenInfo, out iCorShiftX, out iCorShiftY, pTmpImgMem, szTmpMemInByte);
+                            fCorScore = ca.Align(tmpGoldenInfo, ref iCorShiftX, ref iCorShiftY, pTmpImgMem, szTmpMemInByte);
                         }
 
                         if ((fScore < fMatchMinScore && fCorScore < fMatchMinScore) || (bMatchOnly == true && fScore < fMatchMinScore))

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Xml.Serialization;
 using System.Drawing;
-using System.Windows.Forms;
 using System.Linq;
 using UTCommonDOTNET;
 
@@ -550,7 +549,7 @@ namespace CyroTec
                                     if (paraminfo.bOpenCheck == true)
                                     {
                                         // Real check : inline OpenLine()
-                                        bWay = GrayLineAndAvgOpen(infoInsp, iSkin, ptmpL2, iLength, openGrayMax, vGrays, out avgs[ip]);
+                                        bWay = GrayLineAndAvgOpen(infoInsp, iSkin, ptmpL2, iLength, openGrayMax, vGrays, ref avgs[ip]);
                                         if (iSkeletonIdx == ip)
                                         {
                                             Console.WriteLine("PadH,ptOP:" + ptmpL2.ToString() + ",iLengthOP:" + iLength + ",avgs:" + avgs[ip]);
@@ -637,7 +636,7 @@ namespace CyroTec
                             {
                                 if (paraminfo.bOpenCheck == true && bOpenInsp[it3] == true && it3 == it4)
                                 {
-                                    iChkCount = OpenDefectCheck(paraminfo, bOpenInsp, bWidthInsp, avgs, uiThresholdSum, iThresholdCount, wd, iStart, iEnd, it3, out it4, out bt, out r3, out ft1);
+                                    iChkCount = OpenDefectCheck(paraminfo, bOpenInsp, bWidthInsp, avgs, uiThresholdSum, iThresholdCount, wd, iStart, iEnd, it3, ref it4, ref bt, ref r3, ref ft1);
                                     // A returned index outside [iStart, iEnd) means no defect.
                                     if (iChkCount >= iStart && iChkCount < iEnd)
                                     {
@@ -1015,7 +1014,7 @@ namespace CyroTec
                                     if (paraminfo.bOpenCheck == true || paraminfo.bCreateLineMask == true)
                                     {
                                         // Real check : inline OpenLine()
-                                        bWay = GrayLineAndAvgOpen(infoInsp, iSkin, ptmpL2, iLength, openGrayMax, vGrays, out avgs[ip]);
+                                        bWay = GrayLineAndAvgOpen(infoInsp, iSkin, ptmpL2, iLength, openGrayMax, vGrays, ref avgs[ip]);
                                         if (iSkeletonIdx == ip)
                                         {
                                             Console.WriteLine("PadV,ptOP:" + ptmpL2.ToString() + ",iLengthOP:" + iLength + ",avgs:" + avgs[ip]);
@@ -1089,7 +1088,7 @@ namespace CyroTec
                             {
                                 if (paraminfo.bOpenCheck == true && bOpenInsp[it3] == true && it3 == it4)
                                 {
-                                    iChkCount = OpenDefectCheck(paraminfo, bOpenInsp, bWidthInsp, avgs, uiThresholdSum, iThresholdCount, wd, iStart, iEnd, it3, out it4, out bt, out r3, out ft1);
+                                    iChkCount = OpenDefectCheck(paraminfo, bOpenInsp, bWidthInsp, avgs, uiThresholdSum, iThresholdCount, wd, iStart, iEnd, it3, ref it4, ref bt, ref r3, ref ft1);
                                     if (iChkCount >= iStart && iChkCount < iEnd)
                                     {
                                         bool bFalseAlarm = false;

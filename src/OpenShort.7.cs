@@ -2,14 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 
-using UTCom = UTCommonDOTNET.UTCommon;
-using UTImg = UTImage_CrtDll_CLR.UTImage;
-using UTMch = UTMatch.UTMatch;
 
 using UTCommonDOTNET;
-using UTImage_CrtDll_CLR;
 using UTROI = UTCommonDOTNET.ROIInfo;
-using UTMatch;
 namespace CyroTec
 {
     /// <summary>

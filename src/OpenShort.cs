@@ -8,7 +8,6 @@ using System.Drawing;
 using UTCommonDOTNET;
 using UTBlob64;
 using UTImgProc;
-using UTMatch;
 
 using System.Linq;
 
@@ -80,7 +79,7 @@ namespace CyroTec
         /// for both lists.
         /// </summary>
         private static void RecordDefect(ImgInfo infoInsp, PARAMINFO paraminfo, List<Point> cache_ph_i, Point[] ptmShifts, List<int> cache_regh_i, ref List<DEFECTINFO> DefectList, 
-            DEFECT_TYPE eType, int ihv, float fWidth, byte bAvg, int iLength, float fArea, float fRate, int iLineIndex, int iPointIndex, int iPointStIndex, int iUseParam)
+            DEFECT_TYPE eType, int ihv, float fWidth, byte bAvg, int iLength, float fArea, float fRate, int iLineIndex, int iPointIndex, int iPointStIndex, int iUseParam = 0)
         {
             DEFECTINFO _DefectInfo = new DEFECTINFO();
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using UTCommonDOTNET;
-using UTBlobDOTNET;
-using UTImgProcDOTNET;
 using System.Xml.Linq;
 
 namespace CyroTec

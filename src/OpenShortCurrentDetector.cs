@@ -1,6 +1,5 @@
 // for binarize object
 using UTCommonDOTNET;
-using UTBlobDOTNET;
 using UTImgProc;
 
 // reference Open Case

@@ -3,7 +3,6 @@ using System.Diagnostics;
 
 // for binarize object
 using UTCommonDOTNET;
-using UTBlobDOTNET;
 using UTImgProc;
 using System.Collections.Generic;
 

@@ -8,6 +8,14 @@ namespace CyroTec
     /// </summary>
     public static class WinAPI
     {
+        // Off Windows, msvcrt.dll's memset is taken from libc.
+        static WinAPI()
+        {
+            if (!OperatingSystem.IsWindows())
+                NativeLibrary.SetDllImportResolver(typeof(WinAPI).Assembly,
+                    (name, asm, path) => name == "msvcrt.dll" ? NativeLibrary.Load("libc.so.6") : IntPtr.Zero);
+        }
+
         [DllImport("Kernel32.dll", EntryPoint = "RtlMoveMemory")]
         public static extern void MoveMemory(IntPtr dest, IntPtr src, Int32 size);
 
