@@ -93,6 +93,39 @@ namespace UTCommonDOTNET
     }
 
     /// <summary>
+    /// Zero-mean normalised cross-correlation of two equally sized 8-bit rectangles; 0 when either
+    /// is flat.
+    /// </summary>
+    internal static class Ncc
+    {
+        internal static unsafe double Score(byte* pat, int width, int height, int patPitch, byte* win, int winPitch)
+        {
+            double sumP = 0, sumW = 0, sumPP = 0, sumWW = 0, sumPW = 0;
+            for (int y = 0; y < height; y++)
+            {
+                byte* p = pat + (long)y * patPitch;
+                byte* w = win + (long)y * winPitch;
+                for (int x = 0; x < width; x++)
+                {
+                    int a = p[x], b = w[x];
+                    sumP += a;
+                    sumW += b;
+                    sumPP += a * a;
+                    sumWW += b * b;
+                    sumPW += a * b;
+                }
+            }
+            double n = (double)width * height;
+            double varP = sumPP - sumP * sumP / n;
+            double varW = sumWW - sumW * sumW / n;
+            if (n == 0 || varP <= 1e-9 || varW <= 1e-9)
+                return 0;
+            double r = (sumPW - sumP * sumW / n) / Math.Sqrt(varP * varW);
+            return Math.Max(-1.0, Math.Min(1.0, r));
+        }
+    }
+
+    /// <summary>
     /// Header of a 32-bit float image; owns no memory.
     /// </summary>
     public class ImgInfoF
