@@ -3,6 +3,7 @@ using System.Drawing;
 
 using UTCommonDOTNET;
 using UTImg;
+using UTMatchDOTNET;
 
 namespace CyroTec
 {
@@ -122,9 +123,9 @@ namespace CyroTec
         }
 
         /// <summary>
-        /// Compares golden[roi] with insp[roi + shift] by zero-mean normalised correlation, clipped
-        /// to 0..1. fScore2 is the score of shift 2 and fScore1 that of shift 1. False, with both
-        /// scores 0, when roi or a shifted roi leaves an image.
+        /// Compares golden[roi] with insp[roi + shift] by the matcher's normalised correlation
+        /// (0..1). fScore2 is the score of shift 2 and fScore1 that of shift 1. False, with both
+        /// scores 0, when roi or a shifted roi leaves an image; tmp is not needed.
         /// </summary>
         public static bool ImgCompareScore(ImgInfo golden, ImgInfo insp, ImgInfo tmp, ROIInfo roi, int sx1, int sy1, int sx2, int sy2, out float fScore2, out float fScore1)
         {
@@ -135,44 +136,32 @@ namespace CyroTec
                 !RectInImage(insp, roi.orgx + sx2, roi.orgy + sy2, roi.width, roi.height))
                 return false;
 
-            fScore1 = CompareScore(golden, insp, roi, sx1, sy1);
-            fScore2 = CompareScore(golden, insp, roi, sx2, sy2);
+            ImgInfo goldenRoi = new ImgInfo();
+            ImgInfo inspRoi = new ImgInfo();
+            using (UTMatch pat = new UTMatch())
+            {
+                goldenRoi.CopyImgInfo(golden);
+                goldenRoi.bROI = true;
+                goldenRoi.ROI = roi;
+                pat.LearnPattern(goldenRoi);
+
+                // A window of the pattern's size has exactly one position.
+                inspRoi.CopyImgInfo(insp);
+                inspRoi.bROI = true;
+                inspRoi.ROI = new ROIInfo(roi.orgx + sx1, roi.orgy + sy1, roi.width, roi.height);
+                pat.Match(inspRoi);
+                fScore1 = pat.GetPosition(0).fScore;
+
+                inspRoi.ROI = new ROIInfo(roi.orgx + sx2, roi.orgy + sy2, roi.width, roi.height);
+                pat.Match(inspRoi);
+                fScore2 = pat.GetPosition(0).fScore;
+            }
             return true;
         }
 
         private static bool RectInImage(ImgInfo img, int x, int y, int width, int height)
         {
             return width > 0 && height > 0 && x >= 0 && y >= 0 && x + width <= img.width && y + height <= img.height;
-        }
-
-        private static unsafe float CompareScore(ImgInfo golden, ImgInfo insp, ROIInfo roi, int sx, int sy)
-        {
-            double sumG = 0, sumI = 0, sumGG = 0, sumII = 0, sumGI = 0;
-            double n = (double)roi.width * roi.height;
-
-            for (int y = 0; y < roi.height; y++)
-            {
-                byte* ptrG = (byte*)golden.GetImagePtr(roi.orgx, roi.orgy + y);
-                byte* ptrI = (byte*)insp.GetImagePtr(roi.orgx + sx, roi.orgy + sy + y);
-                for (int x = 0; x < roi.width; x++)
-                {
-                    double g = ptrG[x];
-                    double v = ptrI[x];
-                    sumG += g;
-                    sumI += v;
-                    sumGG += g * g;
-                    sumII += v * v;
-                    sumGI += g * v;
-                }
-            }
-
-            double varG = sumGG - sumG * sumG / n;
-            double varI = sumII - sumI * sumI / n;
-            if (varG <= 0 || varI <= 0)
-                return 0;
-
-            double r = (sumGI - sumG * sumI / n) / Math.Sqrt(varG * varI);
-            return (float)Math.Min(Math.Max(r, 0), 1);
         }
 
         /// <summary>
