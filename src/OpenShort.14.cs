@@ -62,7 +62,7 @@ namespace CyroTec
                     {
                         break;
                     }
-                    if (!insps[j - 1])
+                    if (!insps[j - k])
                         bOverLap = bOverLap;
                     else
                     {

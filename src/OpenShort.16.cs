@@ -647,7 +647,7 @@ namespace CyroTec
                 }
 
                 // Restarting from the left end of the window gives the rightward scan its own
-                // running sums. gl and the min/max carry over.
+                // running sums. gl restarts at this window's end; only the min/max carry over.
                 ptr = (byte*)((byte*)infoInsp.pImgMem + pt_up.Y * infoInsp.rowpitch + pt_up.X);
                 j = pt_up.X;
                 i = 0;
@@ -656,7 +656,8 @@ namespace CyroTec
                 ext = 1;
                 while (j <= pt_down.X)
                 {
-                    sum += *ptr;
+                    gl = *ptr;
+                    sum += gl;
                     imBuf[i] = (ushort)sum;
                     i++;
                     j++;
@@ -792,7 +793,8 @@ namespace CyroTec
                 ext = 1;
                 while (j <= pt_down.Y)
                 {
-                    sum += *ptr;
+                    gl = *ptr;
+                    sum += gl;
                     imBuf[i] = (ushort)sum;
                     i++;
                     j++;
@@ -943,7 +945,8 @@ namespace CyroTec
                 ext = 1;
                 while (k <= pt_down.X && j >= pt_down.Y)
                 {
-                    sum += *ptr;
+                    gl = *ptr;
+                    sum += gl;
                     imBuf[i] = (ushort)sum;
                     i++;
                     j--;

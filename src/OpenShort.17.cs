@@ -105,12 +105,13 @@ namespace CyroTec
                 //再来右下 -> 中心　　左上
                 ptrDest = (byte*)(infoInsp.pImgMem + ptShiftLeft.Y * infoInsp.rowpitch + ptShiftLeft.X);
                 x = ptShiftLeft.X; y = ptShiftLeft.Y;
-                // pre and pre1 are not reset here; the edge test in the next loop sees the last
-                // gray from the first pass on its first step.
+                // pre restarts at this window's end, so the first edge test looks at this side
+                // only; grayMax and grayMin carry over.
                 ibuf = 0; sum = 0;
                 for (; x <= ptShiftRight.X && y <= ptShiftRight.Y; x++, y++, ptrDest += iPitchOffset)
                 {
-                    sum += ptrDest[0];
+                    pre = ptrDest[0];
+                    sum += pre;
                     imBuf[ibuf] = (ushort)sum;
                     ibuf++;
                 }

@@ -2201,7 +2201,7 @@ namespace CyroTec
                                     if (iDefectPos >= iLW1 && iDefectPos < iLW2)
                                     {
                                         RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_SHADE,
-                                                     (int)UTDEFINE.TYPE_VH.HORIZON, 0, 0, iLineLWCount, 0, 0, curH, iDefectPos, index);
+                                                     (int)UTDEFINE.TYPE_VH.VERTICAL, 0, 0, iLineLWCount, 0, 0, curH, iDefectPos, index);
                                     }
                                 }
                                 if (iLineShadeCheckIndex == index)

@@ -512,7 +512,7 @@ namespace CyroTec
                             bDefectShort = OpenExtDefectCheckH(infoInsp, paraminfo, wdHor, dirHor, grayH, graylengthShortH, St, Ed, j, cnt, iOffH, (byte)iShortGrayThrehold, ptms[j], ref iShortStart, ref iShortEnd);
                             if (bDefectShort)
                             {
-                                if ((iOpenStart - iOpenEnd + 1) >= paraminfo.PCB_iShortLength)
+                                if ((iShortStart - iShortEnd + 1) >= paraminfo.PCB_iShortLength)
                                 {
                                     DefectListShort.Add(pHor[iShortStart]);
                                 }
@@ -544,14 +544,14 @@ namespace CyroTec
                 {
                     if (iShortStart >= St && iShortStart < Ed)
                     {
-                        if ((iOpenStart - iOpenEnd + 1) >= paraminfo.PCB_iShortLength)
+                        if ((iShortStart - iShortEnd + 1) >= paraminfo.PCB_iShortLength)
                         {
                             DefectListShort.Add(pHor[iShortStart]);
                         }
                     }
                     if (iShortEnd >= St && iShortEnd < Ed && iShortEnd != iShortStart)
                     {
-                        if ((iOpenStart - iOpenEnd + 1) >= paraminfo.PCB_iShortLength)
+                        if ((iShortStart - iShortEnd + 1) >= paraminfo.PCB_iShortLength)
                         {
                             DefectListShort.Add(pHor[iShortEnd]);
                         }
@@ -945,7 +945,7 @@ namespace CyroTec
                                 bDefectShort = OpenExtDefectCheckV(infoInsp, paraminfo, wdVer, dirVer, grayH, graylengthShortH, St, Ed, j, cnt, iOffH, (byte)iShortGrayThrehold, ptms[j], ref iShortStart, ref iShortEnd);
                                 if (bDefectShort)
                                 {
-                                    if ((iOpenStart - iOpenEnd + 1) >= paraminfo.PCB_iShortLength)
+                                    if ((iShortStart - iShortEnd + 1) >= paraminfo.PCB_iShortLength)
                                     {
                                         DefectListShort.Add(pVer[iShortStart]);
                                     }
@@ -974,14 +974,14 @@ namespace CyroTec
                     {
                         if (iShortStart >= St && iShortStart < Ed)
                         {
-                            if ((iOpenStart - iOpenEnd + 1) >= paraminfo.PCB_iShortLength)
+                            if ((iShortStart - iShortEnd + 1) >= paraminfo.PCB_iShortLength)
                             {
                                 DefectListShort.Add(pVer[iShortStart]);
                             }
                         }
                         if (iShortEnd >= St && iShortEnd < Ed && iShortEnd != iShortStart)
                         {
-                            if ((iOpenStart - iOpenEnd + 1) >= paraminfo.PCB_iShortLength)
+                            if ((iShortStart - iShortEnd + 1) >= paraminfo.PCB_iShortLength)
                             {
                                 DefectListShort.Add(pVer[iShortEnd]);
                             }

@@ -906,7 +906,7 @@ namespace CyroTec
                                         // stretch they judged. Points up to it are not judged
                                         // again, and the next line moves the start along when
                                         // nothing was consumed.
-                                        if (avgs[iPos] > 0 && paraminfo.bShortCheck && iPos != spaceStart)
+                                        if (avgs[iPos] > 0 && paraminfo.bShortCheck && iPos == spaceStart)
                                         {
                                             defectPos = ShortDefectCheck(paraminfo, bWidthInsp, avgs, uiThresholdSum, uiThresholdCount, fwd, skipStartOri, skipEndOri, iPos, ref spaceStart, ref defectGray, ref gapWidth, ref widthRatio);
 
@@ -930,9 +930,9 @@ namespace CyroTec
                                         }
                                         if (iPos == spaceStart) spaceStart++;
 
-                                        if (paraminfo.bSpaceDarkCheck && iPos != emptyStart)
+                                        if (paraminfo.bSpaceDarkCheck && iPos == emptyStart)
                                         {
-                                            defectPos = SpaceDarkDefectCheck(paraminfo, bWidthInsp, avgs, uiThresholdSum, uiThresholdCount, fwd, skipStartOri, skipEndOri, iPos, ref spaceStart, ref defectGray, ref gapWidth, ref widthRatio);
+                                            defectPos = SpaceDarkDefectCheck(paraminfo, bWidthInsp, avgs, uiThresholdSum, uiThresholdCount, fwd, skipStartOri, skipEndOri, iPos, ref emptyStart, ref defectGray, ref gapWidth, ref widthRatio);
 
                                             if (defectPos >= skipStartOri && defectPos < skipEndOri)
                                             {
@@ -948,7 +948,7 @@ namespace CyroTec
                                         {
                                             // Each Dent2 parameter set keeps its own start index,
                                             // so the sets scan independently over the same widths.
-                                            if (paraminfo.paramSpaceDent2[idx2].bDent2Check && bWidthInsp2[iPos] && iPos != dent2_start[idx2])
+                                            if (paraminfo.paramSpaceDent2[idx2].bDent2Check && bWidthInsp2[iPos] && iPos == dent2_start[idx2])
                                             {
                                                 defectPos = WidthDentDefectCheck2(paraminfo.paramSpaceDent2[idx2], bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdh_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref dent2_start[idx2], ref defectLength, ref gapWidth, ref widthRatio, ref diffRatio);
                                                 if (defectPos >= skipStartOri && defectPos < skipEndOri)
@@ -958,7 +958,7 @@ namespace CyroTec
                                             }
                                             if (dent2_start[idx2] == iPos) dent2_start[idx2]++;
                                         }
-                                        if (paraminfo.bSpaceExtra2Check && bWidthInsp2[iPos] && iPos != extra2_start)
+                                        if (paraminfo.bSpaceExtra2Check && bWidthInsp2[iPos] && iPos == extra2_start)
                                         {
                                             defectPos = WidthExtraDefectCheck2(paraminfo, false, bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdh_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref extra2_start, ref defectLength, ref gapWidth, ref widthRatio);
                                             if (defectPos >= skipStartOri && defectPos < skipEndOri)
@@ -975,7 +975,7 @@ namespace CyroTec
                                         {
                                             if (cache_fwdh_i[iPos] > 0)
                                             {
-                                                if (bDeftDent[iPos] && paraminfo.bSpaceDentCheck && iPos != dent_start)
+                                                if (bDeftDent[iPos] && paraminfo.bSpaceDentCheck && iPos == dent_start)
                                                 {
                                                     WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdh_i, pCount, paraminfo.Widthlength, ref defectLength, ref minThanWidth, ref minThanSkeleton, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
@@ -984,7 +984,7 @@ namespace CyroTec
                                                     if (defectLength > 0 && defectLength < minThanWidth * WarnningLength3 && defectLength < minThanSkeleton * WarnningLength3)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT, 0, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
-                                                if (bDeftExtra[iPos] && paraminfo.bSpaceExtraCheck && iPos != exend_start)
+                                                if (bDeftExtra[iPos] && paraminfo.bSpaceExtraCheck && iPos == exend_start)
                                                 {
                                                     WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdh_i, pCount, paraminfo.WidthExtraLength, ref defectLength, ref minThanWidth, ref minThanSkeleton, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
@@ -1638,7 +1638,7 @@ namespace CyroTec
 
                                     if (iPos >= skipStart && iPos < skipEnd)
                                     {
-                                        if (avgs[iPos] > 0 && paraminfo.bShortCheck && iPos != spaceStart)
+                                        if (avgs[iPos] > 0 && paraminfo.bShortCheck && iPos == spaceStart)
                                         {
                                             defectPos = ShortDefectCheck(paraminfo, bWidthInsp, avgs, uiThresholdSum, uiThresholdCount, fwd, skipStartOri, skipEndOri, iPos, ref spaceStart, ref defectGray, ref gapWidth, ref widthRatio);
 
@@ -1658,9 +1658,9 @@ namespace CyroTec
                                         }
                                         if (iPos == spaceStart) spaceStart++;
 
-                                        if (paraminfo.bSpaceDarkCheck && iPos != emptyStart)
+                                        if (paraminfo.bSpaceDarkCheck && iPos == emptyStart)
                                         {
-                                            defectPos = SpaceDarkDefectCheck(paraminfo, bWidthInsp, avgs, uiThresholdSum, uiThresholdCount, fwd, skipStartOri, skipEndOri, iPos, ref spaceStart, ref defectGray, ref gapWidth, ref widthRatio);
+                                            defectPos = SpaceDarkDefectCheck(paraminfo, bWidthInsp, avgs, uiThresholdSum, uiThresholdCount, fwd, skipStartOri, skipEndOri, iPos, ref emptyStart, ref defectGray, ref gapWidth, ref widthRatio);
 
                                             if (defectPos >= skipStartOri && defectPos < skipEndOri)
                                             {
@@ -1674,7 +1674,7 @@ namespace CyroTec
                                     {
                                         for (int idx2 = 0; idx2 < dent2_start.Length; idx2++)
                                         {
-                                            if (paraminfo.paramSpaceDent2[idx2].bDent2Check && bWidthInsp2[iPos] && iPos != dent2_start[idx2])
+                                            if (paraminfo.paramSpaceDent2[idx2].bDent2Check && bWidthInsp2[iPos] && iPos == dent2_start[idx2])
                                             {
                                                 defectPos = WidthDentDefectCheck2(paraminfo.paramSpaceDent2[idx2], bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdv_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref dent2_start[idx2], ref defectLength, ref gapWidth, ref widthRatio, ref diffRatio);
                                                 if (defectPos >= skipStartOri && defectPos < skipEndOri)
@@ -1684,7 +1684,7 @@ namespace CyroTec
                                             }
                                             if (dent2_start[idx2] == iPos) dent2_start[idx2]++;
                                         }
-                                        if (paraminfo.bSpaceExtra2Check && bWidthInsp2[iPos] && iPos != extra2_start)
+                                        if (paraminfo.bSpaceExtra2Check && bWidthInsp2[iPos] && iPos == extra2_start)
                                         {
                                             defectPos = WidthExtraDefectCheck2(paraminfo, false, bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdv_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref extra2_start, ref defectLength, ref gapWidth, ref widthRatio);
                                             if (defectPos >= skipStartOri && defectPos < skipEndOri)
@@ -1701,14 +1701,14 @@ namespace CyroTec
                                         {
                                             if (cache_fwdv_i[iPos] > 0)
                                             {
-                                                if (bDeftDent[iPos] && paraminfo.bSpaceDentCheck && iPos != dent_start)
+                                                if (bDeftDent[iPos] && paraminfo.bSpaceDentCheck && iPos == dent_start)
                                                 {
                                                     WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdv_i, pCount, paraminfo.Widthlength, ref defectLength, ref minThanWidth, ref minThanSkeleton, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
                                                     if (defectLength > 0 && defectLength < minThanWidth * WarnningLength3 && defectLength < minThanSkeleton * WarnningLength3)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT, 1, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
-                                                if (bDeftExtra[iPos] && paraminfo.bSpaceExtraCheck && iPos != exend_start)
+                                                if (bDeftExtra[iPos] && paraminfo.bSpaceExtraCheck && iPos == exend_start)
                                                 {
                                                     WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdv_i, pCount, paraminfo.WidthExtraLength, ref defectLength, ref minThanWidth, ref minThanSkeleton, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
