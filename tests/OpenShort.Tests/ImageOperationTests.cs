@@ -73,12 +73,12 @@ namespace CyroTec.Tests
         [Fact]
         public void CorrelationAlignFindsShiftWithOwnOrOutsideBuffer()
         {
-            using (TestImage golden = MakeProfileImage(160, 160, 0, 0))
-            using (TestImage insp = MakeProfileImage(160, 160, 3, -2))
+            using (TestImage golden = TestImage.Profile(160, 160, x => new Point(0, 0)))
+            using (TestImage insp = TestImage.Profile(160, 160, x => new Point(3, -2)))
             using (CorrelationAlign ca = new CorrelationAlign())
             {
-                ca.Learn(Roi(golden.Info, 48, 48, 64, 64));
-                ImgInfo window = Roi(insp.Info, 32, 32, 96, 96);
+                ca.Learn(TestImage.View(golden.Info, 48, 48, 64, 64));
+                ImgInfo window = TestImage.View(insp.Info, 32, 32, 96, 96);
 
                 int x = -1, y = -1;
                 float score = ca.Align(window, ref x, ref y);
@@ -114,14 +114,14 @@ namespace CyroTec.Tests
         [Fact]
         public void CorrelationAlignGivesZeroForFlatAxisOrLargerReference()
         {
-            using (TestImage golden = MakeProfileImage(160, 160, 0, 0))
+            using (TestImage golden = TestImage.Profile(160, 160, x => new Point(0, 0)))
             using (TestImage flat = new TestImage(160, 160, 128))
             using (TestImage rowsFlat = new TestImage(160, 160))
             using (CorrelationAlign ca = new CorrelationAlign())
             {
-                ca.Learn(Roi(golden.Info, 48, 48, 64, 64));
+                ca.Learn(TestImage.View(golden.Info, 48, 48, 64, 64));
                 int x = -1, y = -1;
-                Assert.Equal(0f, ca.Align(Roi(flat.Info, 32, 32, 96, 96), ref x, ref y));
+                Assert.Equal(0f, ca.Align(TestImage.View(flat.Info, 32, 32, 96, 96), ref x, ref y));
                 Assert.Equal(0, x);
                 Assert.Equal(0, y);
 
@@ -130,13 +130,13 @@ namespace CyroTec.Tests
                     for (int xx = 0; xx < 160; xx++)
                         rowsFlat[xx, yy] = golden[xx, 0];
                 x = y = -1;
-                Assert.Equal(0f, ca.Align(Roi(rowsFlat.Info, 32, 32, 96, 96), ref x, ref y));
+                Assert.Equal(0f, ca.Align(TestImage.View(rowsFlat.Info, 32, 32, 96, 96), ref x, ref y));
                 Assert.Equal(16, x);
                 Assert.Equal(0, y);
 
-                ca.Learn(Roi(golden.Info, 20, 20, 100, 100));
+                ca.Learn(TestImage.View(golden.Info, 20, 20, 100, 100));
                 x = y = 7;
-                Assert.Equal(0f, ca.Align(Roi(golden.Info, 30, 30, 80, 80), ref x, ref y));
+                Assert.Equal(0f, ca.Align(TestImage.View(golden.Info, 30, 30, 80, 80), ref x, ref y));
                 Assert.Equal(0, x);
                 Assert.Equal(0, y);
             }
@@ -230,7 +230,7 @@ namespace CyroTec.Tests
                     for (int y = 0; y < 5; y++)
                         for (int b = 0; b < 21; b++)
                             img[b, y] = (byte)(y * 30 + b);
-                    ImgInfo view = Roi(img.Info, 2, 1, 3, 2);
+                    ImgInfo view = TestImage.View(img.Info, 2, 1, 3, 2);
                     OpenShort.SaveImage(view, path);
 
                     byte[] file = File.ReadAllBytes(path);
@@ -250,32 +250,6 @@ namespace CyroTec.Tests
                     File.Delete(path);
                 }
             }
-        }
-
-        // G(x, y) = a(x - sx) + b(y - sy), a and b fixed-seed random in [1, 127].
-        private static TestImage MakeProfileImage(int width, int height, int sx, int sy)
-        {
-            Random rnd = new Random(11);
-            int[] a = new int[width + 20];
-            int[] b = new int[height + 20];
-            for (int i = 0; i < a.Length; i++)
-                a[i] = rnd.Next(1, 128);
-            for (int i = 0; i < b.Length; i++)
-                b[i] = rnd.Next(1, 128);
-            TestImage img = new TestImage(width, height);
-            for (int y = 0; y < height; y++)
-                for (int x = 0; x < width; x++)
-                    img[x, y] = (byte)(a[x - sx + 10] + b[y - sy + 10]);
-            return img;
-        }
-
-        private static ImgInfo Roi(ImgInfo src, int x, int y, int w, int h)
-        {
-            ImgInfo view = new ImgInfo();
-            view.CopyImgInfo(src);
-            view.bROI = true;
-            view.ROI = new ROIInfo(x, y, w, h);
-            return view;
         }
 
         private static void AddLine(List<List<Point>> p, List<List<int>> wd, List<List<int>> dir, List<List<bool>> blw,

@@ -11,42 +11,14 @@ namespace CyroTec.Tests
     {
         private static readonly Point Shift = new Point(3, -2);
 
-        /// <summary>
-        /// Fixture FM: G(x,y) = a(x) + b(y) with fixed-seed a, b in [1,127]; the image returned is
-        /// G moved by shiftAt(x) per column, that is I(x,y) = a(x - dx) + b(y - dy). The smooth
-        /// board takes a gentle ramp with a little noise instead, so every shift scores high.
-        /// </summary>
-        private static TestImage Fm(int width, int height, Func<int, Point> shiftAt, bool smooth = false)
-        {
-            Random rnd = new Random(17);
-            int[] a = new int[width + 64];
-            int[] b = new int[height + 64];
-            for (int i = 0; i < a.Length; i++)
-                a[i] = smooth ? (i >> 1) + rnd.Next(0, 4) : rnd.Next(1, 128);
-            for (int i = 0; i < b.Length; i++)
-                b[i] = smooth ? (i >> 1) + rnd.Next(0, 4) : rnd.Next(1, 128);
-            TestImage img = new TestImage(width, height);
-            for (int x = 0; x < width; x++)
-            {
-                Point s = shiftAt(x);
-                for (int y = 0; y < height; y++)
-                    img[x, y] = (byte)(a[x - s.X + 32] + b[y - s.Y + 32]);
-            }
-            return img;
-        }
-
         // One pattern per tile, learned from a header copy of the golden image.
         private static List<UTMatch> LearnTiles(ImgInfo golden, List<Rectangle> tiles)
         {
             List<UTMatch> lstPats = new List<UTMatch>();
             foreach (Rectangle r in tiles)
             {
-                ImgInfo roi = new ImgInfo();
-                roi.CopyImgInfo(golden);
-                roi.bROI = true;
-                roi.ROI = new ROIInfo(r.X, r.Y, r.Width, r.Height);
                 UTMatch pat = new UTMatch();
-                pat.LearnPattern(roi);
+                pat.LearnPattern(TestImage.View(golden, r.X, r.Y, r.Width, r.Height));
                 lstPats.Add(pat);
             }
             return lstPats;
@@ -86,7 +58,7 @@ namespace CyroTec.Tests
             List<UTMatch> lstPats = new List<UTMatch>();
             List<List<int>> lstRecNbs = new List<List<int>>();
             using (TestImage cam = new TestImage(140, 200))
-            using (TestImage lrn = Fm(140, 200, x => Point.Empty))
+            using (TestImage lrn = TestImage.Profile(140, 200, x => Point.Empty))
             {
                 cam.Fill(20, 20, 119, 179, 255);
                 OpenShort.CAMAreaLearn(cam.Info, lrn.Info, lstRecPcs, 50, 50, ref lstRecs, ref lstPats, ref lstRecNbs);
@@ -133,8 +105,8 @@ namespace CyroTec.Tests
             List<UTMatch> lstPats = new List<UTMatch>();
             List<List<int>> lstRecNbs = new List<List<int>>();
             using (TestImage cam = new TestImage(256, 256))
-            using (TestImage golden = Fm(256, 256, x => Point.Empty))
-            using (TestImage insp = Fm(256, 256, x => Shift))
+            using (TestImage golden = TestImage.Profile(256, 256, x => Point.Empty))
+            using (TestImage insp = TestImage.Profile(256, 256, x => Shift))
             using (TestImage tmp = new TestImage(256, 256))
             {
                 foreach (Rectangle r in tiles)
@@ -174,8 +146,8 @@ namespace CyroTec.Tests
         {
             List<Rectangle> lstRecs = new List<Rectangle> { new Rectangle(16, 16, 64, 64), new Rectangle(112, 16, 64, 64),
                 new Rectangle(208, 16, 64, 64) };
-            using (TestImage golden = Fm(288, 96, x => Point.Empty))
-            using (TestImage insp = Fm(288, 96, x => Shift))
+            using (TestImage golden = TestImage.Profile(288, 96, x => Point.Empty))
+            using (TestImage insp = TestImage.Profile(288, 96, x => Shift))
             using (TestImage tmp = new TestImage(288, 96))
             {
                 // B's search window is flat, so B cannot match.
@@ -198,8 +170,8 @@ namespace CyroTec.Tests
             List<Rectangle> lstRecs = new List<Rectangle> { new Rectangle(16, 16, 64, 64), new Rectangle(112, 16, 64, 64),
                 new Rectangle(208, 16, 64, 64) };
             List<List<int>> lstRecNbs = Nbs(new[] { 1, 2 }, new[] { 0, 2 }, new[] { 0, 1 });
-            using (TestImage golden = Fm(288, 96, x => Point.Empty))
-            using (TestImage insp = Fm(288, 96, x => x >= 96 && x < 192 ? new Point(9, 0) : Shift))
+            using (TestImage golden = TestImage.Profile(288, 96, x => Point.Empty))
+            using (TestImage insp = TestImage.Profile(288, 96, x => x >= 96 && x < 192 ? new Point(9, 0) : Shift))
             using (TestImage tmp = new TestImage(288, 96))
             {
                 List<UTMatch> lstPats = LearnTiles(golden.Info, lstRecs);
@@ -221,8 +193,8 @@ namespace CyroTec.Tests
         {
             // A shift beyond the limit fails, unless bMatchRstComp finds the images agree there.
             List<Rectangle> one = new List<Rectangle> { new Rectangle(48, 48, 64, 64) };
-            using (TestImage golden = Fm(160, 160, x => Point.Empty))
-            using (TestImage insp = Fm(160, 160, x => Shift))
+            using (TestImage golden = TestImage.Profile(160, 160, x => Point.Empty))
+            using (TestImage insp = TestImage.Profile(160, 160, x => Shift))
             using (TestImage tmp = new TestImage(160, 160))
             {
                 ROIInfo range = new ROIInfo(0, 0, 160, 160);
@@ -243,8 +215,8 @@ namespace CyroTec.Tests
             }
 
             // On a smooth board the unshifted images agree nearly as well, so the shift falls back to 0.
-            using (TestImage golden = Fm(160, 160, x => Point.Empty, true))
-            using (TestImage insp = Fm(160, 160, x => Shift, true))
+            using (TestImage golden = TestImage.Profile(160, 160, x => Point.Empty, true))
+            using (TestImage insp = TestImage.Profile(160, 160, x => Shift, true))
             using (TestImage tmp = new TestImage(160, 160))
             {
                 List<UTMatch> lstPats = LearnTiles(golden.Info, one);
@@ -263,8 +235,8 @@ namespace CyroTec.Tests
             // than at the neighbours' average.
             List<Rectangle> three = new List<Rectangle> { new Rectangle(16, 16, 64, 64), new Rectangle(112, 16, 64, 64),
                 new Rectangle(208, 16, 64, 64) };
-            using (TestImage golden = Fm(288, 96, x => Point.Empty))
-            using (TestImage insp = Fm(288, 96, x => x >= 96 && x < 192 ? new Point(9, 0) : Shift))
+            using (TestImage golden = TestImage.Profile(288, 96, x => Point.Empty))
+            using (TestImage insp = TestImage.Profile(288, 96, x => x >= 96 && x < 192 ? new Point(9, 0) : Shift))
             using (TestImage tmp = new TestImage(288, 96))
             {
                 List<UTMatch> lstPats = LearnTiles(golden.Info, three);
@@ -279,8 +251,8 @@ namespace CyroTec.Tests
             // Windows leaving inspRange are matched against the golden image inside it; one
             // under 200 px both ways is skipped, neither matched nor listed as failed.
             List<Rectangle> wide = new List<Rectangle> { new Rectangle(24, 16, 240, 64), new Rectangle(200, 16, 64, 64) };
-            using (TestImage golden = Fm(288, 96, x => Point.Empty))
-            using (TestImage insp = Fm(288, 96, x => Shift))
+            using (TestImage golden = TestImage.Profile(288, 96, x => Point.Empty))
+            using (TestImage insp = TestImage.Profile(288, 96, x => Shift))
             using (TestImage tmp = new TestImage(288, 96))
             {
                 List<UTMatch> lstPats = LearnTiles(golden.Info, wide);
