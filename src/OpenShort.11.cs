@@ -362,24 +362,22 @@ namespace CyroTec
                                             }
                                             else
                                             {
-                                                // The search looks at rows above and below, at
-                                                // offsets 1 to 999, and within each row at
-                                                // horizontal offsets 1 to 999. It keeps the nonzero
-                                                // map value at the smallest Euclidean distance. If
-                                                // nothing is found, val stays 0.
+                                                // The search looks at p's own row and the rows
+                                                // above and below, at offsets 0 to 999, and within
+                                                // each row at horizontal offsets 0 to 999. It keeps
+                                                // the nonzero map value at the smallest Euclidean
+                                                // distance. If nothing is found, val stays 0.
                                                 double dist = Double.MaxValue;
                                                 // ss caps both vertical and horizontal offsets below
                                                 // 1000 pixels.
                                                 int ss = 1000;
                                                 int idx = p.Y * info.width;
                                                 // idx walks upward and idxu walks downward, one row
-                                                // per outer step. Both start one row away from p.
+                                                // per outer step. Both start at p's own row.
                                                 int idxu = idx;
-                                                idx -= info.width;
-                                                idxu += info.width;
                                                 bool lu = false, ld = false;
 
-                                                for (int pidx = 1; pidx < ss; pidx++)
+                                                for (int pidx = 0; pidx < ss; pidx++)
                                                 {
                                                     // Once the row offset exceeds the best distance
                                                     // found so far, no farther row can be closer, so the
@@ -406,7 +404,7 @@ namespace CyroTec
                                                         {
                                                             int uidx2 = idx + p.X;
                                                             bool bl = false, br = false;
-                                                            for (int pidx2 = 1; pidx2 < ss; pidx2++)
+                                                            for (int pidx2 = 0; pidx2 < ss; pidx2++)
                                                             {
                                                                 // The same bound applies horizontally: a column
                                                                 // offset beyond dist cannot beat the current best.
@@ -490,7 +488,6 @@ namespace CyroTec
                                                     if (!ld)
                                                     {
                                                         // Reaching the last row ends the downward direction.
-                                                        // Pixels on row p.Y itself are never checked.
                                                         if (p.Y + pidx >= info.height)
                                                         {
                                                             ld = true;
@@ -499,7 +496,7 @@ namespace CyroTec
                                                         {
                                                             int didx2 = idxu + p.X;
                                                             bool bl = false, br = false;
-                                                            for (int pidx2 = 1; pidx2 < ss; pidx2++)
+                                                            for (int pidx2 = 0; pidx2 < ss; pidx2++)
                                                             {
                                                                 if (pidx2 > dist)
                                                                 {
@@ -685,18 +682,16 @@ namespace CyroTec
                                         else
                                         {
                                             // This is the same bounded nearest-label search as in
-                                            // the horizontal case: it checks rows above and below,
-                                            // left before right, and replaces the best only on a
-                                            // strictly closer distance.
+                                            // the horizontal case: it checks p's own row and the
+                                            // rows above and below, left before right, and
+                                            // replaces the best only on a strictly closer distance.
                                             double dist = Double.MaxValue;
                                             int ss = 1000;
                                             int idx = p.Y * info.width;
                                             int idxu = idx;
-                                            idx -= info.width;
-                                            idxu += info.width;
                                             bool lu = false, ld = false;
 
-                                            for (int pidx = 1; pidx < ss; pidx++)
+                                            for (int pidx = 0; pidx < ss; pidx++)
                                             {
                                                 // The row offset exceeding the best distance ends
                                                 // the search, since no farther row can be closer.
@@ -718,7 +713,7 @@ namespace CyroTec
                                                     {
                                                         int uidx2 = idx + p.X;
                                                         bool bl = false, br = false;
-                                                        for (int pidx2 = 1; pidx2 < ss; pidx2++)
+                                                        for (int pidx2 = 0; pidx2 < ss; pidx2++)
                                                         {
                                                             if (pidx2 > dist)
                                                             {
@@ -798,7 +793,7 @@ namespace CyroTec
                                                     {
                                                         int didx2 = idxu + p.X;
                                                         bool bl = false, br = false;
-                                                        for (int pidx2 = 1; pidx2 < ss; pidx2++)
+                                                        for (int pidx2 = 0; pidx2 < ss; pidx2++)
                                                         {
                                                             if (pidx2 > dist)
                                                             {

@@ -263,6 +263,19 @@ namespace CyroTec.Tests
                     OpenShort.LINEINFO li = Learn(cam, mask0, map);
                     Assert.All(li.regh[0], r => Assert.Equal(1, r));
                 }
+
+                // Tile 1 straight above the first point, or in its row, is nearer than tile 0 at
+                // x 0..4: (20,40), (30,54) for the line at y 54; (54,12), (64,20) for x 54.
+                using (TestImage camV = new TestImage(Size, Size))
+                {
+                    camV.Fill(50, 20, 57, 179, 255);
+                    foreach (Rectangle near in new[] { new Rectangle(20, 40, 1, 1), new Rectangle(30, 54, 1, 1) })
+                        using (TestImage map = Map16(new Rectangle(0, 0, 5, 200), near))
+                            Assert.All(Learn(cam, mask0, map).regh[0], r => Assert.Equal(1, r));
+                    foreach (Rectangle near in new[] { new Rectangle(54, 12, 1, 1), new Rectangle(64, 20, 1, 1) })
+                        using (TestImage map = Map16(new Rectangle(0, 0, 5, 200), near))
+                            Assert.All(Learn(camV, mask0, map).regv[0], r => Assert.Equal(1, r));
+                }
             }
         }
 
