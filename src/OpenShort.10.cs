@@ -817,7 +817,7 @@ namespace CyroTec
                 skelImage.FromImgInfo(skeletonInfo);
 
                 //memory outside의 접근에 대비하여 camera image 이미지 경계에서 1pixel 안쪽으로만 검출하도록
-                Rectangle rt = new Rectangle(1, 1, camInfo.width - 1, camInfo.height - 1);
+                Rectangle rt = new Rectangle(1, 1, camInfo.width - 2, camInfo.height - 2);
 
                 fext.Capacity = N;
                 List<Point> ptseg;
