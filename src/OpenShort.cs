@@ -222,7 +222,7 @@ namespace CyroTec
                 lineinfo.iBufferSize = 0;
 
                 IntPtr pBuffer = infoBuf16.pImgMem;
-                Int64 iNumBytes = (Int64)infoBuf16.rowpitch * infoBuf.height;
+                UIntPtr iNumBytes = (UIntPtr)((Int64)infoBuf16.rowpitch * infoBuf.height);
 
                 // Both work buffers are cleared before each pass so the vertical pass does not
                 // read leftovers from the horizontal one.
@@ -319,7 +319,7 @@ namespace CyroTec
                 lineinfo.iBufferSize = 0;
 
                 IntPtr pBuffer = infoBuf16.pImgMem;
-                Int64 iNumBytes = (Int64)infoBuf16.rowpitch * infoBuf.height;
+                UIntPtr iNumBytes = (UIntPtr)((Int64)infoBuf16.rowpitch * infoBuf.height);
 
                 ImgOper8.ImgCopy((byte)0, infoBuf);
                 WinAPI.MemSet(pBuffer, 0, iNumBytes);

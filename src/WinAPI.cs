@@ -22,8 +22,8 @@ namespace CyroTec
         /// <summary>
         /// memsert와 같은 기능을 수행함.
         /// </summary>
-        [DllImport("msvcrt.dll", EntryPoint = "memset")]
-        public static extern IntPtr MemSet(IntPtr dest, int c, long count);
+        [DllImport("msvcrt.dll", EntryPoint = "memset", CallingConvention = CallingConvention.Cdecl)]
+        public static extern IntPtr MemSet(IntPtr dest, int c, UIntPtr count);
 
         [DllImport("kernel32.dll")]
         public static extern bool AllocConsole();
