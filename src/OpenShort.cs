@@ -723,10 +723,10 @@ namespace CyroTec
                             RectClus.Width -= RectClus.Right + iExt - infoCAM.width;
                         if (RectClus.Bottom + iExt >= infoCAM.height)
                             RectClus.Height -= RectClus.Bottom + iExt - infoCAM.height;
-                        if (RectClus.Width < 0 || RectClus.Height < 0)
-                            continue;
-
-                        lstRecPcs.Add(RectClus);
+                        // A piece clipped to a negative size is dropped, but the next piece row
+                        // still starts after this gap.
+                        if (RectClus.Width >= 0 && RectClus.Height >= 0)
+                            lstRecPcs.Add(RectClus);
                     }
                     i = Hclusidx;
                 }
