@@ -168,6 +168,13 @@ namespace CyroTec
                 // every array must hold at least iBufferSize entries, or lineMax-based sizes where
                 // shown.
                 var isInspBuffer = handle as InspBuffer;
+                // The debug skeleton needs a LineBuffer, so without one from
+                // the handle a fresh one, sized like the local arrays, is used.
+                if (paraminfo.bDebugSkeleton && (isInspBuffer == null || isInspBuffer.openBuffer == null))
+                {
+                    isInspBuffer = new InspBuffer();
+                    isInspBuffer.openBuffer = new InspBuffer.LineBuffer(lineinfo, paraminfo, false);
+                }
                 if (isInspBuffer != null && isInspBuffer.openBuffer != null)
                 {
                     // Open(Buffer master)

@@ -110,6 +110,13 @@ namespace CyroTec
                     // Otherwise local arrays are sized by iBufferSize, and every per-line clear
                     // below is clamped to that size.
                     InspBuffer Insp_buffer = handle as InspBuffer;
+                    // The debug skeleton needs a LineBuffer, so without one from
+                    // the handle a fresh one, sized like the local arrays, is used.
+                    if (paraminfo.bDebugSkeleton && (Insp_buffer == null || Insp_buffer.openBuffer == null))
+                    {
+                        Insp_buffer = new InspBuffer();
+                        Insp_buffer.openBuffer = new InspBuffer.LineBuffer(lineinfo, paraminfo, false);
+                    }
                     if (Insp_buffer != null && Insp_buffer.openBuffer != null)
                     {
                         bOpenInsp = Insp_buffer.openBuffer.bOpenInsp;

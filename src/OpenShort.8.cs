@@ -60,6 +60,13 @@ namespace CyroTec
                     // arrays sized by iBufferSize are allocated, so every per-line index must stay
                     // below iBufferSize.
                     InspBuffer insp = handle as InspBuffer;
+                    // The debug skeleton needs a LineBuffer, so without one from
+                    // the handle a fresh one, sized like the local arrays, is used.
+                    if (paraminfo.bDebugSkeleton && (insp == null || insp.shortBuffer == null))
+                    {
+                        insp = new InspBuffer();
+                        insp.shortBuffer = new InspBuffer.LineBuffer(lineinfo, paraminfo, true);
+                    }
                     if (insp != null && insp.shortBuffer != null)
                     {
                         bLineArea = insp.shortBuffer.bWidthInsp;

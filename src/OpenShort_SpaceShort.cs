@@ -122,6 +122,13 @@ namespace CyroTec
                             // per-point arrays of iBufferSize, and per-gauge arrays sized from
                             // spaceMax.
                             InspBuffer bufInsp = handle as InspBuffer;
+                            // The debug skeleton needs a LineBuffer, so without one from
+                            // the handle a fresh one, sized like the local arrays, is used.
+                            if (paraminfo.bDebugSkeleton && (bufInsp == null || bufInsp.shortBuffer == null))
+                            {
+                                bufInsp = new InspBuffer();
+                                bufInsp.shortBuffer = new InspBuffer.LineBuffer(lineinfo, paraminfo, true);
+                            }
                             if (bufInsp != null && bufInsp.shortBuffer != null)
                             {
                                 bWidthInsp = bufInsp.shortBuffer.bWidthInsp;
