@@ -21,6 +21,8 @@ namespace CyroTec
             ImgInfo outputLineMask, object handle, ImgInfo infoNoInspect = null)
         {
             ImgInfo infoImageBestThreshold = new ImgInfo();
+            ImgInfo inspImgInfo = new ImgInfo();
+            UTHistogramVector histogramVector = new UTHistogramVector();
             try
             {
                 bool bDent2Check = false;
@@ -92,10 +94,8 @@ namespace CyroTec
                 #endregion
                 int imgw = infoInsp.width;
                 int imgh = infoInsp.height;
-                ImgInfo inspImgInfo = new ImgInfo();
                 inspImgInfo.CopyImgInfo(infoInsp);
                 inspImgInfo.bROI = true; // Note! Because infoInsp is ROI image.
-                UTHistogramVector histogramVector = new UTHistogramVector();
 
                 bool ReverseHV = false;
                 bool bShiftBoundary = false;
@@ -2495,8 +2495,6 @@ namespace CyroTec
                     DebugCostTimeShowLine(infoInsp.width, infoInsp.height, lineinfo.pv.Count(), lineinfo.ph.Count(), dbTotalCount, dbLWCheckCount, dbLWFailCount, stopwatch, stopwatch5, stopwatch2, stopwatch3, stopwatch4);
                 }
                 //
-                histogramVector.Dispose();
-                inspImgInfo.Dispose();
                 #endregion
 
             }
@@ -2504,12 +2502,14 @@ namespace CyroTec
             {
                 ShowException(ex);
                 // The exception is shown first and then rethrown, so the caller still sees the
-                // failure. The finally block disposes the threshold copy on every path.
+                // failure. The finally block disposes the copies and the histogram on every path.
                 throw ex;
             }
             finally
             {
                 infoImageBestThreshold.Dispose();
+                inspImgInfo.Dispose();
+                histogramVector.Dispose();
             }
         }
     }

@@ -21,9 +21,11 @@ namespace CyroTec
         /// </summary>
         public static unsafe void PadOpenWidthInspection(ImgInfo infoInsp, ROIInfo inspRange, LINEINFO lineinfo, Point[] ptmShifts, PARAMINFO paraminfo, ref List<DEFECTINFO> DefectList, ImgInfo outputLineMask, object handle, ImgInfo infoNoInspect = null)
         {
-            // Created before the try so the finally block can always dispose it, even when
+            // Created before the try so the finally block can always dispose them, even when
             // infoNoInspect is null or an exception is thrown.
             var infoNoInspectROI = new ImgInfo();
+            ImgInfo infoInspROI = new ImgInfo();
+            UTHistogramVector histfull = new UTHistogramVector();
             try
             {
                 //---------------------------------------------------------------------------------
@@ -54,13 +56,10 @@ namespace CyroTec
                 {
                     int iw = infoInsp.width;
                     int ih = infoInsp.height;
-                    ImgInfo infoInspROI = new ImgInfo();
                     // This copy is only used by the histogram check. It is flagged as an ROI and
-                    // disposed at the end of this block.
+                    // disposed in the finally block.
                     infoInspROI.CopyImgInfo(infoInsp);
                     infoInspROI.bROI = true;
-
-                    UTHistogramVector histfull = new UTHistogramVector();
 
                     bool bBoundaryError = false;
                     bool bAreaAdjust = false;
@@ -1152,10 +1151,6 @@ namespace CyroTec
                     {
                         DebugCostTimeShowLine(infoInsp.width, infoInsp.height, lineinfo.pv.Count(), lineinfo.ph.Count(), iDbgLineWidthTotalNum, iDbgLineWidthCount, iDbgLineWidthDefectCount, StopWatch1, StopWatch5, StopWatch2, StopWatch3, StopWatch4);
                     }
-                    // Disposed only on the success path inside this block. infoNoInspectROI is
-                    // handled in the finally block.
-                    histfull.Dispose();
-                    infoInspROI.Dispose();
                 }
             }
             catch (Exception ex)
@@ -1168,6 +1163,8 @@ namespace CyroTec
             {
                 // Runs on every path, including the early exit when open checking is off.
                 infoNoInspectROI.Dispose();
+                infoInspROI.Dispose();
+                histfull.Dispose();
             }
         }
     }
