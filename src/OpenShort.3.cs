@@ -821,11 +821,13 @@ namespace CyroTec
                 ShowException(err);
                 throw err;
             }
-            // The temporary patterns are disposed only on success. When matching throws, the
-            // rethrow skips this cleanup.
-            foreach (UTMatch pat in lstPats2)
-                pat.Dispose();
-            lstPats2.Clear();
+            finally
+            {
+                // The temporary patterns are disposed also when matching throws.
+                foreach (UTMatch pat in lstPats2)
+                    pat.Dispose();
+                lstPats2.Clear();
+            }
         }
 
         public static void AreaMatch(ImgInfo infoInsp, ImgInfo tmpInfo, List<Rectangle> lstRecs, List<UTMatch> lstPats, List<List<int>> lstRecNbs, int iExt, ref Point[] ptmShifts, object handle, float fScoreMin = 0.75f, bool bMatchOnly = false)

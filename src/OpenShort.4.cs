@@ -511,13 +511,14 @@ namespace CyroTec
             {
                 ShowException(ex);
                 // Rethrowing with `throw ex` resets the stack trace. The temporary images are
-                // still disposed in finally; tmpInfoForComp is not among them.
+                // still disposed in finally.
                 throw ex;
             }
             finally
             {
                 tmpGoldenInfo.Dispose();
                 tmpInspInfo.Dispose();
+                tmpInfoForComp.Dispose();
                 patternImage.Dispose();
                 ca.Dispose();
             }
