@@ -1460,6 +1460,18 @@ namespace CyroTec
                                 break;
                             }
                         } // edge num loop
+                        // A run still open at the end of the checked range is reported as if the
+                        // next sample had ended it.
+                        if (iLineWMinNum > 0 && iLineWMinNum >= paraminfo.WidthMinLength)
+                        {
+                            RecordDefect(infoInsp, paraminfo, ph, ptmShifts, regh, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH,
+                                    (int)UTDEFINE.TYPE_VH.HORIZON, fLineWMinSum / iLineWMinNum, 0, iLineWMinNum, 0, 0, curH, iLWMinIdx + (iLineWMinNum >> 1), iLineWMinIdx + 1);
+                        }
+                        if (iLineWMaxNum > 0 && iLineWMaxNum >= paraminfo.WidthMaxLength)
+                        {
+                            RecordDefect(infoInsp, paraminfo, ph, ptmShifts, regh, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH_EX,
+                                    (int)UTDEFINE.TYPE_VH.HORIZON, fLineWMaxSum / iLineWMaxNum, 0, iLineWMaxNum, 0, 0, curH, iLWMaxIdx + (iLineWMaxNum >> 1), iLineWMaxIdx + 1);
+                        }
 
                         if (tmpDefectList.Count <= paraminfo.iLineMaxDefectCount)
                         {
@@ -2470,6 +2482,18 @@ namespace CyroTec
                                 break;
                             }
                         } // edge num loop
+                        // A run still open at the end of the checked range is reported as if the
+                        // next sample had ended it.
+                        if (iLineWMinNum > 0 && iLineWMinNum >= paraminfo.WidthMinLength)
+                        {
+                            RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH,
+                                    (int)UTDEFINE.TYPE_VH.VERTICAL, fLineWMinSum / iLineWMinNum, 0, iLineWMinNum, 0, 0, curH, iLWMinIdx + (iLineWMinNum >> 1), iLineWMinIdx + 1);
+                        }
+                        if (iLineWMaxNum > 0 && iLineWMaxNum >= paraminfo.WidthMaxLength)
+                        {
+                            RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH_EX,
+                                    (int)UTDEFINE.TYPE_VH.VERTICAL, fLineWMaxSum / iLineWMaxNum, 0, iLineWMaxNum, 0, 0, curH, iLWMaxIdx + (iLineWMaxNum >> 1), iLineWMaxIdx + 1);
+                        }
 
                         if (tmpDefectList.Count <= paraminfo.iLineMaxDefectCount)
                         {

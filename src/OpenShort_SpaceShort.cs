@@ -1006,10 +1006,10 @@ namespace CyroTec
                                                 {
                                                     // This tracks consecutive points narrower than
                                                     // WidthMinFloatHor. A run is reported when it is
-                                                    // broken by a gap or a wider point and has at least
-                                                    // WidthMinLength points. Its position is the run
-                                                    // centre: a start of 40 and a count of 5 report at
-                                                    // 42.
+                                                    // broken by a gap, a wider point or the range end
+                                                    // and has at least WidthMinLength points. Its
+                                                    // position is the run centre: a start of 40 and a
+                                                    // count of 5 report at 42.
                                                     if (fWd[iPos] < paraminfo.WidthMinFloatHor)
                                                     {
                                                         if (widthMinCount == 0)
@@ -1057,6 +1057,10 @@ namespace CyroTec
                                     if (tmpDefectList.Count() > paraminfo.iSpaceMaxDefectCount) break;
                                     #endregion
                                 }
+                                // A run still open at the end of the width-check range is
+                                // reported as if the next point had ended it.
+                                if (widthMinCount > 0 && widthMinCount >= paraminfo.WidthMinLength)
+                                    RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_WIDTH, 0, 0f, 0, widthMinCount, 0f, 0f, sIndex, iPreStart + (widthMinCount >> 1), iPreEnd + 1, 0);
 
                                 // A line's defects are kept only if they do not exceed the limit.
                                 // Lines with too many defects add nothing to DefectList.
@@ -1770,6 +1774,10 @@ namespace CyroTec
                                     if (tmpDefectList.Count() > paraminfo.iSpaceMaxDefectCount) break;
                                     #endregion
                                 }
+                                // A run still open at the end of the width-check range is
+                                // reported as if the next point had ended it.
+                                if (widthMinCount > 0 && widthMinCount >= paraminfo.WidthMinLength)
+                                    RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_WIDTH, 1, 0f, 0, widthMinCount, 0f, 0f, sIndex, iPreStart + (widthMinCount >> 1), iPreEnd + 1, 0);
 
                                 if (tmpDefectList.Count() <= paraminfo.iSpaceMaxDefectCount)
                                     DefectList.AddRange(tmpDefectList);

@@ -75,6 +75,24 @@ namespace CyroTec.Tests
         }
 
         [Fact]
+        public void LineWidthRunOpenAtRangeEndIsReported()
+        {
+            // Trace B narrowed to rows 45..49 from x 150, and V to x 165..169 from y 90, up to
+            // their ends: the narrow run lasts until the checked range ends. The start index
+            // lies past the run (GAPS.md §5), so start and end are clamped at the line end.
+            Board b = Board.Shared;
+            OpenShort.PARAMINFO p = new OpenShort.PARAMINFO();
+            p.bDentCheck = false;
+            p.bWidthMinCheck = true;
+            p.WidthMinFloatHor = p.WidthMinFloatVer = 7;
+            using TestImage h = Insp((150, 40, 199, 44, Board.Base));
+            using TestImage v = Insp((160, 90, 164, 119, Board.Base));
+
+            Assert.Equal(new[] { "LINE_WIDTH 0 1 151 (171,45) 193-199 43 0 0 5 0" }, S(LineOpen(b, h, p, b.Init())));
+            Assert.Equal(new[] { "LINE_WIDTH 1 3 39 (165,101) 165-165 23 0 0 5 0" }, S(LineOpen(b, v, p, b.Init())));
+        }
+
+        [Fact]
         public void GoldenLineOpenSwitchesOffSamplesAroundGoldenCut()
         {
             using Board b = new Board();
@@ -196,6 +214,19 @@ namespace CyroTec.Tests
             p.spaceGrayMin = 0;
 
             Assert.Equal(new[] { "SPACE_DARK 0 1 80 (100,35) 95-105 11 10 110 0 0" }, S(SpaceShort(b, bad, p, b.Init())));
+        }
+
+        [Fact]
+        public void SpaceWidthRunOpenAtRangeEndIsReported()
+        {
+            // Gap A-B narrowed to rows 30..34 from x 150 up to its end, as for LINE_WIDTH above.
+            Board b = Board.Shared;
+            using TestImage bad = Insp((150, 35, 199, 39, Board.Trace));
+            OpenShort.PARAMINFO p = new OpenShort.PARAMINFO();
+            p.bSpaceWidthMinCheck = true;
+            p.WidthMinFloatHor = 7;
+
+            Assert.Equal(new[] { "SPACE_WIDTH 0 1 152 (172,35) 194-199 44 0 0 0 0" }, S(SpaceShort(b, bad, p, b.Init())));
         }
 
         [Fact]
