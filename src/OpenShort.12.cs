@@ -16,10 +16,14 @@ namespace CyroTec
             // Returns the index in edge[] of the falling-edge entry nearest to and left of the
             // profile middle; ct receives the total edge count. edge[] and str[] must hold at
             // least vLength/2 entries and firder[] at least vLength, and all three are
-            // overwritten. Profiles shorter than 4 samples give 0 with ct left unchanged.
+            // overwritten. Profiles shorter than 4 samples give 0 with ct 0.
             try
             {
-                if (vLength < 4) return 0;
+                if (vLength < 4)
+                {
+                    ct = 0;
+                    return 0;
+                }
 
                 // i_Makr is the first index of the current run and e_Makr is its accumulated
                 // strength above tolr. c_Makr is set once any step in the run exceeds iDetectTol,

@@ -958,9 +958,12 @@ namespace CyroTec
             try
             {
                 // Fewer than 4 samples leave no room for a central difference plus a run, so no
-                // edge search is done and 0 is returned.
+                // edge search is done: no edges (ct 0) and 0 are returned.
                 if (length < 4)
+                {
+                    ct = 0;
                     return 0;
+                }
 
                 num = 0;
                 // One byte per pixel is assumed: the offset is Y rows of rowpitch bytes plus X
@@ -1007,7 +1010,10 @@ namespace CyroTec
             try
             {
                 if (vLength < 4)
+                {
+                    ct = 0;
                     return 0;
+                }
                 #region Result name & Declaration
 
                 int ipixel, accum, divisor = 0, pixelfderndex, nearestIndex = 0;

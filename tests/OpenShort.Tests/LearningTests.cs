@@ -161,8 +161,15 @@ namespace CyroTec.Tests
                 Assert.All(li.dirh[0], d => Assert.Equal(1, d));
                 Assert.Equal(6, li.wdh[0][50]);
 
+                // A point added at the bottom-right corner clamps its profile to 0 samples: no
+                // width there, not the previous point's.
+                li.ph[0].Add(new Point(Size - 1, Size - 1));
+                li.wdh[0].Add(6);
+                li.dirh[0].Add(1);
                 OpenShort.GoldenLineWidthMeasure(cam.Info, cam.Info, 0, 10, 10, 255, ref li);
                 Assert.Equal(6 * Math.Sqrt(2), li.fwdh[0][50], 3);
+                Assert.NotEqual(0, li.fwdh[0][99]);
+                Assert.Equal(0, li.fwdh[0][100]);
             }
 
             // 135 degrees: raster order runs from right to left, so the line relies on the X sort.
