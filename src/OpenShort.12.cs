@@ -902,9 +902,9 @@ namespace CyroTec
                         if (Math.Abs(temp - goldenWidth) < Math.Abs(metal - goldenWidth) || metal == 0)
                         {
                             metal = temp;
-                            // j - temp + 1 is one past the run's true start. Only a run that
+                            // The run ended at j - 1, so it started at j - temp. A run that
                             // reaches the end uses ip_start for pShift.
-                            ip = j - temp + 1;
+                            ip = j - temp;
                         }
 
                         temp = 0;
