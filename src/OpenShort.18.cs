@@ -610,10 +610,9 @@ namespace CyroTec
                             fRightThreshold *= paraminfo.wtS;
                         }
 
-                        // The left test uses refThresholdLeft - fLeftThreshold, while the fallback
-                        // below and both right tests use fLeft - refLeft or fRight - refRight.
-                        // Each side also requires more than 5 reference samples.
-                        if (refCntLeft > 5 && ((refThresholdLeft) - fLeftThreshold > 10 && fLeftThreshold < (refThresholdRight) ||
+                        // Each side needs its weighted value more than 10 above its own
+                        // reference, and also more than 5 reference samples.
+                        if (refCntLeft > 5 && (fLeftThreshold - (refThresholdLeft) > 10 && fLeftThreshold < (refThresholdRight) ||
                             (refThresholdLeft) + LeftRightDiffTh < (refThresholdRight)))
                         {
                             refThreshold = refThresholdLeft;
