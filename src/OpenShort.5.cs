@@ -388,6 +388,8 @@ namespace CyroTec
                     cache_fwdh_i.AddRange(lineinfo.fwdh[curH]);
                     iShift = 0;
                     preIndex = -1;
+                    // Sample 0 is never measured, so sample 1 is measured, not copied.
+                    bShiftBoundary = true;
                     //
                     dbTotalCount += iEdgeMax; // debug info only!!
                     stopwatch.Start();
@@ -1538,6 +1540,8 @@ namespace CyroTec
                     cache_fwdv_i.AddRange(lineinfo.fwdv[curH]);
                     iShift = 0;
                     preIndex = -1;
+                    // Sample 0 is never measured, so sample 1 is measured, not copied.
+                    bShiftBoundary = true;
                     //
                     dbTotalCount += iEdgeMax; // debug info only!!
                     stopwatch.Start();

@@ -285,6 +285,8 @@ namespace CyroTec
                                 ref fPreShiftAry);
                         }
 
+                        // Sample 0 is never measured, so sample 1 is measured, not copied.
+                        bAreaAdjust = true;
                         // The first and last points are never sampled. uiThresholdSum and
                         // iThresholdCount become prefix sums: each entry first takes the running
                         // total, then adds its own sample. This happens before any skip, so
@@ -783,6 +785,8 @@ namespace CyroTec
                                 ref fPreShiftAry);
                         }
 
+                        // Sample 0 is never measured, so sample 1 is measured, not copied.
+                        bAreaAdjust = true;
                         for (int ip = 1; ip < iLineSize - 1; ip++)
                         {
                             ptmpL = p[ip];

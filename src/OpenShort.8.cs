@@ -201,6 +201,8 @@ namespace CyroTec
                         if (paraminfo.bCalibrateS) SpaceSkeletonCalibration(infoInsp, inspRange, paraminfo, ptmShifts, "H", phX, whX, blwhX, reghX, dirhX, vSide, ref preShiftAry, ref preShiftSum, ref preShiftCount);
                         if (paraminfo.bSkeletonAdjustS) SkeletonShiftAdjust(phX, dirhX, preShiftSectionStart, preShiftSectionStop, preShiftSum, preShiftCount, fSkeleAdj, ref preShiftAry);
 
+                        // Sample 0 is never measured, so sample 1 is measured, not copied.
+                        checking = true;
                         for (yIdx = 1; yIdx < count - 1; yIdx++)        /*avoid index overflow...*/
                         {
                             ptSP = phX[yIdx];
@@ -690,6 +692,8 @@ namespace CyroTec
                         if (paraminfo.bCalibrateS) SpaceSkeletonCalibration(infoInsp, inspRange, paraminfo, ptmShifts, "V", pvY, wvY, blwvY, regvY, dirvY, vSide, ref preShiftAry, ref preShiftSum, ref preShiftCount);
                         if (paraminfo.bSkeletonAdjustS) SkeletonShiftAdjust(pvY, dirvY, preShiftSectionStart, preShiftSectionStop, preShiftSum, preShiftCount, fSkeleAdj, ref preShiftAry);
 
+                        // Sample 0 is never measured, so sample 1 is measured, not copied.
+                        checking = true;
                         for (yIdx = 1; yIdx < count - 1; yIdx++)
                         {
                             ptSP = pvY[yIdx];
