@@ -526,7 +526,7 @@ namespace CyroTec
             if (ict1 + ct < param.iLineSkewLength ||  // skew 長度太短 or
                        ict1 + ct < ((lastPt - j) * 0.9)) // skew 缺陷點數不夠
                 return -1;
-            else if ((ict1 > 10) || (ct != 0 && (ict1 / ct) >= 1.5))  // skew 缺陷點數比無缺陷skew點數大 記錄虛擬距離
+            else if ((ict1 > 10) || (ct != 0 && ((float)ict1 / ct) >= 1.5))  // skew 缺陷點數比無缺陷skew點數大 記錄虛擬距離
             {
                 iDefShiftAvg = maxDefWidth;
                 if (f) iDefShiftAvg += Math.Abs(shiftAvg);
@@ -578,8 +578,8 @@ namespace CyroTec
             //搜尋cell兩側固定長度像素內是否大於灰階值阀值valueSth 
             c1 = 0; c2 = 0; tr = 0;
             // Only the first and last iLineShadeSearchGap pixels of the cell are checked, scanning
-            // inward from each end. c1 is not reset between the two passes, so a bright run can
-            // carry over between the two ends.
+            // inward from each end. c1 restarts at the far end, so a bright run never spans the
+            // two ends.
             tr = lth;
             if (tr > param.iLineShadeSearchGap) { tr = param.iLineShadeSearchGap; }
             ttp = tp;
@@ -596,6 +596,7 @@ namespace CyroTec
                 ttp += rp;
             }
             ttp = tp + (rp * (lth - 1));
+            c1 = 0;
             for (int j = 0; j < tr; j++)
             {
                 tv = *ttp;

@@ -286,6 +286,8 @@ namespace CyroTec
                                 cache_fwdh_i.AddRange(lineinfo.fwdh[sIndex]);
 
                                 iEdgePos = 0;
+                                // Point 0 is never measured, so point 1 is gauged, not copied.
+                                bNeedTtoM = true;
 
                                 cntAll += pCount;
                                 timerTotal.Start();
@@ -1122,6 +1124,8 @@ namespace CyroTec
                                 cache_fwdv_i.AddRange(lineinfo.fwdv[sIndex]);
 
                                 iEdgePos = 0;
+                                // Point 0 is never measured, so point 1 is gauged, not copied.
+                                bNeedTtoM = true;
                                 cntAll += pCount;
 
                                 timerTotal.Start();
