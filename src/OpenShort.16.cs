@@ -422,8 +422,8 @@ namespace CyroTec
                     i--;
                 }
 
-                // The right scan rebuilds the running sums from iLeft upward. It keeps gl, gl_min
-                // and gl_max from the left scan.
+                // The right scan rebuilds the running sums from iLeft upward. gl restarts at
+                // iRight; only gl_min and gl_max carry over from the left scan.
                 i = iLeft;
                 j = 0;
                 sum = 0;
@@ -431,7 +431,8 @@ namespace CyroTec
                 ext = 1;
                 while (i <= iRight)
                 {
-                    sum += vGrays[i];
+                    gl = vGrays[i];
+                    sum += gl;
                     imBuf[j] = (ushort)sum;
                     j++;
                     i++;
