@@ -512,8 +512,9 @@ namespace CyroTec
                 switch (cache_dirv_i[i])
                 {
                     case 0:
-                        // Odd indices reuse the previous idist unless speedup mode demands a fresh
-                        // measurement. This halves the calibration calls on unbroken runs.
+                        // With bSpeedup, odd indices reuse the previous idist unless speedupMode
+                        // demands a fresh measurement. This halves the calibration calls on
+                        // unbroken runs.
                         if (i % 2 == 0 || speedupMode == true)
                         {
                             GrayCenterCalibrationV(infoInsp, wd, ToBeBlack, usSide, paraminfo.wtO, ref ptm);
@@ -548,13 +549,13 @@ namespace CyroTec
                         break;
                 }
 
-                // After an odd index, speedup mode stays off only when speedup is enabled and the
-                // direction is unchanged. Any other case clears it.
-                if (paraminfo.bSpeedup == true && i % 2 == 1 && speedupMode == false && cache_dirv_i[i] == cache_dirv_i[i - 1])
+                // After an even index, the next (odd) index may reuse this shift only when speedup
+                // is enabled and the direction is unchanged. Any other case asks for a measurement.
+                if (paraminfo.bSpeedup == true && i % 2 == 0 && cache_dirv_i[i + 1] == cache_dirv_i[i])
                 {
-
+                    speedupMode = false;
                 }
-                else speedupMode = false;
+                else speedupMode = true;
 
                 // Direction 1 shifts are stored with the opposite sign in the running sum. This is
                 // because the 45-degree calibrators move Y opposite to X.
@@ -652,11 +653,11 @@ namespace CyroTec
                         break;
                 }
 
-                if (paraminfo.bSpeedup == true && i % 2 == 1 && speedupMode == false && cache_dirv_i[i] == cache_dirv_i[i - 1])
+                if (paraminfo.bSpeedup == true && i % 2 == 0 && cache_dirv_i[i + 1] == cache_dirv_i[i])
                 {
-
+                    speedupMode = false;
                 }
-                else speedupMode = false;
+                else speedupMode = true;
 
                 if (cache_dirv_i[i] == 1) fPreShiftSum[i] -= idist;
                 else fPreShiftSum[i] += idist;

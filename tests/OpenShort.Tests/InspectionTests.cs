@@ -150,6 +150,20 @@ namespace CyroTec.Tests
         }
 
         [Fact]
+        public void LineSkewStartsAtOddSampleWithoutSpeedup()
+        {
+            // x 91..120 of trace A moved 4 px up: samples 71..100. Without bSpeedup the odd
+            // sample 71 is measured itself, not given the shift of sample 70.
+            Board b = Board.Shared;
+            using TestImage bad = Insp((91, 20, 120, 29, Board.Base), (91, 16, 120, 25, Board.Trace));
+            OpenShort.PARAMINFO p = new OpenShort.PARAMINFO();
+            p.bLineSkewCheck = true;
+            p.lineSkewPercent = 0.2f;
+            p.bSpeedup = false;
+            Assert.Equal(new[] { "LINE_SKEW 0 0 86 (106,25) 91-120 30 0 0 4 0.4" }, S(LineOpen(b, bad, p, b.Init())));
+        }
+
+        [Fact]
         public void VerticalLineShadeIsRecordedAsVertical()
         {
             // GAPS F4: a black band across the vertical trace V (rows 90..101) gauges no edge,
