@@ -856,16 +856,28 @@ namespace CyroTec
                     error = 1;
                 System.Drawing.Point pt_up = new System.Drawing.Point(pt.X - error, pt.Y + error);
                 System.Drawing.Point pt_down = new System.Drawing.Point(pt.X + error, pt.Y - error);
-                // Each coordinate is clamped on its own. A clamped end can therefore lie off the
-                // diagonal through pt.
+                // An end outside the image is moved back along the diagonal through pt, so both
+                // scans walk the same diagonal.
                 if (pt_up.X < 0)
+                {
+                    pt_up.Y += pt_up.X;
                     pt_up.X = 0;
+                }
                 if (pt_up.Y >= infoInsp.height)
+                {
+                    pt_up.X += pt_up.Y - (infoInsp.height - 1);
                     pt_up.Y = infoInsp.height - 1;
+                }
                 if (pt_down.X >= infoInsp.width)
+                {
+                    pt_down.Y += pt_down.X - (infoInsp.width - 1);
                     pt_down.X = infoInsp.width - 1;
+                }
                 if (pt_down.Y < 0)
+                {
+                    pt_down.X += pt_down.Y;
                     pt_down.Y = 0;
+                }
 
                 int offset = 0;
                 // Adding wdA moves one row down and one column left, toward pt_up. Subtracting it

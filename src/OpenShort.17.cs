@@ -28,11 +28,11 @@ namespace CyroTec
                 if (r < 1) r = 1;
                 Point ptShiftLeft = new Point(pt.X - r, pt.Y - r);
                 Point ptShiftRight = new Point(pt.X + r, pt.Y + r);
-                if (ptShiftLeft.X < 0) ptShiftLeft.X = 0;
-                if (ptShiftLeft.Y < 0) ptShiftLeft.Y = 0;
+                if (ptShiftLeft.X < 0) { ptShiftLeft.Y -= ptShiftLeft.X; ptShiftLeft.X = 0; }
+                if (ptShiftLeft.Y < 0) { ptShiftLeft.X -= ptShiftLeft.Y; ptShiftLeft.Y = 0; }
 
-                if (ptShiftRight.X >= infoInsp.width) ptShiftRight.X = infoInsp.width - 1;
-                if (ptShiftRight.Y >= infoInsp.height) ptShiftRight.Y = infoInsp.height - 1;
+                if (ptShiftRight.X >= infoInsp.width) { ptShiftRight.Y -= ptShiftRight.X - (infoInsp.width - 1); ptShiftRight.X = infoInsp.width - 1; }
+                if (ptShiftRight.Y >= infoInsp.height) { ptShiftRight.X -= ptShiftRight.Y - (infoInsp.height - 1); ptShiftRight.Y = infoInsp.height - 1; }
 
                 int idx = 0;
 
@@ -312,12 +312,12 @@ namespace CyroTec
                 if (r < 1) r = 1;
                 Point ptShiftLeft = new Point(pt.X - r, pt.Y + r);
                 Point ptShiftRight = new Point(pt.X + r, pt.Y - r);
-                if (ptShiftLeft.X < 0) ptShiftLeft.X = 0;
+                if (ptShiftLeft.X < 0) { ptShiftLeft.Y += ptShiftLeft.X; ptShiftLeft.X = 0; }
 
-                if (ptShiftLeft.Y >= infoInsp.height) ptShiftLeft.Y = infoInsp.height - 1;
-                if (ptShiftRight.X >= infoInsp.width) ptShiftRight.X = infoInsp.width - 1;
+                if (ptShiftLeft.Y >= infoInsp.height) { ptShiftLeft.X += ptShiftLeft.Y - (infoInsp.height - 1); ptShiftLeft.Y = infoInsp.height - 1; }
+                if (ptShiftRight.X >= infoInsp.width) { ptShiftRight.Y += ptShiftRight.X - (infoInsp.width - 1); ptShiftRight.X = infoInsp.width - 1; }
 
-                if (ptShiftRight.Y < 0) ptShiftRight.Y = 0;
+                if (ptShiftRight.Y < 0) { ptShiftRight.X += ptShiftRight.Y; ptShiftRight.Y = 0; }
                 int idx = 0;
 
                 // Stepping rowpitch-1 bytes moves one pixel down and to the left along the
@@ -390,11 +390,11 @@ namespace CyroTec
                 if (r < 1) r = 1;
                 Point ptShiftLeft = new Point(pt.X - r, pt.Y - r);
                 Point ptShiftRight = new Point(pt.X + r, pt.Y + r);
-                if (ptShiftLeft.X < 0) ptShiftLeft.X = 0;
-                if (ptShiftLeft.Y < 0) ptShiftLeft.Y = 0;
+                if (ptShiftLeft.X < 0) { ptShiftLeft.Y -= ptShiftLeft.X; ptShiftLeft.X = 0; }
+                if (ptShiftLeft.Y < 0) { ptShiftLeft.X -= ptShiftLeft.Y; ptShiftLeft.Y = 0; }
 
-                if (ptShiftRight.X >= infoInsp.width) ptShiftRight.X = infoInsp.width - 1;
-                if (ptShiftRight.Y >= infoInsp.height) ptShiftRight.Y = infoInsp.height - 1;
+                if (ptShiftRight.X >= infoInsp.width) { ptShiftRight.Y -= ptShiftRight.X - (infoInsp.width - 1); ptShiftRight.X = infoInsp.width - 1; }
+                if (ptShiftRight.Y >= infoInsp.height) { ptShiftRight.X -= ptShiftRight.Y - (infoInsp.height - 1); ptShiftRight.Y = infoInsp.height - 1; }
 
                 int idx = 0;
 
