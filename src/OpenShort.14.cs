@@ -882,7 +882,7 @@ namespace CyroTec
 
             if (pt.Y < 0)
                 pt.Y = 0;
-            else if (pt.Y + len > info.height)
+            if (pt.Y + len > info.height)
             {
                 // Trims len so the segment ends on the last row (len = height - pt.Y). A top
                 // overflow is handled by moving the start, not by shortening.
@@ -902,7 +902,7 @@ namespace CyroTec
 
             if (pt.X < 0)
                 pt.X = 0;
-            else if (pt.X + len > info.width)
+            if (pt.X + len > info.width)
             {
                 len -= len + pt.X - info.width;
             }

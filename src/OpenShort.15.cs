@@ -37,11 +37,11 @@ namespace CyroTec
 
             int sw_1 = s1, sh_1 = s1;
 
-            // Shorten the scan so it never walks past the top or bottom row. Only one side is
-            // clipped per call, because the else-if checks the bottom only when the top fits.
+            // Shorten the scan so it never walks past the top or bottom row. Both sides are
+            // clipped, so a range longer than the image is kept inside it.
             if ((pt.Y - sw_1) < 0)
                 sw_1 -= sw_1 - pt.Y;
-            else if ((pt.Y + sh_1 >= info.height))
+            if ((pt.Y + sh_1 >= info.height))
                 sh_1 -= (sh_1 + pt.Y - info.height + 1);
 
 
@@ -124,9 +124,9 @@ namespace CyroTec
                     break;
             }
 
-            // The nearer bright run wins. When both runs start at the same distance, the longer
-            // one wins, and equal lengths go downward.
-            if (upIndex < sw_1 && upIndex < downIndex)
+            // The nearer bright run wins, and a found run beats a side with none. When both runs
+            // start at the same distance, the longer one wins, and equal lengths go downward.
+            if (upIndex < sw_1 && (upIndex < downIndex || downIndex == sh_1))
             {
                 // Jump to the middle of the run. A run starting at 4 with length 5 moves pt up by
                 // 4 + 2 = 6 rows.
@@ -175,7 +175,7 @@ namespace CyroTec
             // The second pass re-clips a range of s2 around the moved point.
             if ((pt.Y - sw_1) < 0)
                 sw_1 -= sw_1 - pt.Y;
-            else if ((pt.Y + sh_1 >= info.height))
+            if ((pt.Y + sh_1 >= info.height))
                 sh_1 -= (sh_1 + pt.Y - info.height + 1);
 
             for (int y = 0; y < sw_1; y++)
@@ -318,11 +318,11 @@ namespace CyroTec
 
             int sw_1 = s1, sh_1 = s1;
 
-            // Shorten the scan so it never walks past the left or right column. As above, only one
-            // side is clipped per call.
+            // Shorten the scan so it never walks past the left or right column. As above, both
+            // sides are clipped.
             if ((pt.X - sw_1) < 0)
                 sw_1 -= sw_1 - pt.X;
-            else if ((pt.X + sh_1 >= info.width))
+            if ((pt.X + sh_1 >= info.width))
                 sh_1 -= (sh_1 + pt.X - info.width + 1);
 
 
@@ -402,7 +402,7 @@ namespace CyroTec
 
             // The same choice as in the horizontal routine is applied to X: the nearer run wins,
             // then the longer one, with ties going to larger X.
-            if (upIndex < sw_1 && upIndex < downIndex)
+            if (upIndex < sw_1 && (upIndex < downIndex || downIndex == sh_1))
             {
                 Bcnt = upIndex + (sideUpLength >> 1);
                 pt.X -= Bcnt;
@@ -447,7 +447,7 @@ namespace CyroTec
 
             if ((pt.X - sw_1) < 0)
                 sw_1 -= sw_1 - pt.X;
-            else if ((pt.X + sh_1 >= info.width))
+            if ((pt.X + sh_1 >= info.width))
                 sh_1 -= (sh_1 + pt.X - info.width + 1);
 
             for (int y = 0; y < sw_1; y++)
@@ -577,9 +577,9 @@ namespace CyroTec
         unsafe static bool GrayCenterCalibration45(ImgInfo info, int wd, int s1 , int s2 , int[] side1, int[] side2, ref Point pt)
         {
 
-            // A point in the top-left or bottom-right corner has no room to step along the
-            // diagonal, so the search is abandoned before any pixel is read.
-            if ((pt.X == 0 && pt.Y == 0) || (pt.X == info.width - 1 && pt.Y == info.height - 1))
+            // A point in or next to the top-left or bottom-right corner lies on an anti-diagonal
+            // with no inner pixel, so the search is abandoned before any pixel is read.
+            if (pt.X + pt.Y <= 1 || pt.X + pt.Y >= info.width + info.height - 3)
             {
                 return false;
             }
@@ -611,7 +611,7 @@ namespace CyroTec
 
             if ((pt.Y - sw_1) < 0)
                 sw_1 -= sw_1 - pt.Y;
-            else if ((pt.Y + sh_1 >= info.height))
+            if ((pt.Y + sh_1 >= info.height))
                 sh_1 -= (sh_1 + pt.Y - info.height + 1);
 
             // The diagonal walk leaves the image through a row or a column, so each side's length
@@ -619,7 +619,7 @@ namespace CyroTec
             // smaller X.
             if ((pt.X + sw_1 >= info.width))
                 sw_1 -= (sw_1 + pt.X - info.width + 1);
-            else if ((pt.X - sh_1 < 0))
+            if ((pt.X - sh_1 < 0))
                 sh_1 -= (sh_1 - pt.X);
 
 
@@ -696,7 +696,7 @@ namespace CyroTec
 
             // This branch chooses the same bright run as the horizontal routine. Both coordinates
             // move together, so pt stays on the diagonal through the start point.
-            if (upIndex < sw_1 && upIndex < downIndex)
+            if (upIndex < sw_1 && (upIndex < downIndex || downIndex == sh_1))
             {
                 Bcnt = upIndex + (sideUpLength >> 1);
                 pt.Y -= Bcnt;
@@ -745,12 +745,12 @@ namespace CyroTec
 
             if ((pt.Y - sw_1) < 0)
                 sw_1 -= sw_1 - pt.Y;
-            else if ((pt.Y + sh_1 >= info.height))
+            if ((pt.Y + sh_1 >= info.height))
                 sh_1 -= (sh_1 + pt.Y - info.height + 1);
 
             if ((pt.X + sw_1 >= info.width))
                 sw_1 -= (sw_1 + pt.X - info.width + 1);
-            else if ((pt.X - sh_1 < 0))
+            if ((pt.X - sh_1 < 0))
                 sh_1 -= (sh_1 - pt.X);
 
             for (int y = 0; y < sw_1; y++)

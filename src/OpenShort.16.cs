@@ -19,10 +19,10 @@ namespace CyroTec
             int[] side2,
             ref System.Drawing.Point pt)
         {
-            // These two corners lie at the ends of an anti-diagonal, so no diagonal neighbour
-            // exists on either side; the point is rejected.
-            if (pt.X == 0 && pt.Y == info.height - 1 ||
-                pt.X == info.width - 1 && pt.Y == 0)
+            // A point in or next to these two corners lies on a diagonal with no inner pixel, so
+            // no nudge brings both diagonal neighbours inside; the point is rejected.
+            if (pt.X - pt.Y <= 2 - info.height ||
+                pt.X - pt.Y >= info.width - 2)
                 return false;
 
             // A point on the top or left edge is moved one step down-right so the three-pixel sums
@@ -64,14 +64,14 @@ namespace CyroTec
             bool isPassed2 = false;
 
             // Each scan length is clipped so the walk stays inside the image. Example: pt.X = 3
-            // and s1 = 10 give n = 3. Because of the else, only one side is clipped per axis.
+            // and s1 = 10 give n = 3. Both sides are clipped on each axis.
             if (pt.X - n < 0)
                 n -= (n - pt.X);
-            else if (pt.X + n2 >= info.width)
+            if (pt.X + n2 >= info.width)
                 n2 -= (n2 + pt.X - info.width + 1);
             if (pt.Y - n < 0)
                 n -= (n - pt.Y);
-            else if (pt.Y + n2 >= info.height)
+            if (pt.Y + n2 >= info.height)
                 n2 -= (n2 + pt.Y - info.height + 1);
 
 
@@ -159,7 +159,7 @@ namespace CyroTec
 
             // The nearer bright run wins, and pt moves to its middle. Example: a run starting at 2
             // with length 5 moves pt by 2 + 2 = 4 steps.
-            if (st_l < n && st_l < ed_l)
+            if (st_l < n && (st_l < ed_l || ed_l == n2))
             {
                 v = st_l + (ed_r >> 1);
                 pt.Y -= v;
@@ -206,11 +206,11 @@ namespace CyroTec
             n2 = s2;
             if (pt.X - n < 0)
                 n -= (n - pt.X);
-            else if (pt.X + n2 >= info.width)
+            if (pt.X + n2 >= info.width)
                 n2 -= (n2 + pt.X - info.width + 1);
             if (pt.Y - n < 0)
                 n -= (n - pt.Y);
-            else if (pt.Y + n2 >= info.height)
+            if (pt.Y + n2 >= info.height)
                 n2 -= (n2 + pt.Y - info.height + 1);
 
             for (i = 0; i < n; i++)

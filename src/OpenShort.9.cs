@@ -191,7 +191,7 @@ namespace CyroTec
                                     iLenOpen += ptOpen.Y;
                                     ptOpen.Y = 0;
                                 }
-                                else if (ptOpen.Y + iLenOpen >= infoInsp.height)
+                                if (ptOpen.Y + iLenOpen >= infoInsp.height)
                                 {
                                     // The length is trimmed so the last sample lands on or before
                                     // row height-2, kept inside by the +1.
@@ -204,7 +204,7 @@ namespace CyroTec
                                     ptOpen.X -= tmpExt;
                                     iLenOpen -= tmpExt;
                                 }
-                                else if (ptOpen.X <= iLenOpen)
+                                if (ptOpen.X <= iLenOpen)
                                 {
                                     iLenOpen -= (iLenOpen - ptOpen.X);
                                 }
@@ -219,7 +219,7 @@ namespace CyroTec
                                     iLenShort += ptShort.Y;
                                     ptShort.Y = 0;
                                 }
-                                else if (ptShort.Y + iLenShort >= infoInsp.height)
+                                if (ptShort.Y + iLenShort >= infoInsp.height)
                                 {
                                     iLenShort = iLenShort - ((ptShort.Y + iLenShort) - infoInsp.height + 1);
                                 }
@@ -230,7 +230,7 @@ namespace CyroTec
                                     ptShort.X -= tmpExt;
                                     iLenShort -= tmpExt;
                                 }
-                                else if (ptShort.X <= iLenShort)
+                                if (ptShort.X <= iLenShort)
                                 {
                                     iLenShort -= (iLenShort - ptShort.X);
                                 }
@@ -267,7 +267,7 @@ namespace CyroTec
                                     iLenOpen += ptOpen.Y;
                                     ptOpen.Y = 0;
                                 }
-                                else if (ptOpen.Y + iLenOpen > infoInsp.height)
+                                if (ptOpen.Y + iLenOpen > infoInsp.height)
                                 {
                                     iLenOpen = iLenOpen - ((ptOpen.Y + iLenOpen) - infoInsp.height);
                                 }
@@ -280,7 +280,7 @@ namespace CyroTec
                                     iLenShort += ptShort.Y;
                                     ptShort.Y = 0;
                                 }
-                                else if (ptShort.Y + iLenShort > infoInsp.height)
+                                if (ptShort.Y + iLenShort > infoInsp.height)
                                 {
                                     iLenShort = iLenShort - ((ptShort.Y + iLenShort) - infoInsp.height);
                                 }
@@ -317,7 +317,7 @@ namespace CyroTec
                                     iLenOpen += ptOpen.Y;
                                     ptOpen.Y = 0;
                                 }
-                                else if (ptOpen.Y + iLenOpen >= infoInsp.height)
+                                if (ptOpen.Y + iLenOpen >= infoInsp.height)
                                 {
                                     iLenOpen = iLenOpen - ((ptOpen.Y + iLenOpen) - infoInsp.height + 1);
                                 }
@@ -329,7 +329,7 @@ namespace CyroTec
                                     iLenOpen += ptOpen.X;
                                     ptOpen.X = 0;
                                 }
-                                else if (ptOpen.X + iLenOpen >= infoInsp.width)
+                                if (ptOpen.X + iLenOpen >= infoInsp.width)
                                 {
                                     iLenOpen = iLenOpen - ((ptOpen.X + iLenOpen) - infoInsp.width + 1);
                                 }
@@ -344,7 +344,7 @@ namespace CyroTec
                                     iLenShort += ptShort.Y;
                                     ptShort.Y = 0;
                                 }
-                                else if (ptShort.Y + iLenShort >= infoInsp.height)
+                                if (ptShort.Y + iLenShort >= infoInsp.height)
                                 {
                                     iLenShort = iLenShort - ((ptShort.Y + iLenShort) - infoInsp.height + 1);
                                 }
@@ -354,7 +354,7 @@ namespace CyroTec
                                     iLenShort += ptShort.X;
                                     ptShort.X = 0;
                                 }
-                                else if (ptShort.X + iLenShort >= infoInsp.width)
+                                if (ptShort.X + iLenShort >= infoInsp.width)
                                 {
                                     iLenShort = iLenShort - ((ptShort.X + iLenShort) - infoInsp.width + 1);
                                 }
@@ -442,7 +442,7 @@ namespace CyroTec
                         }
                     }
                 }
-                // A trace is skipped only when both averages are empty.
+                // A trace is skipped only when both averages are empty; an empty one is taken as 0.
                 if (iGrayCountOpen == 0 && iGrayCountShort == 0)
                 {
                     continue;
@@ -452,7 +452,7 @@ namespace CyroTec
                     // The open threshold is the trace's average line gray scaled by wtO, then
                     // bounded below by lineGrayMin and above by 255. For example, an average of
                     // 180 with wtO 0.6 gives 108, which becomes 120 if lineGrayMin is 120.
-                    iGrayCountOpenAvg = iGrayCountOpenAvg / iGrayCountOpen;
+                    iGrayCountOpenAvg = iGrayCountOpen > 0 ? iGrayCountOpenAvg / iGrayCountOpen : 0;
                     iOpenGrayThrehold = (int)(iGrayCountOpenAvg * paraminfo.wtO);
                     if (iOpenGrayThrehold < paraminfo.lineGrayMin)
                     {
@@ -467,7 +467,7 @@ namespace CyroTec
                 {
                     // The short threshold is the average gray beside the line scaled by wtS, and
                     // it is capped at spaceGrayMax. A space average of 40 with wtS 1.5 gives 60.
-                    iGrayCountShortAvg = iGrayCountShortAvg / iGrayCountShort;
+                    iGrayCountShortAvg = iGrayCountShort > 0 ? iGrayCountShortAvg / iGrayCountShort : 0;
                     iShortGrayThrehold = (int)(iGrayCountShortAvg * paraminfo.wtS);
                     if (iShortGrayThrehold > paraminfo.spaceGrayMax)
                     {
@@ -648,7 +648,7 @@ namespace CyroTec
                                         iLenOpen += ptOpen.X;
                                         ptOpen.X = 0;
                                     }
-                                    else if (ptOpen.X + iLenOpen > infoInsp.width)
+                                    if (ptOpen.X + iLenOpen > infoInsp.width)
                                     {
                                         iLenOpen = iLenOpen - ((ptOpen.X + iLenOpen) - infoInsp.width);
                                     }
@@ -664,7 +664,7 @@ namespace CyroTec
                                         iLenShort += ptShort.X;
                                         ptShort.X = 0;
                                     }
-                                    else if (ptShort.X + iLenShort > infoInsp.width)
+                                    if (ptShort.X + iLenShort > infoInsp.width)
                                     {
                                         iLenShort = iLenShort - ((ptShort.X + iLenShort) - infoInsp.width);
                                     }
@@ -703,7 +703,7 @@ namespace CyroTec
                                         iLenOpen += ptOpen.Y;
                                         ptOpen.Y = 0;
                                     }
-                                    else if (ptOpen.Y + iLenOpen >= infoInsp.height)
+                                    if (ptOpen.Y + iLenOpen >= infoInsp.height)
                                     {
                                         iLenOpen = iLenOpen - ((ptOpen.Y + iLenOpen) - infoInsp.height + 1);
                                     }
@@ -714,7 +714,7 @@ namespace CyroTec
                                         ptOpen.X -= tmpExt;
                                         iLenOpen -= tmpExt;
                                     }
-                                    else if (ptOpen.X <= iLenOpen)
+                                    if (ptOpen.X <= iLenOpen)
                                     {
                                         iLenOpen -= (iLenOpen - ptOpen.X);
                                     }
@@ -729,7 +729,7 @@ namespace CyroTec
                                         iLenShort += ptShort.Y;
                                         ptShort.Y = 0;
                                     }
-                                    else if (ptShort.Y + iLenShort >= infoInsp.height)
+                                    if (ptShort.Y + iLenShort >= infoInsp.height)
                                     {
                                         iLenShort = iLenShort - ((ptShort.Y + iLenShort) - infoInsp.height + 1);
                                     }
@@ -740,7 +740,7 @@ namespace CyroTec
                                         ptShort.X -= tmpExt;
                                         iLenShort -= tmpExt;
                                     }
-                                    else if (ptShort.X <= iLenShort)
+                                    if (ptShort.X <= iLenShort)
                                     {
                                         iLenShort -= (iLenShort - ptShort.X);
                                     }
@@ -779,7 +779,7 @@ namespace CyroTec
                                         iLenOpen += ptOpen.Y;
                                         ptOpen.Y = 0;
                                     }
-                                    else if (ptOpen.Y + iLenOpen >= infoInsp.height)
+                                    if (ptOpen.Y + iLenOpen >= infoInsp.height)
                                     {
                                         iLenOpen = iLenOpen - ((ptOpen.Y + iLenOpen) - infoInsp.height + 1);
                                     }
@@ -789,7 +789,7 @@ namespace CyroTec
                                         iLenOpen += ptOpen.X;
                                         ptOpen.X = 0;
                                     }
-                                    else if (ptOpen.X + iLenOpen >= infoInsp.width)
+                                    if (ptOpen.X + iLenOpen >= infoInsp.width)
                                     {
                                         iLenOpen = iLenOpen - ((ptOpen.X + iLenOpen) - infoInsp.width + 1);
                                     }
@@ -804,7 +804,7 @@ namespace CyroTec
                                         iLenShort += ptShort.Y;
                                         ptShort.Y = 0;
                                     }
-                                    else if (ptShort.Y + iLenShort >= infoInsp.height)
+                                    if (ptShort.Y + iLenShort >= infoInsp.height)
                                     {
                                         iLenShort = iLenShort - ((ptShort.Y + iLenShort) - infoInsp.height + 1);
                                     }
@@ -814,7 +814,7 @@ namespace CyroTec
                                         iLenShort += ptShort.X;
                                         ptShort.X = 0;
                                     }
-                                    else if (ptShort.X + iLenShort >= infoInsp.width)
+                                    if (ptShort.X + iLenShort >= infoInsp.width)
                                     {
                                         iLenShort = iLenShort - ((ptShort.X + iLenShort) - infoInsp.width + 1);
                                     }
@@ -894,7 +894,7 @@ namespace CyroTec
                     }
                     if (paraminfo.bOpenCheck)
                     {
-                        iGrayCountOpenAvg = iGrayCountOpenAvg / iGrayCountOpen;
+                        iGrayCountOpenAvg = iGrayCountOpen > 0 ? iGrayCountOpenAvg / iGrayCountOpen : 0;
                         iOpenGrayThrehold = (int)(iGrayCountOpenAvg * paraminfo.wtO);
                         if (iOpenGrayThrehold < paraminfo.lineGrayMin)
                         {
@@ -907,7 +907,7 @@ namespace CyroTec
                     }
                     if (paraminfo.bShortCheck)
                     {
-                        iGrayCountShortAvg = iGrayCountShortAvg / iGrayCountShort;
+                        iGrayCountShortAvg = iGrayCountShort > 0 ? iGrayCountShortAvg / iGrayCountShort : 0;
                         iShortGrayThrehold = (int)(iGrayCountShortAvg * paraminfo.wtS);
                         if (iShortGrayThrehold > paraminfo.spaceGrayMax)
                         {

@@ -281,7 +281,9 @@ namespace CyroTec.Tests
         public void PCBOpenShortFindsCutAndBridge()
         {
             // Unshifted CAM points, last then first index of the run. GAPS F3: a 3-column cut
-            // (below PCB_iOpenLength) on the bridged trace must not hide its shorts.
+            // (below PCB_iOpenLength) on the bridged trace must not hide its shorts. A trace
+            // brighter than openGrayMax with a black streak has no open average (B, then V); the
+            // inspection must go on.
             Board b = Board.Shared;
             object handle = b.Init();
             Point[] shorts = { new Point(105, 25), new Point(95, 25), new Point(105, 45), new Point(95, 45) };
@@ -293,6 +295,9 @@ namespace CyroTec.Tests
                 (Insp(bridge), new Point[0], shorts),
                 (Insp((60, 20, 64, 29, Board.Base), bridge), new[] { new Point(64, 25), new Point(60, 25) }, shorts),
                 (Insp((60, 20, 62, 29, Board.Base), bridge), new Point[0], shorts),
+                (Insp((20, 40, 199, 49, 200), (20, 44, 199, 44, 0), bridge), new Point[0], shorts),
+                (Insp((160, 62, 169, 119, 200), (164, 62, 164, 119, 0), (140, 90, 159, 95, Board.Trace)), new Point[0],
+                    new[] { new Point(165, 95), new Point(165, 90) }),
             })
             {
                 using (im)
@@ -302,6 +307,29 @@ namespace CyroTec.Tests
                     Assert.Equal(opens, openList);
                     Assert.Equal(bridged, shortList);
                 }
+            }
+        }
+
+        [Fact]
+        public void PCBOpenShortStaysInsideAShortImage()
+        {
+            // An 18-row image over a taller buffer, trace A on rows 5..14: a bright spur from the
+            // trace to the last row is a short, and a bright patch past the last row is not read.
+            Board b = Board.Shared;
+            Point[] shifts = Enumerable.Repeat(new Point(DX, -15), b.Recs.Count).ToArray();
+            foreach ((int y0, int y1, Point[] bridged) in new[]
+            {
+                (15, 17, new[] { new Point(105, 25), new Point(95, 25) }),
+                (18, 27, new Point[0]),
+            })
+            {
+                using TestImage im = Board.Render(DX, -15);
+                im.Fill(98, y0, 108, y1, Board.Trace);
+                im.Info.height = 18;
+                List<Point> openList = new List<Point>(), shortList = new List<Point>();
+                OpenShort.PCBOpenShort(im.Info, b.LineLI, shifts, new OpenShort.PARAMINFO(), ref openList, ref shortList);
+                Assert.Empty(openList);
+                Assert.Equal(bridged, shortList);
             }
         }
     }
