@@ -133,34 +133,23 @@ namespace CyroTec.Tests
         {
             // GAPS F6: x 90..119 of trace A moved 4 px up or down. The learned centre (y 25)
             // lies 0.5 px below the middle of rows 20..29, so up measures 4 and down 3.
+            // x 91..120 starts at the odd sample 71: without bSpeedup (the default) it is
+            // measured itself, not given the shift of sample 70.
             Board b = Board.Shared;
             object handle = b.Init();
-            foreach ((int dy, string expected) in new[]
+            foreach ((int x0, int dy, string expected) in new[]
             {
-                (-4, "LINE_SKEW 0 0 85 (105,25) 90-119 30 0 0 4 0.4"),
-                (4, "LINE_SKEW 0 0 85 (105,25) 90-119 30 0 0 3 0.3"),
+                (90, -4, "LINE_SKEW 0 0 85 (105,25) 90-119 30 0 0 4 0.4"),
+                (90, 4, "LINE_SKEW 0 0 85 (105,25) 90-119 30 0 0 3 0.3"),
+                (91, -4, "LINE_SKEW 0 0 86 (106,25) 91-120 30 0 0 4 0.4"),
             })
             {
-                using TestImage bad = Insp((90, 20, 119, 29, Board.Base), (90, 20 + dy, 119, 29 + dy, Board.Trace));
+                using TestImage bad = Insp((x0, 20, x0 + 29, 29, Board.Base), (x0, 20 + dy, x0 + 29, 29 + dy, Board.Trace));
                 OpenShort.PARAMINFO p = new OpenShort.PARAMINFO();
                 p.bLineSkewCheck = true;
                 p.lineSkewPercent = 0.2f;
                 Assert.Equal(new[] { expected }, S(LineOpen(b, bad, p, handle)));
             }
-        }
-
-        [Fact]
-        public void LineSkewStartsAtOddSampleWithoutSpeedup()
-        {
-            // x 91..120 of trace A moved 4 px up: samples 71..100. Without bSpeedup the odd
-            // sample 71 is measured itself, not given the shift of sample 70.
-            Board b = Board.Shared;
-            using TestImage bad = Insp((91, 20, 120, 29, Board.Base), (91, 16, 120, 25, Board.Trace));
-            OpenShort.PARAMINFO p = new OpenShort.PARAMINFO();
-            p.bLineSkewCheck = true;
-            p.lineSkewPercent = 0.2f;
-            p.bSpeedup = false;
-            Assert.Equal(new[] { "LINE_SKEW 0 0 86 (106,25) 91-120 30 0 0 4 0.4" }, S(LineOpen(b, bad, p, b.Init())));
         }
 
         [Fact]
