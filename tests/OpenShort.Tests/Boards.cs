@@ -7,7 +7,7 @@ using UTMatchDOTNET;
 namespace CyroTec.Tests
 {
     /// <summary>
-    /// A small synthetic board learned as a caller would (JOBS.md §2): CAM of 255 traces on 0,
+    /// A small synthetic board learned as a caller would: CAM of 255 traces on 0,
     /// golden of grey 150 traces on base 30 with the same geometry.
     /// </summary>
     internal sealed class Board : IDisposable

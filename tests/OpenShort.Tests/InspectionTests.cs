@@ -35,7 +35,7 @@ namespace CyroTec.Tests
             return im;
         }
 
-        // The handle is object-typed, so these bind to the handle overloads (JOBS.md §3).
+        // The handle is object-typed, so these bind to the handle overloads.
         static List<OpenShort.DEFECTINFO> LineOpen(Board b, TestImage im, OpenShort.PARAMINFO p, object handle,
             ImgInfo noInspect = null)
         {
@@ -79,7 +79,7 @@ namespace CyroTec.Tests
         {
             // Trace B narrowed to rows 45..49 from x 150, and V to x 165..169 from y 90, up to
             // their ends: the narrow run lasts until the checked range ends. The start index
-            // lies past the run (GAPS.md §5), so start and end are clamped at the line end.
+            // lies past the run, so start and end are clamped at the line end.
             Board b = Board.Shared;
             OpenShort.PARAMINFO p = new OpenShort.PARAMINFO();
             p.bDentCheck = false;
@@ -111,7 +111,7 @@ namespace CyroTec.Tests
         [Fact]
         public void LineDent2KeepsSeedAfterOneUninspectedSample()
         {
-            // GAPS F5: the overlap test must look at j−2..j−4, not three times at j−1.
+            // The overlap test must look at j−2..j−4, not three times at j−1.
             Board b = Board.Shared;
             object handle = b.Init();
             using TestImage bad = Insp((140, 45, 151, 49, Board.Base));
@@ -131,7 +131,7 @@ namespace CyroTec.Tests
         [Fact]
         public void LineSkewReportedForStretchMovedDownAsForUp()
         {
-            // GAPS F6: x 90..119 of trace A moved 4 px up or down. The learned centre (y 25)
+            // x 90..119 of trace A moved 4 px up or down. The learned centre (y 25)
             // lies 0.5 px below the middle of rows 20..29, so up measures 4 and down 3.
             // x 91..120 starts at the odd sample 71: without bSpeedup (the default) it is
             // measured itself, not given the shift of sample 70.
@@ -155,7 +155,7 @@ namespace CyroTec.Tests
         [Fact]
         public void VerticalLineShadeIsRecordedAsVertical()
         {
-            // GAPS F4: a black band across the vertical trace V (rows 90..101) gauges no edge,
+            // A black band across the vertical trace V (rows 90..101) gauges no edge,
             // so the 7-px shade probe around the centre has no bright run: LINE_SHADE on pv 3.
             // A grey of 0 ends an open run (OpenDefectCheck needs avg > 0), so no OPEN.
             Board b = Board.Shared;
@@ -206,7 +206,7 @@ namespace CyroTec.Tests
         [Fact]
         public void SpaceDarkSpotGivesOneRecord()
         {
-            // GAPS F2: an 11-sample dark spot in gap A-B is one SPACE_DARK, not 9. The dark
+            // An 11-sample dark spot in gap A-B is one SPACE_DARK, not 9. The dark
             // threshold is floored at spaceGrayMin (40 by default, above the base grey 30 of
             // every gap), so it is set to 0 here.
             Board b = Board.Shared;
@@ -269,7 +269,7 @@ namespace CyroTec.Tests
         [Fact]
         public void PCBOpenShortFindsCutAndBridge()
         {
-            // Unshifted CAM points, last then first index of the run. GAPS F3: a 3-column cut
+            // Unshifted CAM points, last then first index of the run. A 3-column cut
             // (below PCB_iOpenLength) on the bridged trace must not hide its shorts. A trace
             // brighter than openGrayMax with a black streak has no open average (B, then V); the
             // inspection must go on.

@@ -8,7 +8,7 @@ using Xunit;
 namespace CyroTec.Tests
 {
     /// <summary>
-    /// Learning jobs (JOBS.md J7-J10, J20) on the synthetic fixture FL and its variants.
+    /// Learning jobs on the synthetic fixture FL and its variants.
     /// </summary>
     public class LearningTests
     {
