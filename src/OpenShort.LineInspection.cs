@@ -140,7 +140,7 @@ namespace CyroTec
                 int iGaugeExtRange2 = iGaugeExtRange * 2;
                 // This is the gauge extension measured in diagonal steps. For example, a range of
                 // 10 gives 10 / 1.414 = 7 steps, and 14 for both sides together.
-                int iGaugeExtRange45 = (int)((float)paraminfo.iGaugeExtRange / c45);
+                int iGaugeExtRange45 = (int)(paraminfo.iGaugeExtRange / c45);
                 int iGaugeExtRange245 = iGaugeExtRange45 * 2;
                 int iGaugeExtRangeTmp, iGaugeExtRangeTmp2, iGaugeExtRangeTmp45, iGaugeExtRangeTmp245;
                 //
@@ -471,7 +471,7 @@ namespace CyroTec
                         // the next sample instead of the speed-up copy.
                         if ((tmpWidth > paraminfo.lineMax) || (tmpWidth < paraminfo.lineMin) || !blwh[index])
                         {
-                            avgs[index] = (byte)0;
+                            avgs[index] = 0;
                             bOpenInspBuffer[index] = bWdMinPara[index] = bLineShade[index] = bWdMinPara2[index]= bSkewDeft[index] = false;
                             bShiftBoundary = true;
                         }
@@ -488,7 +488,7 @@ namespace CyroTec
                             if ((ptLW.X <= 0) || (ptLW.X >= (infoInsp.width - 1))  ||
                                 (ptLW.Y <= 0) || (ptLW.Y >= (infoInsp.height - 1)))
                             {
-                                avgs[index] = (byte)0;
+                                avgs[index] = 0;
                                 bOpenInspBuffer[index] = bWdMinPara[index] = bLineShade[index] = bWdMinPara2[index] = bSkewDeft[index] = false;
                                 bShiftBoundary = true;
                             }
@@ -508,7 +508,7 @@ namespace CyroTec
                                     // is skipped. continue also leaves iEdgeNum unchanged.
                                     if (*ptnoinsp == 255)
                                     {
-                                        avgs[index] = (byte)0;
+                                        avgs[index] = 0;
                                         bOpenInspBuffer[index] = bWdMinPara[index] = bLineShade[index] = bWdMinPara2[index] = bSkewDeft[index] = false;
                                         bShiftBoundary = true;
                                         continue;
@@ -693,7 +693,7 @@ namespace CyroTec
                                         byte* ptnoinsp45 = ptnoinsp + (staggered45 * rpitch + staggered) * iLengthLW;
                                         if (*ptnoinsp == 255 || *ptnoinsp45 == 255)
                                         {
-                                            avgs[index] = (byte)0;
+                                            avgs[index] = 0;
                                             bOpenInspBuffer[index] = bWdMinPara[index] = bLineShade[index] = bWdMinPara2[index] = bSkewDeft[index] = false;
                                             bShiftBoundary = true;
                                             continue;
@@ -838,7 +838,7 @@ namespace CyroTec
                                                 // iLW1 and iLW2 are indices into edgeArray. They
                                                 // become pixel offsets along the gauge, from which
                                                 // the open probe spans the measured line.
-                                                iLW1 = (int)Math.Ceiling((float)edgeArray[iLW1]);
+                                                iLW1 = (int)Math.Ceiling(edgeArray[iLW1]);
                                                 ptOP.X = ptLW.X + iLW1 * staggered;
                                                 ptOP.Y = ptLW.Y + iLW1 * staggered45;
 
@@ -947,14 +947,14 @@ namespace CyroTec
                                 }
                                 else
                                 {
-                                    avgs[index] = (byte)0;
+                                    avgs[index] = 0;
                                     bOpenInspBuffer[index] = bWdMinPara[index] = bLineShade[index] = bWdMinPara2[index] = bSkewDeft[index] = false;
                                     bShiftBoundary = true;
                                 }
                             }
                             else
                             {
-                                avgs[index] = (byte)0;
+                                avgs[index] = 0;
                                 bOpenInspBuffer[index] = bWdMinPara[index] = bLineShade[index] = bWdMinPara2[index] = bSkewDeft[index] = false;
                                 bShiftBoundary = true;
                             }
@@ -1605,7 +1605,7 @@ namespace CyroTec
                         iLW1 = -1;
                         if ((tmpWidth > paraminfo.lineMax) || (tmpWidth < paraminfo.lineMin) || !blwv[index])
                         {
-                            avgs[index] = (byte)0;
+                            avgs[index] = 0;
                             bOpenInspBuffer[index] = bWdMinPara[index] = bLineShade[index] = bWdMinPara2[index] = bSkewDeft[index] = false;
                             bShiftBoundary = true;
                         }
@@ -1620,7 +1620,7 @@ namespace CyroTec
                             if ((ptLW.X <= 0) || (ptLW.X >= (infoInsp.width - 1)) ||
                                 (ptLW.Y <= 0) || (ptLW.Y >= (infoInsp.height - 1)))
                             {
-                                avgs[index] = (byte)0;
+                                avgs[index] = 0;
                                 bOpenInspBuffer[index] = bWdMinPara[index] = bLineShade[index] = bWdMinPara2[index] = bSkewDeft[index] = false;
                                 bShiftBoundary = true;
                             }
@@ -1638,7 +1638,7 @@ namespace CyroTec
                                     byte* ptnoinsp = (imgPt + ptLW.Y * rpitch + ptLW.X);
                                     if (*ptnoinsp == 255)
                                     {
-                                        avgs[index] = (byte)0;
+                                        avgs[index] = 0;
                                         bOpenInspBuffer[index] = bWdMinPara[index] = bLineShade[index] = bWdMinPara2[index] = bSkewDeft[index] = false;
                                         bShiftBoundary = true;
                                         continue;
@@ -1804,7 +1804,7 @@ namespace CyroTec
                                         byte* ptnoinsp45 = ptnoinsp + (staggered45 * rpitch + staggered) * iLengthLW;
                                         if (*ptnoinsp == 255 || *ptnoinsp45 == 255)
                                         {
-                                            avgs[index] = (byte)0;
+                                            avgs[index] = 0;
                                             bOpenInspBuffer[index] = bWdMinPara[index] = bLineShade[index] = bWdMinPara2[index] = bSkewDeft[index] = false;
                                             bShiftBoundary = true;
                                             continue;
@@ -1920,7 +1920,7 @@ namespace CyroTec
                                         {
                                             if (iLW1 > -1)
                                             {
-                                                iLW1 = (int)Math.Ceiling((float)edgeArray[iLW1]);
+                                                iLW1 = (int)Math.Ceiling(edgeArray[iLW1]);
                                                 ptOP.X = ptLW.X + iLW1 * staggered;
                                                 ptOP.Y = ptLW.Y + iLW1 * staggered45;
                                                 //
@@ -2010,14 +2010,14 @@ namespace CyroTec
                                 }
                                 else
                                 {
-                                    avgs[index] = (byte)0;
+                                    avgs[index] = 0;
                                     bOpenInspBuffer[index] = bWdMinPara[index] = bLineShade[index] = bWdMinPara2[index] = bSkewDeft[index] = false;
                                     bShiftBoundary = true;
                                 }
                             }
                             else
                             {
-                                avgs[index] = (byte)0;
+                                avgs[index] = 0;
                                 bOpenInspBuffer[index] = bWdMinPara[index] = bLineShade[index] = bWdMinPara2[index] = bSkewDeft[index] = false;
                                 bShiftBoundary = true;
                             }
