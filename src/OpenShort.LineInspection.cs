@@ -1263,7 +1263,6 @@ namespace CyroTec
                                         //
                                         if (cgv1 > 0 && cgv1 <= cgv2 * WidthColseToMin && cgv1 <= cgv3 * WidthColseToMin)
                                         {
-                                            DEFECT_TYPE dent_type = DEFECT_TYPE.DENT;
                                             // A dent shorter than a configured longer
                                             // insufficient-width length is not reported as a dent
                                             // here.
@@ -1274,7 +1273,7 @@ namespace CyroTec
                                             }
                                             else
                                             {
-                                                RecordDefect(infoInsp, paraminfo, ph, ptmShifts, regh, ref tmpDefectList, dent_type,
+                                                RecordDefect(infoInsp, paraminfo, ph, ptmShifts, regh, ref tmpDefectList, DEFECT_TYPE.DENT,
                                                         (int)UTDEFINE.TYPE_VH.HORIZON, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curH, iWidthDefectIdx, index);
                                             }
                                         }
@@ -1289,7 +1288,6 @@ namespace CyroTec
                                         //
                                         if (cgv1 > 0 && cgv1 >= cgv2 * WidthColseToMax && cgv1 >= cgv3 * WidthColseToMax)
                                         {
-                                            DEFECT_TYPE extra_type = DEFECT_TYPE.EXTRA;
                                             if (paraminfo.bLineWidthExcessive && paraminfo.iLineWidthExcessiveLength > paraminfo.WidthExtraLength &&
                                                     iLineLWCount < paraminfo.iLineWidthExcessiveLength)
                                             {
@@ -1297,7 +1295,7 @@ namespace CyroTec
                                             }
                                             else
                                             {
-                                                RecordDefect(infoInsp, paraminfo, ph, ptmShifts, regh, ref tmpDefectList, extra_type,
+                                                RecordDefect(infoInsp, paraminfo, ph, ptmShifts, regh, ref tmpDefectList, DEFECT_TYPE.EXTRA,
                                                         (int)UTDEFINE.TYPE_VH.HORIZON, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curH, iWidthDefectIdx, index);
                                             }
                                         }
@@ -2301,7 +2299,6 @@ namespace CyroTec
                                         //
                                         if (cgv1 > 0 && cgv1 < cgv2 * WidthColseToMin && cgv1 < cgv3 * WidthColseToMin)
                                         {
-                                            DEFECT_TYPE dent_type = DEFECT_TYPE.DENT;
                                             if (paraminfo.bLineWidthInsufficient && paraminfo.iLineWidthInsufficientLength > paraminfo.Widthlength &&
                                                 iLineLWCount < paraminfo.iLineWidthInsufficientLength)
                                             {
@@ -2309,7 +2306,7 @@ namespace CyroTec
                                             }
                                             else 
                                             {
-                                                RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, dent_type,
+                                                RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.DENT,
                                                         (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curH, iWidthDefectIdx, index);
                                             }
                                         }
@@ -2324,7 +2321,6 @@ namespace CyroTec
                                         //
                                         if (cgv1 > 0 && cgv1 > cgv2 * WidthColseToMax && cgv1 > cgv3 * WidthColseToMax)
                                         {
-                                            DEFECT_TYPE extra_type = DEFECT_TYPE.EXTRA;
                                             if (paraminfo.bLineWidthExcessive && paraminfo.iLineWidthExcessiveLength > paraminfo.WidthExtraLength &&
                                                     iLineLWCount < paraminfo.iLineWidthExcessiveLength)
                                             {
@@ -2332,7 +2328,7 @@ namespace CyroTec
                                             }
                                             else
                                             {
-                                                RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, extra_type,
+                                                RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.EXTRA,
                                                         (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curH, iWidthDefectIdx, index);
                                             }
                                         }
