@@ -300,15 +300,15 @@ namespace CyroTec
                 // 1.2.
                 float WidthMinFloat = 1.0f - paraminfo.WidthPercent;
                 float WidthMaxFloat = 1.0f + paraminfo.WidthExtraPercent;
-                float WidthColseToMin = WidthMinFloat + 0.1f;
-                float WidthColseToMax = WidthMaxFloat - 0.05f;
+                float WidthCloseToMin = WidthMinFloat + 0.1f;
+                float WidthCloseToMax = WidthMaxFloat - 0.05f;
                 float cgv1 = 0.0f;
                 float cgv2 = 0.0f;
                 float cgv3 = 0.0f;
                 float WidthInsufficientFloat = 1.0f - paraminfo.wtLineWidthInsufficientPercent;  //for line width insufficient
                 float WidthExcessiveFloat = 1.0f + paraminfo.wtLineWidthExcessivePercent;        //for line width excessive
-                float WidthInsufficientColseToMin = WidthInsufficientFloat + 0.1f;               //for line width insufficient
-                float WidthExcessiveColseToMax = WidthExcessiveFloat - 0.1f;                     //for line width excessive
+                float WidthInsufficientCloseToMin = WidthInsufficientFloat + 0.1f;               //for line width insufficient
+                float WidthExcessiveCloseToMax = WidthExcessiveFloat - 0.1f;                     //for line width excessive
                 float WidthDentRatio = 1.0f - paraminfo.wtGoldenDentRatio;
 
                 // BufferTimeOverlay(PreView or PP)
@@ -1261,7 +1261,7 @@ namespace CyroTec
                                         WidthDefectCheck(paraminfo, bWdMinPara, bWdDeftDent, fWd, cache_fwdh_i, 
                                                          iEdgeMax, paraminfo.Widthlength, ref cgv1, ref cgv2, ref cgv3, ref iLastDentIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
                                         //
-                                        if (cgv1 > 0 && cgv1 <= cgv2 * WidthColseToMin && cgv1 <= cgv3 * WidthColseToMin)
+                                        if (cgv1 > 0 && cgv1 <= cgv2 * WidthCloseToMin && cgv1 <= cgv3 * WidthCloseToMin)
                                         {
                                             // A dent shorter than a configured longer
                                             // insufficient-width length is not reported as a dent
@@ -1286,7 +1286,7 @@ namespace CyroTec
                                         WidthExtraCheck(paraminfo, bWdMinPara, bWdDeftExtra, fWd, dirh, cache_fwdh_i,
                                                         iEdgeMax, paraminfo.WidthExtraLength, ref cgv1, ref cgv2, ref cgv3, ref iLastExtraIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
                                         //
-                                        if (cgv1 > 0 && cgv1 >= cgv2 * WidthColseToMax && cgv1 >= cgv3 * WidthColseToMax)
+                                        if (cgv1 > 0 && cgv1 >= cgv2 * WidthCloseToMax && cgv1 >= cgv3 * WidthCloseToMax)
                                         {
                                             if (paraminfo.bLineWidthExcessive && paraminfo.iLineWidthExcessiveLength > paraminfo.WidthExtraLength &&
                                                     iLineLWCount < paraminfo.iLineWidthExcessiveLength)
@@ -1308,7 +1308,7 @@ namespace CyroTec
                                         WidthInsufficientCheck(paraminfo, bWdMinPara, bWdInsufficient, fWd, cache_fwdh_i,
                                                          iEdgeMax, paraminfo.iLineWidthInsufficientLength, ref cgv1, ref cgv2, ref cgv3, ref iLastLineWidthInsIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
                                         //
-                                        if (cgv1 > 0 && cgv1 <= cgv2 * WidthInsufficientColseToMin && cgv1 <= cgv3 * WidthInsufficientColseToMin)
+                                        if (cgv1 > 0 && cgv1 <= cgv2 * WidthInsufficientCloseToMin && cgv1 <= cgv3 * WidthInsufficientCloseToMin)
                                         {
                                             RecordDefect(infoInsp, paraminfo, ph, ptmShifts, regh, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH_INSUFFICIENT,
                                                          (int)UTDEFINE.TYPE_VH.HORIZON, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curH, iWidthDefectIdx, index);
@@ -1322,7 +1322,7 @@ namespace CyroTec
                                         WidthExcessiveCheck(paraminfo, bWdMinPara, bWdExcessive, fWd, dirh, cache_fwdh_i,
                                                         iEdgeMax, paraminfo.iLineWidthExcessiveLength, ref cgv1, ref cgv2, ref cgv3, ref iLastLineWidthExcIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
                                         //
-                                        if (cgv1 > 0 && cgv1 >= cgv2 * WidthExcessiveColseToMax && cgv1 >= cgv3 * WidthExcessiveColseToMax)
+                                        if (cgv1 > 0 && cgv1 >= cgv2 * WidthExcessiveCloseToMax && cgv1 >= cgv3 * WidthExcessiveCloseToMax)
                                         {
                                             RecordDefect(infoInsp, paraminfo, ph, ptmShifts, regh, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH_EXCESSIVE,
                                                          (int)UTDEFINE.TYPE_VH.HORIZON, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curH, iWidthDefectIdx, index);
@@ -2297,7 +2297,7 @@ namespace CyroTec
                                         WidthDefectCheck(paraminfo, bWdMinPara, bWdDeftDent, fWd, cache_fwdv_i,
                                                          iEdgeMax, paraminfo.Widthlength, ref cgv1, ref cgv2, ref cgv3, ref iLastDentIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
                                         //
-                                        if (cgv1 > 0 && cgv1 < cgv2 * WidthColseToMin && cgv1 < cgv3 * WidthColseToMin)
+                                        if (cgv1 > 0 && cgv1 < cgv2 * WidthCloseToMin && cgv1 < cgv3 * WidthCloseToMin)
                                         {
                                             if (paraminfo.bLineWidthInsufficient && paraminfo.iLineWidthInsufficientLength > paraminfo.Widthlength &&
                                                 iLineLWCount < paraminfo.iLineWidthInsufficientLength)
@@ -2319,7 +2319,7 @@ namespace CyroTec
                                         WidthExtraCheck(paraminfo, bWdMinPara, bWdDeftExtra, fWd, dirv, cache_fwdv_i,
                                                         iEdgeMax, paraminfo.WidthExtraLength, ref cgv1, ref cgv2, ref cgv3, ref iLastExtraIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
                                         //
-                                        if (cgv1 > 0 && cgv1 > cgv2 * WidthColseToMax && cgv1 > cgv3 * WidthColseToMax)
+                                        if (cgv1 > 0 && cgv1 > cgv2 * WidthCloseToMax && cgv1 > cgv3 * WidthCloseToMax)
                                         {
                                             if (paraminfo.bLineWidthExcessive && paraminfo.iLineWidthExcessiveLength > paraminfo.WidthExtraLength &&
                                                     iLineLWCount < paraminfo.iLineWidthExcessiveLength)
@@ -2341,7 +2341,7 @@ namespace CyroTec
                                         WidthInsufficientCheck(paraminfo, bWdMinPara, bWdInsufficient, fWd, cache_fwdv_i, 
                                                          iEdgeMax, paraminfo.iLineWidthInsufficientLength, ref cgv1, ref cgv2, ref cgv3, ref iLastLineWidthInsIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
                                         //
-                                        if (cgv1 > 0 && cgv1 < cgv2 * WidthInsufficientColseToMin && cgv1 < cgv3 * WidthInsufficientColseToMin)
+                                        if (cgv1 > 0 && cgv1 < cgv2 * WidthInsufficientCloseToMin && cgv1 < cgv3 * WidthInsufficientCloseToMin)
                                         {
                                             RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH_INSUFFICIENT,
                                                          (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curH, iWidthDefectIdx, index);
@@ -2355,7 +2355,7 @@ namespace CyroTec
                                         WidthExcessiveCheck(paraminfo, bWdMinPara, bWdExcessive, fWd, dirv, cache_fwdv_i,
                                                         iEdgeMax, paraminfo.iLineWidthExcessiveLength, ref cgv1, ref cgv2, ref cgv3, ref iLastLineWidthExcIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
                                         //
-                                        if (cgv1 > 0 && cgv1 > cgv2 * WidthExcessiveColseToMax && cgv1 > cgv3 * WidthExcessiveColseToMax)
+                                        if (cgv1 > 0 && cgv1 > cgv2 * WidthExcessiveCloseToMax && cgv1 > cgv3 * WidthExcessiveCloseToMax)
                                         {
                                             RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH_EXCESSIVE,
                                                          (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curH, iWidthDefectIdx, index);
