@@ -1501,14 +1501,14 @@ namespace CyroTec
                 #region 直向_直線檢測
                 // The shift-boundary state is cleared before the vertical lines are scanned.
                 bShiftBoundary = false;
-                for (int curH = 0; curH < iLineMax; curH++)
+                for (int curV = 0; curV < iLineMax; curV++)
                 {
-                    List<Point> pv   = lineinfo.pv[curH];
-                    List<bool> blwv  = lineinfo.blwv[curH];
-                    List<int>  wdv   = lineinfo.wdv[curH];
-                    List<int>  regv  = lineinfo.regv[curH];
-                    List<int>  dirv  = lineinfo.dirv[curH];
-                    List<PointF> fextv = lineinfo.fextv[curH];
+                    List<Point> pv   = lineinfo.pv[curV];
+                    List<bool> blwv  = lineinfo.blwv[curV];
+                    List<int>  wdv   = lineinfo.wdv[curV];
+                    List<int>  regv  = lineinfo.regv[curV];
+                    List<int>  dirv  = lineinfo.dirv[curV];
+                    List<PointF> fextv = lineinfo.fextv[curV];
                     int iEdgeMax = pv.Count();
                     int dataNum = Math.Min(iEdgeMax + 20, lineinfo.iBufferSize);
                     int iEdgeNum = 0;
@@ -1535,7 +1535,7 @@ namespace CyroTec
                     Array.Clear(ptDBLineSkeleton, 0, dataNum);
                     pv.CopyTo(ptDBLineSkeleton);
                     cache_fwdv_i.Clear();
-                    cache_fwdv_i.AddRange(lineinfo.fwdv[curH]);
+                    cache_fwdv_i.AddRange(lineinfo.fwdv[curV]);
                     iShift = 0;
                     preIndex = -1;
                     // Sample 0 is never measured, so sample 1 is measured, not copied.
@@ -1555,17 +1555,17 @@ namespace CyroTec
                         fWdExcessive[index] = cache_fwdv_i[index] * WidthExcessiveFloat;
                     }
                     //
-                    if (lineinfo.epv[curH, 0] <= 0) {
+                    if (lineinfo.epv[curV, 0] <= 0) {
                         tmpStart = 1;
                     }
                     else {
-                        tmpStart = lineinfo.epv[curH,0];
+                        tmpStart = lineinfo.epv[curV,0];
                     }
-                    if (lineinfo.epv[curH, 1] >= (iEdgeMax-1)) {
+                    if (lineinfo.epv[curV, 1] >= (iEdgeMax-1)) {
                         tmpEnd = iEdgeMax-1;
                     }
                     else {
-                        tmpEnd = lineinfo.epv[curH,1];
+                        tmpEnd = lineinfo.epv[curV,1];
                     }
                     iLWMin1 = tmpStart + paraminfo.ep;
                     iLWMin2 = tmpEnd - paraminfo.ep;
@@ -1588,11 +1588,11 @@ namespace CyroTec
                         fWdCount[index] += fWdCount[index - 1];
 
                         // Debug breakpoint by line index or skeleton pos.
-                        if ((curH == ptBreakLineIndex.X && index == ptBreakLineIndex.Y) ||
+                        if ((curV == ptBreakLineIndex.X && index == ptBreakLineIndex.Y) ||
                             (ptLW.X == ptBreakCoordinate.X && ptLW.Y == ptBreakCoordinate.Y))
                         {
                             preIndex = iCurTestIdx = index;
-                            Console.WriteLine("\nV,ptLW:"+ptLW.ToString()+ ",Line:" + curH + ",Index:" + index);
+                            Console.WriteLine("\nV,ptLW:"+ptLW.ToString()+ ",Line:" + curV + ",Index:" + index);
                         }
                         else
                         {
@@ -2046,22 +2046,22 @@ namespace CyroTec
                         stopwatch.Stop();   // debug info only!!
                         stopwatch5.Start(); // debug info only!!
                         //
-                        if (lineinfo.epv[curH, 0] <= 0) {
+                        if (lineinfo.epv[curV, 0] <= 0) {
                             tmpStart = 1;
                         }
                         else {
-                            tmpStart = lineinfo.epv[curH,0];
+                            tmpStart = lineinfo.epv[curV,0];
                         }
-                        if (lineinfo.epv[curH, 1] >= (iEdgeMax-1)) {
+                        if (lineinfo.epv[curV, 1] >= (iEdgeMax-1)) {
                             tmpEnd = iEdgeMax-1;
                         }
                         else {
-                            tmpEnd = lineinfo.epv[curH,1];
+                            tmpEnd = lineinfo.epv[curV,1];
                         }
                         //
                         if (bC45BoundaryProtection)
                         {
-                            if (lineinfo.epv[curH, 0] != -1 && (tmpStart + paraminfo.ep2) >= 2)
+                            if (lineinfo.epv[curV, 0] != -1 && (tmpStart + paraminfo.ep2) >= 2)
                             {
                                 iLW1_44 = tmpStart + paraminfo.ep2;
                             }
@@ -2069,7 +2069,7 @@ namespace CyroTec
                             {
                                 iLW1_44 = 2;
                             }
-                            if (lineinfo.epv[curH, 1] != iEdgeMax + 1 && (iEdgeMax - tmpEnd + paraminfo.ep2) >= 2)
+                            if (lineinfo.epv[curV, 1] != iEdgeMax + 1 && (iEdgeMax - tmpEnd + paraminfo.ep2) >= 2)
                             {
                                 iLW2_44 = tmpEnd - paraminfo.ep2;
                             }
@@ -2086,7 +2086,7 @@ namespace CyroTec
                             }
                         }
                         //
-                        if (lineinfo.epv[curH, 0] == -1)
+                        if (lineinfo.epv[curV, 0] == -1)
                         {
                             iOPCheck1 = tmpStart;
                             iLWMin1 = tmpStart;
@@ -2098,7 +2098,7 @@ namespace CyroTec
                             iLWMin1 = tmpStart + paraminfo.ep;
                             iLW1 = tmpStart + paraminfo.ep;
                         }
-                        if (lineinfo.epv[curH, 1] == (iEdgeMax + 1))
+                        if (lineinfo.epv[curV, 1] == (iEdgeMax + 1))
                         {
                             iOPCheck2 = tmpEnd;
                             iLWMin2 = tmpEnd;
@@ -2170,7 +2170,7 @@ namespace CyroTec
                                         if (!paraminfo.bOpenFullCheck || bOpenCheck)
                                         {
                                             RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.OPEN,
-                                                         (int)UTDEFINE.TYPE_VH.VERTICAL, 0, iLineLWSum, iLineLWCount, fCurrentWidthAvg, 0, curH, iDefectPos, index);
+                                                         (int)UTDEFINE.TYPE_VH.VERTICAL, 0, iLineLWSum, iLineLWCount, fCurrentWidthAvg, 0, curV, iDefectPos, index);
                                         }
                                     }
                                 }
@@ -2189,7 +2189,7 @@ namespace CyroTec
                                     if (iDefectPos >= iLW1 && iDefectPos < iLW2)
                                     {
                                         RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_LIGHT,
-                                                     (int)UTDEFINE.TYPE_VH.VERTICAL, 0, iLineLWSum, iLineLWCount, fCurrentWidthAvg, 0, curH, iDefectPos, index);
+                                                     (int)UTDEFINE.TYPE_VH.VERTICAL, 0, iLineLWSum, iLineLWCount, fCurrentWidthAvg, 0, curV, iDefectPos, index);
                                     }
                                 }
                                 if (iLastLineOPIdx == index)
@@ -2209,7 +2209,7 @@ namespace CyroTec
                                     if (iDefectPos >= iLW1 && iDefectPos < iLW2)
                                     {
                                         RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_SKEW,
-                                                     (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, 0, fSkewShift, curH, iDefectPos, index);
+                                                     (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, 0, fSkewShift, curV, iDefectPos, index);
                                     }
                                 }
                                 if (iLastSkewOpenIdx == index)
@@ -2222,7 +2222,7 @@ namespace CyroTec
                                     if (iDefectPos >= iLW1 && iDefectPos < iLW2)
                                     {
                                         RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_SHADE,
-                                                     (int)UTDEFINE.TYPE_VH.VERTICAL, 0, 0, iLineLWCount, 0, 0, curH, iDefectPos, index);
+                                                     (int)UTDEFINE.TYPE_VH.VERTICAL, 0, 0, iLineLWCount, 0, 0, curV, iDefectPos, index);
                                     }
                                 }
                                 if (iLineShadeCheckIndex == index)
@@ -2248,7 +2248,7 @@ namespace CyroTec
                                             if (!paraminfo.paramLineDent2[i].bDent2CorrelationFilter || fCorrScore < paraminfo.paramLineDent2[i].fDent2CorrelationScore)
                                             {
                                                 RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.DENT2,
-                                                             (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, fSkewShift, curH, iDefectPos, index, i);
+                                                             (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, fSkewShift, curV, iDefectPos, index, i);
                                             }
                                         }
                                     }
@@ -2274,7 +2274,7 @@ namespace CyroTec
                                         if (!paraminfo.bExtra2CorrelationFilter || fCorrScore < paraminfo.fExtra2CorrelationScore)
                                         {
                                             RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.EXTRA2,
-                                                         (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curH, iDefectPos, index);
+                                                         (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curV, iDefectPos, index);
                                         }
                                     }
                                 }
@@ -2307,7 +2307,7 @@ namespace CyroTec
                                             else 
                                             {
                                                 RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.DENT,
-                                                        (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curH, iWidthDefectIdx, index);
+                                                        (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curV, iWidthDefectIdx, index);
                                             }
                                         }
                                     }
@@ -2329,7 +2329,7 @@ namespace CyroTec
                                             else
                                             {
                                                 RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.EXTRA,
-                                                        (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curH, iWidthDefectIdx, index);
+                                                        (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curV, iWidthDefectIdx, index);
                                             }
                                         }
                                     }
@@ -2344,7 +2344,7 @@ namespace CyroTec
                                         if (cgv1 > 0 && cgv1 < cgv2 * WidthInsufficientCloseToMin && cgv1 < cgv3 * WidthInsufficientCloseToMin)
                                         {
                                             RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH_INSUFFICIENT,
-                                                         (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curH, iWidthDefectIdx, index);
+                                                         (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curV, iWidthDefectIdx, index);
                                         }
                                     }
                                     #endregion
@@ -2358,7 +2358,7 @@ namespace CyroTec
                                         if (cgv1 > 0 && cgv1 > cgv2 * WidthExcessiveCloseToMax && cgv1 > cgv3 * WidthExcessiveCloseToMax)
                                         {
                                             RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH_EXCESSIVE,
-                                                         (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curH, iWidthDefectIdx, index);
+                                                         (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curV, iWidthDefectIdx, index);
                                         }
                                     }
                                     #endregion
@@ -2387,7 +2387,7 @@ namespace CyroTec
                                                 if (iLineWMinNum >= paraminfo.WidthMinLength)
                                                 {
                                                     RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH,
-                                                            (int)UTDEFINE.TYPE_VH.VERTICAL, fLineWMinSum / iLineWMinNum, 0, iLineWMinNum, 0, 0, curH, iLWMinIdx + (iLineWMinNum >> 1), index);
+                                                            (int)UTDEFINE.TYPE_VH.VERTICAL, fLineWMinSum / iLineWMinNum, 0, iLineWMinNum, 0, 0, curV, iLWMinIdx + (iLineWMinNum >> 1), index);
                                                 }
                                                 iLineWMinNum = 1;
                                                 fLineWMinSum = fWd[index];
@@ -2401,7 +2401,7 @@ namespace CyroTec
                                                 if (iLineWMinNum >= paraminfo.WidthMinLength)
                                                 {
                                                     RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH,
-                                                            (int)UTDEFINE.TYPE_VH.VERTICAL, fLineWMinSum / iLineWMinNum, 0, iLineWMinNum, 0, 0, curH, iLWMinIdx + (iLineWMinNum >> 1), index);
+                                                            (int)UTDEFINE.TYPE_VH.VERTICAL, fLineWMinSum / iLineWMinNum, 0, iLineWMinNum, 0, 0, curV, iLWMinIdx + (iLineWMinNum >> 1), index);
                                                 }
                                                 iLineWMinNum = 0;
                                                 fLineWMinSum = 0.0f;
@@ -2432,7 +2432,7 @@ namespace CyroTec
                                                 if (iLineWMaxNum >= paraminfo.WidthMaxLength)
                                                 {
                                                     RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH_EX,
-                                                            (int)UTDEFINE.TYPE_VH.VERTICAL, fLineWMaxSum / iLineWMaxNum, 0, iLineWMaxNum, 0, 0, curH, iLWMaxIdx + (iLineWMaxNum >> 1), index);
+                                                            (int)UTDEFINE.TYPE_VH.VERTICAL, fLineWMaxSum / iLineWMaxNum, 0, iLineWMaxNum, 0, 0, curV, iLWMaxIdx + (iLineWMaxNum >> 1), index);
                                                 }
                                                 iLineWMaxNum = 1;
                                                 fLineWMaxSum = fWd[index];
@@ -2446,7 +2446,7 @@ namespace CyroTec
                                                 if (iLineWMaxNum >= paraminfo.WidthMaxLength)
                                                 {
                                                     RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH_EX,
-                                                            (int)UTDEFINE.TYPE_VH.VERTICAL, fLineWMaxSum / iLineWMaxNum, 0, iLineWMaxNum, 0, 0, curH, iLWMaxIdx + (iLineWMaxNum >> 1), index);
+                                                            (int)UTDEFINE.TYPE_VH.VERTICAL, fLineWMaxSum / iLineWMaxNum, 0, iLineWMaxNum, 0, 0, curV, iLWMaxIdx + (iLineWMaxNum >> 1), index);
                                                 }
                                                 iLineWMaxNum = 0;
                                                 fLineWMaxSum = 0.0f;
@@ -2487,12 +2487,12 @@ namespace CyroTec
                         if (iLineWMinNum > 0 && iLineWMinNum >= paraminfo.WidthMinLength)
                         {
                             RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH,
-                                    (int)UTDEFINE.TYPE_VH.VERTICAL, fLineWMinSum / iLineWMinNum, 0, iLineWMinNum, 0, 0, curH, iLWMinIdx + (iLineWMinNum >> 1), iLineWMinIdx + 1);
+                                    (int)UTDEFINE.TYPE_VH.VERTICAL, fLineWMinSum / iLineWMinNum, 0, iLineWMinNum, 0, 0, curV, iLWMinIdx + (iLineWMinNum >> 1), iLineWMinIdx + 1);
                         }
                         if (iLineWMaxNum > 0 && iLineWMaxNum >= paraminfo.WidthMaxLength)
                         {
                             RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH_EX,
-                                    (int)UTDEFINE.TYPE_VH.VERTICAL, fLineWMaxSum / iLineWMaxNum, 0, iLineWMaxNum, 0, 0, curH, iLWMaxIdx + (iLineWMaxNum >> 1), iLineWMaxIdx + 1);
+                                    (int)UTDEFINE.TYPE_VH.VERTICAL, fLineWMaxSum / iLineWMaxNum, 0, iLineWMaxNum, 0, 0, curV, iLWMaxIdx + (iLineWMaxNum >> 1), iLineWMaxIdx + 1);
                         }
 
                         if (tmpDefectList.Count <= paraminfo.iLineMaxDefectCount)
