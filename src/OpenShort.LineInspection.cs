@@ -303,8 +303,8 @@ namespace CyroTec
                 float WidthCloseToMin = WidthMinFloat + 0.1f;
                 float WidthCloseToMax = WidthMaxFloat - 0.05f;
                 float cgv1 = 0.0f;
-                float cgv2 = 0.0f;
-                float cgv3 = 0.0f;
+                float fLastWidthAvg = 0.0f;
+                float fNextWidthAvg = 0.0f;
                 float WidthInsufficientFloat = 1.0f - paraminfo.wtLineWidthInsufficientPercent;  //for line width insufficient
                 float WidthExcessiveFloat = 1.0f + paraminfo.wtLineWidthExcessivePercent;        //for line width excessive
                 float WidthInsufficientCloseToMin = WidthInsufficientFloat + 0.1f;               //for line width insufficient
@@ -1259,9 +1259,9 @@ namespace CyroTec
                                     if (bWdDeftDent[index] && paraminfo.bDentCheck && index == iLastDentIdx)
                                     {
                                         WidthDefectCheck(paraminfo, bWdMinPara, bWdDeftDent, fWd, cache_fwdh_i, 
-                                                         iEdgeMax, paraminfo.Widthlength, ref cgv1, ref cgv2, ref cgv3, ref iLastDentIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
+                                                         iEdgeMax, paraminfo.Widthlength, ref cgv1, ref fLastWidthAvg, ref fNextWidthAvg, ref iLastDentIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
                                         //
-                                        if (cgv1 > 0 && cgv1 <= cgv2 * WidthCloseToMin && cgv1 <= cgv3 * WidthCloseToMin)
+                                        if (cgv1 > 0 && cgv1 <= fLastWidthAvg * WidthCloseToMin && cgv1 <= fNextWidthAvg * WidthCloseToMin)
                                         {
                                             // A dent shorter than a configured longer
                                             // insufficient-width length is not reported as a dent
@@ -1284,9 +1284,9 @@ namespace CyroTec
                                     if (bWdDeftExtra[index] && paraminfo.bExtraCheck && index == iLastExtraIdx)
                                     {
                                         WidthExtraCheck(paraminfo, bWdMinPara, bWdDeftExtra, fWd, dirh, cache_fwdh_i,
-                                                        iEdgeMax, paraminfo.WidthExtraLength, ref cgv1, ref cgv2, ref cgv3, ref iLastExtraIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
+                                                        iEdgeMax, paraminfo.WidthExtraLength, ref cgv1, ref fLastWidthAvg, ref fNextWidthAvg, ref iLastExtraIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
                                         //
-                                        if (cgv1 > 0 && cgv1 >= cgv2 * WidthCloseToMax && cgv1 >= cgv3 * WidthCloseToMax)
+                                        if (cgv1 > 0 && cgv1 >= fLastWidthAvg * WidthCloseToMax && cgv1 >= fNextWidthAvg * WidthCloseToMax)
                                         {
                                             if (paraminfo.bLineWidthExcessive && paraminfo.iLineWidthExcessiveLength > paraminfo.WidthExtraLength &&
                                                     iLineLWCount < paraminfo.iLineWidthExcessiveLength)
@@ -1306,9 +1306,9 @@ namespace CyroTec
                                     if (bWdInsufficient[index] && paraminfo.bLineWidthInsufficient && index == iLastLineWidthInsIdx)
                                     {
                                         WidthInsufficientCheck(paraminfo, bWdMinPara, bWdInsufficient, fWd, cache_fwdh_i,
-                                                         iEdgeMax, paraminfo.iLineWidthInsufficientLength, ref cgv1, ref cgv2, ref cgv3, ref iLastLineWidthInsIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
+                                                         iEdgeMax, paraminfo.iLineWidthInsufficientLength, ref cgv1, ref fLastWidthAvg, ref fNextWidthAvg, ref iLastLineWidthInsIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
                                         //
-                                        if (cgv1 > 0 && cgv1 <= cgv2 * WidthInsufficientCloseToMin && cgv1 <= cgv3 * WidthInsufficientCloseToMin)
+                                        if (cgv1 > 0 && cgv1 <= fLastWidthAvg * WidthInsufficientCloseToMin && cgv1 <= fNextWidthAvg * WidthInsufficientCloseToMin)
                                         {
                                             RecordDefect(infoInsp, paraminfo, ph, ptmShifts, regh, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH_INSUFFICIENT,
                                                          (int)UTDEFINE.TYPE_VH.HORIZON, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curH, iWidthDefectIdx, index);
@@ -1320,9 +1320,9 @@ namespace CyroTec
                                     if (bWdExcessive[index] && paraminfo.bLineWidthExcessive && index == iLastLineWidthExcIdx)
                                     {
                                         WidthExcessiveCheck(paraminfo, bWdMinPara, bWdExcessive, fWd, dirh, cache_fwdh_i,
-                                                        iEdgeMax, paraminfo.iLineWidthExcessiveLength, ref cgv1, ref cgv2, ref cgv3, ref iLastLineWidthExcIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
+                                                        iEdgeMax, paraminfo.iLineWidthExcessiveLength, ref cgv1, ref fLastWidthAvg, ref fNextWidthAvg, ref iLastLineWidthExcIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
                                         //
-                                        if (cgv1 > 0 && cgv1 >= cgv2 * WidthExcessiveCloseToMax && cgv1 >= cgv3 * WidthExcessiveCloseToMax)
+                                        if (cgv1 > 0 && cgv1 >= fLastWidthAvg * WidthExcessiveCloseToMax && cgv1 >= fNextWidthAvg * WidthExcessiveCloseToMax)
                                         {
                                             RecordDefect(infoInsp, paraminfo, ph, ptmShifts, regh, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH_EXCESSIVE,
                                                          (int)UTDEFINE.TYPE_VH.HORIZON, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curH, iWidthDefectIdx, index);
@@ -2295,9 +2295,9 @@ namespace CyroTec
                                     if (bWdDeftDent[index] && paraminfo.bDentCheck && index == iLastDentIdx)
                                     {
                                         WidthDefectCheck(paraminfo, bWdMinPara, bWdDeftDent, fWd, cache_fwdv_i,
-                                                         iEdgeMax, paraminfo.Widthlength, ref cgv1, ref cgv2, ref cgv3, ref iLastDentIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
+                                                         iEdgeMax, paraminfo.Widthlength, ref cgv1, ref fLastWidthAvg, ref fNextWidthAvg, ref iLastDentIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
                                         //
-                                        if (cgv1 > 0 && cgv1 < cgv2 * WidthCloseToMin && cgv1 < cgv3 * WidthCloseToMin)
+                                        if (cgv1 > 0 && cgv1 < fLastWidthAvg * WidthCloseToMin && cgv1 < fNextWidthAvg * WidthCloseToMin)
                                         {
                                             if (paraminfo.bLineWidthInsufficient && paraminfo.iLineWidthInsufficientLength > paraminfo.Widthlength &&
                                                 iLineLWCount < paraminfo.iLineWidthInsufficientLength)
@@ -2317,9 +2317,9 @@ namespace CyroTec
                                     if (bWdDeftExtra[index] && paraminfo.bExtraCheck && index == iLastExtraIdx)
                                     {
                                         WidthExtraCheck(paraminfo, bWdMinPara, bWdDeftExtra, fWd, dirv, cache_fwdv_i,
-                                                        iEdgeMax, paraminfo.WidthExtraLength, ref cgv1, ref cgv2, ref cgv3, ref iLastExtraIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
+                                                        iEdgeMax, paraminfo.WidthExtraLength, ref cgv1, ref fLastWidthAvg, ref fNextWidthAvg, ref iLastExtraIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
                                         //
-                                        if (cgv1 > 0 && cgv1 > cgv2 * WidthCloseToMax && cgv1 > cgv3 * WidthCloseToMax)
+                                        if (cgv1 > 0 && cgv1 > fLastWidthAvg * WidthCloseToMax && cgv1 > fNextWidthAvg * WidthCloseToMax)
                                         {
                                             if (paraminfo.bLineWidthExcessive && paraminfo.iLineWidthExcessiveLength > paraminfo.WidthExtraLength &&
                                                     iLineLWCount < paraminfo.iLineWidthExcessiveLength)
@@ -2339,9 +2339,9 @@ namespace CyroTec
                                     if (bWdInsufficient[index] && paraminfo.bLineWidthInsufficient && index == iLastLineWidthInsIdx)
                                     {
                                         WidthInsufficientCheck(paraminfo, bWdMinPara, bWdInsufficient, fWd, cache_fwdv_i, 
-                                                         iEdgeMax, paraminfo.iLineWidthInsufficientLength, ref cgv1, ref cgv2, ref cgv3, ref iLastLineWidthInsIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
+                                                         iEdgeMax, paraminfo.iLineWidthInsufficientLength, ref cgv1, ref fLastWidthAvg, ref fNextWidthAvg, ref iLastLineWidthInsIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
                                         //
-                                        if (cgv1 > 0 && cgv1 < cgv2 * WidthInsufficientCloseToMin && cgv1 < cgv3 * WidthInsufficientCloseToMin)
+                                        if (cgv1 > 0 && cgv1 < fLastWidthAvg * WidthInsufficientCloseToMin && cgv1 < fNextWidthAvg * WidthInsufficientCloseToMin)
                                         {
                                             RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH_INSUFFICIENT,
                                                          (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curV, iWidthDefectIdx, index);
@@ -2353,9 +2353,9 @@ namespace CyroTec
                                     if (bWdExcessive[index] && paraminfo.bLineWidthExcessive && index == iLastLineWidthExcIdx)
                                     {
                                         WidthExcessiveCheck(paraminfo, bWdMinPara, bWdExcessive, fWd, dirv, cache_fwdv_i,
-                                                        iEdgeMax, paraminfo.iLineWidthExcessiveLength, ref cgv1, ref cgv2, ref cgv3, ref iLastLineWidthExcIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
+                                                        iEdgeMax, paraminfo.iLineWidthExcessiveLength, ref cgv1, ref fLastWidthAvg, ref fNextWidthAvg, ref iLastLineWidthExcIdx, ref iWidthDefectIdx, ref iLineLWCount, ref fCurrentWidthAvg);
                                         //
-                                        if (cgv1 > 0 && cgv1 > cgv2 * WidthExcessiveCloseToMax && cgv1 > cgv3 * WidthExcessiveCloseToMax)
+                                        if (cgv1 > 0 && cgv1 > fLastWidthAvg * WidthExcessiveCloseToMax && cgv1 > fNextWidthAvg * WidthExcessiveCloseToMax)
                                         {
                                             RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.LINE_WIDTH_EXCESSIVE,
                                                          (int)UTDEFINE.TYPE_VH.VERTICAL, cgv1, 0, iLineLWCount, fCurrentWidthAvg, 0, curV, iWidthDefectIdx, index);
