@@ -134,7 +134,7 @@ namespace CyroTec
                 byte openGrayMax = paraminfo.openGrayMax;
                 float currentOpenOffsetAvg = 0.0f;
                 float lastOpenOffsetAvg = 0.0f;
-                bool bC = false;
+                bool bHistogramOpen = false;
 
                 int iGaugeExtRange = paraminfo.iGaugeExtRange;
                 int iGaugeExtRange2 = iGaugeExtRange * 2;
@@ -1113,15 +1113,15 @@ namespace CyroTec
                                         bool bOpenCheck = false;
                                         if (paraminfo.bOpenFullCheck)
                                         {
-                                            bC = false;
+                                            bHistogramOpen = false;
                                             // The histogram test is tried only for lines narrower
                                             // than 15 pixels. A positive histogram result confirms
                                             // the open without the full check.
                                             if (wdh[iDefectPos] < 15)
                                             {
-                                                bC = OpenDefectHistogramCheck(inspImgInfo, imgw, imgh, ph[iDefectPos], iLineLWCount, histogramVector);
+                                                bHistogramOpen = OpenDefectHistogramCheck(inspImgInfo, imgw, imgh, ph[iDefectPos], iLineLWCount, histogramVector);
                                             }
-                                            if (bC || OpenDefectFullCheck(infoInsp, paraminfo, iLW1, iLW2, index, index + iLineLWCount,
+                                            if (bHistogramOpen || OpenDefectFullCheck(infoInsp, paraminfo, iLW1, iLW2, index, index + iLineLWCount,
                                                                           iLineLWCount, ph.ToArray(), dirh, wdh,
                                                                           avgs, uiThresholdSum, uiThresholdCount))
                                             {
@@ -2155,12 +2155,12 @@ namespace CyroTec
                                         bool bOpenCheck = false;
                                         if (paraminfo.bOpenFullCheck)
                                         {
-                                            bC = false;
+                                            bHistogramOpen = false;
                                             if (wdv[iDefectPos] < 15)
                                             {
-                                                bC = OpenDefectHistogramCheck(inspImgInfo, imgw, imgh, pv[iDefectPos], iLineLWCount, histogramVector);
+                                                bHistogramOpen = OpenDefectHistogramCheck(inspImgInfo, imgw, imgh, pv[iDefectPos], iLineLWCount, histogramVector);
                                             }
-                                            if (bC || OpenDefectFullCheck(infoInsp, paraminfo, iLW1, iLW2, index, index + iLineLWCount,
+                                            if (bHistogramOpen || OpenDefectFullCheck(infoInsp, paraminfo, iLW1, iLW2, index, index + iLineLWCount,
                                                                           iLineLWCount, pv.ToArray(), dirv, wdv,
                                                                           avgs, uiThresholdSum, uiThresholdCount))
                                             {
