@@ -1110,7 +1110,7 @@ namespace CyroTec
                                     //
                                     if (iDefectPos >= iLW1 && iDefectPos < iLW2)
                                     {
-                                        bool bOpenCheck = false;
+                                        bool bOpenConfirmed = false;
                                         if (paraminfo.bOpenFullCheck)
                                         {
                                             bHistogramOpen = false;
@@ -1125,10 +1125,10 @@ namespace CyroTec
                                                                           iLineLWCount, ph.ToArray(), dirh, wdh,
                                                                           avgs, uiThresholdSum, uiThresholdCount))
                                             {
-                                                bOpenCheck = true;
+                                                bOpenConfirmed = true;
                                             }
                                         }
-                                        if (!paraminfo.bOpenFullCheck || bOpenCheck)
+                                        if (!paraminfo.bOpenFullCheck || bOpenConfirmed)
                                         {
                                             RecordDefect(infoInsp, paraminfo, ph, ptmShifts, regh, ref tmpDefectList, DEFECT_TYPE.OPEN,
                                                          (int)UTDEFINE.TYPE_VH.HORIZON, 0, iLineLWSum, iLineLWCount, fCurrentWidthAvg, 0, curH, iDefectPos, index);
@@ -2152,7 +2152,7 @@ namespace CyroTec
                                     //
                                     if (iDefectPos >= iLW1 && iDefectPos < iLW2)
                                     {
-                                        bool bOpenCheck = false;
+                                        bool bOpenConfirmed = false;
                                         if (paraminfo.bOpenFullCheck)
                                         {
                                             bHistogramOpen = false;
@@ -2164,10 +2164,10 @@ namespace CyroTec
                                                                           iLineLWCount, pv.ToArray(), dirv, wdv,
                                                                           avgs, uiThresholdSum, uiThresholdCount))
                                             {
-                                                bOpenCheck = true;
+                                                bOpenConfirmed = true;
                                             }
                                         }
-                                        if (!paraminfo.bOpenFullCheck || bOpenCheck)
+                                        if (!paraminfo.bOpenFullCheck || bOpenConfirmed)
                                         {
                                             RecordDefect(infoInsp, paraminfo, pv, ptmShifts, regv, ref tmpDefectList, DEFECT_TYPE.OPEN,
                                                          (int)UTDEFINE.TYPE_VH.VERTICAL, 0, iLineLWSum, iLineLWCount, fCurrentWidthAvg, 0, curV, iDefectPos, index);
