@@ -690,8 +690,8 @@ namespace CyroTec
                                         // This is the pixel at the far end of the gauge, iLengthLW
                                         // steps away. If either end is marked 255, the sample is
                                         // skipped.
-                                        byte* ptnoinsp45 = ptnoinsp + (staggered45 * rpitch + staggered) * iLengthLW;
-                                        if (*ptnoinsp == 255 || *ptnoinsp45 == 255)
+                                        byte* ptnoinspEnd = ptnoinsp + (staggered45 * rpitch + staggered) * iLengthLW;
+                                        if (*ptnoinsp == 255 || *ptnoinspEnd == 255)
                                         {
                                             avgs[index] = 0;
                                             bOpenInspBuffer[index] = bWdMinPara[index] = bLineShade[index] = bWdMinPara2[index] = bSkewDeft[index] = false;
@@ -1799,8 +1799,8 @@ namespace CyroTec
                                         byte* imgPt = (byte*)infoImageBestThreshold.pImgMem.ToPointer();
                                         int rpitch = infoImageBestThreshold.rowpitch;
                                         byte* ptnoinsp = imgPt + ptLW.Y * rpitch + ptLW.X;
-                                        byte* ptnoinsp45 = ptnoinsp + (staggered45 * rpitch + staggered) * iLengthLW;
-                                        if (*ptnoinsp == 255 || *ptnoinsp45 == 255)
+                                        byte* ptnoinspEnd = ptnoinsp + (staggered45 * rpitch + staggered) * iLengthLW;
+                                        if (*ptnoinsp == 255 || *ptnoinspEnd == 255)
                                         {
                                             avgs[index] = 0;
                                             bOpenInspBuffer[index] = bWdMinPara[index] = bLineShade[index] = bWdMinPara2[index] = bSkewDeft[index] = false;
