@@ -359,7 +359,7 @@ namespace CyroTec
                     int iLW1_44 = 0, iLW2_44 = 0;
                     int iOPCheckIndex = 0;
                     int staggered = 0, staggered45 = 0;
-                    int tmpSkewLength = 0;
+                    int iMaskStep = 0;
                     //
                     tmpDefectList.Clear();
                     // Only the first dataNum entries are cleared, not the whole buffer. The
@@ -893,20 +893,20 @@ namespace CyroTec
                                             // provisional inner range.
                                             if (index >= iLWMin1 && index < iLWMin2 && paraminfo.bCreateLineMask && outputLineMask != null && bWdMinPara2[index] && iLengthOP > 1)
                                             {
-                                                tmpSkewLength = 0; // value 0 is default value
+                                                iMaskStep = 0; // value 0 is default value
                                                 switch (dirh[index])
                                                 {
                                                     case (int)UTDEFINE.TYPE_DIRHV.DIR_45:
-                                                        tmpSkewLength = outputLineMask.rowpitch - 1;
+                                                        iMaskStep = outputLineMask.rowpitch - 1;
                                                         break;
                                                     case (int)UTDEFINE.TYPE_DIRHV.DIR_VERTICAL:
-                                                        tmpSkewLength = outputLineMask.rowpitch;
+                                                        iMaskStep = outputLineMask.rowpitch;
                                                         break;
                                                     case (int)UTDEFINE.TYPE_DIRHV.DIR_135:
-                                                        tmpSkewLength = outputLineMask.rowpitch + 1;
+                                                        iMaskStep = outputLineMask.rowpitch + 1;
                                                         break;
                                                 }
-                                                DrawLineMask(outputLineMask, ptOP, tmpSkewLength, iLengthOP);
+                                                DrawLineMask(outputLineMask, ptOP, iMaskStep, iLengthOP);
                                             }
                                             // Grey averages of 0 are summed but not counted, so
                                             // they do not lower the count-based average.
@@ -1518,7 +1518,7 @@ namespace CyroTec
                     int iLW1_44 = 0, iLW2_44 = 0;
                     int iOPCheckIndex = 0;
                     int staggered = 0, staggered45 = 0;
-                    int tmpSkewLength = 0;
+                    int iMaskStep = 0;
                     //
                     tmpDefectList.Clear();
                     Array.Clear(fGdWdSum, 0, dataNum);
@@ -1960,22 +1960,22 @@ namespace CyroTec
                                             }
                                             if (index >= iLWMin1 && index < iLWMin2 && paraminfo.bCreateLineMask && outputLineMask != null && bWdMinPara2[index] && iLengthOP > 1)
                                             {
-                                                tmpSkewLength = 0; // value 0 is default value
+                                                iMaskStep = 0; // value 0 is default value
                                                 switch (dirv[index])
                                                 {
                                                     case (int)UTDEFINE.TYPE_DIRHV.DIR_HORIZONTAL:
-                                                        tmpSkewLength = 1;
+                                                        iMaskStep = 1;
                                                         break;
                                                     case (int)UTDEFINE.TYPE_DIRHV.DIR_45:
-                                                        tmpSkewLength = outputLineMask.rowpitch - 1;
+                                                        iMaskStep = outputLineMask.rowpitch - 1;
                                                         break;
                                                     case (int)UTDEFINE.TYPE_DIRHV.DIR_VERTICAL:
                                                         break;
                                                     case (int)UTDEFINE.TYPE_DIRHV.DIR_135:
-                                                        tmpSkewLength = outputLineMask.rowpitch + 1;
+                                                        iMaskStep = outputLineMask.rowpitch + 1;
                                                         break;
                                                 }
-                                                DrawLineMask(outputLineMask, ptOP, tmpSkewLength, iLengthOP);
+                                                DrawLineMask(outputLineMask, ptOP, iMaskStep, iLengthOP);
                                             }
                                             uiThresholdSum[index] += avgs[index];
                                             if (avgs[index] > 0)
