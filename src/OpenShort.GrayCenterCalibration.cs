@@ -31,7 +31,7 @@ namespace CyroTec
                 pt.Y--;
 
             // The address assumes one byte per pixel, with rowpitch bytes per row.
-            byte* p = (byte*)info.pImgMem + pt.Y * (int)info.rowpitch + pt.X;
+            byte* p = (byte*)info.pImgMem + pt.Y * info.rowpitch + pt.X;
             byte* bp = p;
             int PV = 0, maxPV = 255 * 3, minPV = 0, cnt = 0;
 
@@ -49,7 +49,7 @@ namespace CyroTec
             {
 
                 // This is the sum of three vertically adjacent pixels, so PV ranges from 0 to 765.
-                PV = side1[y] = (int)((*(p) + *(p - info.rowpitch) + *(p + info.rowpitch)));
+                PV = side1[y] = *(p) + *(p - info.rowpitch) + *(p + info.rowpitch);
                 // In this pass minPV tracks the running maximum and maxPV the running minimum.
                 // Only their average is used, so the swapped roles do not change the threshold.
                 if (PV > minPV)
@@ -64,7 +64,7 @@ namespace CyroTec
 
             for (int y = 0; y < sh_1; y++)
             {
-                PV = side2[y] = (int)((*(p) + *(p - info.rowpitch) + *(p + info.rowpitch)));
+                PV = side2[y] = *(p) + *(p - info.rowpitch) + *(p + info.rowpitch);
                 if (PV > minPV)
                     minPV = PV;
                 if (PV < maxPV)
@@ -181,7 +181,7 @@ namespace CyroTec
             for (int y = 0; y < sw_1; y++)
             {
 
-                PV = (int)((*(p) + *(p - info.rowpitch) + *(p + info.rowpitch)));
+                PV = *(p) + *(p - info.rowpitch) + *(p + info.rowpitch);
                 if (PV > maxPV)
                     maxPV = PV;
                 if (PV < minPV)
@@ -192,7 +192,7 @@ namespace CyroTec
             for (int y = 0; y < sh_1; y++)
             {
 
-                PV = (int)((*(p) + *(p - info.rowpitch) + *(p + info.rowpitch)));
+                PV = *(p) + *(p - info.rowpitch) + *(p + info.rowpitch);
                 if (PV > maxPV)
                     maxPV = PV;
                 if (PV < minPV)
@@ -280,12 +280,12 @@ namespace CyroTec
             if (modiy == 1)
             {
                 pt.Y = ++sizeOfHeigAndWidt;
-                return (float)pt.Y;
+                return pt.Y;
             }
             else
             {
                 pt.Y = (sizeOfHeigAndWidt);
-                return (float)pt.Y + 0.5F;
+                return pt.Y + 0.5F;
             }
 
         }
@@ -312,7 +312,7 @@ namespace CyroTec
                 pt.X--;
             // The layout is the same as in the horizontal routine. Here the profile runs along the
             // row, with side 1 toward smaller X and side 2 toward larger X.
-            byte* p = (byte*)info.pImgMem + pt.Y * (int)info.rowpitch + pt.X;
+            byte* p = (byte*)info.pImgMem + pt.Y * info.rowpitch + pt.X;
             byte* bp = p;
             int PV = 0, maxPV = 255 * 3, minPV = 0, cnt = 0;
 
@@ -331,7 +331,7 @@ namespace CyroTec
             {
 
                 // This is the sum of three horizontally adjacent pixels, from 0 to 765.
-                PV = side1[y] = (int)((*(p) + *(p - 1) + *(p + 1)));
+                PV = side1[y] = *(p) + *(p - 1) + *(p + 1);
                 if (PV > minPV)
                     minPV = PV;
                 if (PV < maxPV)
@@ -344,7 +344,7 @@ namespace CyroTec
 
             for (int y = 0; y < sh_1; y++)
             {
-                PV = side2[y] = (int)((*(p) + *(p - 1) + *(p + 1)));
+                PV = side2[y] = *(p) + *(p - 1) + *(p + 1);
                 if (PV > minPV)
                     minPV = PV;
                 if (PV < maxPV)
@@ -453,7 +453,7 @@ namespace CyroTec
             for (int y = 0; y < sw_1; y++)
             {
 
-                PV = (int)((*(p) + *(p - 1) + *(p + 1)));
+                PV = *(p) + *(p - 1) + *(p + 1);
                 if (PV > maxPV)
                     maxPV = PV;
                 if (PV < minPV)
@@ -470,7 +470,7 @@ namespace CyroTec
             for (int y = 0; y < sh_1; y++)
             {
 
-                PV = (int)((*(p) + *(p - 1) + *(p + 1)));
+                PV = *(p) + *(p - 1) + *(p + 1);
                 if (PV > maxPV)
                     maxPV = PV;
                 if (PV < minPV)
@@ -501,7 +501,7 @@ namespace CyroTec
                 p = bp - sw_1;
                 for (int y = _upIndex - 1; y > 0 && cnt < wd; y--)
                 {
-                    PV = (int)(*(p) + *(p - 1) + *(p + 1));
+                    PV = *(p) + *(p - 1) + *(p + 1);
                     if ((PV) <= maxPV)
                         break; 
                     cnt++;
@@ -533,7 +533,7 @@ namespace CyroTec
                 p = bp + sh_1;
                 for (int y = _downIndex + 1; y < info.width - 1 && cnt < wd; y++)
                 {
-                    PV = (int)(*(p) + *(p - 1) + *(p + 1));
+                    PV = *(p) + *(p - 1) + *(p + 1);
                     if ((PV) <= maxPV)
                         break;
                     cnt++;
@@ -555,12 +555,12 @@ namespace CyroTec
             if (modiy == 1)
             {
                 pt.X = ++sizeOfHeigAndWidt;
-                return (float)pt.X;
+                return pt.X;
             }
             else
             {
                 pt.X = (sizeOfHeigAndWidt);
-                return (float)pt.X + 0.5F;
+                return pt.X + 0.5F;
             }
 
         }
@@ -599,7 +599,7 @@ namespace CyroTec
             }
 
 
-            byte* p = (byte*)info.pImgMem + pt.Y * (int)info.rowpitch + pt.X;
+            byte* p = (byte*)info.pImgMem + pt.Y * info.rowpitch + pt.X;
             byte* bp = p;
             int PV = 0, maxPV = 255 * 3, minPV = 0, cnt = 0;
 
@@ -628,7 +628,7 @@ namespace CyroTec
 
                 // Three consecutive samples along the diagonal are summed, giving a value from 0
                 // to 765.
-                PV = side1[y] = (int)((*p) + *(p - rpx_1) + *(p + rpx_1));
+                PV = side1[y] = (*p) + *(p - rpx_1) + *(p + rpx_1);
                 if (PV > minPV)
                     minPV = PV;
                 if (PV < maxPV)
@@ -640,7 +640,7 @@ namespace CyroTec
             p = bp;
             for (int y = 0; y < sh_1; y++)
             {
-                PV = side2[y] = (int)((*p) + *(p - rpx_1) + *(p + rpx_1));
+                PV = side2[y] = (*p) + *(p - rpx_1) + *(p + rpx_1);
                 if (PV > minPV)
                     minPV = PV;
                 if (PV < maxPV)
@@ -756,7 +756,7 @@ namespace CyroTec
             for (int y = 0; y < sw_1; y++)
             {
 
-                PV = (int)((*p) + *(p - rpx_1) + *(p + rpx_1));
+                PV = (*p) + *(p - rpx_1) + *(p + rpx_1);
                 if (PV > maxPV)
                     maxPV = PV;
                 if (PV < minPV)
@@ -768,7 +768,7 @@ namespace CyroTec
             for (int y = 0; y < sh_1; y++)
             {
 
-                PV = (int)((*p) + *(p - rpx_1) + *(p + rpx_1));
+                PV = (*p) + *(p - rpx_1) + *(p + rpx_1);
                 if (PV > maxPV)
                     maxPV = PV;
                 if (PV < minPV)
@@ -803,7 +803,7 @@ namespace CyroTec
                 // first.
                 while (upPt.X + cnt < info.width - 1 && upPt.Y - cnt > 0 && cnt < wd)
                 {
-                    PV = (int)((*(p) + *(p - rpx_1) + *(p + rpx_1)));
+                    PV = *(p) + *(p - rpx_1) + *(p + rpx_1);
                     if ((PV) <= maxPV)
                         break;
                     cnt++;
@@ -838,7 +838,7 @@ namespace CyroTec
                 p = bp + sh_1 * rpx_1;
                 while (downPt.X - cnt > 0 && downPt.Y + cnt < info.height - 1 && cnt < wd)
                 {
-                    PV = (int)((*(p) + *(p - rpx_1) + *(p + rpx_1)));
+                    PV = *(p) + *(p - rpx_1) + *(p + rpx_1);
                     if ((PV) <= maxPV)
                         break;
                     cnt++;
