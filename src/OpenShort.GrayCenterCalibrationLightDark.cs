@@ -593,7 +593,7 @@ namespace CyroTec
                 byte avg = *ptr0;
                 bool bIsPassedQuarter = false;
 
-                byte* ptr = (byte*)((byte*)infoInsp.pImgMem + pt_down.Y * infoInsp.rowpitch + pt_down.X);
+                byte* ptr = (byte*)infoInsp.pImgMem + pt_down.Y * infoInsp.rowpitch + pt_down.X;
                 int j = pt_down.X;
                 int i = 0;
                 int sum = 0;
@@ -649,7 +649,7 @@ namespace CyroTec
 
                 // Restarting from the left end of the window gives the rightward scan its own
                 // running sums. gl restarts at this window's end; only the min/max carry over.
-                ptr = (byte*)((byte*)infoInsp.pImgMem + pt_up.Y * infoInsp.rowpitch + pt_up.X);
+                ptr = (byte*)infoInsp.pImgMem + pt_up.Y * infoInsp.rowpitch + pt_up.X;
                 j = pt_up.X;
                 i = 0;
                 sum = 0;
@@ -734,7 +734,7 @@ namespace CyroTec
                 byte avg = *ptr0;
                 bool bIsPassedQuarter = false;
 
-                byte* ptr = (byte*)((byte*)infoInsp.pImgMem + pt_down.Y * infoInsp.rowpitch + pt_down.X);
+                byte* ptr = (byte*)infoInsp.pImgMem + pt_down.Y * infoInsp.rowpitch + pt_down.X;
                 int j = pt_down.Y;
                 int i = 0;
                 int sum = 0;
@@ -786,7 +786,7 @@ namespace CyroTec
                     ptr -= infoInsp.rowpitch;
                 }
 
-                ptr = (byte*)((byte*)infoInsp.pImgMem + pt_up.Y * infoInsp.rowpitch + pt_up.X);
+                ptr = (byte*)infoInsp.pImgMem + pt_up.Y * infoInsp.rowpitch + pt_up.X;
                 j = pt_up.Y;
                 i = 0;
                 sum = 0;
@@ -892,7 +892,7 @@ namespace CyroTec
                 byte avg = *ptr0;
                 bool bIsPassedQuarter = false;
 
-                byte* ptr = (byte*)((byte*)infoInsp.pImgMem + pt_down.Y * infoInsp.rowpitch + pt_down.X);
+                byte* ptr = (byte*)infoInsp.pImgMem + pt_down.Y * infoInsp.rowpitch + pt_down.X;
                 int k = pt_down.X;
                 int j = pt_down.Y;
                 int i = 0;
@@ -949,7 +949,7 @@ namespace CyroTec
                     ptr += wdA;
                 }
 
-                ptr = (byte*)((byte*)infoInsp.pImgMem + pt_up.Y * infoInsp.rowpitch + pt_up.X);
+                ptr = (byte*)infoInsp.pImgMem + pt_up.Y * infoInsp.rowpitch + pt_up.X;
                 k = pt_up.X;
                 j = pt_up.Y;
                 i = 0;
