@@ -274,17 +274,17 @@ namespace CyroTec
             // returns 12.5.
             int yAll = _upIndex + _downIndex;
 
-            int sizeOfHeigAndWidt = yAll >> 1;
-            int modiy = yAll - (sizeOfHeigAndWidt << 1);
+            int halfSum = yAll >> 1;
+            int parity = yAll - (halfSum << 1);
 
-            if (modiy == 1)
+            if (parity == 1)
             {
-                pt.Y = ++sizeOfHeigAndWidt;
+                pt.Y = ++halfSum;
                 return pt.Y;
             }
             else
             {
-                pt.Y = (sizeOfHeigAndWidt);
+                pt.Y = (halfSum);
                 return pt.Y + 0.5F;
             }
 
@@ -549,17 +549,17 @@ namespace CyroTec
             // returned as is. An even sum returns half plus 0.5.
             int xAll = _upIndex + _downIndex;
 
-            int sizeOfHeigAndWidt = xAll >> 1;
-            int modiy = xAll - (sizeOfHeigAndWidt << 1);
+            int halfSum = xAll >> 1;
+            int parity = xAll - (halfSum << 1);
 
-            if (modiy == 1)
+            if (parity == 1)
             {
-                pt.X = ++sizeOfHeigAndWidt;
+                pt.X = ++halfSum;
                 return pt.X;
             }
             else
             {
-                pt.X = (sizeOfHeigAndWidt);
+                pt.X = (halfSum);
                 return pt.X + 0.5F;
             }
 
@@ -858,19 +858,19 @@ namespace CyroTec
             // 1 = 14.
             int xAll = upPt.X + downPt.X;
 
-            int sizeOfHeigAndWidt = xAll >> 1;
+            int halfSum = xAll >> 1;
 
-            int modiy = xAll - (sizeOfHeigAndWidt << 1);
+            int parity = xAll - (halfSum << 1);
 
-            if (modiy == 1)
+            if (parity == 1)
             {
-                pt.X = ++sizeOfHeigAndWidt;
+                pt.X = ++halfSum;
                 pt.Y = (upPt.Y + downPt.Y) >> 1;
                 pt.Y += 1;
             }
             else
             {
-                pt.X = (sizeOfHeigAndWidt);
+                pt.X = (halfSum);
                 pt.Y = (upPt.Y + downPt.Y) >> 1;
             }
             // true means pt now holds the re-centred point.
