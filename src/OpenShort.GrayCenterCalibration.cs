@@ -216,7 +216,7 @@ namespace CyroTec
 
             }
 
-            int _upIndex = (pt.Y) - cnt;
+            int upEdge = (pt.Y) - cnt;
 
             // The edge lies beyond the scanned range, so the walk continues upward for at most wd
             // more rows, stopping before row 0.
@@ -224,7 +224,7 @@ namespace CyroTec
             {
                 cnt = 0; p = bp - sw_1 * info.rowpitch;
 
-                for (int y = _upIndex - 1; y > 0 && cnt < wd; y--)
+                for (int y = upEdge - 1; y > 0 && cnt < wd; y--)
                 {
                     if ((*(p) + *(p - info.rowpitch) + *(p + info.rowpitch)) <= maxPV)
                         break;
@@ -234,7 +234,7 @@ namespace CyroTec
                 // If wd rows passed without reaching the edge, the edge stays at the end of the
                 // scanned range instead of the extended position.
                 if (cnt < wd)
-                _upIndex = _upIndex - cnt;
+                upEdge = upEdge - cnt;
             }
 
 
@@ -249,13 +249,13 @@ namespace CyroTec
                 }
             }
 
-            int _downIndex = (pt.Y) + cnt;
+            int downEdge = (pt.Y) + cnt;
 
             // The same extension is applied downward, stopping before the last row.
             if (cnt == sh_1)
             {
                 cnt = 0; p = bp + sh_1 * info.rowpitch;
-                for (int y = _downIndex + 1; y < info.height - 1 && cnt < wd; y++)
+                for (int y = downEdge + 1; y < info.height - 1 && cnt < wd; y++)
                 {
                     if ((*(p) + *(p - info.rowpitch) + *(p + info.rowpitch)) <= maxPV)
                         break;
@@ -265,14 +265,14 @@ namespace CyroTec
 
 
                 if (cnt < wd)
-                _downIndex = _downIndex + cnt;
+                downEdge = downEdge + cnt;
             }
 
 
             // The centre is the midpoint of the two edges. An odd sum such as 10 + 15 = 25 sets
             // pt.Y to 13 and returns 13.0. An even sum such as 10 + 14 = 24 sets pt.Y to 12 and
             // returns 12.5.
-            int yAll = _upIndex + _downIndex;
+            int yAll = upEdge + downEdge;
 
             int halfSum = yAll >> 1;
             int parity = yAll - (halfSum << 1);
@@ -491,7 +491,7 @@ namespace CyroTec
 
             }
 
-            int _upIndex = (pt.X) - upIndex;
+            int upEdge = (pt.X) - upIndex;
 
             // The edge lies beyond the range, so the walk continues left for up to wd more
             // columns.
@@ -499,7 +499,7 @@ namespace CyroTec
             {
                 cnt = 0;
                 p = bp - sw_1;
-                for (int y = _upIndex - 1; y > 0 && cnt < wd; y--)
+                for (int y = upEdge - 1; y > 0 && cnt < wd; y--)
                 {
                     PV = *(p) + *(p - 1) + *(p + 1);
                     if ((PV) <= maxPV)
@@ -510,7 +510,7 @@ namespace CyroTec
 
                 // Reaching wd steps without finding the edge leaves the edge at the range end.
                 if (cnt < wd)
-                _upIndex = _upIndex - cnt;
+                upEdge = upEdge - cnt;
             }
 
 
@@ -524,14 +524,14 @@ namespace CyroTec
                 }
             }
 
-            int _downIndex = (pt.X) + downIndex;
+            int downEdge = (pt.X) + downIndex;
 
             // The same extension is applied to the right, stopping before the last column.
             if (downIndex == sh_1)
             {
                 cnt = 0;
                 p = bp + sh_1;
-                for (int y = _downIndex + 1; y < info.width - 1 && cnt < wd; y++)
+                for (int y = downEdge + 1; y < info.width - 1 && cnt < wd; y++)
                 {
                     PV = *(p) + *(p - 1) + *(p + 1);
                     if ((PV) <= maxPV)
@@ -541,13 +541,13 @@ namespace CyroTec
                 }
 
                 if (cnt < wd)
-                _downIndex = _downIndex + cnt;
+                downEdge = downEdge + cnt;
             }
 
 
             // The rounding matches the horizontal routine. An odd sum gives the upper integer,
             // returned as is. An even sum returns half plus 0.5.
-            int xAll = _upIndex + _downIndex;
+            int xAll = upEdge + downEdge;
 
             int halfSum = xAll >> 1;
             int parity = xAll - (halfSum << 1);
