@@ -355,7 +355,7 @@ namespace CyroTec
                 int i;
                 int j, sum, p, temp;
                 // gl_min collects the maximum gray and gl_max the minimum, despite their names.
-                byte avg = vGrays[iCen], gl_min = 0, gl_max = 255, gl = 0, gl_temp;
+                byte gl_cen = vGrays[iCen], gl_min = 0, gl_max = 255, gl = 0, gl_temp;
                 bool bIsPassedQuarter = false;
 
                 i = iRight;
@@ -382,7 +382,7 @@ namespace CyroTec
                 // The stop rule applies only when the contrast exceeds 50 and the centre is
                 // brighter than one third of the way from dark to bright. Example: a range of
                 // 40..190 puts that level at 90.
-                if (gl_min - gl_max > 50 && avg > gl_max + (gl_min - gl_max) / 3)
+                if (gl_min - gl_max > 50 && gl_cen > gl_max + (gl_min - gl_max) / 3)
                     bIsPassedQuarter = true;
                 p = sum;
                 int wd = j;
@@ -590,7 +590,7 @@ namespace CyroTec
                 int gl = 0;
                 int gl_temp = 0;
                 byte* ptr0 = (byte*)infoInsp.pImgMem + pt.Y * infoInsp.rowpitch + pt.X;
-                byte avg = *ptr0;
+                byte gl_cen = *ptr0;
                 bool bIsPassedQuarter = false;
 
                 byte* ptr = (byte*)infoInsp.pImgMem + pt_down.Y * infoInsp.rowpitch + pt_down.X;
@@ -612,7 +612,7 @@ namespace CyroTec
                     j--;
                     ptr -= 1;
                 }
-                if (gl_min - gl_max > 50 && avg > gl_max + (gl_min - gl_max) / 3)
+                if (gl_min - gl_max > 50 && gl_cen > gl_max + (gl_min - gl_max) / 3)
                     bIsPassedQuarter = true;
                 ext_temp = sum;
                 int wd = i;
@@ -731,7 +731,7 @@ namespace CyroTec
                 int gl = 0;
                 int gl_temp = 0;
                 byte* ptr0 = (byte*)infoInsp.pImgMem + pt.Y * infoInsp.rowpitch + pt.X;
-                byte avg = *ptr0;
+                byte gl_cen = *ptr0;
                 bool bIsPassedQuarter = false;
 
                 byte* ptr = (byte*)infoInsp.pImgMem + pt_down.Y * infoInsp.rowpitch + pt_down.X;
@@ -753,7 +753,7 @@ namespace CyroTec
                     j--;
                     ptr -= infoInsp.rowpitch;
                 }
-                if (gl_min - gl_max > 50 && avg > gl_max + (gl_min - gl_max) / 3)
+                if (gl_min - gl_max > 50 && gl_cen > gl_max + (gl_min - gl_max) / 3)
                     bIsPassedQuarter = true;
                 ext_temp = sum;
                 int wd = i;
@@ -889,7 +889,7 @@ namespace CyroTec
                 int gl_temp = 0;
 
                 byte* ptr0 = (byte*)infoInsp.pImgMem + pt.Y * infoInsp.rowpitch + pt.X;
-                byte avg = *ptr0;
+                byte gl_cen = *ptr0;
                 bool bIsPassedQuarter = false;
 
                 byte* ptr = (byte*)infoInsp.pImgMem + pt_down.Y * infoInsp.rowpitch + pt_down.X;
@@ -915,7 +915,7 @@ namespace CyroTec
                     k--;
                     ptr += wdA;
                 }
-                if (iMin - iMax > 50 && avg > iMax + (iMin - iMax) / 3)
+                if (iMin - iMax > 50 && gl_cen > iMax + (iMin - iMax) / 3)
                     bIsPassedQuarter = true;
                 ext_temp = sum;
                 int wd = i;
