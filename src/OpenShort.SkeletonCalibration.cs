@@ -46,7 +46,7 @@ namespace CyroTec
                 byte* ptrDest = (byte*)(infoInsp.pImgMem + ptShiftRight.Y * infoInsp.rowpitch + ptShiftRight.X);
                 int x = ptShiftRight.X, y = ptShiftRight.Y;
                 int ibuf = 0;//统计积分图的序列（1~Ext）
-                int sum = 0, sumPre;
+                int sum = 0, winLen;
                 int tmpX, tmpX1;
                 //后来中心Ptm →右下 =遇灰（黑底）掐断=→ 左上
                 for (; x >= ptShiftLeft.X && y >= ptShiftLeft.Y; x--, y--, ptrDest -= iPitchOffset)
@@ -69,8 +69,8 @@ namespace CyroTec
                     bBlack = true;
                 }
                 tmpX = sum;
-                sumPre = ibuf;
-                // This slides a window of sumPre pixels outward past the upper-left end, tracking
+                winLen = ibuf;
+                // This slides a window of winLen pixels outward past the upper-left end, tracking
                 // the brightest window sum. The offset stored is negative because the direction is
                 // toward smaller X and Y.
                 for (int i = 1; x >= 0 && y >= 0 && ibuf < iExt; i++, x--, y--, ptrDest -= iPitchOffset)
@@ -92,9 +92,9 @@ namespace CyroTec
                         }
                     }
                     // The prefix sums in imBuf give the window sum as the difference of two
-                    // entries; sumPre is the window length, so ibuf - sumPre is never negative
+                    // entries; winLen is the window length, so ibuf - winLen is never negative
                     // here.
-                    tmpX1 = sum - imBuf[ibuf - sumPre];
+                    tmpX1 = sum - imBuf[ibuf - winLen];
                     if (tmpX1 > tmpX)
                     {
                         tmpX = tmpX1;
@@ -133,7 +133,7 @@ namespace CyroTec
                             break;
                         }
                     }
-                    tmpX1 = sum - imBuf[ibuf - sumPre];
+                    tmpX1 = sum - imBuf[ibuf - winLen];
                     if (tmpX1 > tmpX)
                     {
                         tmpX = tmpX1;
@@ -170,7 +170,7 @@ namespace CyroTec
                 byte* ptrDest = (byte*)(infoInsp.pImgMem + ptShiftRight.Y * infoInsp.rowpitch + ptShiftRight.X);
                 int x = ptShiftRight.X;
                 int ibuf = 0;
-                int sum = 0, sumPre;
+                int sum = 0, winLen;
                 int tmpX;
                 int tmpX1;
                 //后来中心Ptm →右下 =遇灰（黑底）掐断=→ 左上
@@ -181,7 +181,7 @@ namespace CyroTec
                     ibuf++;
                 }
                 tmpX = sum;
-                sumPre = ibuf;
+                winLen = ibuf;
                 // The inverted variants look for the darkest window, not the brightest, because a
                 // gap is darker than the traces beside it. Note the strict '<', which keeps the
                 // earlier or centred position on ties.
@@ -189,7 +189,7 @@ namespace CyroTec
                 {
                     sum += ptrDest[0];
                     imBuf[ibuf] = (ushort)sum;
-                    tmpX1 = sum - imBuf[ibuf - sumPre];
+                    tmpX1 = sum - imBuf[ibuf - winLen];
                     // Comparing with '<' rather than '>' is the only difference from the
                     // bright-centre search; swapping it would pull the point onto a trace.
                     if (tmpX1 < tmpX)
@@ -209,14 +209,14 @@ namespace CyroTec
                     imBuf[ibuf] = (ushort)sum;
                     ibuf++;
                 }
-                // sumPre is taken again from the second pass's own window length, which can differ
+                // winLen is taken again from the second pass's own window length, which can differ
                 // from the first when the window was clipped at the image edge.
-                sumPre = ibuf;
+                winLen = ibuf;
                 for (int i = 1; x < infoInsp.width && ibuf < iExt; i++, x++, ptrDest++)
                 {
                     sum += ptrDest[0];
                     imBuf[ibuf] = (ushort)sum;
-                    tmpX1 = sum - imBuf[ibuf - sumPre];
+                    tmpX1 = sum - imBuf[ibuf - winLen];
                     if (tmpX1 < tmpX)
                     {
                         tmpX = tmpX1;
@@ -250,7 +250,7 @@ namespace CyroTec
                 byte* ptrDest = (byte*)(infoInsp.pImgMem + ptShiftRight.Y * infoInsp.rowpitch + ptShiftRight.X);
                 int y = ptShiftRight.Y;
                 int ibuf = 0;
-                int sum = 0, sumPre;
+                int sum = 0, winLen;
                 int tmpX, tmpX1;
                 //先来右下 -> 中心　　左上
                 for (; y >= ptShiftLeft.Y; y--, ptrDest -= infoInsp.rowpitch)
@@ -260,12 +260,12 @@ namespace CyroTec
                     ibuf++;
                 }
                 tmpX = sum;
-                sumPre = ibuf;
+                winLen = ibuf;
                 for (int i = 1; y >= 0 && ibuf < iExt; i++, y--, ptrDest -= infoInsp.rowpitch)
                 {
                     sum += ptrDest[0];
                     imBuf[ibuf] = (ushort)(sum);
-                    tmpX1 = sum - imBuf[ibuf - sumPre];
+                    tmpX1 = sum - imBuf[ibuf - winLen];
                     if (tmpX1 < tmpX)
                     {
                         tmpX = tmpX1;
@@ -283,12 +283,12 @@ namespace CyroTec
                     imBuf[ibuf] = (ushort)sum;
                     ibuf++;
                 }
-                sumPre = ibuf;
+                winLen = ibuf;
                 for (int i = 1; y < infoInsp.height && ibuf < iExt; i++, y++, ptrDest += infoInsp.rowpitch)
                 {
                     sum += ptrDest[0];
                     imBuf[ibuf] = (ushort)sum;
-                    tmpX1 = sum - imBuf[ibuf - sumPre];
+                    tmpX1 = sum - imBuf[ibuf - winLen];
                     if (tmpX1 < tmpX)
                     {
                         tmpX = tmpX1;
@@ -326,7 +326,7 @@ namespace CyroTec
                 byte* ptrDest = (byte*)(infoInsp.pImgMem + ptShiftRight.Y * infoInsp.rowpitch + ptShiftRight.X);
                 int x = ptShiftRight.X, y = ptShiftRight.Y;
                 int ibuf = 0;//统计积分图的序列（1~Ext）
-                int sum = 0, sumPre;
+                int sum = 0, winLen;
                 int tmpX, tmpX1;
                 for (; x >= ptShiftLeft.X && y <= ptShiftLeft.Y; x--, y++, ptrDest += iPitchOffset)//右上→左下，使用=
                 {
@@ -334,12 +334,12 @@ namespace CyroTec
                     imBuf[ibuf++] = (ushort)(sum);//先加1
                 }
                 tmpX = sum;
-                sumPre = ibuf;
+                winLen = ibuf;
                 for (int i = 1; x >= 0 && y < infoInsp.height && ibuf < iExt; i++, x--, y++, ptrDest += iPitchOffset)
                 {
                     sum += ptrDest[0];
                     imBuf[ibuf] = (ushort)(sum);
-                    tmpX1 = sum - imBuf[ibuf - sumPre];
+                    tmpX1 = sum - imBuf[ibuf - winLen];
                     if (tmpX1 < tmpX)
                     {
                         tmpX = tmpX1;
@@ -356,12 +356,12 @@ namespace CyroTec
                     sum += ptrDest[0];
                     imBuf[ibuf++] = (ushort)(sum);
                 }
-                sumPre = ibuf;
+                winLen = ibuf;
                 for (int i = 1; x < infoInsp.width && y >= 0 && ibuf < iExt; i++, x++, y--, ptrDest -= iPitchOffset)//黑色区
                 {
                     sum += ptrDest[0];
                     imBuf[ibuf] = (ushort)(sum);
-                    tmpX1 = sum - imBuf[ibuf - sumPre];
+                    tmpX1 = sum - imBuf[ibuf - winLen];
                     if (tmpX1 < tmpX)
                     {
                         tmpX = tmpX1;
@@ -402,7 +402,7 @@ namespace CyroTec
                 byte* ptrDest = (byte*)(infoInsp.pImgMem + ptShiftRight.Y * infoInsp.rowpitch + ptShiftRight.X);
                 int x = ptShiftRight.X, y = ptShiftRight.Y;
                 int ibuf = 0;//统计积分图的序列（1~Ext）
-                int sum = 0, sumPre;
+                int sum = 0, winLen;
                 int tmpX, tmpX1;
                 //后来中心Ptm →右下 =遇灰（黑底）掐断=→ 左上
                 for (; x >= ptShiftLeft.X && y >= ptShiftLeft.Y; x--, y--, ptrDest -= iPitchOffset)
@@ -411,12 +411,12 @@ namespace CyroTec
                     imBuf[ibuf++] = (ushort)(sum);//先加1
                 }
                 tmpX = sum;
-                sumPre = ibuf;
+                winLen = ibuf;
                 for (int i = 1; x >= 0 && y >= 0 && ibuf < iExt; i++, x--, y--, ptrDest -= iPitchOffset)
                 {
                     sum += ptrDest[0];
                     imBuf[ibuf] = (ushort)(sum);
-                    tmpX1 = sum - imBuf[ibuf - sumPre];
+                    tmpX1 = sum - imBuf[ibuf - winLen];
                     if (tmpX1 < tmpX)
                     {
                         tmpX = tmpX1;
@@ -433,12 +433,12 @@ namespace CyroTec
                     sum += ptrDest[0];
                     imBuf[ibuf++] = (ushort)(sum);
                 }
-                sumPre = ibuf;
+                winLen = ibuf;
                 for (int i = 1; x < infoInsp.width && y < infoInsp.height && ibuf < iExt; i++, x++, y++, ptrDest += iPitchOffset)
                 {
                     sum += ptrDest[0];
                     imBuf[ibuf] = (ushort)(sum);
-                    tmpX1 = sum - imBuf[ibuf - sumPre];
+                    tmpX1 = sum - imBuf[ibuf - winLen];
                     if (tmpX1 < tmpX)
                     {
                         tmpX = tmpX1;
