@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 
-using IMAGE = System.IntPtr;
 // 16.1.6版本上线，全应用
 // 16.4.15在Home正Nozzle基础上新建，版本从3.2.5.1开始，去除精细模式
 // 16.7.6修改，一般读取的线宽取0.1~99.9的idx值
