@@ -410,7 +410,7 @@ namespace CyroTec
             byte* ptr = (byte*)info.GetImagePtr().ToPointer();
             // This reads 'length' samples starting at 'start' and stepping by the rowpitch
             // argument, which may be a diagonal stride. grayDer is never written here.
-            byte* t_bY = (byte*)(ptr + start.Y * info.rowpitch + start.X);
+            byte* t_bY = ptr + start.Y * info.rowpitch + start.X;
             int t = 0;
             while (t < length)
             {
@@ -723,7 +723,7 @@ namespace CyroTec
             Console.WriteLine("Line Skeleton Density   : " + skeletonDensity.ToString("#0.000") + " per mille\n");
 
             // When nInsp is 0 this double division gives NaN or Infinity rather than throwing.
-            double skeletonGaugeFail = ((double)nGaugeFail / (double)nInsp) * 100.0;
+            double skeletonGaugeFail = ((double)nGaugeFail / nInsp) * 100.0;
             Console.WriteLine("Insp Line Skeleton      : " + nInsp);
             Console.WriteLine("Insp Gauge Fail         : " + nGaugeFail + " ; " + skeletonGaugeFail.ToString("#0.000") + "%\n");
 
@@ -744,7 +744,7 @@ namespace CyroTec
             Console.WriteLine("Total Space Skeleton    : " + nTotal);
             Console.WriteLine("Space Skeleton Density  : " + skeletonDensity.ToString("#0.000") + " per mille\n");
 
-            double skeletonGaugeFail = ((double)nGaugeFail / (double)nInsp) * 100.0;
+            double skeletonGaugeFail = ((double)nGaugeFail / nInsp) * 100.0;
             Console.WriteLine("Insp Space Skeleton     : " + nInsp);
             Console.WriteLine("Insp Gauge Fail         : " + nGaugeFail + " ; " + skeletonGaugeFail.ToString("#0.000") + "%\n");
 
