@@ -826,7 +826,7 @@ namespace CyroTec
                 int results = 0;
                 // The row offset is widened to long before multiplying so large images do not
                 // overflow 32-bit arithmetic.
-                byte* vStart = (byte*)(void*)(IntPtr)testinfo.pImgMem + (long)start.Y * testinfo.rowpitch + start.X;
+                byte* vStart = (byte*)testinfo.pImgMem + (long)start.Y * testinfo.rowpitch + start.X;
 
                 for (int j = 0; j < length; j++)
                 {
@@ -935,7 +935,7 @@ namespace CyroTec
             try
             {
                 int results = 0;
-                byte* vStart = (byte*)(void*)(IntPtr)testinfo.pImgMem + (long)start.Y * testinfo.rowpitch + start.X;
+                byte* vStart = (byte*)testinfo.pImgMem + (long)start.Y * testinfo.rowpitch + start.X;
 
                 for (int j = 0; j < length; j++)
                 {
