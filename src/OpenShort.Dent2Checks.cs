@@ -182,7 +182,7 @@ namespace CyroTec
                 int fWdCnt = wdCount[iEd] - wdCount[iSt] - (wdCount[fWidthBasePost] - wdCount[fWidthBasePre]);
                 if (fWdCnt <= 0)
                     return -1;
-                fWdSum = fWdSum / (float)fWdCnt;
+                fWdSum = fWdSum / fWdCnt;
 
                 //前一段
                 fWdSumPre1 = wdSum[fWidthBasePre] - wdSum[pre_retrace_st];
@@ -211,8 +211,8 @@ namespace CyroTec
                     if (iDirPre != iDirPost)
                         return -1;
                 }
-                fWdSumPre1 /= (int)iCntPre1;
-                fWdSumPost1 /= (int)iCntPost1;
+                fWdSumPre1 /= iCntPre1;
+                fWdSumPost1 /= iCntPost1;
 
                 // When the golden ends agree within the patch threshold but the measured pre side
                 // is clearly wider than the post side (by the 0.5 ratio plus 0.2, or by the
@@ -589,7 +589,7 @@ namespace CyroTec
                 int fWdCnt = wdCount[iEd] - wdCount[iSt] - (wdCount[fWidthBasePost] - wdCount[fWidthBasePre]);
                 if (fWdCnt <= 0)
                     return -1;
-                fWdSum = fWdSum / (float)fWdCnt;
+                fWdSum = fWdSum / fWdCnt;
 
                 fWdSumPre1 = wdSum[fWidthBasePre] - wdSum[pre_retrace_st];
                 fWdSumPre2 = wdSum[post_retrace_ed] - wdSum[fWidthBasePost];
@@ -615,8 +615,8 @@ namespace CyroTec
                     if (iDirPre != iDirPost)
                         return -1;
                 }
-                fWdSumPre1 /= (int)iCntPre1;
-                fWdSumPre2 /= (int)iCntPre2;
+                fWdSumPre1 /= iCntPre1;
+                fWdSumPre2 /= iCntPre2;
                 // When the golden ends agree but the measured post side clearly exceeds the pre
                 // side, the pre side is used as reference. The else branch picks the post side in
                 // the opposite case.
@@ -788,7 +788,7 @@ namespace CyroTec
         {
             try
             {
-                byte* pImg = (byte*)info.pImgMem + (int)st.Y * (int)info.rowpitch + st.X;
+                byte* pImg = (byte*)info.pImgMem + st.Y * info.rowpitch + st.X;
                 for (int i = 0; i < lth; i++)
                 {
                     vGrays[i] = *pImg;
@@ -812,7 +812,7 @@ namespace CyroTec
             try
             {
                 bool rt = false;
-                byte* pImg = (byte*)info.pImgMem + (int)st.Y * (int)info.rowpitch + st.X;
+                byte* pImg = (byte*)info.pImgMem + st.Y * info.rowpitch + st.X;
                 for (int i = 0; i < lth; i++)
                 {
                     vGrays[i] = *pImg;
@@ -952,7 +952,7 @@ namespace CyroTec
                 len -= len - pt.X;
             }
 
-            OpenShort.GrayLineAndAvg(info, (int)info.rowpitch - 1, pt, len, vGrays, ref avgs);
+            OpenShort.GrayLineAndAvg(info, info.rowpitch - 1, pt, len, vGrays, ref avgs);
         }
         private static void GrayAvgLocalDoubleCheck135(UTCommonDOTNET.ImgInfo info, int shiftN, Point pt, int wd,
             int inner, byte[] vGrays, ref byte avgs)
@@ -995,7 +995,7 @@ namespace CyroTec
                 len -= (pt.X + len - info.width + 1);
             }
 
-            OpenShort.GrayLineAndAvg(info, (int)info.rowpitch + 1, pt, len, vGrays, ref avgs);
+            OpenShort.GrayLineAndAvg(info, info.rowpitch + 1, pt, len, vGrays, ref avgs);
         }
     }
 }
