@@ -1094,17 +1094,17 @@ namespace CyroTec
             float f_Makr = st;
             if (ed > st)
             {
-                int count = 0;
+                int weightedSum = 0;
                 int unitsum = 0;
                 int j, temp;
                 for (j = st; j < ed; j++)
                 {
                     temp = Math.Abs(ary[j]);
                     unitsum += temp;
-                    count += j * temp;
+                    weightedSum += j * temp;
                 }
                 if (unitsum != 0)
-                    f_Makr = (float)count / unitsum;
+                    f_Makr = (float)weightedSum / unitsum;
             }                 
 
             return f_Makr;
