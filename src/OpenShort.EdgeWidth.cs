@@ -595,7 +595,7 @@ namespace CyroTec
             {
                 float edgewidth = 0;
                 float pitchWidth = 0;
-                float winue = 0;
+                float baseWidth = 0;
 
                 int temp1 = 0;
                 int temp2 = 0;
@@ -651,8 +651,8 @@ namespace CyroTec
 
                     // pitch is computed but not read afterwards.
                     pitch = temp1 + temp2;
-                    winue = edge[ntemp1] - edge[ntemp];
-                    pitchWidth = Math.Abs(fWidth - winue);
+                    baseWidth = edge[ntemp1] - edge[ntemp];
+                    pitchWidth = Math.Abs(fWidth - baseWidth);
 
                     // 尋找最大正數str作開始
                     i = mid;
