@@ -932,12 +932,12 @@ namespace CyroTec
 
             if (pt.X >= info.width)
             {
-                // A start beyond the last column is moved down-left onto the last column. of3
-                // samples are dropped.
-                int of3 = pt.X - info.width + 1;
-                pt.Y += of3;
-                pt.X -= of3;
-                len -= of3;
+                // A start beyond the last column is moved down-left onto the last column. The
+                // overshoot samples are dropped.
+                int overshoot = pt.X - info.width + 1;
+                pt.Y += overshoot;
+                pt.X -= overshoot;
+                len -= overshoot;
             }
             //y的檢查
             if (pt.Y + len >= info.height)
