@@ -39,7 +39,7 @@ namespace CyroTec
                 int iDirPre = 0;
                 int iDirPost = 0;
 
-                float fWdMin = param.fDent2RefWidthMaxLimit;
+                float fWdMaxLimit = param.fDent2RefWidthMaxLimit;
                 float fThDefectRateW = 0.5f;
                 float fThDefectRateWPatch = param.fDent2LeftRightDiffTh;
 
@@ -246,7 +246,7 @@ namespace CyroTec
                 // The unweighted reference is kept for the area. References above the configured
                 // maximum width are rejected.
                 float fWdMin2 = fWdSum;
-                if (fWdMin2 > fWdMin)
+                if (fWdMin2 > fWdMaxLimit)
                     return -1;
                 fWdSum *= wgPre;
                 float fWdCur = fWd[j];
@@ -455,7 +455,7 @@ namespace CyroTec
                 float fExtraRange = 0.3f;
                 float fThDefectRateWPatch = 0.3f;
                 float fBasePitch = 0;
-                float fWdMin = 20f;
+                float fWdMaxLimit = 20f;
                 bool bRefDirCheck = false;
                 bool bOverLap = true;
                 bool bOverLap2 = true;
@@ -467,7 +467,7 @@ namespace CyroTec
                         wgPost = 1 + paraminfo.wtExtra2;
                     else return -1;
                     iWidthExtraRefPitch = paraminfo.iExtra2Length;
-                    fWdMin = paraminfo.fExtra2RefWidthMaxLimit;
+                    fWdMaxLimit = paraminfo.fExtra2RefWidthMaxLimit;
                     fExtraRange = paraminfo.fExtra2Range;
                     fBasePitch = paraminfo.fExtra2Area;
                     iCutOffLength = paraminfo.iExtra2NeckCheckPitch;
@@ -481,7 +481,7 @@ namespace CyroTec
                         wgPost = 1 + paraminfo.wtSpaceExtra2;
                     else return -1;
                     iWidthExtraRefPitch = paraminfo.iSpaceExtra2Length;
-                    fWdMin = paraminfo.fSpaceExtra2RefWidthMaxLimit;
+                    fWdMaxLimit = paraminfo.fSpaceExtra2RefWidthMaxLimit;
                     fExtraRange = paraminfo.fSpaceExtra2Range;
                     fBasePitch = paraminfo.fSpaceExtra2Area;
                     iCutOffLength = paraminfo.iSpaceExtra2NeckCheckPitch;
@@ -632,7 +632,7 @@ namespace CyroTec
                 }
 
                 float fWdMin2 = fWdSum;
-                if (fWdMin2 > fWdMin)
+                if (fWdMin2 > fWdMaxLimit)
                     return -1;
                 fWdSum *= wgPost;
                 float fWdCur = fWd[j];
