@@ -245,8 +245,8 @@ namespace CyroTec
 
                 // The unweighted reference is kept for the area. References above the configured
                 // maximum width are rejected.
-                float fWdMin2 = fWdSum;
-                if (fWdMin2 > fWdMaxLimit)
+                float fWdRef = fWdSum;
+                if (fWdRef > fWdMaxLimit)
                     return -1;
                 fWdSum *= wgPre;
                 float fWdCur = fWd[j];
@@ -320,12 +320,12 @@ namespace CyroTec
                         deflength = n;
                         // Missing area = |sum of widths - reference * n|. For n = 6, a widths sum
                         // of 30 and a reference of 8: |30 - 48| = 18.
-                        defarea = Math.Abs((fWdSumPre - fWdMin2 * n));
+                        defarea = Math.Abs((fWdSumPre - fWdRef * n));
                         aryWdOpen.Sort();
                         // Keeps the sorted lower half of the run's widths, for example 3 of 7.
                         // fRate is then (reference - mean of the narrowest half) * n / area.
                         aryWdOpen.RemoveRange(aryWdOpen.Count >> 1, aryWdOpen.Count - (aryWdOpen.Count >> 1));
-                        float defRate = fWdMin2 - aryWdOpen.Average();
+                        float defRate = fWdRef - aryWdOpen.Average();
                         defRate *= n;
                         fRate = defRate / defarea;
                         if (defarea >= param.fDent2Area)
@@ -398,14 +398,14 @@ namespace CyroTec
                         fWdAvg = fWdSumPre;
                         deflength = n;
                         // Here fWdSumPre is already a mean, so the area is |mean - reference| * n.
-                        defarea = Math.Abs((fWdSumPre - fWdMin2) * n);
+                        defarea = Math.Abs((fWdSumPre - fWdRef) * n);
                         aryWdOpen.Sort();
                         aryWdOpen.RemoveRange(aryWdOpen.Count >> 1, aryWdOpen.Count - (aryWdOpen.Count >> 1));
                         // Guards Average(), which throws on an empty list. The lower half of a
                         // single-point run is empty.
                         if (aryWdOpen.Count==0)
                             return -1;
-                        float defRate = fWdMin2 - aryWdOpen.Average();
+                        float defRate = fWdRef - aryWdOpen.Average();
                         defRate *= n;
                         fRate = defRate / defarea;
                         if (defarea >= param.fDent2Area)
@@ -631,8 +631,8 @@ namespace CyroTec
                     fWdSum = fWdSumPre2;
                 }
 
-                float fWdMin2 = fWdSum;
-                if (fWdMin2 > fWdMaxLimit)
+                float fWdRef = fWdSum;
+                if (fWdRef > fWdMaxLimit)
                     return -1;
                 fWdSum *= wgPost;
                 float fWdCur = fWd[j];
@@ -683,7 +683,7 @@ namespace CyroTec
                         deflength = n;
                         // Excess area = |sum of widths - reference * n|, compared against the
                         // configured area (fBasePitch).
-                        defarea = Math.Abs((fWdSumPre - fWdMin2 * n));
+                        defarea = Math.Abs((fWdSumPre - fWdRef * n));
                         if (defarea >= fBasePitch)
                             return (j + i) >> 1;
                         return -1;
@@ -738,7 +738,7 @@ namespace CyroTec
                         jnext = i;
                         fWdAvg = fWdSumPre;
                         deflength = n;
-                        defarea = Math.Abs((fWdSumPre - fWdMin2) * n);
+                        defarea = Math.Abs((fWdSumPre - fWdRef) * n);
                         if (defarea >= fBasePitch)
                             return (j + i) >> 1;
                         return -1;
