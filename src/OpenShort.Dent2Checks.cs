@@ -454,7 +454,7 @@ namespace CyroTec
                 float wdGdNeckRate = 1.5f;
                 float fExtraRange = 0.3f;
                 float fThDefectRateWPatch = 0.3f;
-                float fBasePitch = 0;
+                float fExtraArea = 0;
                 float fWdMaxLimit = 20f;
                 bool bRefDirCheck = false;
                 bool bOverLap = true;
@@ -469,7 +469,7 @@ namespace CyroTec
                     iWidthExtraRefPitch = paraminfo.iExtra2Length;
                     fWdMaxLimit = paraminfo.fExtra2RefWidthMaxLimit;
                     fExtraRange = paraminfo.fExtra2Range;
-                    fBasePitch = paraminfo.fExtra2Area;
+                    fExtraArea = paraminfo.fExtra2Area;
                     iCutOffLength = paraminfo.iExtra2NeckCheckPitch;
                     wdGdNeckRate = paraminfo.fExtra2NeckWidthRate;
                     bRefDirCheck = paraminfo.bExtra2RefDirCheck;
@@ -483,7 +483,7 @@ namespace CyroTec
                     iWidthExtraRefPitch = paraminfo.iSpaceExtra2Length;
                     fWdMaxLimit = paraminfo.fSpaceExtra2RefWidthMaxLimit;
                     fExtraRange = paraminfo.fSpaceExtra2Range;
-                    fBasePitch = paraminfo.fSpaceExtra2Area;
+                    fExtraArea = paraminfo.fSpaceExtra2Area;
                     iCutOffLength = paraminfo.iSpaceExtra2NeckCheckPitch;
                     wdGdNeckRate = paraminfo.fSpaceExtra2NeckWidthRate;
                     bRefDirCheck = paraminfo.bSpaceExtra2RefDirCheck;
@@ -682,9 +682,9 @@ namespace CyroTec
                         fWdAvg = fWdSumPre / n;
                         deflength = n;
                         // Excess area = |sum of widths - reference * n|, compared against the
-                        // configured area (fBasePitch).
+                        // configured area (fExtraArea).
                         defarea = Math.Abs((fWdSumPre - fWdRef * n));
-                        if (defarea >= fBasePitch)
+                        if (defarea >= fExtraArea)
                             return (j + i) >> 1;
                         return -1;
                     }
@@ -739,7 +739,7 @@ namespace CyroTec
                         fWdAvg = fWdSumPre;
                         deflength = n;
                         defarea = Math.Abs((fWdSumPre - fWdRef) * n);
-                        if (defarea >= fBasePitch)
+                        if (defarea >= fExtraArea)
                             return (j + i) >> 1;
                         return -1;
                     }
