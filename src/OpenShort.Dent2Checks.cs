@@ -443,7 +443,7 @@ namespace CyroTec
                 int iDirPre = 0;
                 int iDirPost = 0;
                 int iCutOffLength = 20;
-                int iWidthExtraRefPitch = 3;
+                int iExtraLength = 3;
                 int iWidthExtraRelPitch = 1;
                 int iWidthExtraRefAvgLength = 20;
                 float fWdSumPre = 0;
@@ -466,7 +466,7 @@ namespace CyroTec
                     if (paraminfo.wtExtra2 >= 0 && paraminfo.wtExtra2 <= 1)
                         wgPost = 1 + paraminfo.wtExtra2;
                     else return -1;
-                    iWidthExtraRefPitch = paraminfo.iExtra2Length;
+                    iExtraLength = paraminfo.iExtra2Length;
                     fWdMaxLimit = paraminfo.fExtra2RefWidthMaxLimit;
                     fExtraRange = paraminfo.fExtra2Range;
                     fExtraArea = paraminfo.fExtra2Area;
@@ -480,7 +480,7 @@ namespace CyroTec
                     if (paraminfo.wtSpaceExtra2 >= 0 && paraminfo.wtSpaceExtra2 <= 1)
                         wgPost = 1 + paraminfo.wtSpaceExtra2;
                     else return -1;
-                    iWidthExtraRefPitch = paraminfo.iSpaceExtra2Length;
+                    iExtraLength = paraminfo.iSpaceExtra2Length;
                     fWdMaxLimit = paraminfo.fSpaceExtra2RefWidthMaxLimit;
                     fExtraRange = paraminfo.fSpaceExtra2Range;
                     fExtraArea = paraminfo.fSpaceExtra2Area;
@@ -673,8 +673,8 @@ namespace CyroTec
                         }
                     }
                     // Here the minimum run length is the configured extra length, stored in
-                    // iWidthExtraRefPitch.
-                    if (bOverLap2 || n < iWidthExtraRefPitch)
+                    // iExtraLength.
+                    if (bOverLap2 || n < iExtraLength)
                         return -1;
                     if (n >= 6)
                     {
