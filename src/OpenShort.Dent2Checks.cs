@@ -449,7 +449,7 @@ namespace CyroTec
                 float fWdSumPre = 0;
                 float fWdSumPreGd = 0;
                 float fWdSumPre1 = 0;
-                float fWdSumPre2 = 0;
+                float fWdSumPost1 = 0;
                 float wgPost = 1f;
                 float wdGdNeckRate = 1.5f;
                 float fExtraRange = 0.3f;
@@ -592,19 +592,19 @@ namespace CyroTec
                 fWdSum = fWdSum / fWdCnt;
 
                 fWdSumPre1 = wdSum[fWidthBasePre] - wdSum[pre_retrace_st];
-                fWdSumPre2 = wdSum[post_retrace_ed] - wdSum[fWidthBasePost];
+                fWdSumPost1 = wdSum[post_retrace_ed] - wdSum[fWidthBasePost];
                 int w1 = fWidthBasePre - pre_retrace_st;
                 int w2 = post_retrace_ed - fWidthBasePost;
                 int iCntPre1 = wdCount[fWidthBasePre] - wdCount[pre_retrace_st];
-                int iCntPre2 = wdCount[post_retrace_ed] - wdCount[fWidthBasePost];
+                int iCntPost1 = wdCount[post_retrace_ed] - wdCount[fWidthBasePost];
                 // Each side needs at least 3 counted points and at least half its window length.
                 if (iCntPre1 <= 1)
                     return -1;
                 if (iCntPre1 < w1 >> 1 || iCntPre1 < 3)
                     return -1;
-                if (iCntPre2 <= 1)
+                if (iCntPost1 <= 1)
                     return -1;
-                if (iCntPre2 < w2 >> 1 || iCntPre2 < 3)
+                if (iCntPost1 < w2 >> 1 || iCntPost1 < 3)
                     return -1;
                 if (bRefDirCheck)
                 {
@@ -616,19 +616,19 @@ namespace CyroTec
                         return -1;
                 }
                 fWdSumPre1 /= iCntPre1;
-                fWdSumPre2 /= iCntPre2;
+                fWdSumPost1 /= iCntPost1;
                 // When the golden ends agree but the measured post side clearly exceeds the pre
                 // side, the pre side is used as reference. The else branch picks the post side in
                 // the opposite case.
                 if (fWdGd_post2 - fWdGd_pre1 < fThDefectRateWPatch 
-                    && (fWdSumPre2 - fWdSumPre1 * 1.5f > 0.2f || fWdSumPre2 - fWdSumPre1 > fThDefectRateWPatch))
+                    && (fWdSumPost1 - fWdSumPre1 * 1.5f > 0.2f || fWdSumPost1 - fWdSumPre1 > fThDefectRateWPatch))
                 {
                     fWdSum = fWdSumPre1;
                 }
                 else if (fWdGd_pre1 - fWdGd_post2 < fThDefectRateWPatch 
-                    && (fWdSumPre1 - fWdSumPre2 * 1.5f > 0.2f || fWdSumPre1 - fWdSumPre2 > fThDefectRateWPatch))
+                    && (fWdSumPre1 - fWdSumPost1 * 1.5f > 0.2f || fWdSumPre1 - fWdSumPost1 > fThDefectRateWPatch))
                 {
-                    fWdSum = fWdSumPre2;
+                    fWdSum = fWdSumPost1;
                 }
 
                 float fWdRef = fWdSum;
