@@ -469,7 +469,7 @@ namespace CyroTec
             int ct3 = 0;
             float shiftWidth = 0f;
             float gd = fGd[j];
-            float skewAry = 0f;
+            float skew = 0f;
             float avgDef = 0f;
             float percent = (param.lineSkewPercent < 1f) ? param.lineSkewPercent : 1f;
             float maxDefWidth = 0f;
@@ -483,22 +483,22 @@ namespace CyroTec
             {
                 // Each point's deviation is measured against the trimmed mean of its own
                 // direction, not the overall mean.
-                skewAry = Math.Abs(shiftAry[curPt] - shiftDir[iDir[curPt]]);
+                skew = Math.Abs(shiftAry[curPt] - shiftDir[iDir[curPt]]);
                 avgDef = gd * percent;
                 // The tolerance is gd times percent, with percent capped at 1 and a floor of 2
                 // pixels.
                 avgDef = (avgDef < 2) ? 2 : avgDef;
                 if (insp[curPt] && (iDir[j] == iDir[curPt]) &&
-                        ((param.bLineSkewCheck && (f || skewAry > avgDef)) ||
-                         (param.bLineSkewDirectReport && (skewAry >= 5))))
+                        ((param.bLineSkewCheck && (f || skew > avgDef)) ||
+                         (param.bLineSkewDirectReport && (skew >= 5))))
                 {
                     if (bDeftSkew[curPt])
                     {
                         ict1++;
-                        iDefShiftAvg += skewAry;
+                        iDefShiftAvg += skew;
                         ct2 = 0;
                         ct3 = 0;
-                        if (maxDefWidth < skewAry) maxDefWidth = skewAry;
+                        if (maxDefWidth < skew) maxDefWidth = skew;
                     }
                     else
                         ct++;
