@@ -476,7 +476,7 @@ namespace CyroTec
 
             // An average shift of 50 or more marks the whole line as shifted, so every
             // same-direction point qualifies without the per-point test.
-            bool f = (Math.Abs(shiftAvg) >= 50) ? true : false;
+            bool bLineShifted = (Math.Abs(shiftAvg) >= 50) ? true : false;
             if (param.bLineSkewDirectReport && Math.Abs(shiftAvg) >= 5) return -1;
             iDefShiftAvg = 0f;
             while (curPt < iNumPt)
@@ -489,7 +489,7 @@ namespace CyroTec
                 // pixels.
                 avgDef = (avgDef < 2) ? 2 : avgDef;
                 if (insp[curPt] && (iDir[j] == iDir[curPt]) &&
-                        ((param.bLineSkewCheck && (f || skew > avgDef)) ||
+                        ((param.bLineSkewCheck && (bLineShifted || skew > avgDef)) ||
                          (param.bLineSkewDirectReport && (skew >= 5))))
                 {
                     if (bDeftSkew[curPt])
@@ -529,7 +529,7 @@ namespace CyroTec
             else if ((ict1 > 10) || (ct != 0 && ((float)ict1 / ct) >= 1.5))  // skew 缺陷點數比無缺陷skew點數大 記錄虛擬距離
             {
                 iDefShiftAvg = maxDefWidth;
-                if (f) iDefShiftAvg += Math.Abs(shiftAvg);
+                if (bLineShifted) iDefShiftAvg += Math.Abs(shiftAvg);
                 fRate = iDefShiftAvg / gd;
                 iDefLength = lastPt - j;
                 jNext = lastPt;
@@ -555,7 +555,7 @@ namespace CyroTec
                 avgDef = (avgDef < 1.999f) ? 1.999f : avgDef;
                 if (!param.bLineSkewDirectReport && iDefShiftAvg < avgDef) return -1;
                 iDefShiftAvg = maxDefWidth;
-                if (f) iDefShiftAvg += Math.Abs(shiftAvg);
+                if (bLineShifted) iDefShiftAvg += Math.Abs(shiftAvg);
                 fRate = iDefShiftAvg / gd;
                 iDefLength = lastPt - j;
                 jNext = lastPt;
