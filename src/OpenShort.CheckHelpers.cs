@@ -38,7 +38,7 @@ namespace CyroTec
             int step = 0;
 
             int ii = 0;
-            int i12, i22, ii12, jj,
+            int iScanLen, iHalfWd, iDx, iDy,
             GX1, GY1;
             uint uiMaxGray = paraminfo.iShortFullCheckTh;
             System.Drawing.Point pt1 = new System.Drawing.Point(), pt2 = new System.Drawing.Point();
@@ -51,25 +51,25 @@ namespace CyroTec
                 pt1.X = pt2.X = cache_ph[ii].X;
                 pt1.Y = pt2.Y = cache_ph[ii].Y;
 
-                i12 = cache_wdh[ii];
-                i22 = i12 >> 1; // half width
+                iScanLen = cache_wdh[ii];
+                iHalfWd = iScanLen >> 1; // half width
                 switch (cache_dirh[ii])
                 {
                     case 0://GX_SCAN_DIR_H:
                         step = 1;
-                        ii12 = +1;
-                        jj = 0;
-                        GX1 = ii12 * i22;
+                        iDx = +1;
+                        iDy = 0;
+                        GX1 = iDx * iHalfWd;
                         pt1.X = pt1.X - GX1; if (pt1.X < 0) pt1.X = 0;
                         pt2.X = pt2.X + GX1; if (pt2.X >= width) pt2.X = width - 1;
-                        i12 = pt2.X - pt1.X + 1;
+                        iScanLen = pt2.X - pt1.X + 1;
                         break;
                     case 1://GX_SCAN_DIR_RT:
                         step = img.rowpitch - 1;
-                        ii12 = -1;
-                        jj = 1;
-                        GX1 = ii12 * i22;
-                        GY1 = jj * i22;
+                        iDx = -1;
+                        iDy = 1;
+                        GX1 = iDx * iHalfWd;
+                        GY1 = iDy * iHalfWd;
                         pt1.X = pt1.X - GX1; pt1.Y = pt1.Y - GY1;
                         if (pt1.X >= width)
                         {
@@ -110,23 +110,23 @@ namespace CyroTec
                         // For diagonal scans the pixel count is the Y span, because each step
                         // moves one row. This assumes the clamps kept both ends on the same
                         // diagonal.
-                        i12 = pt2.Y - pt1.Y + 1;
+                        iScanLen = pt2.Y - pt1.Y + 1;
                         break;	// new
                     case 2://GX_SCAN_DIR_V:
                         step = img.rowpitch;
-                        ii12 = 0;
-                        jj = 1;
-                        GY1 = jj * i22;
+                        iDx = 0;
+                        iDy = 1;
+                        GY1 = iDy * iHalfWd;
                         pt1.Y = pt1.Y - GY1; if (pt1.Y < 0) pt1.Y = 0;
                         pt2.Y = pt2.Y + GY1; if (pt2.Y >= height) pt2.Y = height - 1;
-                        i12 = pt2.Y - pt1.Y + 1;
+                        iScanLen = pt2.Y - pt1.Y + 1;
                         break;
                     case 3://GX_SCAN_DIR_LT:
                         step = img.rowpitch + 1;
-                        ii12 = +1;
-                        jj = 1;
-                        GX1 = ii12 * i22;
-                        GY1 = jj * i22;
+                        iDx = +1;
+                        iDy = 1;
+                        GX1 = iDx * iHalfWd;
+                        GY1 = iDy * iHalfWd;
                         pt1.X = pt1.X - GX1; pt1.Y = pt1.Y - GY1;
                         if (pt1.X < 0)
                         {
@@ -159,17 +159,17 @@ namespace CyroTec
                                 pt2.Y = height - 1;
                             }
                         }
-                        i12 = pt2.Y - pt1.Y + 1;
+                        iScanLen = pt2.Y - pt1.Y + 1;
                         break;	// new
                 }
 
                 int iUpWhiteGrayNum = 0;
                 int NowWhiteGrayNum = 0;
-                // tempP starts at the clamped pt1 and walks i12 pixels by 'step', which is 1,
+                // tempP starts at the clamped pt1 and walks iScanLen pixels by 'step', which is 1,
                 // rowpitch, or rowpitch±1 depending on direction. The clamps above must keep every
                 // visited pixel inside the buffer.
                 byte* tempP = ptr + (rowpitch * pt1.Y) + pt1.X;
-                for (int ii1 = 0; ii1 <i12; ii1++)
+                for (int ii1 = 0; ii1 <iScanLen; ii1++)
                 {
                     // A pixel counts toward the run only if its gray is strictly between
                     // spaceGrayMin and iShortFullCheckTh. Any pixel at or outside those bounds
