@@ -8,7 +8,7 @@ using UTROI = UTCommonDOTNET.ROIInfo;
 namespace CyroTec
 {
     /// <summary>
-    ///  for display open/short/space width issues  (original name CyroTec)
+    ///  for display open/short/space width issues
     /// </summary>
     public partial class OpenShort
     {
