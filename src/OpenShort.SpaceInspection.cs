@@ -96,8 +96,8 @@ namespace CyroTec
                             int iDebugIndex = -1;
 
                             const float SQRT2 = 1.4142135f;
-                            float insp_ratio1 = (float)0.5;
-                            float insp_ratio2 = (float)1.5;
+                            float insp_ratio1 = 0.5f;
+                            float insp_ratio2 = 1.5f;
                             int gaugeExtRngS = paraminfo.iGaugeExtRangeS;
                             int iGaugeExtRngLengthHS = gaugeExtRngS * 2;
                             // The extension is scaled to diagonal steps and rounded. For example,
@@ -195,17 +195,17 @@ namespace CyroTec
                                 cache_fwdv_i = new List<float>();
                             }
 
-                            float WarnningLength = (float)0.6;
-                            float WarnningLength2 = (float)1.5;
-                            float WarnningLength3 = (float)0.9;
+                            float WarnningLength = 0.6f;
+                            float WarnningLength2 = 1.5f;
+                            float WarnningLength3 = 0.9f;
                             float WarnningLengthExtra;
                             float defectLength = 0.0f;
                             float minThanWidth = 0.0f;
                             float minThanSkeleton = 0.0f;
                             // WarnningLengthExtra is the larger of WarnningLength2 - 0.2 and 1.1.
                             // With WarnningLength2 at 1.5 it is 1.3.
-                            if (WarnningLength2 - (float)0.2 > (float)1.1) WarnningLengthExtra = WarnningLength2 - (float)0.2;
-                            else WarnningLengthExtra = (float)1.1;
+                            if (WarnningLength2 - 0.2f > 1.1f) WarnningLengthExtra = WarnningLength2 - 0.2f;
+                            else WarnningLengthExtra = 1.1f;
 
                             if (infoNoInspect != null)
                             {
@@ -389,7 +389,7 @@ namespace CyroTec
                                     {
                                         byte* pPtr, pPtr2;
                                         int pPitch = mirrorNoInspect.rowpitch;
-                                        pPtr = (byte*)(void*)(IntPtr)mirrorNoInspect.pImgMem;
+                                        pPtr = (byte*)mirrorNoInspect.pImgMem;
                                         pPtr2 = pPtr + ptLW.Y * pPitch + ptLW.X;
                                         // A value of 255 in the no-inspect mask excludes this
                                         // point.
@@ -584,7 +584,7 @@ namespace CyroTec
                                     {
                                         byte* pPtr, pPtr2;
                                         int pPitch = mirrorNoInspect.rowpitch;
-                                        pPtr = (byte*)(void*)(IntPtr)mirrorNoInspect.pImgMem;
+                                        pPtr = (byte*)mirrorNoInspect.pImgMem;
                                         pPtr2 = pPtr + ptLW.Y * pPitch + ptLW.X;
                                         byte* pPtr3 = pPtr2;
                                         // pPtr3 is the last pixel of the gauge line: iLengthLW
@@ -1203,7 +1203,7 @@ namespace CyroTec
                                     {
                                         byte* pPtr, pPtr2;
                                         int pPitch = mirrorNoInspect.rowpitch;
-                                        pPtr = (byte*)(void*)(IntPtr)mirrorNoInspect.pImgMem;
+                                        pPtr = (byte*)mirrorNoInspect.pImgMem;
                                         pPtr2 = pPtr + ptLW.Y * pPitch + ptLW.X;
                                         if (*pPtr2 == 255)
                                         {
@@ -1380,7 +1380,7 @@ namespace CyroTec
                                     {
                                         byte* pPtr, pPtr2;
                                         int pPitch = mirrorNoInspect.rowpitch;
-                                        pPtr = (byte*)(void*)(IntPtr)mirrorNoInspect.pImgMem;
+                                        pPtr = (byte*)mirrorNoInspect.pImgMem;
                                         pPtr2 = pPtr + ptLW.Y * pPitch + ptLW.X;
                                         byte* pPtr3 = pPtr2;
                                         pPtr3 = pPtr3 + (pPitch * iDirY + iDirX) * iLengthLW;
