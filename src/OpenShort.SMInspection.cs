@@ -251,7 +251,7 @@ namespace CyroTec
                                 {
                                     if (infoNoInspect != null)
                                     {
-                                        byte* DUVbufferPtr = (byte*)(IntPtr)infoDUV.pImgMem;
+                                        byte* DUVbufferPtr = (byte*)infoDUV.pImgMem;
                                         byte* DUVPtr8 = null;
                                         int DUVmemPitch = infoDUV.rowpitch;
                                         DUVPtr8 = DUVbufferPtr + ptSP.Y * DUVmemPitch + ptSP.X;
@@ -406,7 +406,7 @@ namespace CyroTec
                                     {
                                         if (infoNoInspect != null)
                                         {
-                                            byte* DUVbufferPtr = (byte*)(IntPtr)infoDUV.pImgMem;
+                                            byte* DUVbufferPtr = (byte*)infoDUV.pImgMem;
                                             byte* DUVPtr8 = null, DUVPtr8_1 = null;
                                             int DUVmemPitch = infoDUV.rowpitch;
                                             DUVPtr8 = DUVbufferPtr + ptSP2.Y * DUVmemPitch + ptSP2.X;
@@ -597,7 +597,7 @@ namespace CyroTec
                                                 // Orientation argument 0 marks a horizontal line;
                                                 // the vertical pass passes 1.
                                                 RecordDefect(infoInsp, paraminfo, phX, ptmShifts, reghX, ref tmpDefectList, DEFECT_TYPE.SHORT, 0,
-                                                   0.0f, WidthPrev, iDefectLength, WidthCurr, (float)0.0, h_line_cnt, offsetsingleline, yIdx, 0);
+                                                   0.0f, WidthPrev, iDefectLength, WidthCurr, 0.0f, h_line_cnt, offsetsingleline, yIdx, 0);
                                             }
                                         }
                                     }
@@ -734,7 +734,7 @@ namespace CyroTec
                                 {
                                     if (infoNoInspect != null)
                                     {
-                                        byte* DUVbufferPtr = (byte*)(IntPtr)infoDUV.pImgMem;
+                                        byte* DUVbufferPtr = (byte*)infoDUV.pImgMem;
                                         byte* DUVPtr8 = null;
                                         int DUVmemPitch = infoDUV.rowpitch;
                                         DUVPtr8 = DUVbufferPtr + ptSP.Y * DUVmemPitch + ptSP.X;
@@ -873,7 +873,7 @@ namespace CyroTec
                                     {
                                         if (infoNoInspect != null)
                                         {
-                                            byte* DUVbufferPtr = (byte*)(IntPtr)infoDUV.pImgMem;
+                                            byte* DUVbufferPtr = (byte*)infoDUV.pImgMem;
                                             byte* DUVPtr8 = null, DUVPtr8_1 = null;
                                             int DUVmemPitch = infoDUV.rowpitch;
                                             DUVPtr8 = DUVbufferPtr + ptSP2.Y * DUVmemPitch + ptSP2.X;
@@ -1037,7 +1037,7 @@ namespace CyroTec
                                             if (!paraminfo.bShortFullCheck || fullCheckProcess)
                                             {
                                                 RecordDefect(infoInsp, paraminfo, pvY, ptmShifts, regvY, ref tmpDefectList, DEFECT_TYPE.SHORT, 1,
-                                                                 0.0f, WidthPrev, iDefectLength, WidthCurr, (float)0.0, v_line_cnt, offsetsingleline, yIdx, 0);
+                                                                 0.0f, WidthPrev, iDefectLength, WidthCurr, 0.0f, v_line_cnt, offsetsingleline, yIdx, 0);
                                             }
                                         }
                                     }
