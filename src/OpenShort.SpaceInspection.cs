@@ -422,7 +422,7 @@ namespace CyroTec
 
                                     iSkeletonToLWLength = iAreaShift >> 1;
 
-                                    float FieldOfView = cache_fwdh_i[iPos];
+                                    float fGdWd = cache_fwdh_i[iPos];
 
                                     timerGauge.Start();
                                     int iiGaugeExtRngS = gaugeExtRngS, iiGaugeExtRngLengthHS = iGaugeExtRngLengthHS;
@@ -461,10 +461,10 @@ namespace CyroTec
                                                 // line, but along a diagonal each step covers SQRT2
                                                 // pixels. For example, 20 / 1.414 = 14.14 steps, so
                                                 // the start moves back (14 >> 1) + ext steps.
-                                                FieldOfView = cache_fwdh_i[iPos] / SQRT2;
+                                                fGdWd = cache_fwdh_i[iPos] / SQRT2;
                                                 iLengthLW = iLengthCAM + iiGaugeExtRngLengthHS45;
-                                                ptLW.X = ptLW.X + (((int)FieldOfView >> 1) + iiGaugeExtRngS45);
-                                                ptLW.Y = ptLW.Y - (((int)FieldOfView >> 1) + iiGaugeExtRngS45);
+                                                ptLW.X = ptLW.X + (((int)fGdWd >> 1) + iiGaugeExtRngS45);
+                                                ptLW.Y = ptLW.Y - (((int)fGdWd >> 1) + iiGaugeExtRngS45);
                                                 ptGaugeExt.X = iiGaugeExtRngS45;
                                                 ptGaugeExt.Y = iiGaugeExtRngLengthHS45 - iiGaugeExtRngS45;
                                                 BoundaryProtection45(ref ptLW, ref iLengthLW, infoInsp.width, infoInsp.height, ref bFail);
@@ -533,10 +533,10 @@ namespace CyroTec
                                                     BoundaryProtection135(ref ptSP, ref iLengthSP, infoInsp.width, infoInsp.height, ref bFail);
                                                 }
 
-                                                FieldOfView = cache_fwdh_i[iPos] / SQRT2;
+                                                fGdWd = cache_fwdh_i[iPos] / SQRT2;
                                                 iLengthLW = iLengthCAM + iiGaugeExtRngLengthHS45;
-                                                ptLW.X = ptLW.X - (((int)FieldOfView >> 1) + iiGaugeExtRngS45);
-                                                ptLW.Y = ptLW.Y - (((int)FieldOfView >> 1) + iiGaugeExtRngS45);
+                                                ptLW.X = ptLW.X - (((int)fGdWd >> 1) + iiGaugeExtRngS45);
+                                                ptLW.Y = ptLW.Y - (((int)fGdWd >> 1) + iiGaugeExtRngS45);
                                                 ptGaugeExt.X = iiGaugeExtRngS45;
                                                 ptGaugeExt.Y = iiGaugeExtRngLengthHS45 - iiGaugeExtRngS45;
                                                 BoundaryProtection135(ref ptLW, ref iLengthLW, infoInsp.width, infoInsp.height, ref bFail);
@@ -734,7 +734,7 @@ namespace CyroTec
                                                     if (paraminfo.bShortSkeleCAMWidth && !bWidthInsp2[iPos])
                                                     {
                                                         ptSP = calibrationPoint[iPos];
-                                                        iLengthSP = (int)FieldOfView;
+                                                        iLengthSP = (int)fGdWd;
                                                         if (iLengthSP > 1)
                                                         {
                                                             ptSP.X = ptSP.X - iDirX * (iLengthSP >> 1);
@@ -1231,7 +1231,7 @@ namespace CyroTec
                                     iAreaShift = iLengthCAM - iPitchY;
                                     iSkeletonToLWLength = iAreaShift >> 1;
 
-                                    float FieldOfView = cache_fwdv_i[iPos];
+                                    float fGdWd = cache_fwdv_i[iPos];
 
                                     timerGauge.Start();
 
@@ -1296,10 +1296,10 @@ namespace CyroTec
                                                     BoundaryProtection45(ref ptSP, ref iLengthSP, infoInsp.width, infoInsp.height, ref bFail);
                                                 }
 
-                                                FieldOfView = cache_fwdv_i[iPos] / SQRT2;
+                                                fGdWd = cache_fwdv_i[iPos] / SQRT2;
                                                 iLengthLW = iLengthCAM + iiGaugeExtRngLengthHS45;
-                                                ptLW.X = ptLW.X + (((int)FieldOfView >> 1) + iiGaugeExtRngS45);
-                                                ptLW.Y = ptLW.Y - (((int)FieldOfView >> 1) + iiGaugeExtRngS45);
+                                                ptLW.X = ptLW.X + (((int)fGdWd >> 1) + iiGaugeExtRngS45);
+                                                ptLW.Y = ptLW.Y - (((int)fGdWd >> 1) + iiGaugeExtRngS45);
                                                 ptGaugeExt.X = iiGaugeExtRngS45;
                                                 ptGaugeExt.Y = iiGaugeExtRngLengthHS45 - iiGaugeExtRngS45;
                                                 BoundaryProtection45(ref ptLW, ref iLengthLW, infoInsp.width, infoInsp.height, ref bFail);
@@ -1334,10 +1334,10 @@ namespace CyroTec
                                                     ptSP.X = ptSP.X - iSkeletonToLWLength;
                                                     BoundaryProtection135(ref ptSP, ref iLengthSP, infoInsp.width, infoInsp.height, ref bFail);
                                                 }
-                                                FieldOfView = cache_fwdv_i[iPos] / SQRT2;
+                                                fGdWd = cache_fwdv_i[iPos] / SQRT2;
                                                 iLengthLW = iLengthCAM + iiGaugeExtRngLengthHS45;
-                                                ptLW.X = ptLW.X - (((int)FieldOfView >> 1) + iiGaugeExtRngS45);
-                                                ptLW.Y = ptLW.Y - (((int)FieldOfView >> 1) + iiGaugeExtRngS45);
+                                                ptLW.X = ptLW.X - (((int)fGdWd >> 1) + iiGaugeExtRngS45);
+                                                ptLW.Y = ptLW.Y - (((int)fGdWd >> 1) + iiGaugeExtRngS45);
                                                 ptGaugeExt.X = iiGaugeExtRngS45;
                                                 ptGaugeExt.Y = iiGaugeExtRngLengthHS45 - iiGaugeExtRngS45;
                                                 BoundaryProtection135(ref ptLW, ref iLengthLW, infoInsp.width, infoInsp.height, ref bFail);
@@ -1490,7 +1490,7 @@ namespace CyroTec
                                                     if (paraminfo.bShortSkeleCAMWidth && !bWidthInsp2[iPos])
                                                     {
                                                         ptSP = calibrationPoint[iPos];
-                                                        iLengthSP = (int)FieldOfView;
+                                                        iLengthSP = (int)fGdWd;
                                                         if (iLengthSP > 1)
                                                         {
                                                             ptSP.X = ptSP.X - iDirX * (iLengthSP >> 1);
