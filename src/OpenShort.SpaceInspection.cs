@@ -200,8 +200,8 @@ namespace CyroTec
                             float WarnningLength3 = 0.9f;
                             float WarnningLengthExtra;
                             float defectLength = 0.0f;
-                            float minThanWidth = 0.0f;
-                            float minThanSkeleton = 0.0f;
+                            float fPrevWdAvg = 0.0f;
+                            float fNextWdAvg = 0.0f;
                             // WarnningLengthExtra is the larger of WarnningLength2 - 0.2 and 1.1.
                             // With WarnningLength2 at 1.5 it is 1.3.
                             if (WarnningLength2 - 0.2f > 1.1f) WarnningLengthExtra = WarnningLength2 - 0.2f;
@@ -986,21 +986,21 @@ namespace CyroTec
                                             {
                                                 if (bDeftDent[iPos] && paraminfo.bSpaceDentCheck && iPos == dent_start)
                                                 {
-                                                    WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdh_i, pCount, paraminfo.Widthlength, ref defectLength, ref minThanWidth, ref minThanSkeleton, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
+                                                    WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdh_i, pCount, paraminfo.Widthlength, ref defectLength, ref fPrevWdAvg, ref fNextWdAvg, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
                                                     // A dent is recorded only when its length is below
                                                     // 0.9x both reference lengths returned by the check.
-                                                    if (defectLength > 0 && defectLength < minThanWidth * WarnningLength3 && defectLength < minThanSkeleton * WarnningLength3)
+                                                    if (defectLength > 0 && defectLength < fPrevWdAvg * WarnningLength3 && defectLength < fNextWdAvg * WarnningLength3)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT, 0, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 if (bDeftExtra[iPos] && paraminfo.bSpaceExtraCheck && iPos == exend_start)
                                                 {
-                                                    WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdh_i, pCount, paraminfo.WidthExtraLength, ref defectLength, ref minThanWidth, ref minThanSkeleton, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
+                                                    WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdh_i, pCount, paraminfo.WidthExtraLength, ref defectLength, ref fPrevWdAvg, ref fNextWdAvg, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
                                                     // An extra is recorded only when its length exceeds
                                                     // WarnningLengthExtra, 1.3 here, times both
                                                     // reference lengths.
-                                                    if (defectLength > 0 && defectLength > minThanWidth * WarnningLengthExtra && defectLength > minThanSkeleton * WarnningLengthExtra)
+                                                    if (defectLength > 0 && defectLength > fPrevWdAvg * WarnningLengthExtra && defectLength > fNextWdAvg * WarnningLengthExtra)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA, 0, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 //WidthMinCheck
@@ -1718,16 +1718,16 @@ namespace CyroTec
                                             {
                                                 if (bDeftDent[iPos] && paraminfo.bSpaceDentCheck && iPos == dent_start)
                                                 {
-                                                    WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdv_i, pCount, paraminfo.Widthlength, ref defectLength, ref minThanWidth, ref minThanSkeleton, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
+                                                    WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdv_i, pCount, paraminfo.Widthlength, ref defectLength, ref fPrevWdAvg, ref fNextWdAvg, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
-                                                    if (defectLength > 0 && defectLength < minThanWidth * WarnningLength3 && defectLength < minThanSkeleton * WarnningLength3)
+                                                    if (defectLength > 0 && defectLength < fPrevWdAvg * WarnningLength3 && defectLength < fNextWdAvg * WarnningLength3)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT, 1, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 if (bDeftExtra[iPos] && paraminfo.bSpaceExtraCheck && iPos == exend_start)
                                                 {
-                                                    WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdv_i, pCount, paraminfo.WidthExtraLength, ref defectLength, ref minThanWidth, ref minThanSkeleton, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
+                                                    WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdv_i, pCount, paraminfo.WidthExtraLength, ref defectLength, ref fPrevWdAvg, ref fNextWdAvg, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
-                                                    if (defectLength > 0 && defectLength > minThanWidth * WarnningLengthExtra && defectLength > minThanSkeleton * WarnningLengthExtra)
+                                                    if (defectLength > 0 && defectLength > fPrevWdAvg * WarnningLengthExtra && defectLength > fNextWdAvg * WarnningLengthExtra)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA, 1, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 //WidthMinCheck
