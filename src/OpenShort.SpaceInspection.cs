@@ -199,7 +199,7 @@ namespace CyroTec
                             float WarnningLength2 = 1.5f;
                             float WarnningLength3 = 0.9f;
                             float WarnningLengthExtra;
-                            float defectLength = 0.0f;
+                            float defectWidth = 0.0f;
                             float fPrevWdAvg = 0.0f;
                             float fNextWdAvg = 0.0f;
                             // WarnningLengthExtra is the larger of WarnningLength2 - 0.2 and 1.1.
@@ -959,20 +959,20 @@ namespace CyroTec
                                             // so the sets scan independently over the same widths.
                                             if (paraminfo.paramSpaceDent2[idx2].bDent2Check && bWidthInsp2[iPos] && iPos == dent2_start[idx2])
                                             {
-                                                defectPos = WidthDentDefectCheck2(paraminfo.paramSpaceDent2[idx2], bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdh_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref dent2_start[idx2], ref defectLength, ref gapWidth, ref widthRatio, ref diffRatio);
+                                                defectPos = WidthDentDefectCheck2(paraminfo.paramSpaceDent2[idx2], bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdh_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref dent2_start[idx2], ref defectWidth, ref gapWidth, ref widthRatio, ref diffRatio);
                                                 if (defectPos >= skipStartOri && defectPos < skipEndOri)
                                                 {
-                                                    RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT2, 0, defectLength, 0, gapWidth, widthRatio, diffRatio, sIndex, defectPos, iPos, idx2);
+                                                    RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT2, 0, defectWidth, 0, gapWidth, widthRatio, diffRatio, sIndex, defectPos, iPos, idx2);
                                                 }
                                             }
                                             if (dent2_start[idx2] == iPos) dent2_start[idx2]++;
                                         }
                                         if (paraminfo.bSpaceExtra2Check && bWidthInsp2[iPos] && iPos == extra2_start)
                                         {
-                                            defectPos = WidthExtraDefectCheck2(paraminfo, false, bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdh_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref extra2_start, ref defectLength, ref gapWidth, ref widthRatio);
+                                            defectPos = WidthExtraDefectCheck2(paraminfo, false, bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdh_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref extra2_start, ref defectWidth, ref gapWidth, ref widthRatio);
                                             if (defectPos >= skipStartOri && defectPos < skipEndOri)
                                             {
-                                                RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA2, 0, defectLength, 0, gapWidth, widthRatio, 0f, sIndex, defectPos, iPos, 0);
+                                                RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA2, 0, defectWidth, 0, gapWidth, widthRatio, 0f, sIndex, defectPos, iPos, 0);
                                             }
                                         }
                                         if (iPos == extra2_start) extra2_start++;
@@ -986,21 +986,21 @@ namespace CyroTec
                                             {
                                                 if (bDeftDent[iPos] && paraminfo.bSpaceDentCheck && iPos == dent_start)
                                                 {
-                                                    WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdh_i, pCount, paraminfo.Widthlength, ref defectLength, ref fPrevWdAvg, ref fNextWdAvg, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
+                                                    WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdh_i, pCount, paraminfo.Widthlength, ref defectWidth, ref fPrevWdAvg, ref fNextWdAvg, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
                                                     // A dent is recorded only when its length is below
                                                     // 0.9x both reference lengths returned by the check.
-                                                    if (defectLength > 0 && defectLength < fPrevWdAvg * WarnningLength3 && defectLength < fNextWdAvg * WarnningLength3)
+                                                    if (defectWidth > 0 && defectWidth < fPrevWdAvg * WarnningLength3 && defectWidth < fNextWdAvg * WarnningLength3)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT, 0, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 if (bDeftExtra[iPos] && paraminfo.bSpaceExtraCheck && iPos == exend_start)
                                                 {
-                                                    WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdh_i, pCount, paraminfo.WidthExtraLength, ref defectLength, ref fPrevWdAvg, ref fNextWdAvg, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
+                                                    WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdh_i, pCount, paraminfo.WidthExtraLength, ref defectWidth, ref fPrevWdAvg, ref fNextWdAvg, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
                                                     // An extra is recorded only when its length exceeds
                                                     // WarnningLengthExtra, 1.3 here, times both
                                                     // reference lengths.
-                                                    if (defectLength > 0 && defectLength > fPrevWdAvg * WarnningLengthExtra && defectLength > fNextWdAvg * WarnningLengthExtra)
+                                                    if (defectWidth > 0 && defectWidth > fPrevWdAvg * WarnningLengthExtra && defectWidth > fNextWdAvg * WarnningLengthExtra)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA, 0, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 //WidthMinCheck
@@ -1691,20 +1691,20 @@ namespace CyroTec
                                         {
                                             if (paraminfo.paramSpaceDent2[idx2].bDent2Check && bWidthInsp2[iPos] && iPos == dent2_start[idx2])
                                             {
-                                                defectPos = WidthDentDefectCheck2(paraminfo.paramSpaceDent2[idx2], bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdv_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref dent2_start[idx2], ref defectLength, ref gapWidth, ref widthRatio, ref diffRatio);
+                                                defectPos = WidthDentDefectCheck2(paraminfo.paramSpaceDent2[idx2], bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdv_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref dent2_start[idx2], ref defectWidth, ref gapWidth, ref widthRatio, ref diffRatio);
                                                 if (defectPos >= skipStartOri && defectPos < skipEndOri)
                                                 {
-                                                    RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT2, 1, defectLength, 0, gapWidth, widthRatio, diffRatio, sIndex, defectPos, iPos, idx2);
+                                                    RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT2, 1, defectWidth, 0, gapWidth, widthRatio, diffRatio, sIndex, defectPos, iPos, idx2);
                                                 }
                                             }
                                             if (dent2_start[idx2] == iPos) dent2_start[idx2]++;
                                         }
                                         if (paraminfo.bSpaceExtra2Check && bWidthInsp2[iPos] && iPos == extra2_start)
                                         {
-                                            defectPos = WidthExtraDefectCheck2(paraminfo, false, bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdv_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref extra2_start, ref defectLength, ref gapWidth, ref widthRatio);
+                                            defectPos = WidthExtraDefectCheck2(paraminfo, false, bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdv_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref extra2_start, ref defectWidth, ref gapWidth, ref widthRatio);
                                             if (defectPos >= skipStartOri && defectPos < skipEndOri)
                                             {
-                                                RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA2, 1, defectLength, 0, gapWidth, widthRatio, 0f, sIndex, defectPos, iPos, 0);
+                                                RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA2, 1, defectWidth, 0, gapWidth, widthRatio, 0f, sIndex, defectPos, iPos, 0);
                                             }
                                         }
                                         if (iPos == extra2_start) extra2_start++;
@@ -1718,16 +1718,16 @@ namespace CyroTec
                                             {
                                                 if (bDeftDent[iPos] && paraminfo.bSpaceDentCheck && iPos == dent_start)
                                                 {
-                                                    WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdv_i, pCount, paraminfo.Widthlength, ref defectLength, ref fPrevWdAvg, ref fNextWdAvg, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
+                                                    WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdv_i, pCount, paraminfo.Widthlength, ref defectWidth, ref fPrevWdAvg, ref fNextWdAvg, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
-                                                    if (defectLength > 0 && defectLength < fPrevWdAvg * WarnningLength3 && defectLength < fNextWdAvg * WarnningLength3)
+                                                    if (defectWidth > 0 && defectWidth < fPrevWdAvg * WarnningLength3 && defectWidth < fNextWdAvg * WarnningLength3)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT, 1, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 if (bDeftExtra[iPos] && paraminfo.bSpaceExtraCheck && iPos == exend_start)
                                                 {
-                                                    WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdv_i, pCount, paraminfo.WidthExtraLength, ref defectLength, ref fPrevWdAvg, ref fNextWdAvg, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
+                                                    WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdv_i, pCount, paraminfo.WidthExtraLength, ref defectWidth, ref fPrevWdAvg, ref fNextWdAvg, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
-                                                    if (defectLength > 0 && defectLength > fPrevWdAvg * WarnningLengthExtra && defectLength > fNextWdAvg * WarnningLengthExtra)
+                                                    if (defectWidth > 0 && defectWidth > fPrevWdAvg * WarnningLengthExtra && defectWidth > fNextWdAvg * WarnningLengthExtra)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA, 1, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 //WidthMinCheck
