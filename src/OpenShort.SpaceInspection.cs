@@ -81,7 +81,7 @@ namespace CyroTec
 
                             Point ptGaugeExt = new Point();
                             Point ptSP = new Point(), ptLW = new Point(), ptLW2 = new Point();
-                            Point ptTemp;
+                            Point ptAreaShift;
                             int iLengthSP = 0, iLengthLW = 0, iLengthCAM;
                             int iPos = 0;
                             int iPitch = 1;
@@ -367,12 +367,12 @@ namespace CyroTec
                                     }
                                     // The skeleton point is moved by the position shift of its
                                     // region before any image access.
-                                    ptTemp = ptmShifts[regionList[iPos]];
-                                    ptLW.X += ptTemp.X;
-                                    ptLW.Y += ptTemp.Y;
+                                    ptAreaShift = ptmShifts[regionList[iPos]];
+                                    ptLW.X += ptAreaShift.X;
+                                    ptLW.Y += ptAreaShift.Y;
 
                                     if (iDebugIndex != -1)
-                                        Console.WriteLine("SH,Idx:" + regionList[iPos] + ",ptAreaShift:" + ptTemp.ToString() + ",ptLW:" + ptLW.ToString());
+                                        Console.WriteLine("SH,Idx:" + regionList[iPos] + ",ptAreaShift:" + ptAreaShift.ToString() + ",ptLW:" + ptLW.ToString());
 
                                     // The skeleton point must lie inside the image with a 1-pixel
                                     // border and inside inspRange before any pixel access.
@@ -1183,12 +1183,12 @@ namespace CyroTec
                                         bNeedTtoM = true;
                                         continue;
                                     }
-                                    ptTemp = ptmShifts[regionList[iPos]];
-                                    ptLW.X += ptTemp.X;
-                                    ptLW.Y += ptTemp.Y;
+                                    ptAreaShift = ptmShifts[regionList[iPos]];
+                                    ptLW.X += ptAreaShift.X;
+                                    ptLW.Y += ptAreaShift.Y;
 
                                     if (iDebugIndex != -1)
-                                        Console.WriteLine("SV,Idx:" + regionList[iPos] + ",ptAreaShift:" + ptTemp.ToString() + ",ptLW:" + ptLW.ToString());
+                                        Console.WriteLine("SV,Idx:" + regionList[iPos] + ",ptAreaShift:" + ptAreaShift.ToString() + ",ptLW:" + ptLW.ToString());
 
                                     if (ptLW.X <= 0 || ptLW.X >= infoInsp.width - 1 || ptLW.Y <= 0 || ptLW.Y >= infoInsp.height - 1 ||
                                         ptLW.X < inspRange.orgx || ptLW.X >= inspRange.orgx + inspRange.width ||
