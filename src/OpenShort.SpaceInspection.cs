@@ -195,17 +195,17 @@ namespace CyroTec
                                 cache_fwdv_i = new List<float>();
                             }
 
-                            float WarnningLength = 0.6f;
-                            float WarnningLength2 = 1.5f;
-                            float WarnningLength3 = 0.9f;
-                            float WarnningLengthExtra;
+                            float WarningLength = 0.6f;
+                            float WarningLength2 = 1.5f;
+                            float WarningLength3 = 0.9f;
+                            float WarningLengthExtra;
                             float defectWidth = 0.0f;
                             float fPrevWdAvg = 0.0f;
                             float fNextWdAvg = 0.0f;
-                            // WarnningLengthExtra is the larger of WarnningLength2 - 0.2 and 1.1.
-                            // With WarnningLength2 at 1.5 it is 1.3.
-                            if (WarnningLength2 - 0.2f > 1.1f) WarnningLengthExtra = WarnningLength2 - 0.2f;
-                            else WarnningLengthExtra = 1.1f;
+                            // WarningLengthExtra is the larger of WarningLength2 - 0.2 and 1.1.
+                            // With WarningLength2 at 1.5 it is 1.3.
+                            if (WarningLength2 - 0.2f > 1.1f) WarningLengthExtra = WarningLength2 - 0.2f;
+                            else WarningLengthExtra = 1.1f;
 
                             if (infoNoInspect != null)
                             {
@@ -295,8 +295,8 @@ namespace CyroTec
                                 // width. For example, golden 20 gives 12 and 30.
                                 for (int j = 1; j < pCount - 1; j++)
                                 {
-                                    fDentWidth[j] = cache_fwdh_i[j] * WarnningLength;   //-- = width * 0.6
-                                    fExtraWidth[j] = cache_fwdh_i[j] * WarnningLength2; //-- = width * 1.5
+                                    fDentWidth[j] = cache_fwdh_i[j] * WarningLength;   //-- = width * 0.6
+                                    fExtraWidth[j] = cache_fwdh_i[j] * WarningLength2; //-- = width * 1.5
                                 }
                                 // exS and exE are clamped to 1..pCount-1, so the judging loop
                                 // never touches the first point and the last judged index is
@@ -634,7 +634,7 @@ namespace CyroTec
                                         #region get edge point to calculate width
 
                                         iEdgeNum = EdgeSubPixel(infoInsp, ptLW, iLengthLW, iPitchX, false, paraminfo.iGaugeCalcuMethod, paraminfo.GradThreshold, paraminfo.MinAmplitude, paraminfo.openGrayMax, vGrays, firder, ref edgeArray, ref spaceStr, ref iEdgeCount);
-                                        fWd[iPos] = SpaceEdgeWidthDecision(edgeArray, spaceStr, iEdgeCount, iEdgeNum, bFail, cache_fwdh_i[iPos], WarnningLength, WarnningLength2, ref iEdgeStart, ref iEdgeEnd, ref bWidthInsp[iPos], ref bDeftDent[iPos], ref bDeftExtra[iPos]);
+                                        fWd[iPos] = SpaceEdgeWidthDecision(edgeArray, spaceStr, iEdgeCount, iEdgeNum, bFail, cache_fwdh_i[iPos], WarningLength, WarningLength2, ref iEdgeStart, ref iEdgeEnd, ref bWidthInsp[iPos], ref bDeftDent[iPos], ref bDeftExtra[iPos]);
 
                                         if (iDebugIndex != -1)
                                             Console.WriteLine("SH,Insp Width(Gauge):" + fWd[iPos].ToString("#0.00"));
@@ -990,7 +990,7 @@ namespace CyroTec
 
                                                     // A dent is recorded only when its length is below
                                                     // 0.9x both reference lengths returned by the check.
-                                                    if (defectWidth > 0 && defectWidth < fPrevWdAvg * WarnningLength3 && defectWidth < fNextWdAvg * WarnningLength3)
+                                                    if (defectWidth > 0 && defectWidth < fPrevWdAvg * WarningLength3 && defectWidth < fNextWdAvg * WarningLength3)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT, 0, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 if (bDeftExtra[iPos] && paraminfo.bSpaceExtraCheck && iPos == exend_start)
@@ -998,9 +998,9 @@ namespace CyroTec
                                                     WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdh_i, pCount, paraminfo.WidthExtraLength, ref defectWidth, ref fPrevWdAvg, ref fNextWdAvg, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
                                                     // An extra is recorded only when its length exceeds
-                                                    // WarnningLengthExtra, 1.3 here, times both
+                                                    // WarningLengthExtra, 1.3 here, times both
                                                     // reference lengths.
-                                                    if (defectWidth > 0 && defectWidth > fPrevWdAvg * WarnningLengthExtra && defectWidth > fNextWdAvg * WarnningLengthExtra)
+                                                    if (defectWidth > 0 && defectWidth > fPrevWdAvg * WarningLengthExtra && defectWidth > fNextWdAvg * WarningLengthExtra)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA, 0, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 //WidthMinCheck
@@ -1131,8 +1131,8 @@ namespace CyroTec
                                 timerTotal.Start();
                                 for (int j = 1; j < pCount - 1; j++)
                                 {
-                                    fDentWidth[j] = cache_fwdv_i[j] * WarnningLength;
-                                    fExtraWidth[j] = cache_fwdv_i[j] * WarnningLength2;
+                                    fDentWidth[j] = cache_fwdv_i[j] * WarningLength;
+                                    fExtraWidth[j] = cache_fwdv_i[j] * WarningLength2;
                                 }
                                 if (lineinfo.epv[sIndex, 0] > 0)
                                     exS = lineinfo.epv[sIndex, 0];
@@ -1420,7 +1420,7 @@ namespace CyroTec
                                         #region get edge point to calculate width
 
                                         iEdgeNum = EdgeSubPixel(infoInsp, ptLW, iLengthLW, iPitchX, false, paraminfo.iGaugeCalcuMethod, paraminfo.GradThreshold, paraminfo.MinAmplitude, paraminfo.openGrayMax, vGrays, firder, ref edgeArray, ref spaceStr, ref iEdgeCount);
-                                        fWd[iPos] = SpaceEdgeWidthDecision(edgeArray, spaceStr, iEdgeCount, iEdgeNum, bFail, cache_fwdv_i[iPos], WarnningLength, WarnningLength2, ref iEdgeStart, ref iEdgeEnd, ref bWidthInsp[iPos], ref bDeftDent[iPos], ref bDeftExtra[iPos]);
+                                        fWd[iPos] = SpaceEdgeWidthDecision(edgeArray, spaceStr, iEdgeCount, iEdgeNum, bFail, cache_fwdv_i[iPos], WarningLength, WarningLength2, ref iEdgeStart, ref iEdgeEnd, ref bWidthInsp[iPos], ref bDeftDent[iPos], ref bDeftExtra[iPos]);
 
                                         if (iDebugIndex != -1)
                                             Console.WriteLine("SV,Insp Width(Gauge):" + fWd[iPos].ToString("#0.00"));
@@ -1720,14 +1720,14 @@ namespace CyroTec
                                                 {
                                                     WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdv_i, pCount, paraminfo.Widthlength, ref defectWidth, ref fPrevWdAvg, ref fNextWdAvg, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
-                                                    if (defectWidth > 0 && defectWidth < fPrevWdAvg * WarnningLength3 && defectWidth < fNextWdAvg * WarnningLength3)
+                                                    if (defectWidth > 0 && defectWidth < fPrevWdAvg * WarningLength3 && defectWidth < fNextWdAvg * WarningLength3)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT, 1, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 if (bDeftExtra[iPos] && paraminfo.bSpaceExtraCheck && iPos == exend_start)
                                                 {
                                                     WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdv_i, pCount, paraminfo.WidthExtraLength, ref defectWidth, ref fPrevWdAvg, ref fNextWdAvg, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
-                                                    if (defectWidth > 0 && defectWidth > fPrevWdAvg * WarnningLengthExtra && defectWidth > fNextWdAvg * WarnningLengthExtra)
+                                                    if (defectWidth > 0 && defectWidth > fPrevWdAvg * WarningLengthExtra && defectWidth > fNextWdAvg * WarningLengthExtra)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA, 1, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 //WidthMinCheck
