@@ -43,7 +43,7 @@ namespace CyroTec
                     int iWidthCam = 0;
                     int iLowIdx = 1, iEP = 0, iDefectLength = 0;
                     int yIdx = 0, yIdxPrev = 0;
-                    int spaceStart = 0, spaceEnd = 0;
+                    int iStepPitch = 0, spaceEnd = 0;
                     int iprev_Index = -1, iprev_Index_Bak = -1;
                     bool[] bLineArea = null;
                     byte[] vAvgs = null, vGrays = null;
@@ -323,7 +323,7 @@ namespace CyroTec
                                             // Byte step between successive samples in image
                                             // memory. rowpitch - 1 is one row down and one column
                                             // left, matching the 45° walk.
-                                            spaceStart = infoInsp.rowpitch - 1;
+                                            iStepPitch = infoInsp.rowpitch - 1;
 
                                             def_type = -1; def_locate = 1;
                                             break;
@@ -350,7 +350,7 @@ namespace CyroTec
                                                 currentPoint.Y = currentPoint.Y + iEP;
                                             }
 
-                                            spaceStart = infoInsp.rowpitch;
+                                            iStepPitch = infoInsp.rowpitch;
 
                                             def_type = 0; def_locate = 1;
                                             break;
@@ -380,7 +380,7 @@ namespace CyroTec
                                                 currentPoint.Y = currentPoint.Y + iEP;
                                             }
 
-                                            spaceStart = infoInsp.rowpitch + 1;
+                                            iStepPitch = infoInsp.rowpitch + 1;
 
                                             def_type = 1; def_locate = 1;
                                             break;
@@ -469,9 +469,9 @@ namespace CyroTec
                                                 }
 
                                                 // Reads iEP gray values from ptSP2, stepping
-                                                // spaceStart bytes each time, and stores their
+                                                // iStepPitch bytes each time, and stores their
                                                 // average for this index.
-                                                GrayLineAndAvg(infoInsp, spaceStart, ptSP2, iEP, vGrays, ref vAvgs[yIdx]);
+                                                GrayLineAndAvg(infoInsp, iStepPitch, ptSP2, iEP, vGrays, ref vAvgs[yIdx]);
                                                 if (iprev_Index_Bak != -1) Console.WriteLine("SMH,ptSP:" + ptSP2.ToString() + ",iLengthSP:" + iEP + ",avgs:" + vAvgs[yIdx]);
 
                                                 // The mask is drawn only inside the trimmed section
@@ -791,7 +791,7 @@ namespace CyroTec
                                                 currentPoint.X = currentPoint.X + iEP;
                                             }
 
-                                            spaceStart = 1;
+                                            iStepPitch = 1;
 
                                             // Far end lies iEP columns to the right on the same
                                             // row (def_locate 0, def_type 1).
@@ -819,7 +819,7 @@ namespace CyroTec
                                                 currentPoint.Y = currentPoint.Y + iEP;
                                             }
 
-                                            spaceStart = infoInsp.rowpitch - 1;
+                                            iStepPitch = infoInsp.rowpitch - 1;
 
                                             def_type = -1; def_locate = 1;
                                             break;
@@ -849,7 +849,7 @@ namespace CyroTec
                                                 currentPoint.Y = currentPoint.Y + iEP;
                                             }
 
-                                            spaceStart = infoInsp.rowpitch + 1;
+                                            iStepPitch = infoInsp.rowpitch + 1;
 
                                             def_type = 1; def_locate = 1;
                                             break;
@@ -929,7 +929,7 @@ namespace CyroTec
 
                                                 // Same gray sampling as the horizontal pass, using
                                                 // the step chosen by direction.
-                                                GrayLineAndAvg(infoInsp, spaceStart, ptSP2, iEP, vGrays, ref vAvgs[yIdx]);
+                                                GrayLineAndAvg(infoInsp, iStepPitch, ptSP2, iEP, vGrays, ref vAvgs[yIdx]);
                                                 if (iprev_Index_Bak != -1) Console.WriteLine("SMV,ptSP:" + ptSP2.ToString() + ",iLengthSP:" + iEP + ",avgs:" + vAvgs[yIdx]);
 
                                                 if (
