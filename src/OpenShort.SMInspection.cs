@@ -43,7 +43,7 @@ namespace CyroTec
                     int iWidthCam = 0;
                     int iLowIdx = 1, iEP = 0, iDefectLength = 0;
                     int yIdx = 0, yIdxPrev = 0;
-                    int iStepPitch = 0, spaceEnd = 0;
+                    int iStepPitch = 0, iTrimEnd = 0;
                     int iprev_Index = -1, iprev_Index_Bak = -1;
                     bool[] bLineArea = null;
                     byte[] vAvgs = null, vGrays = null;
@@ -152,7 +152,7 @@ namespace CyroTec
                         int skeletonBufferAlertSize = Math.Min(count + 20, lineinfo.iBufferSize);
 
                         int shift = 0;
-                        int preShift = 0;
+                        int iTrimStart = 0;
                         int lineCnt = 0;
 
                         int neighbour = 0;
@@ -537,13 +537,13 @@ namespace CyroTec
 
                         timerExtra2Check.Start();
 
-                        // Bounds are recomputed the same way as before the sample loop. preShift
-                        // and spaceEnd keep the trimmed section before the pitch narrowing below.
+                        // Bounds are recomputed the same way as before the sample loop. iTrimStart
+                        // and iTrimEnd keep the trimmed section before the pitch narrowing below.
                         if (lineinfo.eph[h_line_cnt, 0] <= 0) iStart = 1; else iStart = lineinfo.eph[h_line_cnt, 0];
                         if (lineinfo.eph[h_line_cnt, 1] >= count - 1) iEnd = count - 1; else iEnd = lineinfo.eph[h_line_cnt, 1];
 
-                        preShift = preShiftSectionStart = iStart + paraminfo.ep;
-                        spaceEnd = preShiftSectionStop = iEnd - paraminfo.ep;
+                        iTrimStart = preShiftSectionStart = iStart + paraminfo.ep;
+                        iTrimEnd = preShiftSectionStop = iEnd - paraminfo.ep;
 
                         // A threshold of 255 disables the left/right comparison. Otherwise the
                         // search section shrinks by iShortCheckPitch at both ends, leaving room
@@ -574,11 +574,11 @@ namespace CyroTec
                                 {
                                     if (yIdx == WidthNext)
                                     {
-                                        offsetsingleline = ShortDefectCheck(paraminfo, bLineArea, vAvgs, newThresholdSum, newThresholdCount, whX, preShift, spaceEnd, yIdx, ref WidthNext, ref WidthPrev, ref iDefectLength, ref WidthCurr);
+                                        offsetsingleline = ShortDefectCheck(paraminfo, bLineArea, vAvgs, newThresholdSum, newThresholdCount, whX, iTrimStart, iTrimEnd, yIdx, ref WidthNext, ref WidthPrev, ref iDefectLength, ref WidthCurr);
                                         // A result is kept only when the reported offset falls
                                         // inside the trimmed section. Other values, including the
                                         // initial -1, mean no short.
-                                        if (offsetsingleline >= preShift && offsetsingleline < spaceEnd)
+                                        if (offsetsingleline >= iTrimStart && offsetsingleline < iTrimEnd)
                                         {
                                             bool fullCheckProcess = false;
                                             // With full check enabled, a candidate becomes a
@@ -650,7 +650,7 @@ namespace CyroTec
                         int skeletonBufferAlertSize = Math.Min(count + 20, lineinfo.iBufferSize);
 
                         int shift = 0;
-                        int preShift = 0;
+                        int iTrimStart = 0;
                         int lineCnt = 0;
 
                         int neighbour = 0;
@@ -995,8 +995,8 @@ namespace CyroTec
                         if (lineinfo.epv[v_line_cnt, 0] <= 0) iStart = 1; else iStart = lineinfo.epv[v_line_cnt, 0];
                         if (lineinfo.epv[v_line_cnt, 1] >= count - 1) iEnd = count - 1; else iEnd = lineinfo.epv[v_line_cnt, 1];
 
-                        preShift = preShiftSectionStart = iStart + paraminfo.ep;
-                        spaceEnd = preShiftSectionStop = iEnd - paraminfo.ep;
+                        iTrimStart = preShiftSectionStart = iStart + paraminfo.ep;
+                        iTrimEnd = preShiftSectionStop = iEnd - paraminfo.ep;
 
                         if (paraminfo.iShortLeftRightDiffTh != 255)
                         {
@@ -1022,8 +1022,8 @@ namespace CyroTec
                                 {
                                     if (yIdx == WidthNext)
                                     {
-                                        offsetsingleline = ShortDefectCheck(paraminfo, bLineArea, vAvgs, newThresholdSum, newThresholdCount, wvY, preShift, spaceEnd, yIdx, ref WidthNext, ref WidthPrev, ref iDefectLength, ref WidthCurr);
-                                        if (offsetsingleline >= preShift && offsetsingleline < spaceEnd)
+                                        offsetsingleline = ShortDefectCheck(paraminfo, bLineArea, vAvgs, newThresholdSum, newThresholdCount, wvY, iTrimStart, iTrimEnd, yIdx, ref WidthNext, ref WidthPrev, ref iDefectLength, ref WidthCurr);
+                                        if (offsetsingleline >= iTrimStart && offsetsingleline < iTrimEnd)
                                         {
                                             bool fullCheckProcess = false;
                                             if (paraminfo.bShortFullCheck)
