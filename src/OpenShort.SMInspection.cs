@@ -558,8 +558,8 @@ namespace CyroTec
                         // WidthNext is the next index to evaluate. ShortDefectCheck can move it
                         // forward past indices it has already covered.
                         int WidthNext = preShiftSectionStart;
-                        byte WidthPrev = 0;
-                        float WidthCurr = 0f;
+                        byte defectGray = 0;
+                        float defectArea = 0f;
 
                         for (yIdx = iStart; yIdx < iEnd; yIdx++)
                         {
@@ -574,7 +574,7 @@ namespace CyroTec
                                 {
                                     if (yIdx == WidthNext)
                                     {
-                                        offsetsingleline = ShortDefectCheck(paraminfo, bLineArea, vAvgs, newThresholdSum, newThresholdCount, whX, iTrimStart, iTrimEnd, yIdx, ref WidthNext, ref WidthPrev, ref iDefectLength, ref WidthCurr);
+                                        offsetsingleline = ShortDefectCheck(paraminfo, bLineArea, vAvgs, newThresholdSum, newThresholdCount, whX, iTrimStart, iTrimEnd, yIdx, ref WidthNext, ref defectGray, ref iDefectLength, ref defectArea);
                                         // A result is kept only when the reported offset falls
                                         // inside the trimmed section. Other values, including the
                                         // initial -1, mean no short.
@@ -597,7 +597,7 @@ namespace CyroTec
                                                 // Orientation argument 0 marks a horizontal line;
                                                 // the vertical pass passes 1.
                                                 RecordDefect(infoInsp, paraminfo, phX, ptmShifts, reghX, ref tmpDefectList, DEFECT_TYPE.SHORT, 0,
-                                                   0.0f, WidthPrev, iDefectLength, WidthCurr, 0.0f, h_line_cnt, offsetsingleline, yIdx, 0);
+                                                   0.0f, defectGray, iDefectLength, defectArea, 0.0f, h_line_cnt, offsetsingleline, yIdx, 0);
                                             }
                                         }
                                     }
@@ -1006,8 +1006,8 @@ namespace CyroTec
 
                         int offsetsingleline = -1;
                         int WidthNext = preShiftSectionStart;
-                        byte WidthPrev = 0;
-                        float WidthCurr = 0f;
+                        byte defectGray = 0;
+                        float defectArea = 0f;
 
                         for (yIdx = iStart; yIdx < iEnd; yIdx++)
                         {
@@ -1022,7 +1022,7 @@ namespace CyroTec
                                 {
                                     if (yIdx == WidthNext)
                                     {
-                                        offsetsingleline = ShortDefectCheck(paraminfo, bLineArea, vAvgs, newThresholdSum, newThresholdCount, wvY, iTrimStart, iTrimEnd, yIdx, ref WidthNext, ref WidthPrev, ref iDefectLength, ref WidthCurr);
+                                        offsetsingleline = ShortDefectCheck(paraminfo, bLineArea, vAvgs, newThresholdSum, newThresholdCount, wvY, iTrimStart, iTrimEnd, yIdx, ref WidthNext, ref defectGray, ref iDefectLength, ref defectArea);
                                         if (offsetsingleline >= iTrimStart && offsetsingleline < iTrimEnd)
                                         {
                                             bool fullCheckProcess = false;
@@ -1037,7 +1037,7 @@ namespace CyroTec
                                             if (!paraminfo.bShortFullCheck || fullCheckProcess)
                                             {
                                                 RecordDefect(infoInsp, paraminfo, pvY, ptmShifts, regvY, ref tmpDefectList, DEFECT_TYPE.SHORT, 1,
-                                                                 0.0f, WidthPrev, iDefectLength, WidthCurr, 0.0f, v_line_cnt, offsetsingleline, yIdx, 0);
+                                                                 0.0f, defectGray, iDefectLength, defectArea, 0.0f, v_line_cnt, offsetsingleline, yIdx, 0);
                                             }
                                         }
                                     }
