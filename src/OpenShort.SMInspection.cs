@@ -41,8 +41,8 @@ namespace CyroTec
                     Point ptAreaShift = new Point();
                     Point ptSP2 = new Point();
                     int iWidthCam = 0;
-                    int iLowIdx = 1, iEP = 0, iDefectLength = 0;
-                    int yIdx = 0, yIdxPrev = 0;
+                    int iQuarterWd = 1, iEP = 0, iDefectLength = 0;
+                    int yIdx = 0, iOuterWd = 0;
                     int iStepPitch = 0, iTrimEnd = 0;
                     int iprev_Index = -1, iprev_Index_Bak = -1;
                     bool[] bLineArea = null;
@@ -273,8 +273,8 @@ namespace CyroTec
                                     // Only the central part of the gap is sampled. For width 10:
                                     // quarter 2, trimmed 4, segment length 6, starting 3 pixels
                                     // before the skeleton point.
-                                    iLowIdx = iWidthCam >> 2;
-                                    yIdxPrev = iLowIdx << 1;
+                                    iQuarterWd = iWidthCam >> 2;
+                                    iOuterWd = iQuarterWd << 1;
 
                                     bLineArea[yIdx] = true;
                                     shiftszero = false;
@@ -282,7 +282,7 @@ namespace CyroTec
                                     int iLengthSPx2;
                                     int iLengthSP;
 
-                                    iLengthSPx2 = iWidthCam - yIdxPrev;
+                                    iLengthSPx2 = iWidthCam - iOuterWd;
                                     iLengthSP = iLengthSPx2 >> 1;
 
                                     timerSpaceCheck.Start();
@@ -751,8 +751,8 @@ namespace CyroTec
 
 
                                     ptSP2 = ptSP;
-                                    iLowIdx = iWidthCam >> 2;
-                                    yIdxPrev = iLowIdx << 1;
+                                    iQuarterWd = iWidthCam >> 2;
+                                    iOuterWd = iQuarterWd << 1;
 
                                     bLineArea[yIdx] = true;
                                     shiftszero = false;
@@ -760,7 +760,7 @@ namespace CyroTec
                                     int iLengthSPx2;
                                     int iLengthSP;
 
-                                    iLengthSPx2 = iWidthCam - yIdxPrev;
+                                    iLengthSPx2 = iWidthCam - iOuterWd;
                                     iLengthSP = iLengthSPx2 >> 1;
 
                                     timerSpaceCheck.Start();
