@@ -156,8 +156,8 @@ namespace CyroTec
                         int lineCnt = 0;
 
                         int neighbour = 0;
-                        int def_type = 0;
-                        int def_locate = 0;
+                        int iDirX = 0;
+                        int iDirY = 0;
 
                         int preShiftSectionStart = 0;
                         int preShiftSectionStop = 0;
@@ -325,7 +325,7 @@ namespace CyroTec
                                             // left, matching the 45° walk.
                                             iStepPitch = infoInsp.rowpitch - 1;
 
-                                            def_type = -1; def_locate = 1;
+                                            iDirX = -1; iDirY = 1;
                                             break;
                                         // Direction 2 on a horizontal line means the gap is
                                         // crossed vertically, so the shift moves only Y and the
@@ -352,7 +352,7 @@ namespace CyroTec
 
                                             iStepPitch = infoInsp.rowpitch;
 
-                                            def_type = 0; def_locate = 1;
+                                            iDirX = 0; iDirY = 1;
                                             break;
                                         // Direction 3 is a 135° gap, walked one row down and one
                                         // column right per sample (rowpitch + 1).
@@ -382,7 +382,7 @@ namespace CyroTec
 
                                             iStepPitch = infoInsp.rowpitch + 1;
 
-                                            def_type = 1; def_locate = 1;
+                                            iDirX = 1; iDirY = 1;
                                             break;
                                     }
                                     if (paraminfo.bDebugSkeleton) DebugSkeletonSetPoint(insp.shortBuffer, calibrationPoint[yIdx], yIdx, 0, 255, 0);
@@ -411,10 +411,10 @@ namespace CyroTec
                                             int DUVmemPitch = infoDUV.rowpitch;
                                             DUVPtr8 = DUVbufferPtr + ptSP2.Y * DUVmemPitch + ptSP2.X;
                                             // Address of the far end of the segment. Each step
-                                            // moves def_locate rows and def_type columns. For
-                                            // example, def_locate 1, def_type -1 and iEP 6 lands 6
+                                            // moves iDirY rows and iDirX columns. For
+                                            // example, iDirY 1, iDirX -1 and iEP 6 lands 6
                                             // rows down and 6 columns left.
-                                            DUVPtr8_1 = DUVPtr8 + (DUVmemPitch * def_locate + def_type) * iEP;
+                                            DUVPtr8_1 = DUVPtr8 + (DUVmemPitch * iDirY + iDirX) * iEP;
                                             if (*DUVPtr8 == 255 || *DUVPtr8_1 == 255)
                                             {
                                                 vAvgs[yIdx] = 0;
@@ -654,8 +654,8 @@ namespace CyroTec
                         int lineCnt = 0;
 
                         int neighbour = 0;
-                        int def_type = 0;
-                        int def_locate = 0;
+                        int iDirX = 0;
+                        int iDirY = 0;
 
                         int preShiftSectionStart = 0;
                         int preShiftSectionStop = 0;
@@ -794,8 +794,8 @@ namespace CyroTec
                                             iStepPitch = 1;
 
                                             // Far end lies iEP columns to the right on the same
-                                            // row (def_locate 0, def_type 1).
-                                            def_type = 1; def_locate = 0;
+                                            // row (iDirY 0, iDirX 1).
+                                            iDirX = 1; iDirY = 0;
                                             break;
                                         case 1:
                                             shift = (int)preShiftAry[yIdx];
@@ -821,7 +821,7 @@ namespace CyroTec
 
                                             iStepPitch = infoInsp.rowpitch - 1;
 
-                                            def_type = -1; def_locate = 1;
+                                            iDirX = -1; iDirY = 1;
                                             break;
                                         // Direction 2 leaves the point, segment length and step
                                         // from the previous sample unchanged.
@@ -851,7 +851,7 @@ namespace CyroTec
 
                                             iStepPitch = infoInsp.rowpitch + 1;
 
-                                            def_type = 1; def_locate = 1;
+                                            iDirX = 1; iDirY = 1;
                                             break;
                                     }
                                     if (paraminfo.bDebugSkeleton) DebugSkeletonSetPoint(insp.shortBuffer, calibrationPoint[yIdx], yIdx, 0, 255, 0);
@@ -879,7 +879,7 @@ namespace CyroTec
                                             DUVPtr8 = DUVbufferPtr + ptSP2.Y * DUVmemPitch + ptSP2.X;
                                             // Same far-end address as the horizontal pass, using
                                             // this sample's row and column steps.
-                                            DUVPtr8_1 = DUVPtr8 + (DUVmemPitch * def_locate + def_type) * iEP;
+                                            DUVPtr8_1 = DUVPtr8 + (DUVmemPitch * iDirY + iDirX) * iEP;
                                             if (*DUVPtr8 == 255 || *DUVPtr8_1 == 255)
                                             {
                                                 vAvgs[yIdx] = 0;
