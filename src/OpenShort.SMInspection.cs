@@ -44,7 +44,7 @@ namespace CyroTec
                     int iQuarterWd = 1, iEP = 0, iDefectLength = 0;
                     int yIdx = 0, iOuterWd = 0;
                     int iStepPitch = 0, iTrimEnd = 0;
-                    int iprev_Index = -1, iprev_Index_Bak = -1;
+                    int iprev_Index = -1, iDebugIndex = -1;
                     bool[] bLineArea = null;
                     byte[] vAvgs = null, vGrays = null;
                     ushort[] vSide = null;
@@ -218,12 +218,12 @@ namespace CyroTec
                                 (ptSP.X == ptBreakCoordinate.X && ptSP.Y == ptBreakCoordinate.Y))
                             {
                                 iprev_Index = yIdx;
-                                iprev_Index_Bak = yIdx;
+                                iDebugIndex = yIdx;
 
                                 Console.WriteLine("\nSMH,ptLW:" + ptSP.ToString() + ",Line:" + h_line_cnt + ",Index:" + yIdx);
                             }
                             else
-                                iprev_Index_Bak = -1;
+                                iDebugIndex = -1;
 
                             iWidthCam = whX[yIdx];
 
@@ -238,7 +238,7 @@ namespace CyroTec
                                 ptSP.Y = ptSP.Y + ptAreaShift.Y;
 
                                 //DEBUG
-                                if (iprev_Index_Bak != -1)
+                                if (iDebugIndex != -1)
                                 {
                                     Console.WriteLine("SMH,Idx:" + reghX[yIdx] + ",ptAreaShift:" + ptAreaShift.ToString() + ",ptLW:" + ptSP.ToString());
                                 }
@@ -387,7 +387,7 @@ namespace CyroTec
                                     }
                                     if (paraminfo.bDebugSkeleton) DebugSkeletonSetPoint(insp.shortBuffer, calibrationPoint[yIdx], yIdx, 0, 255, 0);
 
-                                    if (iprev_Index_Bak != -1)
+                                    if (iDebugIndex != -1)
                                     {
                                         Console.WriteLine("SMH,Dir:" + dirhX[yIdx] + ",Shift:" + shift);
                                         Console.WriteLine("SMH,ptSkeleton:" + calibrationPoint[yIdx].ToString());
@@ -472,7 +472,7 @@ namespace CyroTec
                                                 // iStepPitch bytes each time, and stores their
                                                 // average for this index.
                                                 GrayLineAndAvg(infoInsp, iStepPitch, ptSP2, iEP, vGrays, ref vAvgs[yIdx]);
-                                                if (iprev_Index_Bak != -1) Console.WriteLine("SMH,ptSP:" + ptSP2.ToString() + ",iLengthSP:" + iEP + ",avgs:" + vAvgs[yIdx]);
+                                                if (iDebugIndex != -1) Console.WriteLine("SMH,ptSP:" + ptSP2.ToString() + ",iLengthSP:" + iEP + ",avgs:" + vAvgs[yIdx]);
 
                                                 // The mask is drawn only inside the trimmed section
                                                 // and only for segments longer than one pixel.
@@ -705,12 +705,12 @@ namespace CyroTec
                                 (ptSP.X == ptBreakCoordinate.X && ptSP.Y == ptBreakCoordinate.Y))
                             {
                                 iprev_Index = yIdx;
-                                iprev_Index_Bak = yIdx;
+                                iDebugIndex = yIdx;
 
                                 Console.WriteLine("\nSMV,ptLW:" + ptSP.ToString() + ",Line:" + v_line_cnt + ",Index:" + yIdx);
                             }
                             else
-                                iprev_Index_Bak = -1;
+                                iDebugIndex = -1;
 
                             iWidthCam = wvY[yIdx];
                             // Same width and validity gate as the horizontal pass.
@@ -721,7 +721,7 @@ namespace CyroTec
                                 ptSP.Y = ptSP.Y + ptAreaShift.Y;
 
                                 //DEBUG
-                                if (iprev_Index_Bak != -1)
+                                if (iDebugIndex != -1)
                                 {
                                     Console.WriteLine("SMV,Idx:" + regvY[yIdx] + ",ptAreaShift:" + ptAreaShift.ToString() + ",ptLW:" + ptSP.ToString());
                                 }
@@ -857,7 +857,7 @@ namespace CyroTec
                                     if (paraminfo.bDebugSkeleton) DebugSkeletonSetPoint(insp.shortBuffer, calibrationPoint[yIdx], yIdx, 0, 255, 0);
 
 
-                                    if (iprev_Index_Bak != -1)
+                                    if (iDebugIndex != -1)
                                     {
                                         Console.WriteLine("SMV,Dir:" + dirvY[yIdx] + ",Shift:" + shift);
                                         Console.WriteLine("SMV,ptSkeleton:" + calibrationPoint[yIdx].ToString());
@@ -930,7 +930,7 @@ namespace CyroTec
                                                 // Same gray sampling as the horizontal pass, using
                                                 // the step chosen by direction.
                                                 GrayLineAndAvg(infoInsp, iStepPitch, ptSP2, iEP, vGrays, ref vAvgs[yIdx]);
-                                                if (iprev_Index_Bak != -1) Console.WriteLine("SMV,ptSP:" + ptSP2.ToString() + ",iLengthSP:" + iEP + ",avgs:" + vAvgs[yIdx]);
+                                                if (iDebugIndex != -1) Console.WriteLine("SMV,ptSP:" + ptSP2.ToString() + ",iLengthSP:" + iEP + ",avgs:" + vAvgs[yIdx]);
 
                                                 if (
                                                     yIdx >= preShiftSectionStart && yIdx < preShiftSectionStop &&
