@@ -126,8 +126,8 @@ namespace CyroTec
                     Stopwatch timerFlag = new Stopwatch();
                     timerFlag.Reset();
 
-                    Stopwatch timerExtracCheck = new Stopwatch();
-                    timerExtracCheck.Reset();
+                    Stopwatch timerExtraCheck = new Stopwatch();
+                    timerExtraCheck.Reset();
 
                     Stopwatch timerExtra2Check = new Stopwatch();
                     timerExtra2Check.Reset();
@@ -1069,7 +1069,7 @@ namespace CyroTec
                         DebugSkeletonDisposeImage(insp.shortBuffer);
                     }
                     // Timing summary covers both passes. globPreCnt is reported as counted here.
-                    if (paraminfo.bDebugCostTime) DebugCostTimeShowSpace(infoInsp.width, infoInsp.height, lineinfo.pv.Count(), lineinfo.ph.Count(), globCnt, globLineCnt, globPreCnt, timerCollect, timerExtra2Check, timerSpaceCheck, timerExtracCheck, timerFlag);
+                    if (paraminfo.bDebugCostTime) DebugCostTimeShowSpace(infoInsp.width, infoInsp.height, lineinfo.pv.Count(), lineinfo.ph.Count(), globCnt, globLineCnt, globPreCnt, timerCollect, timerExtra2Check, timerSpaceCheck, timerExtraCheck, timerFlag);
                 }
             }
             catch (Exception exc)
