@@ -26,8 +26,8 @@ namespace CyroTec
                 // Only the short check runs here, so the other space checks and every Dent2 check
                 // are switched off on paraminfo before any line is read.
                 paraminfo.bSpaceExtra2Check = paraminfo.bSpaceExtraCheck = paraminfo.bSpaceDentCheck = paraminfo.bSpaceWidthMinCheck = paraminfo.bSpaceDarkCheck = false;
-                for (int RemoveSpaceExtra = 0; RemoveSpaceExtra < paraminfo.paramSpaceDent2.Length; RemoveSpaceExtra++)
-                    paraminfo.paramSpaceDent2[RemoveSpaceExtra].bDent2Check = false;
+                for (int i = 0; i < paraminfo.paramSpaceDent2.Length; i++)
+                    paraminfo.paramSpaceDent2[i].bDent2Check = false;
 
                 // Nothing is inspected unless the short check is on and both golden width tables
                 // exist; the per-line caches below copy from them.
