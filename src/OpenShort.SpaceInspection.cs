@@ -200,8 +200,8 @@ namespace CyroTec
                             float WarningLength3 = 0.9f;
                             float WarningLengthExtra;
                             float defectWidth = 0.0f;
-                            float fPrevWdAvg = 0.0f;
-                            float fNextWdAvg = 0.0f;
+                            float fLastWidthAvg = 0.0f;
+                            float fNextWidthAvg = 0.0f;
                             // WarningLengthExtra is the larger of WarningLength2 - 0.2 and 1.1.
                             // With WarningLength2 at 1.5 it is 1.3.
                             if (WarningLength2 - 0.2f > 1.1f) WarningLengthExtra = WarningLength2 - 0.2f;
@@ -986,21 +986,21 @@ namespace CyroTec
                                             {
                                                 if (bDeftDent[iPos] && paraminfo.bSpaceDentCheck && iPos == dent_start)
                                                 {
-                                                    WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdh_i, pCount, paraminfo.Widthlength, ref defectWidth, ref fPrevWdAvg, ref fNextWdAvg, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
+                                                    WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdh_i, pCount, paraminfo.Widthlength, ref defectWidth, ref fLastWidthAvg, ref fNextWidthAvg, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
                                                     // A dent is recorded only when its length is below
                                                     // 0.9x both reference lengths returned by the check.
-                                                    if (defectWidth > 0 && defectWidth < fPrevWdAvg * WarningLength3 && defectWidth < fNextWdAvg * WarningLength3)
+                                                    if (defectWidth > 0 && defectWidth < fLastWidthAvg * WarningLength3 && defectWidth < fNextWidthAvg * WarningLength3)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT, 0, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 if (bDeftExtra[iPos] && paraminfo.bSpaceExtraCheck && iPos == exend_start)
                                                 {
-                                                    WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdh_i, pCount, paraminfo.WidthExtraLength, ref defectWidth, ref fPrevWdAvg, ref fNextWdAvg, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
+                                                    WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdh_i, pCount, paraminfo.WidthExtraLength, ref defectWidth, ref fLastWidthAvg, ref fNextWidthAvg, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
                                                     // An extra is recorded only when its length exceeds
                                                     // WarningLengthExtra, 1.3 here, times both
                                                     // reference lengths.
-                                                    if (defectWidth > 0 && defectWidth > fPrevWdAvg * WarningLengthExtra && defectWidth > fNextWdAvg * WarningLengthExtra)
+                                                    if (defectWidth > 0 && defectWidth > fLastWidthAvg * WarningLengthExtra && defectWidth > fNextWidthAvg * WarningLengthExtra)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA, 0, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 //WidthMinCheck
@@ -1718,16 +1718,16 @@ namespace CyroTec
                                             {
                                                 if (bDeftDent[iPos] && paraminfo.bSpaceDentCheck && iPos == dent_start)
                                                 {
-                                                    WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdv_i, pCount, paraminfo.Widthlength, ref defectWidth, ref fPrevWdAvg, ref fNextWdAvg, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
+                                                    WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdv_i, pCount, paraminfo.Widthlength, ref defectWidth, ref fLastWidthAvg, ref fNextWidthAvg, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
-                                                    if (defectWidth > 0 && defectWidth < fPrevWdAvg * WarningLength3 && defectWidth < fNextWdAvg * WarningLength3)
+                                                    if (defectWidth > 0 && defectWidth < fLastWidthAvg * WarningLength3 && defectWidth < fNextWidthAvg * WarningLength3)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT, 1, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 if (bDeftExtra[iPos] && paraminfo.bSpaceExtraCheck && iPos == exend_start)
                                                 {
-                                                    WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdv_i, pCount, paraminfo.WidthExtraLength, ref defectWidth, ref fPrevWdAvg, ref fNextWdAvg, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
+                                                    WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdv_i, pCount, paraminfo.WidthExtraLength, ref defectWidth, ref fLastWidthAvg, ref fNextWidthAvg, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
 
-                                                    if (defectWidth > 0 && defectWidth > fPrevWdAvg * WarningLengthExtra && defectWidth > fNextWdAvg * WarningLengthExtra)
+                                                    if (defectWidth > 0 && defectWidth > fLastWidthAvg * WarningLengthExtra && defectWidth > fNextWidthAvg * WarningLengthExtra)
                                                         RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA, 1, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 //WidthMinCheck
