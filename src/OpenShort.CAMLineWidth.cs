@@ -320,15 +320,15 @@ namespace CyroTec
                 int wd1 = 0, wd2 = 0;
                 int currW;
                 float angle;
-                // Despite the names, deg15 is pi/8 (22.5 degrees) and deg135 is 3*pi/8 (67.5
+                // deg22_5 is pi/8 (22.5 degrees) and deg67_5 is 3*pi/8 (67.5
                 // degrees). They split the Atan range of -90 to 90 degrees into sectors.
-                float deg15 = (float)Math.PI / 8.0f;
+                float deg22_5 = (float)Math.PI / 8.0f;
                 float deg45 = (float)Math.PI / 4.0f;
-                float deg135 = deg45 + deg15;
+                float deg67_5 = deg45 + deg22_5;
 
                 // The slope is taken over points i-4 and i+4 to smooth out the one-pixel steps of
                 // the skeleton. A vertical chord sets 1.2 rad, about 69 degrees, which is at or
-                // above deg135 and so takes the straight branch.
+                // above deg67_5 and so takes the straight branch.
                 if (line[i + offset].X - line[i - offset].X != 0)
                     angle = (float)Math.Atan((double)(line[i + offset].Y - line[i - offset].Y) / (double)(line[i + offset].X - line[i - offset].X));
                 else
@@ -347,15 +347,15 @@ namespace CyroTec
                 // Near-horizontal and near-vertical slopes both keep the column scan. Only the
                 // diagonal sectors try a diagonal scan, and it replaces the width only if
                 // CAMPointAngleWidthCondition accepts it.
-                if (angle >= -deg15 && angle <= deg15)
+                if (angle >= -deg22_5 && angle <= deg22_5)
                 {
                     dir.Add(2);
                 }
-                else if (angle >= deg135 || angle <= -deg135)
+                else if (angle >= deg67_5 || angle <= -deg67_5)
                 {
                     dir.Add(2);
                 }
-                else if (angle > deg15 && angle < deg135)
+                else if (angle > deg22_5 && angle < deg67_5)
                 {
                     CAMPointAngleWidthSearch45(caminfo, tmpt, ref wd1, ref wd2);
                     if (CAMPointAngleWidthCondition(currW, wd1, wd2))
@@ -367,7 +367,7 @@ namespace CyroTec
                     else
                         dir.Add(2);
                 }
-                else if (angle < -deg15 && angle > -deg135)
+                else if (angle < -deg22_5 && angle > -deg67_5)
                 {
                     CAMPointAngleWidthSearch135(caminfo, tmpt, ref wd1, ref wd2);
                     if (CAMPointAngleWidthCondition(currW, wd1, wd2))
@@ -407,9 +407,9 @@ namespace CyroTec
                 int wd1 = 0, wd2 = 0;
                 int currW;
                 float angle;
-                float deg15 = (float)Math.PI / 8.0f;
+                float deg22_5 = (float)Math.PI / 8.0f;
                 float deg45 = (float)Math.PI / 4.0f;
-                float deg135 = deg45 + deg15;
+                float deg67_5 = deg45 + deg22_5;
 
                 if (iwidth[i] == 0)
                 {
@@ -423,15 +423,15 @@ namespace CyroTec
                 else
                     angle = 1.2f;
 
-                if (angle >= deg135 || angle <= -deg135)
+                if (angle >= deg67_5 || angle <= -deg67_5)
                 {
                     dir.Add(0);
                 }
-                else if (angle >= -deg15 && angle <= deg15)
+                else if (angle >= -deg22_5 && angle <= deg22_5)
                 {
                     dir.Add(0);
                 }
-                else if (angle > deg15 && angle < deg135)
+                else if (angle > deg22_5 && angle < deg67_5)
                 {
                     CAMPointAngleWidthSearch45(caminfo, tmpt, ref wd1, ref wd2);
                     if (CAMPointAngleWidthCondition(currW, wd1, wd2))
@@ -443,7 +443,7 @@ namespace CyroTec
                     else
                         dir.Add(0);
                 }
-                else if (angle < -deg15 && angle > -deg135)
+                else if (angle < -deg22_5 && angle > -deg67_5)
                 {
                     CAMPointAngleWidthSearch135(caminfo, tmpt, ref wd1, ref wd2);
                     if (CAMPointAngleWidthCondition(currW, wd1, wd2))
