@@ -38,18 +38,18 @@ namespace CyroTec
                 {
                     for (int i = 0; i < nCnt; ++i)
                     {
-                        UTObjectData blobInfoMin = blob.GetSelObjectData(i);
+                        UTObjectData blobInfo = blob.GetSelObjectData(i);
 
-                        int nSelArea = blobInfoMin.n_Area;
+                        int nSelArea = blobInfo.n_Area;
                         // Small blobs are skipped. Sorting is descending, but the loop continues
                         // rather than breaks, so every object is visited.
                         if (nSelArea <= 10000)
                             continue;
 
-                        float iGravityX = blobInfoMin.f_Limit_Center_X;
-                        float iGravityY = blobInfoMin.f_Limit_Center_Y;
-                        int nContourX = blobInfoMin.n_Contour_X;
-                        int nContourY = blobInfoMin.n_Contour_Y;
+                        float iGravityX = blobInfo.f_Limit_Center_X;
+                        float iGravityY = blobInfo.f_Limit_Center_Y;
+                        int nContourX = blobInfo.n_Contour_X;
+                        int nContourY = blobInfo.n_Contour_Y;
                         UTImgProc.Vector.ImgContour(caminfo, UT_CONTOUR_MODE.UT_CONTOUR_MODE_ALL,
                                                     nContourX, nContourY, UT_CONTOUR_THRESHOLD.UT_CONTOUR_THRESHOLD_AUTO,
                                                     254, UT_CONNEXITY.UT_CONNEXITY_8, pathVector);
@@ -97,7 +97,7 @@ namespace CyroTec
             {
                 UTPath path;
                 int nX, nY;
-                float fVal = 0.0f;
+                float fMaxVal = 0.0f;
                 float fMinVal = 1000.0f;
                 float fMinSum = 0.0f;
                 float fMaxSum = 0.0f;
@@ -119,8 +119,8 @@ namespace CyroTec
                     float fDis = (nX - _iGravityX) * (nX - _iGravityX) + (nY - _iGravityY) * (nY - _iGravityY);
                     fDef[i] = (float)Math.Sqrt(fDis);
 
-                    if (fDef[i] > fVal)
-                        fVal = fDef[i];
+                    if (fDef[i] > fMaxVal)
+                        fMaxVal = fDef[i];
                     if (fDef[i] < fMinVal)
                         fMinVal = fDef[i];
                 }
@@ -128,7 +128,7 @@ namespace CyroTec
                 for (int i = 0; i < nCnt; ++i)
                 {
                     fMinSum += (fDef[i] - fMinVal);
-                    fMaxSum += (fVal - fDef[i]);
+                    fMaxSum += (fMaxVal - fDef[i]);
                 }
 
                 // The result is in pixels, so the caller's round_th is a pixel deviation and not a
