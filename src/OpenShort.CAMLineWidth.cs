@@ -68,7 +68,7 @@ namespace CyroTec
                         for (int k = 0; k < nCon; ++k)
                         {
                             UTPath path = pathVector.GetElement(k);
-                            *((sbyte*)pColorChar + path.m_nY * coninfo.rowpitch + path.m_nX) = unchecked((sbyte)255);
+                            *(pColorChar + path.m_nY * coninfo.rowpitch + path.m_nX) = 255;
                         }
                     }
                 }
@@ -330,7 +330,7 @@ namespace CyroTec
                 // the skeleton. A vertical chord sets 1.2 rad, about 69 degrees, which is at or
                 // above deg67_5 and so takes the straight branch.
                 if (line[i + offset].X - line[i - offset].X != 0)
-                    angle = (float)Math.Atan((double)(line[i + offset].Y - line[i - offset].Y) / (double)(line[i + offset].X - line[i - offset].X));
+                    angle = (float)Math.Atan((double)(line[i + offset].Y - line[i - offset].Y) / (line[i + offset].X - line[i - offset].X));
                 else
                     angle = 1.2f;
 
@@ -419,7 +419,7 @@ namespace CyroTec
 
                 currW = iwidth[i];
                 if (line[i + offset].X - line[i - offset].X != 0)
-                    angle = (float)Math.Atan((double)(line[i + offset].Y - line[i - offset].Y) / (double)(line[i + offset].X - line[i - offset].X));
+                    angle = (float)Math.Atan((double)(line[i + offset].Y - line[i - offset].Y) / (line[i + offset].X - line[i - offset].X));
                 else
                     angle = 1.2f;
 
