@@ -968,7 +968,7 @@ namespace CyroTec
                 num = 0;
                 // One byte per pixel is assumed: the offset is Y rows of rowpitch bytes plus X
                 // bytes.
-                byte* pixel = (byte*)((IntPtr)testinfo.pImgMem + start.Y * testinfo.rowpitch + start.X);
+                byte* pixel = (byte*)(testinfo.pImgMem + start.Y * testinfo.rowpitch + start.X);
                 for (int i = 0; i < length; i++)
                 {
                     vGrays[i] = *pixel;
