@@ -372,9 +372,9 @@ namespace CyroTec
                                                 // 1000 pixels.
                                                 int ss = 1000;
                                                 int idx = p.Y * info.width;
-                                                // idx walks upward and idxu walks downward, one row
+                                                // idx walks upward and idxd walks downward, one row
                                                 // per outer step. Both start at p's own row.
-                                                int idxu = idx;
+                                                int idxd = idx;
                                                 bool lu = false, ld = false;
 
                                                 for (int pidx = 0; pidx < ss; pidx++)
@@ -494,7 +494,7 @@ namespace CyroTec
                                                         }
                                                         else
                                                         {
-                                                            int didx2 = idxu + p.X;
+                                                            int didx2 = idxd + p.X;
                                                             bool bl = false, br = false;
                                                             for (int pidx2 = 0; pidx2 < ss; pidx2++)
                                                             {
@@ -572,7 +572,7 @@ namespace CyroTec
                                                     }
 
                                                     idx -= info.width;
-                                                    idxu += info.width;
+                                                    idxd += info.width;
                                                 }
                                             }
 
@@ -688,7 +688,7 @@ namespace CyroTec
                                             double dist = Double.MaxValue;
                                             int ss = 1000;
                                             int idx = p.Y * info.width;
-                                            int idxu = idx;
+                                            int idxd = idx;
                                             bool lu = false, ld = false;
 
                                             for (int pidx = 0; pidx < ss; pidx++)
@@ -791,7 +791,7 @@ namespace CyroTec
                                                     }
                                                     else
                                                     {
-                                                        int didx2 = idxu + p.X;
+                                                        int didx2 = idxd + p.X;
                                                         bool bl = false, br = false;
                                                         for (int pidx2 = 0; pidx2 < ss; pidx2++)
                                                         {
@@ -869,7 +869,7 @@ namespace CyroTec
                                                 }
 
                                                 idx -= info.width;
-                                                idxu += info.width;
+                                                idxd += info.width;
                                             }
                                         }
 
