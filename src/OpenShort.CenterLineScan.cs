@@ -167,9 +167,8 @@ namespace CyroTec
                     byte* rowsrc = psrc;
                     byte* rowmask = pmask;
 
-                    // startrow and rowcenter hold column positions in this scan.
                     bool bst = false, bshadow = false;
-                    int startrow = 0, rowcenter = 0;
+                    int startcol = 0, colcenter = 0;
 
                     // for width data
                     ushort* wdarray = (ushort*)camwd;
@@ -190,7 +189,7 @@ namespace CyroTec
                                 if (*rowsrc == 255)
                                 {
                                     bst = true;
-                                    startrow = col;
+                                    startcol = col;
                                     if (*rowmask == 255)
                                     {
                                         bshadow = true;
@@ -209,17 +208,17 @@ namespace CyroTec
                                     }
 
                                     bst = false;
-                                    // The end column is exclusive. Example: startrow 3 and the
+                                    // The end column is exclusive. Example: startcol 3 and the
                                     // first 0 at col 8 give centre 5 and width 5.
-                                    rowcenter = (startrow + col) >> 1;
+                                    colcenter = (startcol + col) >> 1;
 
                                     // center line map
-                                    *(cltmp + row * dstinfo.rowpitch + rowcenter)
+                                    *(cltmp + row * dstinfo.rowpitch + colcenter)
                                         = (byte)(bshadow == true ? 254 : 255);
 
                                     // width
-                                    *(wdarray + row * dstinfo.width + rowcenter)
-                                        = (ushort)(col - startrow);
+                                    *(wdarray + row * dstinfo.width + colcenter)
+                                        = (ushort)(col - startcol);
 
                                     bshadow = false;
                                 }
@@ -241,15 +240,15 @@ namespace CyroTec
 
                             // A run touching the right edge is closed at info.width. Example:
                             // width 640 and start 630 give centre 635 and width 10.
-                            rowcenter = (startrow + info.width) >> 1;
+                            colcenter = (startcol + info.width) >> 1;
 
                             // center line map
-                            *(cltmp + row * dstinfo.rowpitch + rowcenter)
+                            *(cltmp + row * dstinfo.rowpitch + colcenter)
                                 = (byte)(bshadow == true ? 254 : 255);
 
                             // width
-                            *(wdarray + row * dstinfo.width + rowcenter)
-                                = (ushort)(info.width - startrow);
+                            *(wdarray + row * dstinfo.width + colcenter)
+                                = (ushort)(info.width - startcol);
 
                             bshadow = false;
                         }
