@@ -202,7 +202,7 @@ namespace CyroTec
 
             wd2 = wd1 = 0;
 
-            //lower
+            //right
             byte* ptr = gray;
             for (x = tmpt.X; x < caminfo.width; ++x)
             {
@@ -215,7 +215,7 @@ namespace CyroTec
                     break;
             }
 
-            //upper
+            //left
             ptr = gray - 1;
             for (x = tmpt.X - 1; x >= 0; --x)
             {
