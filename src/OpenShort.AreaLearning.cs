@@ -702,19 +702,19 @@ namespace CyroTec
                         int ij;
                         int cnt = lineinfo.pv[ii].Count();
                         int ci;
-                        List<bool> blwh = lineinfo.blwv[ii];
-                        List<int> wdh = lineinfo.wdv[ii];
-                        List<Point> ph = lineinfo.pv[ii];
-                        List<int> dirh = lineinfo.dirv[ii];
+                        List<bool> blwv = lineinfo.blwv[ii];
+                        List<int> wdv = lineinfo.wdv[ii];
+                        List<Point> pv = lineinfo.pv[ii];
+                        List<int> dirv = lineinfo.dirv[ii];
                         for (ij = 0; ij < cnt; ij++)
                         {
-                            if (!blwh[ij])
+                            if (!blwv[ij])
                                 continue;
-                            ci = wdh[ij] >> 2;
-                            p.X = ph[ij].X;
-                            p.Y = ph[ij].Y;
-                            iLine = wdh[ij] - (ci + ci);
-                            if (dirh[ij] == (int)ROTATE_DEGREE.ROTATE0)
+                            ci = wdv[ij] >> 2;
+                            p.X = pv[ij].X;
+                            p.Y = pv[ij].Y;
+                            iLine = wdv[ij] - (ci + ci);
+                            if (dirv[ij] == (int)ROTATE_DEGREE.ROTATE0)
                             {
                                 p.X -= (iLine >> 1);
                                 if (p.X < 0)
@@ -728,7 +728,7 @@ namespace CyroTec
                                 }
                                 offset = 1;
                             }
-                            else if (dirh[ij] == (int)ROTATE_DEGREE.ROTATE45)
+                            else if (dirv[ij] == (int)ROTATE_DEGREE.ROTATE45)
                             {
                                 p.Y -= (iLine >> 1);
                                 p.X += (iLine >> 1);
@@ -787,7 +787,7 @@ namespace CyroTec
                         int ie = 0;
                         for (ci = 0; ci < cnt; ci++)
                         {
-                            if (!blwh[ci])
+                            if (!blwv[ci])
                                 continue;
                             if (bAvg[ci] > bThreshold)
                             {
@@ -797,7 +797,7 @@ namespace CyroTec
                         }
                         for (ci = cnt - 1; ci >= 0; ci--)
                         {
-                            if (!blwh[ci])
+                            if (!blwv[ci])
                                 continue;
                             if (bAvg[ci] > bThreshold)
                             {
