@@ -547,10 +547,10 @@ namespace CyroTec
                 // The image diagonal is the longest line that can be scanned, so the buffer below
                 // is sized from it with 20 bytes spare. Example: 3000x4000 gives 5000, so the
                 // buffer is 5020 bytes.
-                long wdSqure = (long)infoGold.width * (long)infoGold.width;
-                long hSqure = (long)infoGold.height * (long)infoGold.height;
-                long lSqure = wdSqure + hSqure;
-                int iLine = (int)System.Math.Sqrt(lSqure);
+                long wdSquare = (long)infoGold.width * (long)infoGold.width;
+                long hSquare = (long)infoGold.height * (long)infoGold.height;
+                long lSquare = wdSquare + hSquare;
+                int iLine = (int)System.Math.Sqrt(lSquare);
 
                 int offset = 0;
                 Point p = new Point();
