@@ -535,7 +535,7 @@ namespace CyroTec
         {
             // Learns whole tiles with no blob search (iLineMinArea -1), using a minimum reduced
             // area of 128.
-            OpenShort.CAMAreaLearn(infoCAM, infoLrn, lstRecPcs, iWdROI, iHtROI, (int)128, -1, ref lstRecs, ref lstPats, ref lstRecNbs);
+            OpenShort.CAMAreaLearn(infoCAM, infoLrn, lstRecPcs, iWdROI, iHtROI, 128, -1, ref lstRecs, ref lstPats, ref lstRecNbs);
 
         }
 
