@@ -114,22 +114,22 @@ namespace CyroTec
                                     for (int ci = 1; ci < blob64.GetNumObjects(); ci++)
                                     {
                                         int iLeft = rectLrn.X;
-                                        int iRigt = rectLrn.X + rectLrn.Width;
+                                        int iRight = rectLrn.X + rectLrn.Width;
                                         int iTop = rectLrn.Y;
-                                        int iBotom = rectLrn.Y + rectLrn.Height;
+                                        int iBottom = rectLrn.Y + rectLrn.Height;
                                         objData = blob64.GetObjectDataEx(ci);
                                         if (iLeft > objData.f_Limit_Left)
                                             iLeft = (int)objData.f_Limit_Left;
-                                        if (iRigt < (objData.f_Limit_Left + objData.f_Limit_Width))
-                                            iRigt = (int)(objData.f_Limit_Left + objData.f_Limit_Width);
+                                        if (iRight < (objData.f_Limit_Left + objData.f_Limit_Width))
+                                            iRight = (int)(objData.f_Limit_Left + objData.f_Limit_Width);
                                         if (iTop > objData.f_Limit_Top)
                                             iTop = (int)objData.f_Limit_Top;
-                                        if (iBotom < (objData.f_Limit_Top + objData.f_Limit_Height))
-                                            iBotom = (int)(objData.f_Limit_Top + objData.f_Limit_Height);
+                                        if (iBottom < (objData.f_Limit_Top + objData.f_Limit_Height))
+                                            iBottom = (int)(objData.f_Limit_Top + objData.f_Limit_Height);
                                         rectLrn.X = iLeft;
                                         rectLrn.Y = iTop;
-                                        rectLrn.Width = iRigt - iLeft;
-                                        rectLrn.Height = iBotom - iTop;
+                                        rectLrn.Width = iRight - iLeft;
+                                        rectLrn.Height = iBottom - iTop;
                                     }
                                     // Moves the box into image coordinates, adds a 20 px margin on
                                     // each side, and clips it back to the tile. Example: a blob
@@ -197,22 +197,22 @@ namespace CyroTec
                                 for (int ci = 1; ci < blob64.GetNumObjects(); ci++)
                                 {
                                     int iLeft = rectLrn1.X;
-                                    int iRigt = rectLrn1.X + rectLrn1.Width;
+                                    int iRight = rectLrn1.X + rectLrn1.Width;
                                     int iTop = rectLrn1.Y;
-                                    int iBotom = rectLrn1.Y + rectLrn1.Height;
+                                    int iBottom = rectLrn1.Y + rectLrn1.Height;
                                     objData = blob64.GetObjectDataEx(ci);
                                     if (iLeft > objData.f_Limit_Left)
                                         iLeft = (int)objData.f_Limit_Left;
-                                    if (iRigt < (objData.f_Limit_Left + objData.f_Limit_Width))
-                                        iRigt = (int)(objData.f_Limit_Left + objData.f_Limit_Width);
+                                    if (iRight < (objData.f_Limit_Left + objData.f_Limit_Width))
+                                        iRight = (int)(objData.f_Limit_Left + objData.f_Limit_Width);
                                     if (iTop > objData.f_Limit_Top)
                                         iTop = (int)objData.f_Limit_Top;
-                                    if (iBotom < (objData.f_Limit_Top + objData.f_Limit_Height))
-                                        iBotom = (int)(objData.f_Limit_Top + objData.f_Limit_Height);
+                                    if (iBottom < (objData.f_Limit_Top + objData.f_Limit_Height))
+                                        iBottom = (int)(objData.f_Limit_Top + objData.f_Limit_Height);
                                     rectLrn1.X = iLeft;
                                     rectLrn1.Y = iTop;
-                                    rectLrn1.Width = iRigt - iLeft;
-                                    rectLrn1.Height = iBotom - iTop;
+                                    rectLrn1.Width = iRight - iLeft;
+                                    rectLrn1.Height = iBottom - iTop;
                                 }
                                 rectLrn1.X += rectTmp1.X;
                                 rectLrn1.Y += rectTmp1.Y;
@@ -272,22 +272,22 @@ namespace CyroTec
                                 for (int ci = 1; ci < blob64.GetNumObjects(); ci++)
                                 {
                                     int iLeft = rectLrn.X;
-                                    int iRigt = rectLrn.X + rectLrn.Width;
+                                    int iRight = rectLrn.X + rectLrn.Width;
                                     int iTop = rectLrn.Y;
-                                    int iBotom = rectLrn.Y + rectLrn.Height;
+                                    int iBottom = rectLrn.Y + rectLrn.Height;
                                     objData = blob64.GetObjectDataEx(ci);
                                     if (iLeft > objData.f_Limit_Left)
                                         iLeft = (int)objData.f_Limit_Left;
-                                    if (iRigt < (objData.f_Limit_Left + objData.f_Limit_Width))
-                                        iRigt = (int)(objData.f_Limit_Left + objData.f_Limit_Width);
+                                    if (iRight < (objData.f_Limit_Left + objData.f_Limit_Width))
+                                        iRight = (int)(objData.f_Limit_Left + objData.f_Limit_Width);
                                     if (iTop > objData.f_Limit_Top)
                                         iTop = (int)objData.f_Limit_Top;
-                                    if (iBotom < (objData.f_Limit_Top + objData.f_Limit_Height))
-                                        iBotom = (int)(objData.f_Limit_Top + objData.f_Limit_Height);
+                                    if (iBottom < (objData.f_Limit_Top + objData.f_Limit_Height))
+                                        iBottom = (int)(objData.f_Limit_Top + objData.f_Limit_Height);
                                     rectLrn.X = iLeft;
                                     rectLrn.Y = iTop;
-                                    rectLrn.Width = iRigt - iLeft;
-                                    rectLrn.Height = iBotom - iTop;
+                                    rectLrn.Width = iRight - iLeft;
+                                    rectLrn.Height = iBottom - iTop;
                                 }
                                 rectLrn.X += rectTmp.X;
                                 rectLrn.Y += rectTmp.Y;
@@ -341,22 +341,22 @@ namespace CyroTec
                             for (int ci = 1; ci < blob64.GetNumObjects(); ci++)
                             {
                                 int iLeft = rectLrn2.X;
-                                int iRigt = rectLrn2.X + rectLrn2.Width;
+                                int iRight = rectLrn2.X + rectLrn2.Width;
                                 int iTop = rectLrn2.Y;
-                                int iBotom = rectLrn2.Y + rectLrn2.Height;
+                                int iBottom = rectLrn2.Y + rectLrn2.Height;
                                 objData = blob64.GetObjectDataEx(ci);
                                 if (iLeft > objData.f_Limit_Left)
                                     iLeft = (int)objData.f_Limit_Left;
-                                if (iRigt < (objData.f_Limit_Left + objData.f_Limit_Width))
-                                    iRigt = (int)(objData.f_Limit_Left + objData.f_Limit_Width);
+                                if (iRight < (objData.f_Limit_Left + objData.f_Limit_Width))
+                                    iRight = (int)(objData.f_Limit_Left + objData.f_Limit_Width);
                                 if (iTop > objData.f_Limit_Top)
                                     iTop = (int)objData.f_Limit_Top;
-                                if (iBotom < (objData.f_Limit_Top + objData.f_Limit_Height))
-                                    iBotom = (int)(objData.f_Limit_Top + objData.f_Limit_Height);
+                                if (iBottom < (objData.f_Limit_Top + objData.f_Limit_Height))
+                                    iBottom = (int)(objData.f_Limit_Top + objData.f_Limit_Height);
                                 rectLrn2.X = iLeft;
                                 rectLrn2.Y = iTop;
-                                rectLrn2.Width = iRigt - iLeft;
-                                rectLrn2.Height = iBotom - iTop;
+                                rectLrn2.Width = iRight - iLeft;
+                                rectLrn2.Height = iBottom - iTop;
                             }
                             rectLrn2.X += rectTmp2.X;
                             rectLrn2.Y += rectTmp2.Y;
