@@ -112,7 +112,7 @@ namespace CyroTec
                                     // leaves column 0, so len is capped at pt.X.
                                     len -= len - pt.X;
                                 }
-                                ofs = (int)infoGold.rowpitch - 1;
+                                ofs = infoGold.rowpitch - 1;
                             }
                             else
                             {
@@ -120,7 +120,7 @@ namespace CyroTec
                                 pt.X -= len >> 1;
                                 if (pt.Y <= 0)
                                 {
-                                    pt.X += -(int)pt.Y;
+                                    pt.X += -pt.Y;
                                     len += pt.Y;
                                     pt.Y = 0;
                                 }
@@ -130,7 +130,7 @@ namespace CyroTec
                                 }
                                 if (pt.X <= 0)
                                 {
-                                    pt.Y += -(int)pt.X;
+                                    pt.Y += -pt.X;
                                     len += pt.X;
                                     pt.X = 0;
                                 }
@@ -138,7 +138,7 @@ namespace CyroTec
                                 {
                                     len -= pt.X + len - infoGold.width + 1;
                                 }
-                                ofs = (int)infoGold.rowpitch + 1;
+                                ofs = infoGold.rowpitch + 1;
                             }
                             // The mean of the clipped profile for sample k is written into
                             // fwndw[k]. fwndw is sized from iBufferSize, so that size must be at
@@ -246,7 +246,7 @@ namespace CyroTec
                                 {
                                     len -= len - pt.X;
                                 }
-                                ofs = (int)infoGold.rowpitch - 1;
+                                ofs = infoGold.rowpitch - 1;
 
                             }
                             else
@@ -255,7 +255,7 @@ namespace CyroTec
                                 pt.X -= len >> 1;
                                 if (pt.Y <= 0)
                                 {
-                                    pt.X += -(int)pt.Y;
+                                    pt.X += -pt.Y;
                                     len += pt.Y;
                                     pt.Y = 0;
                                 }
@@ -265,7 +265,7 @@ namespace CyroTec
                                 }
                                 if (pt.X <= 0)
                                 {
-                                    pt.Y += -(int)pt.X;
+                                    pt.Y += -pt.X;
                                     len += pt.X;
                                     pt.X = 0;
                                 }
@@ -273,7 +273,7 @@ namespace CyroTec
                                 {
                                     len -= pt.X + len - infoGold.width + 1;
                                 }
-                                ofs = (int)infoGold.rowpitch + 1;
+                                ofs = infoGold.rowpitch + 1;
                             }
                             GrayLineAndAvg(infoGold, ofs, pt, len, pGrayLine, ref fwndw[k]);
                         }
@@ -479,9 +479,9 @@ namespace CyroTec
         {
             try
             {
-                ImgOper8.ImgCopy((Byte)0, (ImgInfo)coninfo);
+                ImgOper8.ImgCopy((Byte)0, coninfo);
                 RoundContourLocate(caminfo, round_thresh, coninfo);
-                Morphology.ImgDilateDisk((ImgInfo)coninfo, (ImgInfo)coninfo, dilate_half);
+                Morphology.ImgDilateDisk(coninfo, coninfo, dilate_half);
             }
             catch (Exception err)
             {
@@ -500,7 +500,7 @@ namespace CyroTec
 
             try
             {
-                ImgOper8.ImgCopy((Byte)0, (ImgInfo)info);
+                ImgOper8.ImgCopy((Byte)0, info);
 
                 // Note the inversion: dir 0 draws the pv lines, and any other value draws the ph
                 // lines.
