@@ -23,7 +23,7 @@ namespace CyroTec
                 int i, j, k, len, ofs = 0;
                 Point pt = new Point();
 
-                byte[] fwndw = new byte[lineinfo.iBufferSize];
+                byte[] bAvg = new byte[lineinfo.iBufferSize];
                 byte[] pGrayLine = new byte[iDia + 20];
 
                 {
@@ -141,9 +141,9 @@ namespace CyroTec
                                 ofs = infoGold.rowpitch + 1;
                             }
                             // The mean of the clipped profile for sample k is written into
-                            // fwndw[k]. fwndw is sized from iBufferSize, so that size must be at
+                            // bAvg[k]. bAvg is sized from iBufferSize, so that size must be at
                             // least the largest point count of any line.
-                            GrayLineAndAvg(infoGold, ofs, pt, len, pGrayLine, ref fwndw[k]);
+                            GrayLineAndAvg(infoGold, ofs, pt, len, pGrayLine, ref bAvg[k]);
                         }
 
                         //! 임계치 이상을 찾을때까지 탐색
@@ -156,7 +156,7 @@ namespace CyroTec
                             if (blw[k] == false)
                                 continue;
 
-                            if (fwndw[k] < bThreshold)
+                            if (bAvg[k] < bThreshold)
                             {
                                 repr = k;
                                 break;
@@ -169,7 +169,7 @@ namespace CyroTec
                             if (blw[k] == false)
                                 continue;
 
-                            if (fwndw[k] < bThreshold)
+                            if (bAvg[k] < bThreshold)
                             {
                                 repl = k + 1;
                                 break;
@@ -275,7 +275,7 @@ namespace CyroTec
                                 }
                                 ofs = infoGold.rowpitch + 1;
                             }
-                            GrayLineAndAvg(infoGold, ofs, pt, len, pGrayLine, ref fwndw[k]);
+                            GrayLineAndAvg(infoGold, ofs, pt, len, pGrayLine, ref bAvg[k]);
                         }
 
                         //! 임계치 이상을 찾을때까지 탐색
@@ -286,7 +286,7 @@ namespace CyroTec
                             if (blw[k] == false)
                                 continue;
 
-                            if (fwndw[k] < bThreshold)
+                            if (bAvg[k] < bThreshold)
                             {
                                 repr = k;
                                 break;
@@ -298,7 +298,7 @@ namespace CyroTec
                             if (blw[k] == false)
                                 continue;
 
-                            if (fwndw[k] < bThreshold)
+                            if (bAvg[k] < bThreshold)
                             {
                                 //! 그 다음 인덱스를 넣어줘야 함. Loop 상에서는 +1 되지 않음.
                                 repl = k + 1;
