@@ -147,7 +147,7 @@ namespace CyroTec
                         }
 
                         //! 임계치 이상을 찾을때까지 탐색
-                        Int32 repr = j - 1, repl = 0;
+                        Int32 iStart = j - 1, iEnd = 0;
 
                         // The forward scan finds the first used sample darker than bThreshold.
                         // Samples with blw false are skipped and never decide an end point.
@@ -158,7 +158,7 @@ namespace CyroTec
 
                             if (bAvg[k] < bThreshold)
                             {
-                                repr = k;
+                                iStart = k;
                                 break;
                             }
                         }
@@ -171,13 +171,13 @@ namespace CyroTec
 
                             if (bAvg[k] < bThreshold)
                             {
-                                repl = k + 1;
+                                iEnd = k + 1;
                                 break;
                             }
                         }
 
-                        lineinfo.eph[i, 0] = repr;
-                        lineinfo.eph[i, 1] = repl;
+                        lineinfo.eph[i, 0] = iStart;
+                        lineinfo.eph[i, 1] = iEnd;
                     }
                 }
                 {
@@ -279,7 +279,7 @@ namespace CyroTec
                         }
 
                         //! 임계치 이상을 찾을때까지 탐색
-                        Int32 repr = j - 1, repl = 0;
+                        Int32 iStart = j - 1, iEnd = 0;
 
                         for (k = 0; k < j; ++k)
                         {
@@ -288,7 +288,7 @@ namespace CyroTec
 
                             if (bAvg[k] < bThreshold)
                             {
-                                repr = k;
+                                iStart = k;
                                 break;
                             }
                         }
@@ -301,13 +301,13 @@ namespace CyroTec
                             if (bAvg[k] < bThreshold)
                             {
                                 //! 그 다음 인덱스를 넣어줘야 함. Loop 상에서는 +1 되지 않음.
-                                repl = k + 1;
+                                iEnd = k + 1;
                                 break;
                             }
                         }
 
-                        lineinfo.epv[i, 0] = repr;
-                        lineinfo.epv[i, 1] = repl;
+                        lineinfo.epv[i, 0] = iStart;
+                        lineinfo.epv[i, 1] = iEnd;
                     }
                 }
 
