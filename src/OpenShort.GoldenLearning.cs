@@ -623,7 +623,7 @@ namespace CyroTec
                     // The start range covers at least the first 4 points, or fewer on a short
                     // line. It extends to the stored start index when that index lies further in.
                     int endIdx = Math.Min(tmpPts.Length, edgeRange);
-                    int repl = 0;
+                    int startHitCount = 0;
                     endIdx = (ep[i, 0] > endIdx) ? ep[i, 0] : endIdx;
                     tmpData1.Clear();
                     tmpData2.Clear();
@@ -688,18 +688,18 @@ namespace CyroTec
                             {
                                 tmpData1.Add(imgIdx);
                                 tmpData2.Add(ptIdx);
-                                repl++;
+                                startHitCount++;
                             }
                         }
                     }
                     // The end range starts 4 points before the end, or at 0 for lines of 4 points
                     // or fewer. It starts earlier when the stored end index is smaller.
-                    int rept = tmpPts.Length > edgeRange ? tmpPts.Length - edgeRange : tmpPts.Length;
-                    int repl2 = 0;
-                    rept = (ep[i, 1] < rept) ? ep[i, 1] : rept;
+                    int endRangeStart = tmpPts.Length > edgeRange ? tmpPts.Length - edgeRange : tmpPts.Length;
+                    int endHitCount = 0;
+                    endRangeStart = (ep[i, 1] < endRangeStart) ? ep[i, 1] : endRangeStart;
                     tmpData3.Clear();
                     tmpData4.Clear();
-                    for (j = rept; j < tmpPts.Length; j++)
+                    for (j = endRangeStart; j < tmpPts.Length; j++)
                     {
                         int indx = tmpPts[j].X;
                         int indy = tmpPts[j].Y;
@@ -748,18 +748,18 @@ namespace CyroTec
                             {
                                 tmpData3.Add(imgIdx);
                                 tmpData4.Add(ptIdx);
-                                repl2++;
+                                endHitCount++;
                             }
                         }
                     }
                     // 일정비율보다 높은 ref를 갖고있지 않으면 Subtract로 검출한다.
-                    const float TopMost = 0.5f;
-                    const float HighHighRef = 0.5f;
+                    const float StartHitRatio = 0.5f;
+                    const float EndHitRatio = 0.5f;
                     // More than half of the points in each end range must have a matched reference
                     // point. This also keeps tmpData1 and tmpData3 non-empty for the First() calls
                     // below.
-                    bool b1 = (repl > endIdx * TopMost); // 엣지 검출 비율..
-                    bool b2 = (repl2 > (tmpPts.Length - rept) * HighHighRef);
+                    bool b1 = (startHitCount > endIdx * StartHitRatio); // 엣지 검출 비율..
+                    bool b2 = (endHitCount > (tmpPts.Length - endRangeStart) * EndHitRatio);
                     if (b1 && b2)
                     {
                         //최대값 찾기..
