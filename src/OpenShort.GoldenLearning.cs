@@ -692,7 +692,7 @@ namespace CyroTec
                             }
                         }
                     }
-                    // The end range starts 4 points before the end, or at 0 for lines of 4 points
+                    // The end range starts 4 points before the end, and is empty for lines of 4 points
                     // or fewer. It starts earlier when the stored end index is smaller.
                     int endRangeStart = tmpPts.Length > edgeRange ? tmpPts.Length - edgeRange : tmpPts.Length;
                     int endHitCount = 0;
