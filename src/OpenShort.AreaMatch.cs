@@ -150,7 +150,7 @@ namespace CyroTec
                         ROIRELATION relation = ROIRelation(inspRange, tmpInspInfo.ROI);
                         // A window whose X relation is 0 and which is outside in Y is skipped
                         // entirely, leaving result 0 without joining failreg.
-                        if (relation.m_X == 0 && relation.m_Y == ROIRELATIONY.OUTSIDE)
+                        if (relation.m_X == ROIRELATIONX.OUTSIDE && relation.m_Y == ROIRELATIONY.OUTSIDE)
                             continue;
 
                         if (relation.m_X != ROIRELATIONX.INSIDE || relation.m_Y != ROIRELATIONY.INSIDE)
