@@ -383,7 +383,7 @@ namespace CyroTec
         public class LINEINFO
         {
             /// <summary>
-            /// eph, epv size
+            /// at least the largest point count of a line; sizes the per-point buffers
             /// </summary>
             public int iBufferSize;
 
