@@ -196,8 +196,8 @@ namespace CyroTec
                         refThresholdLeft /= (uint)refCntLeft;
                         refThresholdRight /= (uint)refCntRight;
 
-                        float fLeftThreshold = (float)refThresholdLeft;
-                        float fRightThreshold = (float)refThresholdRight;
+                        float fLeftThreshold = refThresholdLeft;
+                        float fRightThreshold = refThresholdRight;
 
                         if (paraminfo.bOpenAbsoluteWt)
                         {
@@ -256,8 +256,8 @@ namespace CyroTec
                     refThresholdLeft /= (uint)refCntLeft;
                     refThresholdRight /= (uint)refCntRight;
 
-                    float fLeftThreshold = (float)refThresholdLeft;
-                    float fRightThreshold = (float)refThresholdRight;
+                    float fLeftThreshold = refThresholdLeft;
+                    float fRightThreshold = refThresholdRight;
 
                     if (paraminfo.bOpenAbsoluteWt)
                     {
@@ -457,8 +457,8 @@ namespace CyroTec
 
                 // The cap is applied before the floor, so lineGrayMin takes precedence when the
                 // two limits cross.
-                if (refThreshold > paraminfo.openGrayMax) refThreshold = (uint)paraminfo.openGrayMax;
-                if (refThreshold < paraminfo.lineGrayMin) refThreshold = (uint)paraminfo.lineGrayMin;
+                if (refThreshold > paraminfo.openGrayMax) refThreshold = paraminfo.openGrayMax;
+                if (refThreshold < paraminfo.lineGrayMin) refThreshold = paraminfo.lineGrayMin;
 
                 if (avgs[j] > refThreshold)
                 {
@@ -596,8 +596,8 @@ namespace CyroTec
                         refThresholdLeft /= (uint)refCntLeft;
                         refThresholdRight /= (uint)refCntRight;
 
-                        float fLeftThreshold = (float)refThresholdLeft;
-                        float fRightThreshold = (float)refThresholdRight;
+                        float fLeftThreshold = refThresholdLeft;
+                        float fRightThreshold = refThresholdRight;
 
                         if (paraminfo.bShortAbsoluteWt)
                         {
@@ -648,8 +648,8 @@ namespace CyroTec
                     refThresholdLeft /= (uint)refCntLeft;
                     refThresholdRight /= (uint)refCntRight;
 
-                    float fLeftThreshold = (float)refThresholdLeft;
-                    float fRightThreshold = (float)refThresholdRight;
+                    float fLeftThreshold = refThresholdLeft;
+                    float fRightThreshold = refThresholdRight;
 
                     if (paraminfo.bShortAbsoluteWt)
                     {
@@ -699,7 +699,7 @@ namespace CyroTec
                 // The floor of 30 is applied before the spaceGrayMax cap, so the cap wins when
                 // spaceGrayMax is below 30.
                 if (refThreshold < 30) refThreshold = 30;
-                refThreshold = refThreshold > paraminfo.spaceGrayMax ? (uint)paraminfo.spaceGrayMax : refThreshold;
+                refThreshold = refThreshold > paraminfo.spaceGrayMax ? paraminfo.spaceGrayMax : refThreshold;
 
 
                 // lightGray is 110% of the brighter side's reference. With bShortLightThenRef set,
@@ -829,8 +829,8 @@ namespace CyroTec
                 refThreshold = !paraminfo.bSpaceDarkAbsoluteWt ? (uint)(refThreshold * paraminfo.wtSpaceDark) :
                                             (refThreshold > paraminfo.wtSpaceDark ? (uint)(refThreshold - paraminfo.wtSpaceDark) : 0);
 
-                if (refThreshold < paraminfo.spaceGrayMin) refThreshold = (uint)paraminfo.spaceGrayMin;
-                refThreshold = refThreshold > paraminfo.spaceGrayMax ? (uint)paraminfo.spaceGrayMax : refThreshold;
+                if (refThreshold < paraminfo.spaceGrayMin) refThreshold = paraminfo.spaceGrayMin;
+                refThreshold = refThreshold > paraminfo.spaceGrayMax ? paraminfo.spaceGrayMax : refThreshold;
 
                 if (avgs[j] < refThreshold)
                 {
@@ -1097,7 +1097,7 @@ namespace CyroTec
                         // localdark is the longest run of consecutive in-range pixels across the
                         // line at this sample.
                         int localdark = 0, localmax = 0;
-                        byte* q = (byte*)(ptr + rowpitch * ph.Y + ph.X);
+                        byte* q = ptr + rowpitch * ph.Y + ph.X;
                         for (int i = 0; i < wh; i++)
                         {
                             if (*q < paraminfo.openGrayMax && *q > inputOpenCGth)
@@ -1170,7 +1170,7 @@ namespace CyroTec
             // The window is clipped to the image before the histogram is taken.
             ROICheck(width, height, ref img.ROI);
 
-            UTImgProc.Histogram.UTImgHistogram((UTCommonDOTNET.ImgInfo)img, (UTCommonDOTNET.UTHistogramVector)hv);
+            UTImgProc.Histogram.UTImgHistogram(img, hv);
 
             for (int i = 0; i < 256; i++)
             {
