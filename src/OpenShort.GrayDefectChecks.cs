@@ -932,8 +932,6 @@ namespace CyroTec
                     int rowpitch = img.rowpitch;
                     int diff = 0;
                     int pstep = 0;
-                    int qstep = st;
-                    int ced = ed;
                     int emax = 0, cemax = 0;
                     int past = 0;
                     uint inputOpenCGth = paraminfo.iOpenFullCheckTh;
@@ -947,7 +945,7 @@ namespace CyroTec
                     // afterwards.
                     endX = endX < ed ? endX : ed - 1;
 
-                    for (int p = qstep; p < ced; p++)
+                    for (int p = st; p < ed; p++)
                     {
                         ph.X = cache_ph[p].X;
                         ph.Y = cache_ph[p].Y;
