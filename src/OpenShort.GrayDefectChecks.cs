@@ -318,8 +318,8 @@ namespace CyroTec
                 // darkGray is 90% of the darker side's reference. It is used to stop the run at a
                 // pixel that is only mildly dark when bOpenDarkThenRef is set.
                 int darkGray = (int)(refThresholdLeft * 0.9f);
-                int lightGray = (int)(refThresholdRight * 0.9f);
-                darkGray = darkGray > lightGray ? lightGray : darkGray;
+                int darkGrayRight = (int)(refThresholdRight * 0.9f);
+                darkGray = darkGray > darkGrayRight ? darkGrayRight : darkGray;
 
                 if (avgs[j] < refThreshold && avgs[j] > 0)
                 {
@@ -705,8 +705,8 @@ namespace CyroTec
                 // lightGray is 110% of the brighter side's reference. With bShortLightThenRef set,
                 // the run ends at any pixel not brighter than that.
                 int lightGray = (int)(refThresholdLeft * 1.1f);
-                int darkGray = (int)(refThresholdRight * 1.1f);
-                lightGray = lightGray > darkGray ? lightGray : darkGray;
+                int lightGrayRight = (int)(refThresholdRight * 1.1f);
+                lightGray = lightGray > lightGrayRight ? lightGray : lightGrayRight;
 
                 if (avgs[j] > refThreshold)
                 {
@@ -933,7 +933,7 @@ namespace CyroTec
                     int diff = 0;
                     int pstep = 0;
                     int emax = 0, cemax = 0;
-                    int past = 0;
+                    int ystep = 0;
                     uint inputOpenCGth = paraminfo.iOpenFullCheckTh;
                     Point ph = new Point();
                     Point pt = new Point();
@@ -965,7 +965,7 @@ namespace CyroTec
                         switch (dir)
                         {
                             case 0:
-                                diff = 1; pstep = +1; past = 0;
+                                diff = 1; pstep = +1; ystep = 0;
                                 int left = ethwh;
                                 int right = ethwh;
 
@@ -990,11 +990,11 @@ namespace CyroTec
                                 diff = rowpitch - 1;
 
                                 pstep = -1;
-                                past = 1;
+                                ystep = 1;
                                 left = ethwh;
                                 right = ethwh;
                                 ileft = pstep * left;
-                                iright = past * right;
+                                iright = ystep * right;
                                 ph.X -= ileft;
                                 ph.Y -= iright;
                                 // On the 45 degree diagonal, X and Y change in opposite
@@ -1033,9 +1033,9 @@ namespace CyroTec
                             case 2:
                                 diff = rowpitch;
                                 pstep = +0;
-                                past = 1;
+                                ystep = 1;
                                 right = ethwh;
-                                iright = past * right;
+                                iright = ystep * right;
                                 ph.Y -= iright;
                                 if (ph.Y < 0)
                                 {
@@ -1051,11 +1051,11 @@ namespace CyroTec
                             case 3:
                                 diff = rowpitch + 1;
                                 pstep = +1;
-                                past = 1;
+                                ystep = 1;
                                 left = ethwh;
                                 right = ethwh;
                                 ileft = pstep * left;
-                                iright = past * right;
+                                iright = ystep * right;
 
                                 ph.X -= ileft;
                                 ph.Y -= iright;
@@ -1094,22 +1094,22 @@ namespace CyroTec
                         }
                         // localdark is the longest run of consecutive in-range pixels across the
                         // line at this sample.
-                        int localdark = 0, localmax = 0;
+                        int localdark = 0, localrun = 0;
                         byte* q = ptr + rowpitch * ph.Y + ph.X;
                         for (int i = 0; i < wh; i++)
                         {
                             if (*q < paraminfo.openGrayMax && *q > inputOpenCGth)
                             {
-                                localmax++;
+                                localrun++;
                             }
                             else
                             {
-                                localmax = 0;
+                                localrun = 0;
                             }
 
-                            if (localdark < localmax)
+                            if (localdark < localrun)
                             {
-                                localdark = localmax;
+                                localdark = localrun;
                             }
 
                             q += diff;
