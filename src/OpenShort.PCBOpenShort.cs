@@ -71,7 +71,7 @@ namespace CyroTec
             Point ptOpen, ptShort = new Point(), ptShift;
             // Per-sample buffers are sized by iBufferSize and reused for every trace in both
             // passes. Each trace's point count must not exceed iBufferSize.
-            bool[] blEffeciveH = new bool[lineinfo.iBufferSize];
+            bool[] blEffectiveH = new bool[lineinfo.iBufferSize];
             byte[] graylengthOpenH = new byte[lineinfo.iBufferSize];
             byte[] graylengthShortH = new byte[lineinfo.iBufferSize];
             int[] shiftsOffH = new int[lineinfo.iBufferSize];
@@ -102,7 +102,7 @@ namespace CyroTec
                     // again.
                     if (wdT > paraminfo.lineMax || wdT < paraminfo.lineMin || !blwhHor[j])
                     {
-                        blEffeciveH[j] = false;
+                        blEffectiveH[j] = false;
                         blEdge = true;
                         continue;
                     }
@@ -116,7 +116,7 @@ namespace CyroTec
                     // and the neighbourhood used by calibration stay inside the image.
                     if (ptOpen.X <= 0 || ptOpen.X >= infoInsp.width - 1 || ptOpen.Y <= 0 || ptOpen.Y >= infoInsp.height - 1)
                     {
-                        blEffeciveH[j] = false;
+                        blEffectiveH[j] = false;
                         blEdge = true;
                         continue;
                     }
@@ -125,7 +125,7 @@ namespace CyroTec
                     // the sample is skipped.
                     if (*pointer == 0)
                     {
-                        blEffeciveH[j] = false;
+                        blEffectiveH[j] = false;
                         blEdge = true;
                         continue;
                     }
@@ -369,15 +369,15 @@ namespace CyroTec
                     // invalid even though its shift has already been counted in the histogram.
                     if (paraminfo.bShortCheck && !GrayLineAndAvgOpen(infoInsp, iTotalHor, ptShort, iLenShort, paraminfo.openGrayMax, grayH, ref graylengthShortH[j]))
                     {
-                        blEffeciveH[j] = false;
+                        blEffectiveH[j] = false;
                         continue;
                     }
                     if (paraminfo.bOpenCheck && !GrayLineAndAvgOpen(infoInsp, iTotalHor, ptOpen, iLenOpen, paraminfo.openGrayMax, grayH, ref graylengthOpenH[j]))
                     {
-                        blEffeciveH[j] = false;
+                        blEffectiveH[j] = false;
                         continue;
                     }
-                    blEffeciveH[j] = true;
+                    blEffectiveH[j] = true;
                     cntValid++;
                 }
                 // A trace with no valid samples adds no defects and no threshold.
@@ -413,10 +413,10 @@ namespace CyroTec
                 int iGrayCountShort = 0;
                 // Both thresholds default to 255 so that a check which is turned off keeps a value
                 // that fits in a byte when it is passed on.
-                int iOpenGrayThrehold = 255, iShortGrayThrehold = 255;
+                int iOpenGrayThreshold = 255, iShortGrayThreshold = 255;
                 for (int j = 0; j < cnt; j++)
                 {
-                    if (blEffeciveH[j])
+                    if (blEffectiveH[j])
                     {
                         // Only samples whose shift lies within 2 pixels of the typical offset feed
                         // the average. Badly calibrated points therefore cannot pull the
@@ -453,14 +453,14 @@ namespace CyroTec
                     // bounded below by lineGrayMin and above by 255. For example, an average of
                     // 180 with wtO 0.6 gives 108, which becomes 120 if lineGrayMin is 120.
                     iGrayCountOpenAvg = iGrayCountOpen > 0 ? iGrayCountOpenAvg / iGrayCountOpen : 0;
-                    iOpenGrayThrehold = (int)(iGrayCountOpenAvg * paraminfo.wtO);
-                    if (iOpenGrayThrehold < paraminfo.lineGrayMin)
+                    iOpenGrayThreshold = (int)(iGrayCountOpenAvg * paraminfo.wtO);
+                    if (iOpenGrayThreshold < paraminfo.lineGrayMin)
                     {
-                        iOpenGrayThrehold = paraminfo.lineGrayMin;
+                        iOpenGrayThreshold = paraminfo.lineGrayMin;
                     }
-                    else if (iOpenGrayThrehold > 255)
+                    else if (iOpenGrayThreshold > 255)
                     {
-                        iOpenGrayThrehold = 255;
+                        iOpenGrayThreshold = 255;
                     }
                 }
                 if (paraminfo.bShortCheck)
@@ -468,14 +468,14 @@ namespace CyroTec
                     // The short threshold is the average gray beside the line scaled by wtS, and
                     // it is capped at spaceGrayMax. A space average of 40 with wtS 1.5 gives 60.
                     iGrayCountShortAvg = iGrayCountShort > 0 ? iGrayCountShortAvg / iGrayCountShort : 0;
-                    iShortGrayThrehold = (int)(iGrayCountShortAvg * paraminfo.wtS);
-                    if (iShortGrayThrehold > paraminfo.spaceGrayMax)
+                    iShortGrayThreshold = (int)(iGrayCountShortAvg * paraminfo.wtS);
+                    if (iShortGrayThreshold > paraminfo.spaceGrayMax)
                     {
-                        iShortGrayThrehold = paraminfo.spaceGrayMax;
+                        iShortGrayThreshold = paraminfo.spaceGrayMax;
                     }
-                    else if (iShortGrayThrehold > 255)
+                    else if (iShortGrayThreshold > 255)
                     {
-                        iShortGrayThrehold = 255;
+                        iShortGrayThreshold = 255;
                     }
                 }
                 // Run bounds start at cnt and -1, meaning no run yet. The checks after the loop
@@ -491,14 +491,14 @@ namespace CyroTec
                 bool bDefect, bDefectShort;
                 for (int j = St; j < Ed; j++)
                 {
-                    if (blEffeciveH[j])
+                    if (blEffectiveH[j])
                     {
                         if (paraminfo.bOpenCheck)
                         {
                             // The check helper updates the run bounds iOpenStart and iOpenEnd by
                             // reference. A point is added when the helper reports a defect and the
                             // run length test passes.
-                            bDefect = OpenDefectCheckHOri(infoInsp, paraminfo, wdHor, dirHor, grayH, graylengthOpenH, St, Ed, j, cnt, iOffH, (byte)iOpenGrayThrehold, ptms[j], ref iOpenStart, ref iOpenEnd);
+                            bDefect = OpenDefectCheckHOri(infoInsp, paraminfo, wdHor, dirHor, grayH, graylengthOpenH, St, Ed, j, cnt, iOffH, (byte)iOpenGrayThreshold, ptms[j], ref iOpenStart, ref iOpenEnd);
                             if (bDefect)
                             {
                                 if ((iOpenStart - iOpenEnd + 1) >= paraminfo.PCB_iOpenLength)
@@ -509,7 +509,7 @@ namespace CyroTec
                         }
                         if (paraminfo.bShortCheck)
                         {
-                            bDefectShort = OpenExtDefectCheckH(infoInsp, paraminfo, wdHor, dirHor, grayH, graylengthShortH, St, Ed, j, cnt, iOffH, (byte)iShortGrayThrehold, ptms[j], ref iShortStart, ref iShortEnd);
+                            bDefectShort = OpenExtDefectCheckH(infoInsp, paraminfo, wdHor, dirHor, grayH, graylengthShortH, St, Ed, j, cnt, iOffH, (byte)iShortGrayThreshold, ptms[j], ref iShortStart, ref iShortEnd);
                             if (bDefectShort)
                             {
                                 if ((iShortStart - iShortEnd + 1) >= paraminfo.PCB_iShortLength)
@@ -586,7 +586,7 @@ namespace CyroTec
                         // per-sample meaning as in the horizontal pass.
                         if (wdT > paraminfo.lineMax || wdT < paraminfo.lineMin || !blwvVer[j])
                         {
-                            blEffeciveH[j] = false;
+                            blEffectiveH[j] = false;
                             blEdge = true;
                             continue;
                         }
@@ -596,14 +596,14 @@ namespace CyroTec
                         ptOpen.Y += pAngle.Y;
                         if (ptOpen.X <= 0 || ptOpen.X >= infoInsp.width - 1 || ptOpen.Y <= 0 || ptOpen.Y >= infoInsp.height - 1)
                         {
-                            blEffeciveH[j] = false;
+                            blEffectiveH[j] = false;
                             blEdge = true;
                             continue;
                         }
                         byte* pointer = (byte*)infoInsp.pImgMem + ptOpen.Y * infoInsp.rowpitch + ptOpen.X;
                         if (*pointer == 0)
                         {
-                            blEffeciveH[j] = false;
+                            blEffectiveH[j] = false;
                             blEdge = true;
                             continue;
                         }
@@ -824,15 +824,15 @@ namespace CyroTec
                         }
                         if (paraminfo.bShortCheck && !GrayLineAndAvgOpen(infoInsp, iTotalVer, ptShort, iLenShort, paraminfo.openGrayMax, grayH, ref graylengthShortH[j]))
                         {
-                            blEffeciveH[j] = false;
+                            blEffectiveH[j] = false;
                             continue;
                         }
                         if (paraminfo.bOpenCheck && !GrayLineAndAvgOpen(infoInsp, iTotalVer, ptOpen, iLenOpen, paraminfo.openGrayMax, grayH, ref graylengthOpenH[j]))
                         {
-                            blEffeciveH[j] = false;
+                            blEffectiveH[j] = false;
                             continue;
                         }
-                        blEffeciveH[j] = true;
+                        blEffectiveH[j] = true;
                         cntValid++;
                     }
                     if (cntValid == 0)
@@ -862,10 +862,10 @@ namespace CyroTec
                     int iGrayCountShortAvg = 0;
                     int iGrayCountOpen = 0;
                     int iGrayCountShort = 0;
-                    int iOpenGrayThrehold = 255, iShortGrayThrehold = 255;
+                    int iOpenGrayThreshold = 255, iShortGrayThreshold = 255;
                     for (int j = 0; j < cnt; j++)
                     {
-                        if (blEffeciveH[j])
+                        if (blEffectiveH[j])
                         {
                             if (Math.Abs(shiftsOffH[j] - iOffH) < 3)
                             {
@@ -895,27 +895,27 @@ namespace CyroTec
                     if (paraminfo.bOpenCheck)
                     {
                         iGrayCountOpenAvg = iGrayCountOpen > 0 ? iGrayCountOpenAvg / iGrayCountOpen : 0;
-                        iOpenGrayThrehold = (int)(iGrayCountOpenAvg * paraminfo.wtO);
-                        if (iOpenGrayThrehold < paraminfo.lineGrayMin)
+                        iOpenGrayThreshold = (int)(iGrayCountOpenAvg * paraminfo.wtO);
+                        if (iOpenGrayThreshold < paraminfo.lineGrayMin)
                         {
-                            iOpenGrayThrehold = paraminfo.lineGrayMin;
+                            iOpenGrayThreshold = paraminfo.lineGrayMin;
                         }
-                        else if (iOpenGrayThrehold > 255)
+                        else if (iOpenGrayThreshold > 255)
                         {
-                            iOpenGrayThrehold = 255;
+                            iOpenGrayThreshold = 255;
                         }
                     }
                     if (paraminfo.bShortCheck)
                     {
                         iGrayCountShortAvg = iGrayCountShort > 0 ? iGrayCountShortAvg / iGrayCountShort : 0;
-                        iShortGrayThrehold = (int)(iGrayCountShortAvg * paraminfo.wtS);
-                        if (iShortGrayThrehold > paraminfo.spaceGrayMax)
+                        iShortGrayThreshold = (int)(iGrayCountShortAvg * paraminfo.wtS);
+                        if (iShortGrayThreshold > paraminfo.spaceGrayMax)
                         {
-                            iShortGrayThrehold = paraminfo.spaceGrayMax;
+                            iShortGrayThreshold = paraminfo.spaceGrayMax;
                         }
-                        else if (iShortGrayThrehold > 255)
+                        else if (iShortGrayThreshold > 255)
                         {
-                            iShortGrayThrehold = 255;
+                            iShortGrayThreshold = 255;
                         }
                     }
                     int iOpenStart = cnt;
@@ -927,11 +927,11 @@ namespace CyroTec
                     bool bDefect, bDefectShort;
                     for (int j = St; j < Ed; j++)
                     {
-                        if (blEffeciveH[j])
+                        if (blEffectiveH[j])
                         {
                             if (paraminfo.bOpenCheck)
                             {
-                                bDefect = OpenDefectCheckVOri(infoInsp, paraminfo, wdVer, dirVer, grayH, graylengthOpenH, St, Ed, j, cnt, iOffH, (byte)iOpenGrayThrehold, ptms[j], ref iOpenStart, ref iOpenEnd);
+                                bDefect = OpenDefectCheckVOri(infoInsp, paraminfo, wdVer, dirVer, grayH, graylengthOpenH, St, Ed, j, cnt, iOffH, (byte)iOpenGrayThreshold, ptms[j], ref iOpenStart, ref iOpenEnd);
                                 if (bDefect)
                                 {
                                     if ((iOpenStart - iOpenEnd + 1) >= paraminfo.PCB_iOpenLength)
@@ -942,7 +942,7 @@ namespace CyroTec
                             }
                             if (paraminfo.bShortCheck)
                             {
-                                bDefectShort = OpenExtDefectCheckV(infoInsp, paraminfo, wdVer, dirVer, grayH, graylengthShortH, St, Ed, j, cnt, iOffH, (byte)iShortGrayThrehold, ptms[j], ref iShortStart, ref iShortEnd);
+                                bDefectShort = OpenExtDefectCheckV(infoInsp, paraminfo, wdVer, dirVer, grayH, graylengthShortH, St, Ed, j, cnt, iOffH, (byte)iShortGrayThreshold, ptms[j], ref iShortStart, ref iShortEnd);
                                 if (bDefectShort)
                                 {
                                     if ((iShortStart - iShortEnd + 1) >= paraminfo.PCB_iShortLength)
