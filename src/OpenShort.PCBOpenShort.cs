@@ -61,7 +61,7 @@ namespace CyroTec
             int iMidL = paraminfo.lineMax;
             int iHalfLen = iMidL + paraminfo.lineMax;
             int iHalfHist = iHalfLen << 1;
-            int wtOGray;
+            int iHistBin;
             int wtSGray;
             int iTotalHor = 0;
             int iTotalVer = 0;
@@ -109,9 +109,9 @@ namespace CyroTec
                     ptOpen = pHor[j];
                     // Each sample is moved by the registration shift for its region before any
                     // pixel is read.
-                    Point pAngle = ptmShifts[regHor[j]];
-                    ptOpen.X += pAngle.X;
-                    ptOpen.Y += pAngle.Y;
+                    Point ptRegShift = ptmShifts[regHor[j]];
+                    ptOpen.X += ptRegShift.X;
+                    ptOpen.Y += ptRegShift.Y;
                     // Points on the outermost row or column are rejected so that the centre read
                     // and the neighbourhood used by calibration stay inside the image.
                     if (ptOpen.X <= 0 || ptOpen.X >= infoInsp.width - 1 || ptOpen.Y <= 0 || ptOpen.Y >= infoInsp.height - 1)
@@ -168,10 +168,10 @@ namespace CyroTec
                             // The shift is stored in the histogram offset by iHalfLen, so negative
                             // shifts get valid bins. Shifts outside ±iHalfLen are left out of the
                             // histogram but are still kept in shiftsOffH.
-                            wtOGray = shiftsOffH[j] + iHalfLen;
-                            if (wtOGray >= 0 && wtOGray < iHalfHist)
+                            iHistBin = shiftsOffH[j] + iHalfLen;
+                            if (iHistBin >= 0 && iHistBin < iHalfHist)
                             {
-                                hist[wtOGray]++;
+                                hist[iHistBin]++;
                             }
                             ptShort = ptOpen;
                             if (paraminfo.bOpenCheck)
@@ -250,10 +250,10 @@ namespace CyroTec
                                 ptOpen.Y += iHorShift;
                             }
                             shiftsOffH[j] = iHorShift = ptOpen.Y - ptms[j].Y;
-                            wtOGray = shiftsOffH[j] + iHalfLen;
-                            if (wtOGray >= 0 && wtOGray < iHalfHist)
+                            iHistBin = shiftsOffH[j] + iHalfLen;
+                            if (iHistBin >= 0 && iHistBin < iHalfHist)
                             {
-                                hist[wtOGray]++;
+                                hist[iHistBin]++;
                             }
                             ptShort = ptOpen;
                             if (paraminfo.bOpenCheck)
@@ -300,10 +300,10 @@ namespace CyroTec
                                 ptOpen.X += iHorShift;
                             }
                             shiftsOffH[j] = iHorShift = ptOpen.Y - ptms[j].Y;
-                            wtOGray = shiftsOffH[j] + iHalfLen;
-                            if (wtOGray >= 0 && wtOGray < iHalfHist)
+                            iHistBin = shiftsOffH[j] + iHalfLen;
+                            if (iHistBin >= 0 && iHistBin < iHalfHist)
                             {
-                                hist[wtOGray]++;
+                                hist[iHistBin]++;
                             }
                             ptShort = ptOpen;
                             if (paraminfo.bOpenCheck)
@@ -591,9 +591,9 @@ namespace CyroTec
                             continue;
                         }
                         ptOpen = pVer[j];
-                        Point pAngle = ptmShifts[regVer[j]];
-                        ptOpen.X += pAngle.X;
-                        ptOpen.Y += pAngle.Y;
+                        Point ptRegShift = ptmShifts[regVer[j]];
+                        ptOpen.X += ptRegShift.X;
+                        ptOpen.Y += ptRegShift.Y;
                         if (ptOpen.X <= 0 || ptOpen.X >= infoInsp.width - 1 || ptOpen.Y <= 0 || ptOpen.Y >= infoInsp.height - 1)
                         {
                             blEffectiveH[j] = false;
@@ -633,10 +633,10 @@ namespace CyroTec
                                 // shift is iVerShift rather than iHorShift. It starts from the
                                 // last horizontal shift.
                                 shiftsOffH[j] = iVerShift = ptOpen.X - ptms[j].X;
-                                wtOGray = shiftsOffH[j] + iHalfLen;
-                                if (wtOGray >= 0 && wtOGray < iHalfHist)
+                                iHistBin = shiftsOffH[j] + iHalfLen;
+                                if (iHistBin >= 0 && iHistBin < iHalfHist)
                                 {
-                                    hist[wtOGray]++;
+                                    hist[iHistBin]++;
                                 }
                                 ptShort = ptOpen;
                                 if (paraminfo.bOpenCheck)
@@ -686,10 +686,10 @@ namespace CyroTec
                                 // For diagonal vertical samples the carried shift is measured
                                 // along X. For the 45-degree direction, Y moves opposite to X.
                                 shiftsOffH[j] = iVerShift = ptOpen.X - ptms[j].X;
-                                wtOGray = shiftsOffH[j] + iHalfLen;
-                                if (wtOGray >= 0 && wtOGray < iHalfHist)
+                                iHistBin = shiftsOffH[j] + iHalfLen;
+                                if (iHistBin >= 0 && iHistBin < iHalfHist)
                                 {
-                                    hist[wtOGray]++;
+                                    hist[iHistBin]++;
                                 }
                                 ptShort = ptOpen;
                                 if (paraminfo.bOpenCheck)
@@ -762,10 +762,10 @@ namespace CyroTec
                                     ptOpen.Y += iVerShift;
                                 }
                                 shiftsOffH[j] = iVerShift = ptOpen.X - ptms[j].X;
-                                wtOGray = shiftsOffH[j] + iHalfLen;
-                                if (wtOGray >= 0 && wtOGray < iHalfHist)
+                                iHistBin = shiftsOffH[j] + iHalfLen;
+                                if (iHistBin >= 0 && iHistBin < iHalfHist)
                                 {
-                                    hist[wtOGray]++;
+                                    hist[iHistBin]++;
                                 }
                                 ptShort = ptOpen;
                                 if (paraminfo.bOpenCheck)
