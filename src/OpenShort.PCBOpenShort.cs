@@ -14,8 +14,7 @@ namespace CyroTec
         /// </summary>
         public static void PCBOpenShort(ImgInfo infoInsp, LINEINFO lineinfo, Point[] ptmShifts, PARAMINFO paraminfo, ref List<Point> DefectList, ref List<Point> DefectListShort)
         {
-            bool ret = paraminfo.bOpenCheck || paraminfo.bShortCheck;
-            if (!ret)
+            if (!(paraminfo.bOpenCheck || paraminfo.bShortCheck))
             {
                 return;
             }
@@ -58,8 +57,7 @@ namespace CyroTec
             bool blEdge = false;
             // iHalfLen is twice lineMax, so the histogram has 4*lineMax bins. It covers shifts
             // from -2*lineMax to 2*lineMax-1.
-            int iMidL = paraminfo.lineMax;
-            int iHalfLen = iMidL + paraminfo.lineMax;
+            int iHalfLen = paraminfo.lineMax + paraminfo.lineMax;
             int iHalfHist = iHalfLen << 1;
             int iHistBin;
             int wtSGray;
