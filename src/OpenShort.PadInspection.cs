@@ -358,7 +358,7 @@ namespace CyroTec
                                     //----------------------------------------------------
                                     // Golden no inspection area
                                     // Step 檢測要再次檢查此區
-                                    byte* p0 = (byte*)(void*)(IntPtr)infoNoInspectROI.pImgMem;
+                                    byte* p0 = (byte*)(void*)infoNoInspectROI.pImgMem;
                                     int rowpitch = infoNoInspectROI.rowpitch;
                                     byte* p1 = p0 + ptmpL.Y * rowpitch + ptmpL.X;
                                     // Gray 255 in the no-inspection image marks an area that is
@@ -522,7 +522,7 @@ namespace CyroTec
                                     //----------------------------------------------------
                                     // Golden no inspection area
                                     // Step 檢測要再次檢查此區
-                                    byte* p0 = (byte*)(void*)(IntPtr)infoNoInspectROI.pImgMem;
+                                    byte* p0 = (byte*)(void*)infoNoInspectROI.pImgMem;
                                     int rowpitch = infoNoInspectROI.rowpitch;
                                     byte* p1 = p0 + ptmpL2.Y * rowpitch + ptmpL2.X;
                                     byte* p2 = p1;
@@ -845,7 +845,7 @@ namespace CyroTec
                                     //----------------------------------------------------
                                     // Golden no inspection area
                                     // Step 檢測要再次檢查此區
-                                    byte* p0 = (byte*)(void*)(IntPtr)infoNoInspectROI.pImgMem;
+                                    byte* p0 = (byte*)(void*)infoNoInspectROI.pImgMem;
                                     int rowpitch = infoNoInspectROI.rowpitch;
                                     byte* p1 = p0 + ptmpL.Y * rowpitch + ptmpL.X;
                                     if (*p1 == 255)
@@ -989,7 +989,7 @@ namespace CyroTec
                                     //----------------------------------------------------
                                     // Golden no inspection area
                                     // Step 檢測要再次檢查此區
-                                    byte* p0 = (byte*)(void*)(IntPtr)infoNoInspectROI.pImgMem;
+                                    byte* p0 = (byte*)(void*)infoNoInspectROI.pImgMem;
                                     int rowpitch = infoNoInspectROI.rowpitch;
                                     byte* p1 = p0 + ptmpL2.Y * rowpitch + ptmpL2.X;
                                     byte* p2 = p1;
