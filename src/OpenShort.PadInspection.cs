@@ -81,7 +81,7 @@ namespace CyroTec
                     int iChkCountLimit = paraminfo.iCalibrateLimit;
                     int r3 = 0;
                     int iSkeletonIdx = -1;
-                    float ak = 1.41421356F;
+                    float c45 = 1.41421356F;
                     byte openGrayMax = paraminfo.openGrayMax;                       // grayopenMax 改 全域
 
                     int iBreakLine2 = -1;
@@ -424,8 +424,8 @@ namespace CyroTec
                                             ptmpW2.Y += iLength;
                                         }
                                         // On a diagonal, one pixel step covers sqrt(2) in
-                                        // distance, so the golden width is divided by ak.
-                                        widthFactor = cache_fwdh_i[ip] / ak;                                                                              // used by full check
+                                        // distance, so the golden width is divided by c45.
+                                        widthFactor = cache_fwdh_i[ip] / c45;                                                                              // used by full check
                                         // rowpitch - 1 steps one row down and one column left per
                                         // sample.
                                         iSkin = infoInsp.rowpitch - 1;
@@ -475,7 +475,7 @@ namespace CyroTec
                                             ptmpW2.Y += iLength;
                                         }
 
-                                        widthFactor = cache_fwdh_i[ip] / ak;
+                                        widthFactor = cache_fwdh_i[ip] / c45;
                                         // rowpitch + 1 steps one row down and one column right per
                                         // sample.
                                         iSkin = infoInsp.rowpitch + 1;
@@ -920,7 +920,7 @@ namespace CyroTec
                                             ptmpW2.X -= iLength;
                                             ptmpW2.Y += iLength;
                                         }
-                                        widthFactor = cache_fwdv_i[ip] / ak;
+                                        widthFactor = cache_fwdv_i[ip] / c45;
                                         iSkin = infoInsp.rowpitch - 1;
                                         iSkin1 = -1;
                                         iSkin2 = 1;
@@ -946,7 +946,7 @@ namespace CyroTec
                                             ptmpW2.Y += iLength;
                                         }
 
-                                        widthFactor = cache_fwdv_i[ip] / ak;
+                                        widthFactor = cache_fwdv_i[ip] / c45;
                                         iSkin = infoInsp.rowpitch + 1;
                                         iSkin1 = 1;
                                         iSkin2 = 1;
