@@ -77,9 +77,9 @@ namespace CyroTec
 
                     int iLength = 0;
                     int iAdj = 0;
-                    int iChkCount = -1;
+                    int iDefCenIndex = -1;
                     int iChkCountLimit = paraminfo.iCalibrateLimit;
-                    int r3 = 0;
+                    int iDefLength = 0;
                     int iSkeletonIdx = -1;
                     float c45 = 1.41421356F;
                     byte openGrayMax = paraminfo.openGrayMax;                       // grayopenMax 改 全域
@@ -217,7 +217,7 @@ namespace CyroTec
                         // The clears below are bounded by this value so they never run past the
                         // buffer, even when a line has more points than the buffer holds.
                         int iLineSizeLimit = Math.Min(iLineSize + 20, lineinfo.iBufferSize);       // FOV=256, iLineSize can be larger than 256 array size. But it is actually less than 300.
-                        int iDefCounter = 0;
+                        int iInspCount = 0;
                         int iSkin1 = 0;
                         int iSkin2 = 0;
                         tmpDefectList.Clear();
@@ -602,11 +602,11 @@ namespace CyroTec
                                 }
                                 // Counts samples that passed every exclusion. A line with none is
                                 // skipped without a defect scan.
-                                iDefCounter++;
+                                iInspCount++;
                             }
                         }
 
-                        if (iDefCounter == 0)
+                        if (iInspCount == 0)
                             continue;
 
                         StopWatch1.Stop();
@@ -637,16 +637,16 @@ namespace CyroTec
                         // skipped.
                         int it4 = iOpenStart;
                         byte bt = 0;
-                        float ft1 = 0f;
+                        float fDefArea = 0f;
                         for (int it3 = ir3; it3 < ir4; it3++)
                         {
                             if (it3 >= iOpenStart && it3 < iOpenEnd)
                             {
                                 if (paraminfo.bOpenCheck == true && bOpenInsp[it3] == true && it3 == it4)
                                 {
-                                    iChkCount = OpenDefectCheck(paraminfo, bOpenInsp, bWidthInsp, avgs, uiThresholdSum, iThresholdCount, wd, iStart, iEnd, it3, ref it4, ref bt, ref r3, ref ft1);
+                                    iDefCenIndex = OpenDefectCheck(paraminfo, bOpenInsp, bWidthInsp, avgs, uiThresholdSum, iThresholdCount, wd, iStart, iEnd, it3, ref it4, ref bt, ref iDefLength, ref fDefArea);
                                     // A returned index outside [iStart, iEnd) means no defect.
-                                    if (iChkCount >= iStart && iChkCount < iEnd)
+                                    if (iDefCenIndex >= iStart && iDefCenIndex < iEnd)
                                     {
                                         bool bFalseAlarm = false;
                                         if (paraminfo.bOpenFullCheck)
@@ -654,24 +654,24 @@ namespace CyroTec
                                             var bPass1 = false;
                                             // The histogram check is only tried for traces
                                             // narrower than 15 pixels.
-                                            if (wd[iChkCount] < 15)
+                                            if (wd[iDefCenIndex] < 15)
                                             {
-                                                bPass1 = OpenDefectHistogramCheck(infoInspROI, iw, ih, p[iChkCount], r3, histfull);
+                                                bPass1 = OpenDefectHistogramCheck(infoInspROI, iw, ih, p[iDefCenIndex], iDefLength, histfull);
                                             }
                                             // The full check runs only when the histogram check
                                             // did not pass. The defect is recorded when full
                                             // checking is off, when the histogram check passed, or
                                             // when the full check returned true.
-                                            var bPass2 = (!bPass1) && !OpenDefectFullCheck(infoInsp, paraminfo, iStart, iEnd, it3, it3 + r3, r3, p.ToArray(), dirList, wd, avgs, uiThresholdSum, iThresholdCount);
+                                            var bPass2 = (!bPass1) && !OpenDefectFullCheck(infoInsp, paraminfo, iStart, iEnd, it3, it3 + iDefLength, iDefLength, p.ToArray(), dirList, wd, avgs, uiThresholdSum, iThresholdCount);
                                             bFalseAlarm = !bPass1 && bPass2;
                                         }
 
                                         if (!paraminfo.bOpenFullCheck || bFalseAlarm == false)
                                         {
                                             // The fifth numeric argument is 0 for horizontal lines
-                                            // and 1 for vertical lines. r3, bt and ft1 come from
+                                            // and 1 for vertical lines. iDefLength, bt and fDefArea come from
                                             // OpenDefectCheck.
-                                            RecordDefect(infoInsp, paraminfo, p, ptmShifts, reg, ref tmpDefectList, DEFECT_TYPE.OPEN, 0, 0f, bt, r3, ft1, 0f, iLineIdx, iChkCount, it3, 0);
+                                            RecordDefect(infoInsp, paraminfo, p, ptmShifts, reg, ref tmpDefectList, DEFECT_TYPE.OPEN, 0, 0f, bt, iDefLength, fDefArea, 0f, iLineIdx, iDefCenIndex, it3, 0);
                                         }
                                     }
                                 }
@@ -724,7 +724,7 @@ namespace CyroTec
                         List<PointF> fext = lineinfo.fextv[iLineIdx];
                         int iLineSize = p.Count();
                         int iLineSizeLimit = Math.Min(iLineSize + 20, lineinfo.iBufferSize);       // FOV=256, iLineSize can be larger than 256 array size. But it is actually less than 300.
-                        int iDefCounter = 0;
+                        int iInspCount = 0;
                         int iSkin1 = 0;
                         int iSkin2 = 0;
                         tmpDefectList.Clear();
@@ -1064,11 +1064,11 @@ namespace CyroTec
                                     StopWatch4.Stop();
                                     bAreaAdjust = false;
                                 }
-                                iDefCounter++;
+                                iInspCount++;
                             }
                         }
 
-                        if (iDefCounter == 0)
+                        if (iInspCount == 0)
                             continue;
 
                         StopWatch1.Stop();
@@ -1091,32 +1091,32 @@ namespace CyroTec
 
                         int it4 = iOpenStart;
                         byte bt = 0;
-                        float ft1 = 0f;
+                        float fDefArea = 0f;
                         for (int it3 = ir3; it3 < ir4; it3++)
                         {
                             if (it3 >= iOpenStart && it3 < iOpenEnd)
                             {
                                 if (paraminfo.bOpenCheck == true && bOpenInsp[it3] == true && it3 == it4)
                                 {
-                                    iChkCount = OpenDefectCheck(paraminfo, bOpenInsp, bWidthInsp, avgs, uiThresholdSum, iThresholdCount, wd, iStart, iEnd, it3, ref it4, ref bt, ref r3, ref ft1);
-                                    if (iChkCount >= iStart && iChkCount < iEnd)
+                                    iDefCenIndex = OpenDefectCheck(paraminfo, bOpenInsp, bWidthInsp, avgs, uiThresholdSum, iThresholdCount, wd, iStart, iEnd, it3, ref it4, ref bt, ref iDefLength, ref fDefArea);
+                                    if (iDefCenIndex >= iStart && iDefCenIndex < iEnd)
                                     {
                                         bool bFalseAlarm = false;
                                         if (paraminfo.bOpenFullCheck)
                                         {
                                             var bPass1 = false;
-                                            if (wd[iChkCount] < 15)
+                                            if (wd[iDefCenIndex] < 15)
                                             {
-                                                bPass1 = OpenDefectHistogramCheck(infoInspROI, iw, ih, p[iChkCount], r3, histfull);
+                                                bPass1 = OpenDefectHistogramCheck(infoInspROI, iw, ih, p[iDefCenIndex], iDefLength, histfull);
                                             }
-                                            var bPass2 = (!bPass1) && !OpenDefectFullCheck(infoInsp, paraminfo, iStart, iEnd, it3, it3 + r3, r3, p.ToArray(), dirList, wd, avgs, uiThresholdSum, iThresholdCount);
+                                            var bPass2 = (!bPass1) && !OpenDefectFullCheck(infoInsp, paraminfo, iStart, iEnd, it3, it3 + iDefLength, iDefLength, p.ToArray(), dirList, wd, avgs, uiThresholdSum, iThresholdCount);
                                             bFalseAlarm = !bPass1 && bPass2;
 
                                         }
 
                                         if (!paraminfo.bOpenFullCheck || bFalseAlarm == false)
                                         {
-                                            RecordDefect(infoInsp, paraminfo, p, ptmShifts, reg, ref tmpDefectList, DEFECT_TYPE.OPEN, 1, 0f, bt, r3, ft1, 0f, iLineIdx, iChkCount, it3, 0);
+                                            RecordDefect(infoInsp, paraminfo, p, ptmShifts, reg, ref tmpDefectList, DEFECT_TYPE.OPEN, 1, 0f, bt, iDefLength, fDefArea, 0f, iLineIdx, iDefCenIndex, it3, 0);
                                         }
                                     }
                                 }
