@@ -213,8 +213,7 @@ namespace CyroTec
                         // This detects a step in brightness across j. When the weighted left
                         // reference still exceeds the right one, or when left exceeds right by
                         // more than LeftRightDiffTh, the brighter left side becomes the reference.
-                        // refThresholdLeft is unsigned, so the subtraction wraps when
-                        // LeftRightDiffTh is larger than it.
+                        // uint minus int is computed as long, so the subtraction does not wrap.
                         if (fLeftThreshold > refThresholdRight ||
                             refThresholdLeft - LeftRightDiffTh > refThresholdRight)
                         {
