@@ -354,8 +354,7 @@ namespace CyroTec
                 int iExt = 0;
                 int i;
                 int j, sum, p, temp;
-                // gl_min collects the maximum gray and gl_max the minimum, despite their names.
-                byte gl_cen = vGrays[iCen], gl_min = 0, gl_max = 255, gl = 0, gl_temp;
+                byte gl_cen = vGrays[iCen], gl_max = 0, gl_min = 255, gl = 0, gl_temp;
                 bool bIsPassedQuarter = false;
 
                 i = iRight;
@@ -370,11 +369,11 @@ namespace CyroTec
                     sum += gl;
                     imBuf[j] = (ushort)sum;
 
-                    if (gl > gl_min)
-                        gl_min = gl;
-
-                    if (gl < gl_max)
+                    if (gl > gl_max)
                         gl_max = gl;
+
+                    if (gl < gl_min)
+                        gl_min = gl;
 
                     j++;
                     i--;
@@ -382,7 +381,7 @@ namespace CyroTec
                 // The stop rule applies only when the contrast exceeds 50 and the centre is
                 // brighter than one third of the way from dark to bright. Example: a range of
                 // 40..190 puts that level at 90.
-                if (gl_min - gl_max > 50 && gl_cen > gl_max + (gl_min - gl_max) / 3)
+                if (gl_max - gl_min > 50 && gl_cen > gl_min + (gl_max - gl_min) / 3)
                     bIsPassedQuarter = true;
                 p = sum;
                 int wd = j;
@@ -394,17 +393,17 @@ namespace CyroTec
                     sum += gl;
                     imBuf[j] = (ushort)sum;
 
-                    if (gl > gl_min)
-                        gl_min = gl;
-
-                    if (gl < gl_max)
+                    if (gl > gl_max)
                         gl_max = gl;
+
+                    if (gl < gl_min)
+                        gl_min = gl;
 
                     // Once the profile has dropped below the one-third level and rises above it
                     // again, the scan has reached a neighbouring line and stops.
                     if (bIsPassedQuarter)
                     {
-                        int v_low = gl_max + (gl_min - gl_max) / 3;
+                        int v_low = gl_min + (gl_max - gl_min) / 3;
                         if (gl_temp < v_low && gl > v_low)
                             break;
                     }
@@ -444,15 +443,15 @@ namespace CyroTec
                     sum += gl;
                     imBuf[j] = (ushort)sum;
 
-                    if (gl > gl_min)
-                        gl_min = gl;
-
-                    if (gl < gl_max)
+                    if (gl > gl_max)
                         gl_max = gl;
+
+                    if (gl < gl_min)
+                        gl_min = gl;
 
                     if (bIsPassedQuarter)
                     {
-                        int v_low = gl_max + (gl_min - gl_max) / 3;
+                        int v_low = gl_min + (gl_max - gl_min) / 3;
                         if (gl_temp < v_low && gl > v_low)
                             break;
                     }
