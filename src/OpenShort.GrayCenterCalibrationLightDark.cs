@@ -725,8 +725,8 @@ namespace CyroTec
                     pt_down.Y = infoInsp.height - 1;
 
                 int offset = 0;
-                int gl_min = 0;
-                int gl_max = 255;
+                int gl_max = 0;
+                int gl_min = 255;
                 int gl = 0;
                 int gl_temp = 0;
                 byte* ptr0 = (byte*)infoInsp.pImgMem + pt.Y * infoInsp.rowpitch + pt.X;
@@ -744,15 +744,15 @@ namespace CyroTec
                     gl = *ptr;
                     sum += gl;
                     imBuf[i] = (ushort)sum;
-                    if (gl > gl_min)
-                        gl_min = gl;
-                    if (gl < gl_max)
+                    if (gl > gl_max)
                         gl_max = gl;
+                    if (gl < gl_min)
+                        gl_min = gl;
                     i++;
                     j--;
                     ptr -= infoInsp.rowpitch;
                 }
-                if (gl_min - gl_max > 50 && gl_cen > gl_max + (gl_min - gl_max) / 3)
+                if (gl_max - gl_min > 50 && gl_cen > gl_min + (gl_max - gl_min) / 3)
                     bIsPassedQuarter = true;
                 ext_temp = sum;
                 int wd = i;
@@ -763,13 +763,13 @@ namespace CyroTec
                     gl = *ptr;
                     sum += gl;
                     imBuf[i] = (ushort)sum;
-                    if (gl > gl_min)
-                        gl_min = gl;
-                    if (gl < gl_max)
+                    if (gl > gl_max)
                         gl_max = gl;
+                    if (gl < gl_min)
+                        gl_min = gl;
                     if (bIsPassedQuarter)
                     {
-                        int v_low = gl_max + (gl_min - gl_max) / 3;
+                        int v_low = gl_min + (gl_max - gl_min) / 3;
                         if (gl_temp < v_low && gl > v_low)
                             break;
                     }
@@ -806,13 +806,13 @@ namespace CyroTec
                     gl = *ptr;
                     sum += gl;
                     imBuf[i] = (ushort)sum;
-                    if (gl > gl_min)
-                        gl_min = gl;
-                    if (gl < gl_max)
+                    if (gl > gl_max)
                         gl_max = gl;
+                    if (gl < gl_min)
+                        gl_min = gl;
                     if (bIsPassedQuarter)
                     {
-                        int v_low = gl_max + (gl_min - gl_max) / 3;
+                        int v_low = gl_min + (gl_max - gl_min) / 3;
                         if (gl_temp < v_low && gl > v_low)
                             break;
                     }
