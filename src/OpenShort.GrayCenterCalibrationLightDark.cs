@@ -882,8 +882,8 @@ namespace CyroTec
                 // Adding wdA moves one row down and one column left, toward pt_up. Subtracting it
                 // moves up-right.
                 int wdA = infoInsp.rowpitch - 1;
-                int iMin = 0;
-                int iMax = 255;
+                int iMax = 0;
+                int iMin = 255;
                 int gl = 0;
                 int gl_temp = 0;
 
@@ -905,16 +905,16 @@ namespace CyroTec
                     gl = *ptr;
                     sum += gl;
                     imBuf[i] = (ushort)sum;
-                    if (gl > iMin)
-                        iMin = gl;
-                    if (gl < iMax)
+                    if (gl > iMax)
                         iMax = gl;
+                    if (gl < iMin)
+                        iMin = gl;
                     i++;
                     j++;
                     k--;
                     ptr += wdA;
                 }
-                if (iMin - iMax > 50 && gl_cen > iMax + (iMin - iMax) / 3)
+                if (iMax - iMin > 50 && gl_cen > iMin + (iMax - iMin) / 3)
                     bIsPassedQuarter = true;
                 ext_temp = sum;
                 int wd = i;
@@ -925,13 +925,13 @@ namespace CyroTec
                     gl = *ptr;
                     sum += gl;
                     imBuf[i] = (ushort)sum;
-                    if (gl > iMin)
-                        iMin = gl;
-                    if (gl < iMax)
+                    if (gl > iMax)
                         iMax = gl;
+                    if (gl < iMin)
+                        iMin = gl;
                     if (bIsPassedQuarter)
                     {
-                        int v_low = iMax + (iMin - iMax) / 3;
+                        int v_low = iMin + (iMax - iMin) / 3;
                         if (gl_temp < v_low && gl > v_low)
                             break;
                     }
@@ -971,13 +971,13 @@ namespace CyroTec
                     gl = *ptr;
                     sum += gl;
                     imBuf[i] = (ushort)sum;
-                    if (gl > iMin)
-                        iMin = gl;
-                    if (gl < iMax)
+                    if (gl > iMax)
                         iMax = gl;
+                    if (gl < iMin)
+                        iMin = gl;
                     if (bIsPassedQuarter)
                     {
-                        int v_low = iMax + (iMin - iMax) / 3;
+                        int v_low = iMin + (iMax - iMin) / 3;
                         if (gl_temp < v_low && gl > v_low)
                             break;
                     }
