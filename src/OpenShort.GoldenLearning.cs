@@ -588,7 +588,7 @@ namespace CyroTec
         private static void EndPointCoverAreaCheck(ImgInfo infoSkeleton, List<List<Point>> ptList, List<List<Point>> ptRefList, ref int[,] ep)
         {
             int roiSize = 7;
-            int roiDian = roiSize >> 1;
+            int roiHalf = roiSize >> 1;
             int edgeRange = 4;
             ImgInfo tmp = new ImgInfo();
             tmp.CopyImgInfo(infoSkeleton);
@@ -633,8 +633,8 @@ namespace CyroTec
                         int indy = tmpPts[j].Y;
 
 
-                        tmp.ROI.orgx = indx - roiDian;
-                        tmp.ROI.orgy = indy - roiDian;
+                        tmp.ROI.orgx = indx - roiHalf;
+                        tmp.ROI.orgy = indy - roiHalf;
                         tmp.ROI.width = roiSize;
                         tmp.ROI.height = roiSize;
                         // ROICheck clips the window to the image so that points near the border do
@@ -663,10 +663,10 @@ namespace CyroTec
                                     int refIdy = tmpRefPts[s].Y;
                                     // Only reference points strictly inside the window, within 3
                                     // pixels on each axis, are considered.
-                                    if ((indx - roiDian >= refIdx
-                                        || refIdx >= indx + roiDian
-                                            || indy - roiDian >= refIdy
-                                            || refIdy >= indy + roiDian))
+                                    if ((indx - roiHalf >= refIdx
+                                        || refIdx >= indx + roiHalf
+                                            || indy - roiHalf >= refIdy
+                                            || refIdy >= indy + roiHalf))
                                         continue;
                                     double gap = Math.Sqrt(Math.Pow(indx - refIdx, 2) + Math.Pow(indy - refIdy, 2));
                                     if (gap < shortLen)
@@ -703,8 +703,8 @@ namespace CyroTec
                     {
                         int indx = tmpPts[j].X;
                         int indy = tmpPts[j].Y;
-                        tmp.ROI.orgx = indx - roiDian;
-                        tmp.ROI.orgy = indy - roiDian;
+                        tmp.ROI.orgx = indx - roiHalf;
+                        tmp.ROI.orgy = indy - roiHalf;
                         tmp.ROI.width = roiSize;
                         tmp.ROI.height = roiSize;
                         ROICheck(tmp.width, tmp.height, ref tmp.ROI);
@@ -726,10 +726,10 @@ namespace CyroTec
                                 {
                                     int refIdx = tmpRefPts[s].X;
                                     int refIdy = tmpRefPts[s].Y;
-                                    if ((indx - roiDian >= refIdx
-                                        || refIdx >= indx + roiDian
-                                            || indy - roiDian >= refIdy
-                                            || refIdy >= indy + roiDian))
+                                    if ((indx - roiHalf >= refIdx
+                                        || refIdx >= indx + roiHalf
+                                            || indy - roiHalf >= refIdy
+                                            || refIdy >= indy + roiHalf))
                                         continue;
                                     double gap = Math.Sqrt(Math.Pow(indx - refIdx, 2) + Math.Pow(indy - refIdy, 2));
                                     if (gap < shortLen)
