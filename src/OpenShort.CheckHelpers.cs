@@ -785,12 +785,12 @@ namespace CyroTec
                                                  ref int ytop, ref int ydown)
         {
             /////Find the coordinate for image input->input
-            UTCommonDOTNET.UTVector xtmplate = new UTCommonDOTNET.UTVector();
-            UTCommonDOTNET.UTVector ytmplate = new UTCommonDOTNET.UTVector();
+            UTCommonDOTNET.UTVector xProject = new UTCommonDOTNET.UTVector();
+            UTCommonDOTNET.UTVector yProject = new UTCommonDOTNET.UTVector();
 
 
 
-            UTImgProc.Projection.UTImgProjectOnAColumn(input, ytmplate);
+            UTImgProc.Projection.UTImgProjectOnAColumn(input, yProject);
 
 
 
@@ -798,40 +798,40 @@ namespace CyroTec
             ydown = input.GetHeight();
             // The first positive projection entry gives ytop. If none is found, the defaults 0 and
             // full height remain. The forward loop skips the last element.
-            for (int i = 0; i < ytmplate.GetNumElements() - 1; i++)
+            for (int i = 0; i < yProject.GetNumElements() - 1; i++)
             {
-                if (ytmplate.GetElement(i) > 0)
+                if (yProject.GetElement(i) > 0)
                 {
                     ytop = i;
                     break;
                 }
             }
 
-            for (int i = ytmplate.GetNumElements() - 1; i >= 0; i--)
+            for (int i = yProject.GetNumElements() - 1; i >= 0; i--)
             {
-                if (ytmplate.GetElement(i) > 0)
+                if (yProject.GetElement(i) > 0)
                 {
                     ydown = i;
                     break;
                 }
             }
             //////for x
-            UTImgProc.Projection.UTImgProjectOnARow(input, xtmplate);
+            UTImgProc.Projection.UTImgProjectOnARow(input, xProject);
             xleft = 0;
             xright = input.GetWidth();
 
-            for (int i = 0; i < xtmplate.GetNumElements() - 1; i++)
+            for (int i = 0; i < xProject.GetNumElements() - 1; i++)
             {
-                if (xtmplate.GetElement(i) > 0)
+                if (xProject.GetElement(i) > 0)
                 {
                     xleft = i;
                     break;
                 }
             }
 
-            for (int i = xtmplate.GetNumElements() - 1; i >= 0; i--)
+            for (int i = xProject.GetNumElements() - 1; i >= 0; i--)
             {
-                if (xtmplate.GetElement(i) > 0)
+                if (xProject.GetElement(i) > 0)
                 {
                     xright = i;
                     break;
@@ -839,8 +839,8 @@ namespace CyroTec
             }
 
             // The vectors are native wrappers, so they are disposed here on the normal path.
-            xtmplate.Dispose();
-            ytmplate.Dispose();
+            xProject.Dispose();
+            yProject.Dispose();
         }
 
     }
