@@ -447,10 +447,10 @@ namespace CyroTec
 
             // The gap window is padded by 8 on each side for both straight and diagonal profiles,
             // unlike the 8 and 5 used for traces.
-            int iSumExtinction = 16;
-            int iHalfExtinction = 8;
-            int iSumLineCrease = 16;
-            int iHalfLineCrease = 8;
+            int iSumPad = 16;
+            int iHalfPad = 8;
+            int iSumPad45 = 16;
+            int iHalfPad45 = 8;
 
             int ct=0, w;
             int strength;
@@ -466,9 +466,9 @@ namespace CyroTec
                     {
                         case 2:
                             {
-                                length = w + iSumExtinction;
+                                length = w + iSumPad;
                                 tmpt = line[index];
-                                tmpt.Y -= (w >> 1) + iHalfExtinction;
+                                tmpt.Y -= (w >> 1) + iHalfPad;
                                 if (tmpt.Y < 0)
                                 {
                                     length += tmpt.Y;
@@ -483,10 +483,10 @@ namespace CyroTec
                             }
                         case 1:       //右斜线
                             {
-                                length = w + iSumLineCrease;
+                                length = w + iSumPad45;
                                 tmpt = line[index];
-                                tmpt.X += (w >> 1) + iHalfLineCrease;
-                                tmpt.Y -= (w >> 1) + iHalfLineCrease;
+                                tmpt.X += (w >> 1) + iHalfPad45;
+                                tmpt.Y -= (w >> 1) + iHalfPad45;
                                 if (tmpt.Y < 0)
                                 {
                                     tmpt.X += tmpt.Y;
@@ -513,10 +513,10 @@ namespace CyroTec
                             }
                         case 3:        //左斜线
                             {
-                                length = w + iSumLineCrease;
+                                length = w + iSumPad45;
                                 tmpt = line[index];
-                                tmpt.X -= (w >> 1) + iHalfLineCrease;
-                                tmpt.Y -= (w >> 1) + iHalfLineCrease;
+                                tmpt.X -= (w >> 1) + iHalfPad45;
+                                tmpt.Y -= (w >> 1) + iHalfPad45;
                                 if (tmpt.Y < 0)
                                 {
                                     tmpt.X += -tmpt.Y;
@@ -704,10 +704,10 @@ namespace CyroTec
             int pixelFderMax;
             int maxNegative, maxPositive, maxDiff;
 
-            int iSumExtinction = 16;
-            int iHalfExtinction = 8;
-            int iSumLineCrease = 16;
-            int iHalfLineCrease = 8;
+            int iSumPad = 16;
+            int iHalfPad = 8;
+            int iSumPad45 = 16;
+            int iHalfPad45 = 8;
 
             int ct=0, w;
             int strength;
@@ -724,9 +724,9 @@ namespace CyroTec
                         // Horizontal profile, ±(w/2 + 8) pixels, clamped to the image columns.
                         case 0:       //纵线
                             {
-                                length = w + iSumExtinction;
+                                length = w + iSumPad;
                                 tmpt = line[index];
-                                tmpt.X -= (w >> 1) + iHalfExtinction;
+                                tmpt.X -= (w >> 1) + iHalfPad;
                                 if (tmpt.X < 0)
                                 {
                                     length += tmpt.X;
@@ -741,10 +741,10 @@ namespace CyroTec
                             }
                         case 1:       //右斜线
                             {
-                                length = w + iSumLineCrease;
+                                length = w + iSumPad45;
                                 tmpt = line[index];
-                                tmpt.X += (w >> 1) + iHalfLineCrease;
-                                tmpt.Y -= (w >> 1) + iHalfLineCrease;
+                                tmpt.X += (w >> 1) + iHalfPad45;
+                                tmpt.Y -= (w >> 1) + iHalfPad45;
                                 if (tmpt.Y < 0)
                                 {
                                     tmpt.X += tmpt.Y;
@@ -771,10 +771,10 @@ namespace CyroTec
                             }
                         case 3:        //左斜线
                             {
-                                length = w + iSumLineCrease;
+                                length = w + iSumPad45;
                                 tmpt = line[index];
-                                tmpt.X -= (w >> 1) + iHalfLineCrease;
-                                tmpt.Y -= (w >> 1) + iHalfLineCrease;
+                                tmpt.X -= (w >> 1) + iHalfPad45;
+                                tmpt.Y -= (w >> 1) + iHalfPad45;
                                 if (tmpt.Y < 0)
                                 {
                                     tmpt.X += -tmpt.Y;
