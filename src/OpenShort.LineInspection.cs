@@ -167,72 +167,72 @@ namespace CyroTec
                 // reused. Otherwise the arrays are allocated here for this call only. Either way,
                 // every array must hold at least iBufferSize entries, or lineMax-based sizes where
                 // shown.
-                var isInspBuffer = handle as InspBuffer;
+                var inspBuffer = handle as InspBuffer;
                 // The debug skeleton needs a LineBuffer, so without one from
                 // the handle a fresh one, sized like the local arrays, is used.
-                if (paraminfo.bDebugSkeleton && (isInspBuffer == null || isInspBuffer.openBuffer == null))
+                if (paraminfo.bDebugSkeleton && (inspBuffer == null || inspBuffer.openBuffer == null))
                 {
-                    isInspBuffer = new InspBuffer();
-                    isInspBuffer.openBuffer = new InspBuffer.LineBuffer(lineinfo, paraminfo, false);
+                    inspBuffer = new InspBuffer();
+                    inspBuffer.openBuffer = new InspBuffer.LineBuffer(lineinfo, paraminfo, false);
                 }
-                if (isInspBuffer != null && isInspBuffer.openBuffer != null)
+                if (inspBuffer != null && inspBuffer.openBuffer != null)
                 {
                     // Open(Buffer master)
-                    bOpenInspBuffer = isInspBuffer.openBuffer.bOpenInsp;
+                    bOpenInspBuffer = inspBuffer.openBuffer.bOpenInsp;
 
                     // Dent & Extra(Buffer master)
-                    bWdMinPara2 = isInspBuffer.openBuffer.bWidthInsp2;
-                    bWdMinPara = isInspBuffer.openBuffer.bWidthInsp;
-                    bWdDeftDent = isInspBuffer.openBuffer.bWdDeftDent;   //if it is dent defect
-                    bWdDeftExtra = isInspBuffer.openBuffer.bWdDeftExtra; //if it is extra defect
-                    bSkewDeft = isInspBuffer.openBuffer.bSkewDeft;   //if it is line skew
-                    bLineShade = isInspBuffer.openBuffer.bLineShade; //if it is line shade
-                    bWdInsufficient = isInspBuffer.openBuffer.bWdInsufficient; //if it is line width insufficient
-                    bWdExcessive = isInspBuffer.openBuffer.bWdExcessive; //if it is line width excessive
-                    firder = isInspBuffer.openBuffer.firder;  //first derivation value
+                    bWdMinPara2 = inspBuffer.openBuffer.bWidthInsp2;
+                    bWdMinPara = inspBuffer.openBuffer.bWidthInsp;
+                    bWdDeftDent = inspBuffer.openBuffer.bWdDeftDent;   //if it is dent defect
+                    bWdDeftExtra = inspBuffer.openBuffer.bWdDeftExtra; //if it is extra defect
+                    bSkewDeft = inspBuffer.openBuffer.bSkewDeft;   //if it is line skew
+                    bLineShade = inspBuffer.openBuffer.bLineShade; //if it is line shade
+                    bWdInsufficient = inspBuffer.openBuffer.bWdInsufficient; //if it is line width insufficient
+                    bWdExcessive = inspBuffer.openBuffer.bWdExcessive; //if it is line width excessive
+                    firder = inspBuffer.openBuffer.firder;  //first derivation value
 
                     // FG_Skew(Buffer master)
-                    fGdWdSum = isInspBuffer.openBuffer.fGdWdSum;
-                    fGdWdCount = isInspBuffer.openBuffer.fGdWdCount;
-                    fWd = isInspBuffer.openBuffer.fWd;
-                    fWdSum = isInspBuffer.openBuffer.fWdSum;
-                    fWdCount = isInspBuffer.openBuffer.fWdCount;
-                    fExtraWidth = isInspBuffer.openBuffer.fExtraWidth;
-                    fDentWidth = isInspBuffer.openBuffer.fDentWidth;
-                    fWdInsufficient = isInspBuffer.openBuffer.fWdInsufficient;
-                    fWdExcessive = isInspBuffer.openBuffer.fWdExcessive;
+                    fGdWdSum = inspBuffer.openBuffer.fGdWdSum;
+                    fGdWdCount = inspBuffer.openBuffer.fGdWdCount;
+                    fWd = inspBuffer.openBuffer.fWd;
+                    fWdSum = inspBuffer.openBuffer.fWdSum;
+                    fWdCount = inspBuffer.openBuffer.fWdCount;
+                    fExtraWidth = inspBuffer.openBuffer.fExtraWidth;
+                    fDentWidth = inspBuffer.openBuffer.fDentWidth;
+                    fWdInsufficient = inspBuffer.openBuffer.fWdInsufficient;
+                    fWdExcessive = inspBuffer.openBuffer.fWdExcessive;
 
                     // GrayLine and AvgOpen(Buffer master)
-                    avgs = isInspBuffer.openBuffer.avgs;
-                    vGrays = isInspBuffer.openBuffer.vGrays;
-                    edgeArray = isInspBuffer.openBuffer.edgeArray;
-                    strArray = isInspBuffer.openBuffer.strArray;
-                    usSide = isInspBuffer.openBuffer.usSide; // length of dent and extra
+                    avgs = inspBuffer.openBuffer.avgs;
+                    vGrays = inspBuffer.openBuffer.vGrays;
+                    edgeArray = inspBuffer.openBuffer.edgeArray;
+                    strArray = inspBuffer.openBuffer.strArray;
+                    usSide = inspBuffer.openBuffer.usSide; // length of dent and extra
 
                     // LineSkewCalibration(Buffer master)
-                    fShiftAry = isInspBuffer.openBuffer.fShiftAry;
-                    fPreShiftAry = isInspBuffer.openBuffer.fPreShiftAry;
-                    fPreShiftSum = isInspBuffer.openBuffer.fPreShiftSum;
-                    fPreShiftCount = isInspBuffer.openBuffer.fPreShiftCount;
+                    fShiftAry = inspBuffer.openBuffer.fShiftAry;
+                    fPreShiftAry = inspBuffer.openBuffer.fPreShiftAry;
+                    fPreShiftSum = inspBuffer.openBuffer.fPreShiftSum;
+                    fPreShiftCount = inspBuffer.openBuffer.fPreShiftCount;
 
                     // XLineSkeletonAdjust(Buffer master)
-                    fSkeleAdj = isInspBuffer.openBuffer.fSkeleAdj;
+                    fSkeleAdj = inspBuffer.openBuffer.fSkeleAdj;
 
                     // EdgeSubPixel(Buffer master)
-                    uiThresholdSum = isInspBuffer.openBuffer.uiThresholdSum;
-                    uiThresholdCount = isInspBuffer.openBuffer.uiThresholdCount;
+                    uiThresholdSum = inspBuffer.openBuffer.uiThresholdSum;
+                    uiThresholdCount = inspBuffer.openBuffer.uiThresholdCount;
 
-                    ptDBLineSkeleton = isInspBuffer.openBuffer.calibrationPoint;
-                    tmpDefectList = isInspBuffer.openBuffer.tmpDefectList;
+                    ptDBLineSkeleton = inspBuffer.openBuffer.calibrationPoint;
+                    tmpDefectList = inspBuffer.openBuffer.tmpDefectList;
 
                     // cache code
-                    cache_fwdh_i = isInspBuffer.openBuffer.cache_fwdh_i;
-                    cache_fwdv_i = isInspBuffer.openBuffer.cache_fwdv_i;
+                    cache_fwdh_i = inspBuffer.openBuffer.cache_fwdh_i;
+                    cache_fwdv_i = inspBuffer.openBuffer.cache_fwdv_i;
 
 
                     if (paraminfo.bDebugSkeleton)
                     {
-                        DebugSkeletonPrepareImage(isInspBuffer.openBuffer, infoInsp);
+                        DebugSkeletonPrepareImage(inspBuffer.openBuffer, infoInsp);
                     }
 
                 }
@@ -517,7 +517,7 @@ namespace CyroTec
                                 }
 
                                 if (paraminfo.bDebugSkeleton) {
-                                    DebugSkeletonSetPoint(isInspBuffer.openBuffer, ptLW, index, 0, 0, 255);
+                                    DebugSkeletonSetPoint(inspBuffer.openBuffer, ptLW, index, 0, 0, 255);
                                 }
                                 ptOP = ptLW;
                                 // iRangeH is a quarter of the CAM width and iRange is half of it.
@@ -662,7 +662,7 @@ namespace CyroTec
                                 }
                                 if (paraminfo.bDebugSkeleton)
                                 {
-                                    DebugSkeletonSetPoint(isInspBuffer.openBuffer, ptDBLineSkeleton[index], index, 0, 255, 0);
+                                    DebugSkeletonSetPoint(inspBuffer.openBuffer, ptDBLineSkeleton[index], index, 0, 255, 0);
                                 }
                                 if (iCurTestIdx != -1) {
                                     Console.WriteLine("H,Dir:" + dirh[index] + ",Shift:" + iShift);
@@ -981,7 +981,7 @@ namespace CyroTec
                         }
                         if (paraminfo.bDebugSkeleton)
                         {
-                            DebugSkeletonLineSkew(isInspBuffer.openBuffer, bSkewDeft, iEdgeMax);
+                            DebugSkeletonLineSkew(inspBuffer.openBuffer, bSkewDeft, iEdgeMax);
                         }
                         #endregion
                         //
@@ -1484,12 +1484,12 @@ namespace CyroTec
                 #endregion
                 if (paraminfo.bDebugSkeleton)
                 {
-                    DebugSkeletonSaveImg(isInspBuffer.openBuffer, srcFileFolder + "\\_" + srcFileName + "_LineSkew_H.bmp");
+                    DebugSkeletonSaveImg(inspBuffer.openBuffer, srcFileFolder + "\\_" + srcFileName + "_LineSkew_H.bmp");
                 }
                 // Reset DebugSkeleton Buffer
                 if (paraminfo.bDebugSkeleton)
                 {
-                    DebugSkeletonPrepareImage(isInspBuffer.openBuffer, infoInsp);
+                    DebugSkeletonPrepareImage(inspBuffer.openBuffer, infoInsp);
                 }
                 #endregion
 
@@ -1645,7 +1645,7 @@ namespace CyroTec
                                 }
 
                                 if (paraminfo.bDebugSkeleton) {
-                                    DebugSkeletonSetPoint(isInspBuffer.openBuffer, ptLW, index, 0, 0, 255);
+                                    DebugSkeletonSetPoint(inspBuffer.openBuffer, ptLW, index, 0, 0, 255);
                                 }
                                 ptOP = ptLW;
                                 iRangeH = tmpWidth >> 2;
@@ -1776,7 +1776,7 @@ namespace CyroTec
 
                                 if (paraminfo.bDebugSkeleton)
                                 {
-                                    DebugSkeletonSetPoint(isInspBuffer.openBuffer, ptDBLineSkeleton[index], index, 0, 255, 0);
+                                    DebugSkeletonSetPoint(inspBuffer.openBuffer, ptDBLineSkeleton[index], index, 0, 255, 0);
                                 }
                                 if (iCurTestIdx != -1) {
                                     Console.WriteLine("V,Dir:" + dirv[index] + ",Shift:" + iShift);
@@ -2039,7 +2039,7 @@ namespace CyroTec
                         }
                         if (paraminfo.bDebugSkeleton)
                         {
-                            DebugSkeletonLineSkew(isInspBuffer.openBuffer, bSkewDeft, iEdgeMax);
+                            DebugSkeletonLineSkew(inspBuffer.openBuffer, bSkewDeft, iEdgeMax);
                         }
                         #endregion
                         //
@@ -2505,11 +2505,11 @@ namespace CyroTec
                 } // curV loop pv count
                 #endregion
                 if (paraminfo.bDebugSkeleton) {
-                   DebugSkeletonSaveImg(isInspBuffer.openBuffer,srcFileFolder+"\\_"+srcFileName+"_LineSkew_V.bmp");
+                   DebugSkeletonSaveImg(inspBuffer.openBuffer,srcFileFolder+"\\_"+srcFileName+"_LineSkew_V.bmp");
                 }
                 if (paraminfo.bDebugSkeleton)
                 {
-                    DebugSkeletonDisposeImage(isInspBuffer.openBuffer);
+                    DebugSkeletonDisposeImage(inspBuffer.openBuffer);
                 }
                 #endregion
 
