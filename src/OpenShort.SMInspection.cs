@@ -59,34 +59,34 @@ namespace CyroTec
                     // Buffers carried by the handle are reused across calls. Otherwise fresh
                     // arrays sized by iBufferSize are allocated, so every per-line index must stay
                     // below iBufferSize.
-                    InspBuffer insp = handle as InspBuffer;
+                    InspBuffer inspBuffer = handle as InspBuffer;
                     // The debug skeleton needs a LineBuffer, so without one from
                     // the handle a fresh one, sized like the local arrays, is used.
-                    if (paraminfo.bDebugSkeleton && (insp == null || insp.shortBuffer == null))
+                    if (paraminfo.bDebugSkeleton && (inspBuffer == null || inspBuffer.shortBuffer == null))
                     {
-                        insp = new InspBuffer();
-                        insp.shortBuffer = new InspBuffer.LineBuffer(lineinfo, paraminfo, true);
+                        inspBuffer = new InspBuffer();
+                        inspBuffer.shortBuffer = new InspBuffer.LineBuffer(lineinfo, paraminfo, true);
                     }
-                    if (insp != null && insp.shortBuffer != null)
+                    if (inspBuffer != null && inspBuffer.shortBuffer != null)
                     {
-                        bLineArea = insp.shortBuffer.bWidthInsp;
-                        vAvgs = insp.shortBuffer.avgs;
-                        vGrays = insp.shortBuffer.vGrays;
-                        vSide = insp.shortBuffer.usSide;
-                        shiftAry = insp.shortBuffer.fShiftAry;
-                        preShiftAry = insp.shortBuffer.fPreShiftAry;
-                        preShiftSum = insp.shortBuffer.fPreShiftSum;
-                        preShiftCount = insp.shortBuffer.fPreShiftCount;
-                        fSkeleAdj = insp.shortBuffer.fSkeleAdj;
-                        newThresholdSum = insp.shortBuffer.uiThresholdSum;
-                        newThresholdCount = insp.shortBuffer.uiThresholdCount;
+                        bLineArea = inspBuffer.shortBuffer.bWidthInsp;
+                        vAvgs = inspBuffer.shortBuffer.avgs;
+                        vGrays = inspBuffer.shortBuffer.vGrays;
+                        vSide = inspBuffer.shortBuffer.usSide;
+                        shiftAry = inspBuffer.shortBuffer.fShiftAry;
+                        preShiftAry = inspBuffer.shortBuffer.fPreShiftAry;
+                        preShiftSum = inspBuffer.shortBuffer.fPreShiftSum;
+                        preShiftCount = inspBuffer.shortBuffer.fPreShiftCount;
+                        fSkeleAdj = inspBuffer.shortBuffer.fSkeleAdj;
+                        newThresholdSum = inspBuffer.shortBuffer.uiThresholdSum;
+                        newThresholdCount = inspBuffer.shortBuffer.uiThresholdCount;
 
-                        calibrationPoint = insp.shortBuffer.calibrationPoint;
-                        tmpDefectList = insp.shortBuffer.tmpDefectList;
-                        cache_fwdh_i = insp.shortBuffer.cache_fwdh_i;
-                        cache_fwdv_i = insp.shortBuffer.cache_fwdv_i;
+                        calibrationPoint = inspBuffer.shortBuffer.calibrationPoint;
+                        tmpDefectList = inspBuffer.shortBuffer.tmpDefectList;
+                        cache_fwdh_i = inspBuffer.shortBuffer.cache_fwdh_i;
+                        cache_fwdv_i = inspBuffer.shortBuffer.cache_fwdv_i;
 
-                        if (paraminfo.bDebugSkeleton) DebugSkeletonPrepareImage(insp.shortBuffer, infoInsp);
+                        if (paraminfo.bDebugSkeleton) DebugSkeletonPrepareImage(inspBuffer.shortBuffer, infoInsp);
                     }
                     else
                     {
@@ -267,7 +267,7 @@ namespace CyroTec
                                         }
                                     }
 
-                                    if (paraminfo.bDebugSkeleton) DebugSkeletonSetPoint(insp.shortBuffer, ptSP, yIdx, 0, 0, 255);
+                                    if (paraminfo.bDebugSkeleton) DebugSkeletonSetPoint(inspBuffer.shortBuffer, ptSP, yIdx, 0, 0, 255);
 
                                     ptSP2 = ptSP;
                                     // Only the central part of the gap is sampled. For width 10:
@@ -385,7 +385,7 @@ namespace CyroTec
                                             iDirX = 1; iDirY = 1;
                                             break;
                                     }
-                                    if (paraminfo.bDebugSkeleton) DebugSkeletonSetPoint(insp.shortBuffer, calibrationPoint[yIdx], yIdx, 0, 255, 0);
+                                    if (paraminfo.bDebugSkeleton) DebugSkeletonSetPoint(inspBuffer.shortBuffer, calibrationPoint[yIdx], yIdx, 0, 255, 0);
 
                                     if (iDebugIndex != -1)
                                     {
@@ -627,8 +627,8 @@ namespace CyroTec
                     // its own.
                     if (paraminfo.bDebugSkeleton)
                     {
-                        DebugSkeletonSaveImg(insp.shortBuffer, srcFileFolder + @"\_" + srcFileName + @"_SMSkew_H.bmp");
-                        DebugSkeletonPrepareImage(insp.shortBuffer, infoInsp);
+                        DebugSkeletonSaveImg(inspBuffer.shortBuffer, srcFileFolder + @"\_" + srcFileName + @"_SMSkew_H.bmp");
+                        DebugSkeletonPrepareImage(inspBuffer.shortBuffer, infoInsp);
                     }
 
                     total_line = lineinfo.pv.Count();
@@ -747,7 +747,7 @@ namespace CyroTec
                                         }
                                     }
 
-                                    if (paraminfo.bDebugSkeleton) DebugSkeletonSetPoint(insp.shortBuffer, ptSP, yIdx, 0, 0, 255);
+                                    if (paraminfo.bDebugSkeleton) DebugSkeletonSetPoint(inspBuffer.shortBuffer, ptSP, yIdx, 0, 0, 255);
 
 
                                     ptSP2 = ptSP;
@@ -854,7 +854,7 @@ namespace CyroTec
                                             iDirX = 1; iDirY = 1;
                                             break;
                                     }
-                                    if (paraminfo.bDebugSkeleton) DebugSkeletonSetPoint(insp.shortBuffer, calibrationPoint[yIdx], yIdx, 0, 255, 0);
+                                    if (paraminfo.bDebugSkeleton) DebugSkeletonSetPoint(inspBuffer.shortBuffer, calibrationPoint[yIdx], yIdx, 0, 255, 0);
 
 
                                     if (iDebugIndex != -1)
@@ -1065,8 +1065,8 @@ namespace CyroTec
                     // The vertical debug image is saved, then the debug buffers are released.
                     if (paraminfo.bDebugSkeleton)
                     {
-                        DebugSkeletonSaveImg(insp.shortBuffer, srcFileFolder + @"\_" + srcFileName + @"_SMSkew_V.bmp");
-                        DebugSkeletonDisposeImage(insp.shortBuffer);
+                        DebugSkeletonSaveImg(inspBuffer.shortBuffer, srcFileFolder + @"\_" + srcFileName + @"_SMSkew_V.bmp");
+                        DebugSkeletonDisposeImage(inspBuffer.shortBuffer);
                     }
                     // Timing summary covers both passes. globPreCnt is reported as counted here.
                     if (paraminfo.bDebugCostTime) DebugCostTimeShowSpace(infoInsp.width, infoInsp.height, lineinfo.pv.Count(), lineinfo.ph.Count(), globCnt, globLineCnt, globPreCnt, timerCollect, timerExtra2Check, timerSpaceCheck, timerExtraCheck, timerFlag);
