@@ -530,9 +530,9 @@ namespace CyroTec
         /// </summary>
         public static List<int> AreaMatchFailReg(object handle)
         {
-            InspBuffer inspbuffer = handle as InspBuffer;
+            InspBuffer inspBuffer = handle as InspBuffer;
             List<int> listFailReg = new List<int>();
-            listFailReg.AddRange(inspbuffer.matchBuffer.failreg);
+            listFailReg.AddRange(inspBuffer.matchBuffer.failreg);
             return listFailReg;
         }
 
