@@ -232,7 +232,7 @@ namespace CyroTec
                             int defectPos;
                             int exS, exE;
                             byte defectGray;
-                            float widthRatio, diffRatio;
+                            float defectArea, diffRatio;
 
                             int sListCount = lineinfo.ph.Count();
                             #endregion
@@ -898,7 +898,7 @@ namespace CyroTec
                                 int extra2_start = skipStartOri;
                                 int dent_start = widthCheckStart, exend_start = widthCheckStart;
                                 defectGray = 0;
-                                widthRatio = 0f;
+                                defectArea = 0f;
                                 diffRatio = 0f;
                                 int[] dent2_start = new int[paraminfo.paramSpaceDent2.Length];
                                 for (int temp = 0; temp < dent2_start.Length; temp++)
@@ -917,7 +917,7 @@ namespace CyroTec
                                         // nothing was consumed.
                                         if (avgs[iPos] > 0 && paraminfo.bShortCheck && iPos == spaceStart)
                                         {
-                                            defectPos = ShortDefectCheck(paraminfo, bWidthInsp, avgs, uiThresholdSum, uiThresholdCount, fwd, skipStartOri, skipEndOri, iPos, ref spaceStart, ref defectGray, ref gapWidth, ref widthRatio);
+                                            defectPos = ShortDefectCheck(paraminfo, bWidthInsp, avgs, uiThresholdSum, uiThresholdCount, fwd, skipStartOri, skipEndOri, iPos, ref spaceStart, ref defectGray, ref gapWidth, ref defectArea);
 
                                             // Only defects inside the ep range are kept, even if
                                             // the check reports a position near the ends.
@@ -933,7 +933,7 @@ namespace CyroTec
                                                 // when the second check confirms it.
                                                 if (!paraminfo.bShortFullCheck || (paraminfo.bShortFullCheck && bShortFullCheckFlag))
                                                 {
-                                                    RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SHORT, 0, 0f, defectGray, gapWidth, widthRatio, 0f, sIndex, defectPos, iPos, 0);
+                                                    RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SHORT, 0, 0f, defectGray, gapWidth, defectArea, 0f, sIndex, defectPos, iPos, 0);
                                                 }
                                             }
                                         }
@@ -941,11 +941,11 @@ namespace CyroTec
 
                                         if (paraminfo.bSpaceDarkCheck && iPos == emptyStart)
                                         {
-                                            defectPos = SpaceDarkDefectCheck(paraminfo, bWidthInsp, avgs, uiThresholdSum, uiThresholdCount, fwd, skipStartOri, skipEndOri, iPos, ref emptyStart, ref defectGray, ref gapWidth, ref widthRatio);
+                                            defectPos = SpaceDarkDefectCheck(paraminfo, bWidthInsp, avgs, uiThresholdSum, uiThresholdCount, fwd, skipStartOri, skipEndOri, iPos, ref emptyStart, ref defectGray, ref gapWidth, ref defectArea);
 
                                             if (defectPos >= skipStartOri && defectPos < skipEndOri)
                                             {
-                                                RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DARK, 0, 0f, defectGray, gapWidth, widthRatio, 0f, sIndex, defectPos, iPos, 0);
+                                                RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DARK, 0, 0f, defectGray, gapWidth, defectArea, 0f, sIndex, defectPos, iPos, 0);
                                             }
                                         }
                                         if (iPos == emptyStart) emptyStart++;
@@ -959,20 +959,20 @@ namespace CyroTec
                                             // so the sets scan independently over the same widths.
                                             if (paraminfo.paramSpaceDent2[idx2].bDent2Check && bWidthInsp2[iPos] && iPos == dent2_start[idx2])
                                             {
-                                                defectPos = WidthDentDefectCheck2(paraminfo.paramSpaceDent2[idx2], bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdh_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref dent2_start[idx2], ref defectWidth, ref gapWidth, ref widthRatio, ref diffRatio);
+                                                defectPos = WidthDentDefectCheck2(paraminfo.paramSpaceDent2[idx2], bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdh_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref dent2_start[idx2], ref defectWidth, ref gapWidth, ref defectArea, ref diffRatio);
                                                 if (defectPos >= skipStartOri && defectPos < skipEndOri)
                                                 {
-                                                    RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT2, 0, defectWidth, 0, gapWidth, widthRatio, diffRatio, sIndex, defectPos, iPos, idx2);
+                                                    RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT2, 0, defectWidth, 0, gapWidth, defectArea, diffRatio, sIndex, defectPos, iPos, idx2);
                                                 }
                                             }
                                             if (dent2_start[idx2] == iPos) dent2_start[idx2]++;
                                         }
                                         if (paraminfo.bSpaceExtra2Check && bWidthInsp2[iPos] && iPos == extra2_start)
                                         {
-                                            defectPos = WidthExtraDefectCheck2(paraminfo, false, bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdh_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref extra2_start, ref defectWidth, ref gapWidth, ref widthRatio);
+                                            defectPos = WidthExtraDefectCheck2(paraminfo, false, bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdh_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref extra2_start, ref defectWidth, ref gapWidth, ref defectArea);
                                             if (defectPos >= skipStartOri && defectPos < skipEndOri)
                                             {
-                                                RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA2, 0, defectWidth, 0, gapWidth, widthRatio, 0f, sIndex, defectPos, iPos, 0);
+                                                RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA2, 0, defectWidth, 0, gapWidth, defectArea, 0f, sIndex, defectPos, iPos, 0);
                                             }
                                         }
                                         if (iPos == extra2_start) extra2_start++;
@@ -986,22 +986,22 @@ namespace CyroTec
                                             {
                                                 if (bDeftDent[iPos] && paraminfo.bSpaceDentCheck && iPos == dent_start)
                                                 {
-                                                    WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdh_i, pCount, paraminfo.Widthlength, ref defectWidth, ref fLastWidthAvg, ref fNextWidthAvg, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
+                                                    WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdh_i, pCount, paraminfo.Widthlength, ref defectWidth, ref fLastWidthAvg, ref fNextWidthAvg, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref defectArea);
 
                                                     // A dent is recorded only when its length is below
                                                     // 0.9x both reference lengths returned by the check.
                                                     if (defectWidth > 0 && defectWidth < fLastWidthAvg * WarningLength3 && defectWidth < fNextWidthAvg * WarningLength3)
-                                                        RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT, 0, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
+                                                        RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT, 0, 0f, 0, gapWidth, defectArea, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 if (bDeftExtra[iPos] && paraminfo.bSpaceExtraCheck && iPos == exend_start)
                                                 {
-                                                    WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdh_i, pCount, paraminfo.WidthExtraLength, ref defectWidth, ref fLastWidthAvg, ref fNextWidthAvg, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
+                                                    WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdh_i, pCount, paraminfo.WidthExtraLength, ref defectWidth, ref fLastWidthAvg, ref fNextWidthAvg, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref defectArea);
 
                                                     // An extra is recorded only when its length exceeds
                                                     // WarningLengthExtra, 1.3 here, times both
                                                     // reference lengths.
                                                     if (defectWidth > 0 && defectWidth > fLastWidthAvg * WarningLengthExtra && defectWidth > fNextWidthAvg * WarningLengthExtra)
-                                                        RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA, 0, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
+                                                        RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA, 0, 0f, 0, gapWidth, defectArea, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 //WidthMinCheck
                                                 if (paraminfo.bSpaceWidthMinCheck)
@@ -1640,7 +1640,7 @@ namespace CyroTec
                                 int extra2_start = skipStartOri;
                                 int dent_start = widthCheckStart, exend_start = widthCheckStart;
                                 defectGray = 0;
-                                widthRatio = 0f;
+                                defectArea = 0f;
                                 diffRatio = 0f;
                                 int[] dent2_start = new int[paraminfo.paramSpaceDent2.Length];
                                 for (int temp = 0; temp < dent2_start.Length; temp++)
@@ -1655,7 +1655,7 @@ namespace CyroTec
                                     {
                                         if (avgs[iPos] > 0 && paraminfo.bShortCheck && iPos == spaceStart)
                                         {
-                                            defectPos = ShortDefectCheck(paraminfo, bWidthInsp, avgs, uiThresholdSum, uiThresholdCount, fwd, skipStartOri, skipEndOri, iPos, ref spaceStart, ref defectGray, ref gapWidth, ref widthRatio);
+                                            defectPos = ShortDefectCheck(paraminfo, bWidthInsp, avgs, uiThresholdSum, uiThresholdCount, fwd, skipStartOri, skipEndOri, iPos, ref spaceStart, ref defectGray, ref gapWidth, ref defectArea);
 
                                             if (defectPos >= skipStartOri && defectPos < skipEndOri)
                                             {
@@ -1667,7 +1667,7 @@ namespace CyroTec
                                                 }
                                                 if (!paraminfo.bShortFullCheck || (paraminfo.bShortFullCheck && bShortFullCheckFlag))
                                                 {
-                                                    RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SHORT, 1, 0f, defectGray, gapWidth, widthRatio, 0f, sIndex, defectPos, iPos, 0);
+                                                    RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SHORT, 1, 0f, defectGray, gapWidth, defectArea, 0f, sIndex, defectPos, iPos, 0);
                                                 }
                                             }
                                         }
@@ -1675,11 +1675,11 @@ namespace CyroTec
 
                                         if (paraminfo.bSpaceDarkCheck && iPos == emptyStart)
                                         {
-                                            defectPos = SpaceDarkDefectCheck(paraminfo, bWidthInsp, avgs, uiThresholdSum, uiThresholdCount, fwd, skipStartOri, skipEndOri, iPos, ref emptyStart, ref defectGray, ref gapWidth, ref widthRatio);
+                                            defectPos = SpaceDarkDefectCheck(paraminfo, bWidthInsp, avgs, uiThresholdSum, uiThresholdCount, fwd, skipStartOri, skipEndOri, iPos, ref emptyStart, ref defectGray, ref gapWidth, ref defectArea);
 
                                             if (defectPos >= skipStartOri && defectPos < skipEndOri)
                                             {
-                                                RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DARK, 1, 0f, defectGray, gapWidth, widthRatio, 0f, sIndex, defectPos, iPos, 0);
+                                                RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DARK, 1, 0f, defectGray, gapWidth, defectArea, 0f, sIndex, defectPos, iPos, 0);
                                             }
                                         }
                                         if (iPos == emptyStart) emptyStart++;
@@ -1691,20 +1691,20 @@ namespace CyroTec
                                         {
                                             if (paraminfo.paramSpaceDent2[idx2].bDent2Check && bWidthInsp2[iPos] && iPos == dent2_start[idx2])
                                             {
-                                                defectPos = WidthDentDefectCheck2(paraminfo.paramSpaceDent2[idx2], bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdv_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref dent2_start[idx2], ref defectWidth, ref gapWidth, ref widthRatio, ref diffRatio);
+                                                defectPos = WidthDentDefectCheck2(paraminfo.paramSpaceDent2[idx2], bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdv_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref dent2_start[idx2], ref defectWidth, ref gapWidth, ref defectArea, ref diffRatio);
                                                 if (defectPos >= skipStartOri && defectPos < skipEndOri)
                                                 {
-                                                    RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT2, 1, defectWidth, 0, gapWidth, widthRatio, diffRatio, sIndex, defectPos, iPos, idx2);
+                                                    RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT2, 1, defectWidth, 0, gapWidth, defectArea, diffRatio, sIndex, defectPos, iPos, idx2);
                                                 }
                                             }
                                             if (dent2_start[idx2] == iPos) dent2_start[idx2]++;
                                         }
                                         if (paraminfo.bSpaceExtra2Check && bWidthInsp2[iPos] && iPos == extra2_start)
                                         {
-                                            defectPos = WidthExtraDefectCheck2(paraminfo, false, bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdv_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref extra2_start, ref defectWidth, ref gapWidth, ref widthRatio);
+                                            defectPos = WidthExtraDefectCheck2(paraminfo, false, bWidthInsp2, fWd, fWdSum, fWdCount, cache_fwdv_i, fGdWdSum, fGdWdCount, dirList, pCount, skipStartOri, skipEndOri, iPos, ref extra2_start, ref defectWidth, ref gapWidth, ref defectArea);
                                             if (defectPos >= skipStartOri && defectPos < skipEndOri)
                                             {
-                                                RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA2, 1, defectWidth, 0, gapWidth, widthRatio, 0f, sIndex, defectPos, iPos, 0);
+                                                RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA2, 1, defectWidth, 0, gapWidth, defectArea, 0f, sIndex, defectPos, iPos, 0);
                                             }
                                         }
                                         if (iPos == extra2_start) extra2_start++;
@@ -1718,17 +1718,17 @@ namespace CyroTec
                                             {
                                                 if (bDeftDent[iPos] && paraminfo.bSpaceDentCheck && iPos == dent_start)
                                                 {
-                                                    WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdv_i, pCount, paraminfo.Widthlength, ref defectWidth, ref fLastWidthAvg, ref fNextWidthAvg, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
+                                                    WidthDefectCheck(paraminfo, bWidthInsp, bDeftDent, fWd, cache_fwdv_i, pCount, paraminfo.Widthlength, ref defectWidth, ref fLastWidthAvg, ref fNextWidthAvg, ref dent_start, ref iWidthDefectStart, ref gapWidth, ref defectArea);
 
                                                     if (defectWidth > 0 && defectWidth < fLastWidthAvg * WarningLength3 && defectWidth < fNextWidthAvg * WarningLength3)
-                                                        RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT, 1, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
+                                                        RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_DENT, 1, 0f, 0, gapWidth, defectArea, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 if (bDeftExtra[iPos] && paraminfo.bSpaceExtraCheck && iPos == exend_start)
                                                 {
-                                                    WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdv_i, pCount, paraminfo.WidthExtraLength, ref defectWidth, ref fLastWidthAvg, ref fNextWidthAvg, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref widthRatio);
+                                                    WidthExtraCheck(paraminfo, bWidthInsp, bDeftExtra, fWd, dirList, cache_fwdv_i, pCount, paraminfo.WidthExtraLength, ref defectWidth, ref fLastWidthAvg, ref fNextWidthAvg, ref exend_start, ref iWidthDefectStart, ref gapWidth, ref defectArea);
 
                                                     if (defectWidth > 0 && defectWidth > fLastWidthAvg * WarningLengthExtra && defectWidth > fNextWidthAvg * WarningLengthExtra)
-                                                        RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA, 1, 0f, 0, gapWidth, widthRatio, 0f, sIndex, iWidthDefectStart, iPos, 0);
+                                                        RecordDefect(infoInsp, paraminfo, lineCoordinateList, ptmShifts, regionList, ref tmpDefectList, OpenShort.DEFECT_TYPE.SPACE_EXTRA, 1, 0f, 0, gapWidth, defectArea, 0f, sIndex, iWidthDefectStart, iPos, 0);
                                                 }
                                                 //WidthMinCheck
                                                 if (paraminfo.bSpaceWidthMinCheck)
