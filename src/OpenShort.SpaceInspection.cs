@@ -87,7 +87,7 @@ namespace CyroTec
                             int iPitch = 1;
                             int iPitchX = 0;
                             int iPitchY = 0;
-                            int iEdgePos = 0;
+                            int iSkeletonShift = 0;
                             int iEdgeCount = 0;
                             int iAreaShift = 0;
                             int iSkeletonToLWLength = 0;
@@ -285,7 +285,7 @@ namespace CyroTec
                                 cache_fwdh_i.Clear();
                                 cache_fwdh_i.AddRange(lineinfo.fwdh[sIndex]);
 
-                                iEdgePos = 0;
+                                iSkeletonShift = 0;
                                 // Point 0 is never measured, so point 1 is gauged, not copied.
                                 bNeedTtoM = true;
 
@@ -441,10 +441,10 @@ namespace CyroTec
                                                 // applied perpendicular to the line. It is stored in
                                                 // fShiftAry and calibrationPoint so later steps use
                                                 // the corrected centre.
-                                                iEdgePos = (int)fPreShiftAry[iPos];
-                                                ptLW.Y = ptLW.Y + iEdgePos;
-                                                ptLW.X = ptLW.X - iEdgePos;
-                                                fShiftAry[iPos] = iEdgePos;
+                                                iSkeletonShift = (int)fPreShiftAry[iPos];
+                                                ptLW.Y = ptLW.Y + iSkeletonShift;
+                                                ptLW.X = ptLW.X - iSkeletonShift;
+                                                fShiftAry[iPos] = iSkeletonShift;
 
                                                 calibrationPoint[iPos].X = ptLW.X;
                                                 calibrationPoint[iPos].Y = ptLW.Y;
@@ -483,9 +483,9 @@ namespace CyroTec
                                         #region 横-水平
                                         case 2:
                                             {
-                                                iEdgePos = (int)fPreShiftAry[iPos];
-                                                ptLW.Y = ptLW.Y + iEdgePos;
-                                                fShiftAry[iPos] = iEdgePos;
+                                                iSkeletonShift = (int)fPreShiftAry[iPos];
+                                                ptLW.Y = ptLW.Y + iSkeletonShift;
+                                                fShiftAry[iPos] = iSkeletonShift;
                                                 calibrationPoint[iPos].X = ptLW.X;
                                                 calibrationPoint[iPos].Y = ptLW.Y;
                                                 if (paraminfo.bShortCheck)
@@ -518,10 +518,10 @@ namespace CyroTec
                                         #region 横-135度
                                         case 3:
                                             {
-                                                iEdgePos = (int)fPreShiftAry[iPos];
-                                                ptLW.Y = ptLW.Y + iEdgePos;
-                                                ptLW.X = ptLW.X + iEdgePos;
-                                                fShiftAry[iPos] = iEdgePos;
+                                                iSkeletonShift = (int)fPreShiftAry[iPos];
+                                                ptLW.Y = ptLW.Y + iSkeletonShift;
+                                                ptLW.X = ptLW.X + iSkeletonShift;
+                                                fShiftAry[iPos] = iSkeletonShift;
                                                 calibrationPoint[iPos].X = ptLW.X;
                                                 calibrationPoint[iPos].Y = ptLW.Y;
                                                 if (paraminfo.bShortCheck)
@@ -559,7 +559,7 @@ namespace CyroTec
                                     if (paraminfo.bDebugSkeleton) DebugSkeletonSetPoint(bufInsp.shortBuffer, calibrationPoint[iPos], iPos, 0, 255, 0);
                                     if (iDebugIndex != -1)
                                     {
-                                        Console.WriteLine("SH,Dir:" + dirList[iPos] + ",Shift:" + iEdgePos);
+                                        Console.WriteLine("SH,Dir:" + dirList[iPos] + ",Shift:" + iSkeletonShift);
                                         Console.WriteLine("SH,GaugeExtRange:" + extRngList[iPos].ToString() + "," + ptGaugeExt.ToString());
                                         Console.WriteLine("SH,ptSkeleton:" + calibrationPoint[iPos].ToString());
                                         Console.WriteLine("SH,ptLW:" + ptLW.ToString() + ",iLengthLW:" + iLengthLW);
@@ -1123,7 +1123,7 @@ namespace CyroTec
                                 cache_fwdv_i.Clear();
                                 cache_fwdv_i.AddRange(lineinfo.fwdv[sIndex]);
 
-                                iEdgePos = 0;
+                                iSkeletonShift = 0;
                                 // Point 0 is never measured, so point 1 is gauged, not copied.
                                 bNeedTtoM = true;
                                 cntAll += pCount;
@@ -1247,9 +1247,9 @@ namespace CyroTec
                                         #region 竖直方向
                                         case 0:
                                             {
-                                                iEdgePos = (int)fPreShiftAry[iPos];
-                                                ptLW.X = ptLW.X + iEdgePos;
-                                                fShiftAry[iPos] = iEdgePos;
+                                                iSkeletonShift = (int)fPreShiftAry[iPos];
+                                                ptLW.X = ptLW.X + iSkeletonShift;
+                                                fShiftAry[iPos] = iSkeletonShift;
 
                                                 calibrationPoint[iPos].X = ptLW.X;
                                                 calibrationPoint[iPos].Y = ptLW.Y;
@@ -1280,10 +1280,10 @@ namespace CyroTec
                                         #region 45度方向
                                         case 1:
                                             {
-                                                iEdgePos = (int)fPreShiftAry[iPos];
-                                                ptLW.X = ptLW.X - iEdgePos;
-                                                ptLW.Y = ptLW.Y + iEdgePos;
-                                                fShiftAry[iPos] = iEdgePos;
+                                                iSkeletonShift = (int)fPreShiftAry[iPos];
+                                                ptLW.X = ptLW.X - iSkeletonShift;
+                                                ptLW.Y = ptLW.Y + iSkeletonShift;
+                                                fShiftAry[iPos] = iSkeletonShift;
 
                                                 calibrationPoint[iPos].X = ptLW.X;
                                                 calibrationPoint[iPos].Y = ptLW.Y;
@@ -1319,10 +1319,10 @@ namespace CyroTec
                                         #region 135度方向
                                         case 3:
                                             {
-                                                iEdgePos = (int)fPreShiftAry[iPos];
-                                                ptLW.X = ptLW.X + iEdgePos;
-                                                ptLW.Y = ptLW.Y + iEdgePos;
-                                                fShiftAry[iPos] = iEdgePos;
+                                                iSkeletonShift = (int)fPreShiftAry[iPos];
+                                                ptLW.X = ptLW.X + iSkeletonShift;
+                                                ptLW.Y = ptLW.Y + iSkeletonShift;
+                                                fShiftAry[iPos] = iSkeletonShift;
 
                                                 calibrationPoint[iPos].X = ptLW.X;
                                                 calibrationPoint[iPos].Y = ptLW.Y;
@@ -1357,7 +1357,7 @@ namespace CyroTec
                                     if (paraminfo.bDebugSkeleton) DebugSkeletonSetPoint(bufInsp.shortBuffer, calibrationPoint[iPos], iPos, 0, 255, 0);
                                     if (iDebugIndex != -1)
                                     {
-                                        Console.WriteLine("SV,Dir:" + dirList[iPos] + ",Shift:" + iEdgePos);
+                                        Console.WriteLine("SV,Dir:" + dirList[iPos] + ",Shift:" + iSkeletonShift);
                                         Console.WriteLine("SV,GaugeExtRange:" + extRngList[iPos].ToString() + "," + ptGaugeExt.ToString());
                                         Console.WriteLine("SV,ptSkeleton:" + calibrationPoint[iPos].ToString());
                                         Console.WriteLine("SV,ptLW:" + ptLW.ToString() + ",iLengthLW:" + iLengthLW);
