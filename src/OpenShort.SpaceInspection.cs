@@ -84,9 +84,9 @@ namespace CyroTec
                             Point ptAreaShift;
                             int iLengthSP = 0, iLengthLW = 0, iLengthCAM;
                             int iPos = 0;
-                            int iPitch = 1;
+                            int iQuarterWd = 1;
                             int iPitchX = 0;
-                            int iPitchY = 0;
+                            int iOuterWd = 0;
                             int iSkeletonShift = 0;
                             int iEdgeCount = 0;
                             int iAreaShift = 0;
@@ -406,19 +406,19 @@ namespace CyroTec
 
                                     ptSP = ptLW;
                                     iLengthLW = iLengthCAM;
-                                    // Derived lengths, for example with CAM width 20: iPitch 5,
-                                    // iPitchY 10, iAreaShift 10 and iSkeletonToLWLength 5. The
+                                    // Derived lengths, for example with CAM width 20: iQuarterWd 5,
+                                    // iOuterWd 10, iAreaShift 10 and iSkeletonToLWLength 5. The
                                     // short-check segment ptSP then starts 5 before the skeleton
                                     // and runs 10 pixels, covering the middle half of the space.
-                                    iPitch = iLengthCAM >> 2;
-                                    iPitchY = iPitch << 1;
+                                    iQuarterWd = iLengthCAM >> 2;
+                                    iOuterWd = iQuarterWd << 1;
                                     if (iLengthLW < 3)
                                         iLengthLW = 3;
 
                                     bWidthInsp[iPos] = bWidthInsp2[iPos] = true;
                                     bDeftDent[iPos] = bDeftExtra[iPos] = bFail = false;
 
-                                    iAreaShift = iLengthCAM - iPitchY;
+                                    iAreaShift = iLengthCAM - iOuterWd;
 
                                     iSkeletonToLWLength = iAreaShift >> 1;
 
@@ -1217,8 +1217,8 @@ namespace CyroTec
                                     if (paraminfo.bDebugSkeleton) DebugSkeletonSetPoint(bufInsp.shortBuffer, ptLW, iPos, 0, 0, 255);
 
                                     ptSP = ptLW;
-                                    iPitch = iLengthCAM >> 2;
-                                    iPitchY = iPitch << 1;
+                                    iQuarterWd = iLengthCAM >> 2;
+                                    iOuterWd = iQuarterWd << 1;
                                     iLengthLW = iLengthCAM;
                                     // The minimum gauge length is 6 here, against 3 in the
                                     // horizontal pass.
@@ -1228,7 +1228,7 @@ namespace CyroTec
                                     bWidthInsp[iPos] = bWidthInsp2[iPos] = true;
                                     bDeftDent[iPos] = bDeftExtra[iPos] = bFail = false;
 
-                                    iAreaShift = iLengthCAM - iPitchY;
+                                    iAreaShift = iLengthCAM - iOuterWd;
                                     iSkeletonToLWLength = iAreaShift >> 1;
 
                                     float fGdWd = cache_fwdv_i[iPos];
