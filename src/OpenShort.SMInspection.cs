@@ -149,7 +149,7 @@ namespace CyroTec
                         // Buffers are shared by all lines, so only the first count + 20 entries
                         // are cleared, capped at the buffer size. Entries beyond that may hold
                         // values from an earlier line and must not be read.
-                        int skeletonBufferAlertSize = Math.Min(count + 20, lineinfo.iBufferSize);
+                        int dataNum = Math.Min(count + 20, lineinfo.iBufferSize);
 
                         int shift = 0;
                         int iTrimStart = 0;
@@ -163,13 +163,13 @@ namespace CyroTec
                         int preShiftSectionStop = 0;
 
                         tmpDefectList.Clear();
-                        Array.Clear(newThresholdSum, 0, skeletonBufferAlertSize);
-                        Array.Clear(newThresholdCount, 0, skeletonBufferAlertSize);
-                        Array.Clear(calibrationPoint, 0, skeletonBufferAlertSize);
-                        Array.Clear(shiftAry, 0, skeletonBufferAlertSize);
-                        Array.Clear(preShiftAry, 0, skeletonBufferAlertSize);
-                        Array.Clear(preShiftSum, 0, skeletonBufferAlertSize);
-                        Array.Clear(preShiftCount, 0, skeletonBufferAlertSize);
+                        Array.Clear(newThresholdSum, 0, dataNum);
+                        Array.Clear(newThresholdCount, 0, dataNum);
+                        Array.Clear(calibrationPoint, 0, dataNum);
+                        Array.Clear(shiftAry, 0, dataNum);
+                        Array.Clear(preShiftAry, 0, dataNum);
+                        Array.Clear(preShiftSum, 0, dataNum);
+                        Array.Clear(preShiftCount, 0, dataNum);
 
                         // CopyTo needs calibrationPoint to hold at least count points. Indices not
                         // corrected below keep the raw skeleton point.
@@ -647,7 +647,7 @@ namespace CyroTec
                         List<PointF> fextvY = lineinfo.fextv[v_line_cnt];
 
                         int count = pvY.Count();
-                        int skeletonBufferAlertSize = Math.Min(count + 20, lineinfo.iBufferSize);
+                        int dataNum = Math.Min(count + 20, lineinfo.iBufferSize);
 
                         int shift = 0;
                         int iTrimStart = 0;
@@ -661,13 +661,13 @@ namespace CyroTec
                         int preShiftSectionStop = 0;
 
                         tmpDefectList.Clear();
-                        Array.Clear(newThresholdSum, 0, skeletonBufferAlertSize);
-                        Array.Clear(newThresholdCount, 0, skeletonBufferAlertSize);
-                        Array.Clear(calibrationPoint, 0, skeletonBufferAlertSize);
-                        Array.Clear(shiftAry, 0, skeletonBufferAlertSize);
-                        Array.Clear(preShiftAry, 0, skeletonBufferAlertSize);
-                        Array.Clear(preShiftSum, 0, skeletonBufferAlertSize);
-                        Array.Clear(preShiftCount, 0, skeletonBufferAlertSize);
+                        Array.Clear(newThresholdSum, 0, dataNum);
+                        Array.Clear(newThresholdCount, 0, dataNum);
+                        Array.Clear(calibrationPoint, 0, dataNum);
+                        Array.Clear(shiftAry, 0, dataNum);
+                        Array.Clear(preShiftAry, 0, dataNum);
+                        Array.Clear(preShiftSum, 0, dataNum);
+                        Array.Clear(preShiftCount, 0, dataNum);
 
                         pvY.CopyTo(calibrationPoint);
 
