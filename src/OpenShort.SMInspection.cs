@@ -42,7 +42,7 @@ namespace CyroTec
                     Point ptSP2 = new Point();
                     int iWidthCam = 0;
                     int iQuarterWd = 1, iEP = 0, iDefectLength = 0;
-                    int yIdx = 0, iOuterWd = 0;
+                    int yIdx = 0, iHalfWd = 0;
                     int iStepPitch = 0, iTrimEnd = 0;
                     int iprev_Index = -1, iDebugIndex = -1;
                     bool[] bLineArea = null;
@@ -274,7 +274,7 @@ namespace CyroTec
                                     // quarter 2, trimmed 4, segment length 6, starting 3 pixels
                                     // before the skeleton point.
                                     iQuarterWd = iWidthCam >> 2;
-                                    iOuterWd = iQuarterWd << 1;
+                                    iHalfWd = iQuarterWd << 1;
 
                                     bLineArea[yIdx] = true;
                                     shiftszero = false;
@@ -282,7 +282,7 @@ namespace CyroTec
                                     int iLengthSPx2;
                                     int iLengthSP;
 
-                                    iLengthSPx2 = iWidthCam - iOuterWd;
+                                    iLengthSPx2 = iWidthCam - iHalfWd;
                                     iLengthSP = iLengthSPx2 >> 1;
 
                                     timerSpaceCheck.Start();
@@ -752,7 +752,7 @@ namespace CyroTec
 
                                     ptSP2 = ptSP;
                                     iQuarterWd = iWidthCam >> 2;
-                                    iOuterWd = iQuarterWd << 1;
+                                    iHalfWd = iQuarterWd << 1;
 
                                     bLineArea[yIdx] = true;
                                     shiftszero = false;
@@ -760,7 +760,7 @@ namespace CyroTec
                                     int iLengthSPx2;
                                     int iLengthSP;
 
-                                    iLengthSPx2 = iWidthCam - iOuterWd;
+                                    iLengthSPx2 = iWidthCam - iHalfWd;
                                     iLengthSP = iLengthSPx2 >> 1;
 
                                     timerSpaceCheck.Start();

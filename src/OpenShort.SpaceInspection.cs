@@ -86,7 +86,7 @@ namespace CyroTec
                             int iPos = 0;
                             int iQuarterWd = 1;
                             int iPitchX = 0;
-                            int iOuterWd = 0;
+                            int iHalfWd = 0;
                             int iSkeletonShift = 0;
                             int iEdgeCount = 0;
                             int iAreaShift = 0;
@@ -407,18 +407,18 @@ namespace CyroTec
                                     ptSP = ptLW;
                                     iLengthLW = iLengthCAM;
                                     // Derived lengths, for example with CAM width 20: iQuarterWd 5,
-                                    // iOuterWd 10, iAreaShift 10 and iSkeletonToLWLength 5. The
+                                    // iHalfWd 10, iAreaShift 10 and iSkeletonToLWLength 5. The
                                     // short-check segment ptSP then starts 5 before the skeleton
                                     // and runs 10 pixels, covering the middle half of the space.
                                     iQuarterWd = iLengthCAM >> 2;
-                                    iOuterWd = iQuarterWd << 1;
+                                    iHalfWd = iQuarterWd << 1;
                                     if (iLengthLW < 3)
                                         iLengthLW = 3;
 
                                     bWidthInsp[iPos] = bWidthInsp2[iPos] = true;
                                     bDeftDent[iPos] = bDeftExtra[iPos] = bFail = false;
 
-                                    iAreaShift = iLengthCAM - iOuterWd;
+                                    iAreaShift = iLengthCAM - iHalfWd;
 
                                     iSkeletonToLWLength = iAreaShift >> 1;
 
@@ -1218,7 +1218,7 @@ namespace CyroTec
 
                                     ptSP = ptLW;
                                     iQuarterWd = iLengthCAM >> 2;
-                                    iOuterWd = iQuarterWd << 1;
+                                    iHalfWd = iQuarterWd << 1;
                                     iLengthLW = iLengthCAM;
                                     // The minimum gauge length is 6 here, against 3 in the
                                     // horizontal pass.
@@ -1228,7 +1228,7 @@ namespace CyroTec
                                     bWidthInsp[iPos] = bWidthInsp2[iPos] = true;
                                     bDeftDent[iPos] = bDeftExtra[iPos] = bFail = false;
 
-                                    iAreaShift = iLengthCAM - iOuterWd;
+                                    iAreaShift = iLengthCAM - iHalfWd;
                                     iSkeletonToLWLength = iAreaShift >> 1;
 
                                     float fGdWd = cache_fwdv_i[iPos];
