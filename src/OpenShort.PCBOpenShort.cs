@@ -476,12 +476,12 @@ namespace CyroTec
                         iShortGrayThreshold = 255;
                     }
                 }
-                // Run bounds start at cnt and -1, meaning no run yet. The checks after the loop
-                // add points only when a bound has moved into St..Ed.
-                int iOpenStart = cnt;
-                int iOpenEnd = -1;
-                int iShortStart = cnt;
-                int iShortEnd = -1;
+                // The run end starts at cnt and the start at -1, meaning no run yet. The checks
+                // after the loop add points only when a bound has moved into St..Ed.
+                int iOpenEnd = cnt;
+                int iOpenStart = -1;
+                int iShortEnd = cnt;
+                int iShortStart = -1;
                 // Samples within ep of each recorded end of the trace are excluded from defect
                 // checks, so the trace ends do not count as breaks.
                 int St = lineinfo.eph[i, 0] + paraminfo.ep;
@@ -493,65 +493,65 @@ namespace CyroTec
                     {
                         if (paraminfo.bOpenCheck)
                         {
-                            // The check helper updates the run bounds iOpenStart and iOpenEnd by
+                            // The check helper updates the run end iOpenEnd and start iOpenStart by
                             // reference. A point is added when the helper reports a defect and the
                             // run length test passes.
-                            bDefect = OpenDefectCheckHOri(infoInsp, paraminfo, wdHor, dirHor, grayH, graylengthOpenH, St, Ed, j, cnt, iOffH, (byte)iOpenGrayThreshold, ptms[j], ref iOpenStart, ref iOpenEnd);
+                            bDefect = OpenDefectCheckHOri(infoInsp, paraminfo, wdHor, dirHor, grayH, graylengthOpenH, St, Ed, j, cnt, iOffH, (byte)iOpenGrayThreshold, ptms[j], ref iOpenEnd, ref iOpenStart);
                             if (bDefect)
                             {
-                                if ((iOpenStart - iOpenEnd + 1) >= paraminfo.PCB_iOpenLength)
+                                if ((iOpenEnd - iOpenStart + 1) >= paraminfo.PCB_iOpenLength)
                                 {
-                                    DefectList.Add(pHor[iOpenStart]);
+                                    DefectList.Add(pHor[iOpenEnd]);
                                 }
                             }
                         }
                         if (paraminfo.bShortCheck)
                         {
-                            bDefectShort = OpenExtDefectCheckH(infoInsp, paraminfo, wdHor, dirHor, grayH, graylengthShortH, St, Ed, j, cnt, iOffH, (byte)iShortGrayThreshold, ptms[j], ref iShortStart, ref iShortEnd);
+                            bDefectShort = OpenExtDefectCheckH(infoInsp, paraminfo, wdHor, dirHor, grayH, graylengthShortH, St, Ed, j, cnt, iOffH, (byte)iShortGrayThreshold, ptms[j], ref iShortEnd, ref iShortStart);
                             if (bDefectShort)
                             {
-                                if ((iShortStart - iShortEnd + 1) >= paraminfo.PCB_iShortLength)
+                                if ((iShortEnd - iShortStart + 1) >= paraminfo.PCB_iShortLength)
                                 {
-                                    DefectListShort.Add(pHor[iShortStart]);
+                                    DefectListShort.Add(pHor[iShortEnd]);
                                 }
                             }
                         }
                     }
                 }
-                // After the scan, the run's start and end points are reported. The end point is
-                // reported only when it differs from the start, so a one-sample run is not listed
+                // After the scan, the run's end and start points are reported. The start point is
+                // reported only when it differs from the end, so a one-sample run is not listed
                 // twice.
                 if (paraminfo.bOpenCheck)
                 {
-                    if (iOpenStart >= St && iOpenStart < Ed)
+                    if (iOpenEnd >= St && iOpenEnd < Ed)
                     {
-                        if ((iOpenStart - iOpenEnd + 1) >= paraminfo.PCB_iOpenLength)
-                        {
-                            DefectList.Add(pHor[iOpenStart]);
-                        }
-                    }
-                    if (iOpenEnd >= St && iOpenEnd < Ed && iOpenEnd != iOpenStart)
-                    {
-                        if ((iOpenStart - iOpenEnd + 1) >= paraminfo.PCB_iOpenLength)
+                        if ((iOpenEnd - iOpenStart + 1) >= paraminfo.PCB_iOpenLength)
                         {
                             DefectList.Add(pHor[iOpenEnd]);
+                        }
+                    }
+                    if (iOpenStart >= St && iOpenStart < Ed && iOpenStart != iOpenEnd)
+                    {
+                        if ((iOpenEnd - iOpenStart + 1) >= paraminfo.PCB_iOpenLength)
+                        {
+                            DefectList.Add(pHor[iOpenStart]);
                         }
                     }
                 }
                 if (paraminfo.bShortCheck)
                 {
-                    if (iShortStart >= St && iShortStart < Ed)
+                    if (iShortEnd >= St && iShortEnd < Ed)
                     {
-                        if ((iShortStart - iShortEnd + 1) >= paraminfo.PCB_iShortLength)
-                        {
-                            DefectListShort.Add(pHor[iShortStart]);
-                        }
-                    }
-                    if (iShortEnd >= St && iShortEnd < Ed && iShortEnd != iShortStart)
-                    {
-                        if ((iShortStart - iShortEnd + 1) >= paraminfo.PCB_iShortLength)
+                        if ((iShortEnd - iShortStart + 1) >= paraminfo.PCB_iShortLength)
                         {
                             DefectListShort.Add(pHor[iShortEnd]);
+                        }
+                    }
+                    if (iShortStart >= St && iShortStart < Ed && iShortStart != iShortEnd)
+                    {
+                        if ((iShortEnd - iShortStart + 1) >= paraminfo.PCB_iShortLength)
+                        {
+                            DefectListShort.Add(pHor[iShortStart]);
                         }
                     }
                 }
@@ -916,10 +916,10 @@ namespace CyroTec
                             iShortGrayThreshold = 255;
                         }
                     }
-                    int iOpenStart = cnt;
-                    int iOpenEnd = -1;
-                    int iShortStart = cnt;
-                    int iShortEnd = -1;
+                    int iOpenEnd = cnt;
+                    int iOpenStart = -1;
+                    int iShortEnd = cnt;
+                    int iShortStart = -1;
                     int St = lineinfo.epv[i, 0] + paraminfo.ep;
                     int Ed = lineinfo.epv[i, 1] - paraminfo.ep;
                     bool bDefect, bDefectShort;
@@ -929,23 +929,23 @@ namespace CyroTec
                         {
                             if (paraminfo.bOpenCheck)
                             {
-                                bDefect = OpenDefectCheckVOri(infoInsp, paraminfo, wdVer, dirVer, grayH, graylengthOpenH, St, Ed, j, cnt, iOffH, (byte)iOpenGrayThreshold, ptms[j], ref iOpenStart, ref iOpenEnd);
+                                bDefect = OpenDefectCheckVOri(infoInsp, paraminfo, wdVer, dirVer, grayH, graylengthOpenH, St, Ed, j, cnt, iOffH, (byte)iOpenGrayThreshold, ptms[j], ref iOpenEnd, ref iOpenStart);
                                 if (bDefect)
                                 {
-                                    if ((iOpenStart - iOpenEnd + 1) >= paraminfo.PCB_iOpenLength)
+                                    if ((iOpenEnd - iOpenStart + 1) >= paraminfo.PCB_iOpenLength)
                                     {
-                                        DefectList.Add(pVer[iOpenStart]);
+                                        DefectList.Add(pVer[iOpenEnd]);
                                     }
                                 }
                             }
                             if (paraminfo.bShortCheck)
                             {
-                                bDefectShort = OpenExtDefectCheckV(infoInsp, paraminfo, wdVer, dirVer, grayH, graylengthShortH, St, Ed, j, cnt, iOffH, (byte)iShortGrayThreshold, ptms[j], ref iShortStart, ref iShortEnd);
+                                bDefectShort = OpenExtDefectCheckV(infoInsp, paraminfo, wdVer, dirVer, grayH, graylengthShortH, St, Ed, j, cnt, iOffH, (byte)iShortGrayThreshold, ptms[j], ref iShortEnd, ref iShortStart);
                                 if (bDefectShort)
                                 {
-                                    if ((iShortStart - iShortEnd + 1) >= paraminfo.PCB_iShortLength)
+                                    if ((iShortEnd - iShortStart + 1) >= paraminfo.PCB_iShortLength)
                                     {
-                                        DefectListShort.Add(pVer[iShortStart]);
+                                        DefectListShort.Add(pVer[iShortEnd]);
                                     }
                                 }
                             }
@@ -953,35 +953,35 @@ namespace CyroTec
                     }
                     if (paraminfo.bOpenCheck)
                     {
-                        if (iOpenStart >= St && iOpenStart < Ed)
+                        if (iOpenEnd >= St && iOpenEnd < Ed)
                         {
-                            if ((iOpenStart - iOpenEnd + 1) >= paraminfo.PCB_iOpenLength)
-                            {
-                                DefectList.Add(pVer[iOpenStart]);
-                            }
-                        }
-                        if (iOpenEnd >= St && iOpenEnd < Ed && iOpenEnd != iOpenStart)
-                        {
-                            if ((iOpenStart - iOpenEnd + 1) >= paraminfo.PCB_iOpenLength)
+                            if ((iOpenEnd - iOpenStart + 1) >= paraminfo.PCB_iOpenLength)
                             {
                                 DefectList.Add(pVer[iOpenEnd]);
+                            }
+                        }
+                        if (iOpenStart >= St && iOpenStart < Ed && iOpenStart != iOpenEnd)
+                        {
+                            if ((iOpenEnd - iOpenStart + 1) >= paraminfo.PCB_iOpenLength)
+                            {
+                                DefectList.Add(pVer[iOpenStart]);
                             }
                         }
                     }
                     if (paraminfo.bShortCheck)
                     {
-                        if (iShortStart >= St && iShortStart < Ed)
+                        if (iShortEnd >= St && iShortEnd < Ed)
                         {
-                            if ((iShortStart - iShortEnd + 1) >= paraminfo.PCB_iShortLength)
-                            {
-                                DefectListShort.Add(pVer[iShortStart]);
-                            }
-                        }
-                        if (iShortEnd >= St && iShortEnd < Ed && iShortEnd != iShortStart)
-                        {
-                            if ((iShortStart - iShortEnd + 1) >= paraminfo.PCB_iShortLength)
+                            if ((iShortEnd - iShortStart + 1) >= paraminfo.PCB_iShortLength)
                             {
                                 DefectListShort.Add(pVer[iShortEnd]);
+                            }
+                        }
+                        if (iShortStart >= St && iShortStart < Ed && iShortStart != iShortEnd)
+                        {
+                            if ((iShortEnd - iShortStart + 1) >= paraminfo.PCB_iShortLength)
+                            {
+                                DefectListShort.Add(pVer[iShortStart]);
                             }
                         }
                     }
