@@ -58,7 +58,7 @@ namespace CyroTec
             // iHalfLen is twice lineMax, so the histogram has 4*lineMax bins. It covers shifts
             // from -2*lineMax to 2*lineMax-1.
             int iHalfLen = paraminfo.lineMax + paraminfo.lineMax;
-            int iHalfHist = iHalfLen << 1;
+            int iHistLen = iHalfLen << 1;
             int iHistBin;
             int wtSGray;
             int iTotalHor = 0;
@@ -73,7 +73,7 @@ namespace CyroTec
             byte[] graylengthOpenH = new byte[lineinfo.iBufferSize];
             byte[] graylengthShortH = new byte[lineinfo.iBufferSize];
             int[] shiftsOffH = new int[lineinfo.iBufferSize];
-            int[] hist = new int[iHalfHist];
+            int[] hist = new int[iHistLen];
             Point[] ptms = new Point[lineinfo.iBufferSize];
             int[] shiftlinesMagOpen = new int[paraminfo.lineMax];
             int[] shiftlinesMagShort = new int[paraminfo.lineMax];
@@ -91,7 +91,7 @@ namespace CyroTec
                 int cntValid = 0;
                 int maxV = 0;
                 int maxIdxH = cnt;
-                Array.Clear(hist, 0, iHalfHist);
+                Array.Clear(hist, 0, iHistLen);
                 for (int j = 0; j < cnt; j++)
                 {
                     int wdT = wdHor[j];
@@ -167,7 +167,7 @@ namespace CyroTec
                             // shifts get valid bins. Shifts outside ±iHalfLen are left out of the
                             // histogram but are still kept in shiftsOffH.
                             iHistBin = shiftsOffH[j] + iHalfLen;
-                            if (iHistBin >= 0 && iHistBin < iHalfHist)
+                            if (iHistBin >= 0 && iHistBin < iHistLen)
                             {
                                 hist[iHistBin]++;
                             }
@@ -249,7 +249,7 @@ namespace CyroTec
                             }
                             shiftsOffH[j] = iHorShift = ptOpen.Y - ptms[j].Y;
                             iHistBin = shiftsOffH[j] + iHalfLen;
-                            if (iHistBin >= 0 && iHistBin < iHalfHist)
+                            if (iHistBin >= 0 && iHistBin < iHistLen)
                             {
                                 hist[iHistBin]++;
                             }
@@ -299,7 +299,7 @@ namespace CyroTec
                             }
                             shiftsOffH[j] = iHorShift = ptOpen.Y - ptms[j].Y;
                             iHistBin = shiftsOffH[j] + iHalfLen;
-                            if (iHistBin >= 0 && iHistBin < iHalfHist)
+                            if (iHistBin >= 0 && iHistBin < iHistLen)
                             {
                                 hist[iHistBin]++;
                             }
@@ -388,7 +388,7 @@ namespace CyroTec
                 // iHalfLen is 20, and bins 18 and 23 tied pick 18, an offset of -2.
                 maxV = hist[0];
                 maxIdxH = 0;
-                for (int j = 1; j < iHalfHist; j++)
+                for (int j = 1; j < iHistLen; j++)
                 {
                     if (hist[j] > maxV)
                     {
@@ -576,7 +576,7 @@ namespace CyroTec
                     int maxIdxH = cnt;
                     // The histogram is cleared for each vertical trace, the same as for horizontal
                     // traces.
-                    Array.Clear(hist, 0, iHalfHist);
+                    Array.Clear(hist, 0, iHistLen);
                     for (int j = 0; j < cnt; j++)
                     {
                         int wdT = wdVer[j];
@@ -632,7 +632,7 @@ namespace CyroTec
                                 // last horizontal shift.
                                 shiftsOffH[j] = iVerShift = ptOpen.X - ptms[j].X;
                                 iHistBin = shiftsOffH[j] + iHalfLen;
-                                if (iHistBin >= 0 && iHistBin < iHalfHist)
+                                if (iHistBin >= 0 && iHistBin < iHistLen)
                                 {
                                     hist[iHistBin]++;
                                 }
@@ -685,7 +685,7 @@ namespace CyroTec
                                 // along X. For the 45-degree direction, Y moves opposite to X.
                                 shiftsOffH[j] = iVerShift = ptOpen.X - ptms[j].X;
                                 iHistBin = shiftsOffH[j] + iHalfLen;
-                                if (iHistBin >= 0 && iHistBin < iHalfHist)
+                                if (iHistBin >= 0 && iHistBin < iHistLen)
                                 {
                                     hist[iHistBin]++;
                                 }
@@ -761,7 +761,7 @@ namespace CyroTec
                                 }
                                 shiftsOffH[j] = iVerShift = ptOpen.X - ptms[j].X;
                                 iHistBin = shiftsOffH[j] + iHalfLen;
-                                if (iHistBin >= 0 && iHistBin < iHalfHist)
+                                if (iHistBin >= 0 && iHistBin < iHistLen)
                                 {
                                     hist[iHistBin]++;
                                 }
@@ -839,7 +839,7 @@ namespace CyroTec
                     }
                     maxV = hist[0];
                     maxIdxH = 0;
-                    for (int j = 1; j < iHalfHist; j++)
+                    for (int j = 1; j < iHistLen; j++)
                     {
                         if (hist[j] > maxV)
                         {
