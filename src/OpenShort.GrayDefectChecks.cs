@@ -283,7 +283,7 @@ namespace CyroTec
                     }
                 }
 
-                uint detect_wt = refThreshold;
+                uint refGray = refThreshold;
                 // Relative mode multiplies by wtO. Absolute mode subtracts wtO and floors the
                 // result at 0, which keeps the unsigned value from wrapping. For example, a
                 // reference of 150 with wtO = 0.7 gives 105 in relative mode, and with wtO = 40 it
@@ -303,9 +303,9 @@ namespace CyroTec
                 }
                 // This keeps at least wtOMinDiffLimit between the raw reference and the threshold.
                 // For example, a reference of 150, a threshold of 145 and a limit of 20 give 130.
-                if (detect_wt > refThreshold && (detect_wt - refThreshold) < paraminfo.wtOMinDiffLimit)
+                if (refGray > refThreshold && (refGray - refThreshold) < paraminfo.wtOMinDiffLimit)
                 {
-                    refThreshold = (uint)(detect_wt - paraminfo.wtOMinDiffLimit);
+                    refThreshold = (uint)(refGray - paraminfo.wtOMinDiffLimit);
                 }
 
                 // The threshold is capped at 200 and floored at lineGrayMin, in that order. If
@@ -675,7 +675,7 @@ namespace CyroTec
                     }
                 }
 
-                uint detect_wt = refThreshold;
+                uint refGray = refThreshold;
                 // In absolute mode the threshold is capped at 255 so the uint stays in range. The
                 // pitch adjustment then pulls it halfway down toward the darker side.
                 refThreshold = !paraminfo.bShortAbsoluteWt ? (uint)(refThreshold * paraminfo.wtS) :
@@ -690,9 +690,9 @@ namespace CyroTec
                 }
                 // This keeps at least wtSMinDiffLimit above the raw reference. For example, a
                 // reference of 60, a threshold of 70 and a limit of 25 give 85.
-                if (detect_wt < refThreshold && (refThreshold - detect_wt) < paraminfo.wtSMinDiffLimit)
+                if (refGray < refThreshold && (refThreshold - refGray) < paraminfo.wtSMinDiffLimit)
                 {
-                    refThreshold = (uint)(detect_wt + paraminfo.wtSMinDiffLimit);
+                    refThreshold = (uint)(refGray + paraminfo.wtSMinDiffLimit);
                 }
 
                 // The floor of 30 is applied before the spaceGrayMax cap, so the cap wins when
